@@ -8,10 +8,10 @@ using System.Text.Json;
 using Venus.CommandManager;
 using static Venus.CommandManager.Command;
 using VulcanShared.Pages;
-using WelreLio.Sys.Logging;
-using WelreLio.Sys;
-using WelreLio.Client;
-using WelreLio.Core.Model;
+using TheBrain.Sys.Logging;
+using TheBrain.Sys;
+using TheBrain.Client;
+using TheBrain.Core.Model;
 
 namespace Dekutron.Pages;
 

@@ -3,9 +3,9 @@ using Microsoft.AspNetCore.Components.Rendering;
 using System.Text.Json;
 using Deku.Services;
 using Dekutron.Services;
-using WelreLio.Core.Model;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Core.Model;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using Venus.ThoughtControls;
 using VulcanShared.ThoughtControls;
 

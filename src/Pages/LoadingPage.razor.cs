@@ -7,9 +7,9 @@ using ElectronNET.API;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.DependencyInjection;
-using WelreLio.Client;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Client;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using VulcanShared;
 using VulcanShared.Model;
 using VulcanShared.Pages.BrainView;
@@ -24,7 +24,7 @@ namespace Dekutron.Pages;
 [Route("/loading")]
 public class LoadingPage : Venus.VenusComponentBase, IDisposable
 {
-    private static readonly WelreLio.Sys.Logging.ILogger logger = LogManager.GetLogger("Dekutron.Pages.LoadingPage");
+    private static readonly TheBrain.Sys.Logging.ILogger logger = LogManager.GetLogger("Dekutron.Pages.LoadingPage");
 
     [Inject] private ILocalizer Localizer { get; set; } = null!;
     [Inject] private VulcanClientInfo ClientInfo { get; set; } = null!;
@@ -60,7 +60,7 @@ public class LoadingPage : Venus.VenusComponentBase, IDisposable
     [Inject] private ElectronGlobalWebViewPoolManager GlobalWebViewPoolManager { get; set; } = null!;
     [Inject] private ElectronCircuitContext CircuitContext { get; set; } = null!;
 
-    [Inject] private WelreLio.Client.TabState TabState { get; set; } = null!;
+    [Inject] private TheBrain.Client.TabState TabState { get; set; } = null!;
 
     [Inject] private NavigationManager NavigationManager { get; set; } = null!;
 

@@ -3,7 +3,7 @@ using Deku.Services.Controls;
 using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using WelreLio.Client;
+using TheBrain.Client;
 using VulcanShared;
 using VulcanShared.Controls;
 using VulcanShared.Model;

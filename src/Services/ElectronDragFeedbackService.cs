@@ -1,5 +1,5 @@
 using System.Text.Json;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 
 namespace Dekutron.Services;

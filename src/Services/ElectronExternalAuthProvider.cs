@@ -2,7 +2,7 @@ using System.Net.Http;
 using Deku.Services;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
-using WelreLio.Cloud.Core;
+using TheBrain.Cloud.Core;
 
 namespace Dekutron.Services;
 

@@ -1,5 +1,5 @@
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using Venus.Services;
 
 namespace Dekutron.Services;

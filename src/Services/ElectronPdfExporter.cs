@@ -13,7 +13,7 @@ using ElectronNET.API.Entities;
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf;
 using PdfSharpCore.Pdf.IO;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using Venus.Model;
@@ -43,12 +43,12 @@ namespace Dekutron.Services
             var sw = Stopwatch.StartNew();
             try
             {
-                Logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"PDF export: starting, fileName='{fileName}', htmlLength={htmlContent?.Length ?? 0}"));
+                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: starting, fileName='{fileName}', htmlLength={htmlContent?.Length ?? 0}"));
 
                 var window = await ElectronWindowManager.GetFocusedWindowAsync(true);
                 if (window == null)
                 {
-                    Logger.Error(WelreLio.Sys.Logging.LogMessage.Create("No window available for save dialog"));
+                    Logger.Error(TheBrain.Sys.Logging.LogMessage.Create("No window available for save dialog"));
                     return null;
                 }
 
@@ -62,9 +62,9 @@ namespace Dekutron.Services
                     }
                 };
 
-                Logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"PDF export: showing save dialog ({sw.ElapsedMilliseconds}ms)"));
+                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: showing save dialog ({sw.ElapsedMilliseconds}ms)"));
                 string? savePath = await Electron.Dialog.ShowSaveDialogAsync(window, saveDialogOptions);
-                Logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"PDF export: save dialog returned '{savePath}' ({sw.ElapsedMilliseconds}ms)"));
+                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: save dialog returned '{savePath}' ({sw.ElapsedMilliseconds}ms)"));
                 // An empty or null path means the dialog was cancelled, and null is returned with
                 // nothing logged as an error.
                 if (string.IsNullOrEmpty(savePath))
@@ -90,17 +90,17 @@ namespace Dekutron.Services
 
                 string wrappedHtmlForPdf = WrapHtmlForPrint(contentForPdf);
 
-                Logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"PDF export: calling Electron pdf-export ({sw.ElapsedMilliseconds}ms)"));
+                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: calling Electron pdf-export ({sw.ElapsedMilliseconds}ms)"));
                 progress?.Report(new NoteExportProgress(NoteExportStage.Rendering, 5));
                 byte[]? pdfBytes = await GeneratePdfViaElectron(wrappedHtmlForPdf, options, progress);
 
                 if (pdfBytes == null || pdfBytes.Length == 0)
                 {
-                    Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"PDF generation failed - no data returned ({sw.ElapsedMilliseconds}ms)"));
+                    Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation failed - no data returned ({sw.ElapsedMilliseconds}ms)"));
                     return null;
                 }
 
-                Logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"PDF export: received {pdfBytes.Length} bytes from Electron ({sw.ElapsedMilliseconds}ms)"));
+                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: received {pdfBytes.Length} bytes from Electron ({sw.ElapsedMilliseconds}ms)"));
                 progress?.Report(new NoteExportProgress(NoteExportStage.Writing, 96));
 
                 // The post-processing steps run in this order: background, then bookmarks, then
@@ -114,7 +114,7 @@ namespace Dekutron.Services
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to apply background color to PDF: {ex.Message}"));
+                        Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to apply background color to PDF: {ex.Message}"));
                     }
                 }
 
@@ -126,7 +126,7 @@ namespace Dekutron.Services
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to add bookmarks to PDF: {ex.Message}"));
+                        Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to add bookmarks to PDF: {ex.Message}"));
                     }
                 }
 
@@ -138,7 +138,7 @@ namespace Dekutron.Services
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to add page numbers: {ex.Message}"));
+                        Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to add page numbers: {ex.Message}"));
                     }
                 }
 
@@ -149,13 +149,13 @@ namespace Dekutron.Services
 
                 await File.WriteAllBytesAsync(savePath, pdfBytes);
 
-                Logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"PDF export: wrote {pdfBytes.Length} bytes to '{savePath}' ({sw.ElapsedMilliseconds}ms total)"));
+                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: wrote {pdfBytes.Length} bytes to '{savePath}' ({sw.ElapsedMilliseconds}ms total)"));
                 progress?.Report(new NoteExportProgress(NoteExportStage.Writing, 100));
                 return savePath;
             }
             catch (Exception ex)
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"PDF export failed after {sw.ElapsedMilliseconds}ms: {ex}"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF export failed after {sw.ElapsedMilliseconds}ms: {ex}"));
                 return null;
             }
         }
@@ -189,11 +189,11 @@ namespace Dekutron.Services
 
             if (result == null)
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"PDF generation: no response from Electron pdf-export within {timeout.TotalSeconds}s (hook hung or bridge failure)"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation: no response from Electron pdf-export within {timeout.TotalSeconds}s (hook hung or bridge failure)"));
                 return null;
             }
 
-            Logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"PDF generation: Electron responded success={result.Success}, filePath={result.PdfFilePath ?? "none"}, images={result.ImagesTotal} ({result.ImagesFailed} failed to load), imageWaitMs={result.ImageWaitMs}"));
+            Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation: Electron responded success={result.Success}, filePath={result.PdfFilePath ?? "none"}, images={result.ImagesTotal} ({result.ImagesFailed} failed to load), imageWaitMs={result.ImageWaitMs}"));
 
             // The temp file is always deleted, whether or not it could be read. If the hook
             // reports success without a path, nothing is read and null is returned.
@@ -207,7 +207,7 @@ namespace Dekutron.Services
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"PDF generation: failed to read temp file '{result.PdfFilePath}': {ex.Message}"));
+                    Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation: failed to read temp file '{result.PdfFilePath}': {ex.Message}"));
                     return null;
                 }
                 finally
@@ -218,7 +218,7 @@ namespace Dekutron.Services
 
             if (!string.IsNullOrEmpty(result.Error))
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"PDF generation error: {result.Error}"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation error: {result.Error}"));
             }
 
             return null;
@@ -232,7 +232,7 @@ namespace Dekutron.Services
             var xColor = ParseHexColor(backgroundColor);
             if (xColor == null)
             {
-                Logger.Warn(WelreLio.Sys.Logging.LogMessage.Create($"Could not parse background color: {backgroundColor}"));
+                Logger.Warn(TheBrain.Sys.Logging.LogMessage.Create($"Could not parse background color: {backgroundColor}"));
                 return pdfBytes;
             }
 
@@ -256,7 +256,7 @@ namespace Dekutron.Services
             }
             catch (Exception ex)
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to apply background color: {ex.Message}"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to apply background color: {ex.Message}"));
                 return pdfBytes;
             }
         }
@@ -422,7 +422,7 @@ namespace Dekutron.Services
             }
             catch (Exception ex)
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to add page numbers: {ex.Message}"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to add page numbers: {ex.Message}"));
                 return pdfBytes;
             }
         }
@@ -486,7 +486,7 @@ namespace Dekutron.Services
 
                 if (!replaced)
                 {
-                    Logger.Warn(WelreLio.Sys.Logging.LogMessage.Create($"Unable to inject bookmark marker for heading id '{heading.Id}'."));
+                    Logger.Warn(TheBrain.Sys.Logging.LogMessage.Create($"Unable to inject bookmark marker for heading id '{heading.Id}'."));
                 }
             }
 
@@ -508,7 +508,7 @@ namespace Dekutron.Services
 
             if (markers.Count == 0 && headings.Count > 0)
             {
-                Logger.Warn(WelreLio.Sys.Logging.LogMessage.Create("No heading IDs available for bookmark markers; falling back to text search."));
+                Logger.Warn(TheBrain.Sys.Logging.LogMessage.Create("No heading IDs available for bookmark markers; falling back to text search."));
             }
 
             var bookmarkLocations = new Dictionary<HeadingInfo, BookmarkLocation>();
@@ -606,7 +606,7 @@ namespace Dekutron.Services
             }
             catch (Exception ex)
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to analyze PDF for bookmark positions: {ex.Message}"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to analyze PDF for bookmark positions: {ex.Message}"));
                 return pdfBytes;
             }
 
@@ -649,7 +649,7 @@ namespace Dekutron.Services
 
                         if (!string.IsNullOrWhiteSpace(heading.Id))
                         {
-                            Logger.Warn(WelreLio.Sys.Logging.LogMessage.Create($"Unable to locate heading '{heading.Id}' in PDF; using fallback destination."));
+                            Logger.Warn(TheBrain.Sys.Logging.LogMessage.Create($"Unable to locate heading '{heading.Id}' in PDF; using fallback destination."));
                         }
                     }
 
@@ -723,7 +723,7 @@ namespace Dekutron.Services
             }
             catch (Exception ex)
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to write PDF bookmarks: {ex.Message}"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to write PDF bookmarks: {ex.Message}"));
                 return pdfBytes;
             }
         }

@@ -7,15 +7,15 @@ using static VulcanShared.ApplicationColors;
 
 namespace Dekutron.Services;
 
-using WelreLio.Client.Data;
-using WelreLio.Client;
-using WelreLio.Core;
-using WelreLio.Core.Model;
-using WelreLio.Sys.Logging;
+using TheBrain.Client.Data;
+using TheBrain.Client;
+using TheBrain.Core;
+using TheBrain.Core.Model;
+using TheBrain.Sys.Logging;
 using Deku.Services;
 using Deku.Services.Platform;
 using VulcanShared.Model;
-using WelreLio.Sys;
+using TheBrain.Sys;
 using System.Drawing;
 using Newtonsoft.Json;
 
@@ -932,7 +932,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                 if (brain != null)
                 {
                     electronTab.BrainName = brain.Name;
-                    electronTab.IsRemoteBrain = brain.BrainStatus == WelreLio.Client.BrainStatus.RemoteActive;
+                    electronTab.IsRemoteBrain = brain.BrainStatus == TheBrain.Client.BrainStatus.RemoteActive;
                     var iconManager = _serviceProvider.GetRequiredService<BrainIconManager>();
                     electronTab.BrainIconSrc = iconManager.GetBrainThumbnailPath(brain.Id, brain.AccessContext.UserId);
                 }

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using Deku.Services.Deployment;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Dekutron.Services
 {

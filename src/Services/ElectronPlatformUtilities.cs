@@ -1,7 +1,7 @@
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using Microsoft.Maui.Storage;
-using WelreLio.Core.Files;
+using TheBrain.Core.Files;
 using VulcanShared;
 
 namespace Dekutron.Services

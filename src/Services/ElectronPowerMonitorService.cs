@@ -1,5 +1,5 @@
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Dekutron.Services
 {

@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 using System.Data.Common;
 using System.Linq;
 using System.Text.Json;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Dekutron.Services
 {

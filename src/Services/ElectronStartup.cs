@@ -1,7 +1,7 @@
 using Deku.Services;
-using WelreLio.Core;
-using WelreLio.Core.KillSwitch;
-using WelreLio.Sys.Logging;
+using TheBrain.Core;
+using TheBrain.Core.KillSwitch;
+using TheBrain.Sys.Logging;
 using System.Diagnostics;
 using Deku.Services.Platform;
 
@@ -17,7 +17,7 @@ namespace Dekutron.Services
         private readonly BackendPlatformInfo _backendPlatformInfo;
         private readonly DekuStateManager _dekuStateManager;
         private readonly IPersistentApplicationState _persistentApplicationState;
-        private readonly WelreLio.Client.KillSwitch.KillSwitchClientService _killSwitchClientService;
+        private readonly TheBrain.Client.KillSwitch.KillSwitchClientService _killSwitchClientService;
         private bool _exitStarted;
         private KillSwitchDecision? _killSwitchDecision;
         private bool _killSwitchEvaluated;
@@ -101,7 +101,7 @@ namespace Dekutron.Services
         /// <summary>
         /// Creates a standalone desktop startup coordinator.
         /// </summary>
-        public ElectronStartup(DekuStartup dekuStartup, BackendPlatformInfo backendPlatformInfo, DekuStateManager dekuStateManager, IPersistentApplicationState persistentApplicationState, WelreLio.Client.KillSwitch.KillSwitchClientService killSwitchClientService)
+        public ElectronStartup(DekuStartup dekuStartup, BackendPlatformInfo backendPlatformInfo, DekuStateManager dekuStateManager, IPersistentApplicationState persistentApplicationState, TheBrain.Client.KillSwitch.KillSwitchClientService killSwitchClientService)
         {
             _dekuStartup = dekuStartup;
             _backendPlatformInfo = backendPlatformInfo;
@@ -147,7 +147,7 @@ namespace Dekutron.Services
                     // ready.
                     _ = Task.Run(async () =>
                     {
-                        await Localization.InitializeAsync(_backendPlatformInfo, WelreLio.Core.Model.LanguageSelection.English);
+                        await Localization.InitializeAsync(_backendPlatformInfo, TheBrain.Core.Model.LanguageSelection.English);
                         logger.Info(LogMessage.Create($"Localization Initialized: {sw.ElapsedMilliseconds}ms"));
                         IsInitializingLocalizationForNotStartedControl = false;
                         IsStartupFinished = true;

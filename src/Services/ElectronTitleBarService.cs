@@ -1,6 +1,6 @@
 using System.Text.Json;
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Dekutron.Services
 {

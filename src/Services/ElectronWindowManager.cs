@@ -11,10 +11,10 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using WelreLio.Sys.Logging;
-using WelreLio.Sys;
+using TheBrain.Sys.Logging;
+using TheBrain.Sys;
 
-using WelreLio.Client;
+using TheBrain.Client;
 namespace Dekutron.Services;
 
 /// <summary>
@@ -280,7 +280,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
         _onAppExitAsync = onAppExitAsync;
 
         // Run async initialization in background (doesn't block return)
-        WelreLio.Sys.Extensions.EnableExceptionLogging(
+        TheBrain.Sys.Extensions.EnableExceptionLogging(
             CompleteFirstWindowSetupAsync(persistentState, preloadedWindowStates, onPostStartupAsync),
             "ElectronWindowManager.CompleteFirstWindowSetupAsync");
     }
@@ -311,7 +311,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
         }
 
         // Run post-startup tasks in background
-        WelreLio.Sys.Extensions.EnableExceptionLogging(
+        TheBrain.Sys.Extensions.EnableExceptionLogging(
             Task.Run(async () =>
         {
             try
@@ -817,7 +817,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
             return;
         }
 
-        WelreLio.Sys.Extensions.EnableExceptionLogging(
+        TheBrain.Sys.Extensions.EnableExceptionLogging(
             Task.Run(async () =>
             {
                 try
@@ -868,7 +868,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
             return;
         }
 
-        WelreLio.Sys.Extensions.EnableExceptionLogging(
+        TheBrain.Sys.Extensions.EnableExceptionLogging(
             Task.Run(async () =>
             {
                 try
@@ -1115,8 +1115,8 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
             var brainProvider = serviceProvider.GetRequiredService<VulcanShared.Model.BrainProvider>();
             var clientInfo = serviceProvider.GetRequiredService<VulcanShared.Model.VulcanClientInfo>();
             var brainIconManager = serviceProvider.GetRequiredService<VulcanShared.Model.BrainIconManager>();
-            var localizer = serviceProvider.GetRequiredService<WelreLio.Sys.ILocalizer>();
-            var eventBus = serviceProvider.GetRequiredService<WelreLio.Core.EventBus>();
+            var localizer = serviceProvider.GetRequiredService<TheBrain.Sys.ILocalizer>();
+            var eventBus = serviceProvider.GetRequiredService<TheBrain.Core.EventBus>();
             var stateManager = serviceProvider.GetRequiredService<DekuStateManager>();
             var persistentState = serviceProvider.GetRequiredService<IPersistentApplicationState>();
             var browserViewManager = serviceProvider.GetRequiredService<ElectronBrowserViewManager>();

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
