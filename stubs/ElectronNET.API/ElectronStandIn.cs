@@ -1,0 +1,185 @@
+// Stand-in for the Electron host (Electron.NET API): the host events a person causes (closing or focusing a
+// window, clicking a menu item or a notification, the machine sleeping and waking), and the state tests read.
+
+using ElectronNET.API.Entities;
+
+namespace ElectronNET.API;
+
+public record WindowSnapshot(int Id, string Url, string Title, int X, int Y, int Width, int Height,
+    bool Visible, bool Focused, bool Minimized, bool Maximized, bool FullScreen, bool AlwaysOnTop);
+
+/// <summary>A BrowserView; its bounds fill its window's width below the toolbar height.</summary>
+public record ViewSnapshot(int Id, int WindowId, string Url, bool Shown, int X, int Y, int Width, int Height);
+
+public record PrintJob(string Printer, string Text, string PageSize, bool Landscape, int Copies);
+
+public record InstallRequest(string InstallerPath, bool IsSilent, bool IsForceRunAfter);
+
+public static class ElectronStandIn
+{
+    private static Host Host => Host.Current;
+
+    /// <summary>The user closes a window (its close button): false when there is no such window.</summary>
+    public static bool CloseWindow(int windowId)
+    {
+        var window = Find(windowId);
+        window?.Close();
+        return window != null;
+    }
+
+    /// <summary>The user clicks into a window: false when there is no such window.</summary>
+    public static bool FocusWindow(int windowId)
+    {
+        var window = Find(windowId);
+        window?.Focus();
+        return window != null;
+    }
+
+    /// <summary>
+    /// The user clicks an application-menu item, found by its labels from the menu bar down (e.g. "Window",
+    /// "Minimize"). A checkbox toggles and a radio item checks before its click handler runs; the minimize, zoom
+    /// and front roles act on the windows. False when there is no such visible, enabled item.
+    /// </summary>
+    public static bool ClickMenuItem(params string[] labelPath)
+    {
+        MenuItem? item = null;
+        MenuItem[]? siblings;
+        BrowserWindow? focused;
+        lock (Host.Gate)
+        {
+            siblings = Host.ApplicationMenu;
+            MenuItem[]? level = siblings;
+            foreach (var label in labelPath)
+            {
+                siblings = level;
+                item = level?.FirstOrDefault(i => i.Visible && i.Label == label);
+                level = item?.Submenu;
+            }
+            if (item == null || !item.Enabled || item.Type is MenuType.separator or MenuType.submenu)
+            {
+                return false;
+            }
+            focused = Host.Focused;
+            if (item.Type == MenuType.checkbox)
+            {
+                item.Checked = !item.Checked;
+            }
+            if (item.Type == MenuType.radio)
+            {
+                foreach (var other in siblings!.Where(i => i.Type == MenuType.radio))
+                {
+                    other.Checked = other == item;
+                }
+            }
+        }
+        item.Click?.Invoke();
+        switch (item.Role)
+        {
+            case MenuRole.minimize:
+                focused?.Minimize();
+                break;
+            case MenuRole.zoom when focused != null:
+                if (focused.Maximized) focused.Unmaximize(); else focused.Maximize();
+                break;
+            case MenuRole.front:
+                foreach (var window in Electron.WindowManager.BrowserWindows)
+                {
+                    window.ShowInactive();
+                }
+                break;
+        }
+        return true;
+    }
+
+    /// <summary>The machine goes to sleep.</summary>
+    public static void Suspend() => Host.PowerMonitor.RaiseSuspend();
+
+    /// <summary>The machine wakes up.</summary>
+    public static void Resume() => Host.PowerMonitor.RaiseResume();
+
+    /// <summary>The user clicks the latest notification with this title: false when none was shown.</summary>
+    public static bool ClickNotification(string title)
+    {
+        NotificationOptions? notification;
+        lock (Host.Gate)
+        {
+            notification = Host.Notifications.LastOrDefault(n => n.Title == title);
+        }
+        notification?.OnClick?.Invoke();
+        return notification != null;
+    }
+
+    public static IReadOnlyList<WindowSnapshot> Windows
+    {
+        get
+        {
+            lock (Host.Gate)
+            {
+                return Host.Windows.Select(w => new WindowSnapshot(w.Id, w.Url, w.Title, w.Bounds.X, w.Bounds.Y,
+                    w.Bounds.Width, w.Bounds.Height, w.Visible, Host.Focused == w, w.Minimized, w.Maximized,
+                    w.FullScreen, w.AlwaysOnTop)).ToList();
+            }
+        }
+    }
+
+    public static IReadOnlyList<ViewSnapshot> Views
+    {
+        get
+        {
+            lock (Host.Gate)
+            {
+                return Host.Views.Select(v =>
+                {
+                    var bounds = Host.FindWindow(v.WindowId)?.Bounds ?? new Rectangle();
+                    var height = Math.Max(0, bounds.Height - Host.ToolbarHeight);
+                    return new ViewSnapshot(v.Id, v.WindowId, v.Url, v.Shown, 0, Host.ToolbarHeight, bounds.Width, height);
+                }).ToList();
+            }
+        }
+    }
+
+    public static IReadOnlyList<NotificationOptions> Notifications
+    {
+        get
+        {
+            lock (Host.Gate)
+            {
+                return Host.Notifications.ToList();
+            }
+        }
+    }
+
+    public static IReadOnlyList<PrintJob> PrintJobs
+    {
+        get
+        {
+            lock (Host.Gate)
+            {
+                return Host.PrintJobs.ToList();
+            }
+        }
+    }
+
+    /// <summary>The update install the app asked for (QuitAndInstall, or on quit), if any.</summary>
+    public static InstallRequest? InstallRequest
+    {
+        get
+        {
+            lock (Host.Gate)
+            {
+                return Host.InstallRequest;
+            }
+        }
+    }
+
+    /// <summary>Starts the host afresh: no windows, views, clipboard, menu, notifications, jobs or handlers.</summary>
+    public static void Reset() => Host.Current = new Host();
+
+    private static BrowserWindow? Find(int windowId)
+    {
+        lock (Host.Gate)
+        {
+            return Host.FindWindow(windowId);
+        }
+    }
+}
