@@ -6,14 +6,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using ElectronNET.API;
 using TheBrain.Core;
-using TheBrain.Core.Model;
 using TheBrain.Sys.Logging;
-using Venus.Services;
 using VulcanShared;
 using VulcanShared.Control;
 using VulcanShared.Middleware;
 using VulcanShared.Model;
-using VulcanShared.Pages;
 using Dekutron.Services;
 using Deku.Services.Model;
 using Microsoft.AspNetCore.Builder;
@@ -30,7 +27,6 @@ using Deku.Services.Deployment;
 using Dekutron.Components;
 using Orion.Shared;
 using Orion.Shared.Controllers;
-using Orion.Shared.Model;
 using TheBrain.Client.Sync;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Authentication;
@@ -187,7 +183,7 @@ namespace Dekutron
             builder.Services.AddSingleton(vulcanConfiguration);
 
             // Create platform services configuration with concrete implementations
-            Type notificationManagerType = typeof(WindowsNotificationManagerService);
+            Type notificationManagerType = typeof(ElectronNotificationManagerService);
             var platformServices = new PlatformServices
             {
                 HttpClientFactoryType = typeof(ElectronHttpClientFactory),

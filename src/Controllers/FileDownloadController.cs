@@ -1,9 +1,6 @@
 using System.Diagnostics;
-using Dekutron.Services;
 using Microsoft.AspNetCore.Mvc;
 using TheBrain.Client;
-using TheBrain.Client.Connectors;
-using TheBrain.Core;
 using TheBrain.Core.Data;
 using TheBrain.Core.FileSystem;
 using TheBrain.Core.Model;

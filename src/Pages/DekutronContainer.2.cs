@@ -13,26 +13,11 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using TheBrain.Client;
-using TheBrain.Core;
 using TheBrain.Core.Model;
-using TheBrain.Core.Notes;
-using TheBrain.Core.Parser;
-using TheBrain.Core.Request;
-using TheBrain.Core.Response;
-using TheBrain.Graphics;
 using TheBrain.Sys.Logging;
-using TheBrainCore.Web.Data;
-using TheBrainCore.Web.Markup;
-using TheBrainCore.Web.Services;
-using VenusShared.Models;
 using Venus;
 using VulcanShared.Commands;
-using VulcanShared.MessageBus;
-using VulcanShared.MessageBus.Messages.Container;
-using VulcanShared.Pages;
 using VulcanShared.Services;
-using VulcanShared.Settings;
 using Venus.CommandManager;
 
 namespace Dekutron.Pages

@@ -1,10 +1,8 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using TheBrain.Cloud.Core;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
-using ElectronNET.API.Extensions;
 using Deku.Services;
 using Deku.Services.Platform;
 using Microsoft.AspNetCore.Authentication;
@@ -16,16 +14,11 @@ using Microsoft.JSInterop;
 using TheBrain.Client;
 using TheBrain.Core;
 using TheBrain.Core.Model;
-using TheBrain.Core.Response;
 using TheBrain.Sys;
 using TheBrain.Sys.Logging;
 using Venus;
-using Dekutron;
-using Venus.Services;
 using Dekutron.Services;
 using VulcanShared.Controls.Dialogs;
-using VulcanShared.Pages;
-using VulcanShared.Pages.BrainView;
 using Venus.Model;
 using VulcanShared;
 
@@ -567,21 +560,12 @@ namespace Dekutron.Pages
             // Make sure tutorials are not running, because they can affect the UI in the background
             TutorialManager.StopTutorial();
 
-            await LoadingScreenExecutor.ExecuteAsync(message, async () =>
-            {
-                // The loading screen stays up until the maintenance-mode task completes, while UI
-                // messages keep being processed.
-                await visualTree.ProcessMessagesUntil(MaintenanceModeService.MaintenanceModeIsActiveTask);
-            }, progress);
+            await ShowMaintenanceModeAsync(message, progress);
         }
 
         public async Task ShowMaintenanceComplete(string message)
         {
-            await LoadingScreenExecutor.ExecuteAsync(message, async () =>
-            {
-                // The completion message stays on screen for a fixed two seconds.
-                await Task.Delay(2000);
-            });
+            await ExitMaintenanceModeAsync(message);
         }
 
         public async Task ExitMaintenanceMode()

@@ -1,17 +1,10 @@
 using Microsoft.AspNetCore.Components;
 using Venus;
 using Deku.Services;
-using Venus.Services;
-using VulcanShared;
-using VulcanShared.ThoughtControls;
 using System.Text.Json;
 using Venus.CommandManager;
-using static Venus.CommandManager.Command;
-using VulcanShared.Pages;
 using TheBrain.Sys.Logging;
-using TheBrain.Sys;
 using TheBrain.Client;
-using TheBrain.Core.Model;
 
 namespace Dekutron.Pages;
 

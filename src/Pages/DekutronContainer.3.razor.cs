@@ -3,7 +3,6 @@ using System.Text.Json;
 using Deku.Services;
 using Dekutron.Services;
 using TheBrain.Client;
-using TheBrain.Core;
 using TheBrain.Core.Model;
 using TheBrain.Sys;
 using TheBrain.Sys.Logging;
@@ -18,7 +17,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
 
     private void OnPresentationModeChanged(object sender, bool isPresentationMode) {
         // Sent as lower-case "true"/"false" for the JS side.
-        _ = CircuitMessageBus.Publish("presentation-mode-changed", isPresentationMode.ToString().ToLower(), _windowId, 
+        CircuitMessageBus.Publish("presentation-mode-changed", isPresentationMode.ToString().ToLower(), _windowId, 
             CircuitMessageSource.DekuContainer);
     }
 
@@ -133,7 +132,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 : undoContext == "editable" && hasEditableNoteFocus ? await GetLiveUndoContextAsync() == "editable"
                 : undoContext == "macro";
 
-            ThoughtEditorEventBus? eventBus = InteractionManager.InteractionContext?.NoteEditControl?.NotesEditor?.GetEventBus();
+            NotesEditorEventBus? eventBus = InteractionManager.InteractionContext?.NoteEditControl?.NotesEditor?.GetEventBus();
 
             _editableHasText = eventBus?.HasText ?? false;
             
@@ -223,6 +222,33 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
 
         CircuitMessageBus.Publish(new CircuitMessage("undo-redo-labels-update", payload, 0, CircuitMessageSource.DekuContainer));
     }
+
+    // Clipboard and selection contexts stay "none" until something reports another one.
+    private string _clipboardContext = "none";
+    private string _selectionContext = "none";
+    private bool _editableHasText;
+    private bool _lastSentEditableHasText;
+
+    // A stale 'search' context collapses to 'none' unless the search UI is showing, as in ResolveUndoContext.
+    private string ResolveSelectionContext(string context) =>
+        context == "search" && InteractionManager?.FocusManager?.IsSearchUIShowing != true ? "none" : context;
+
+    // The latest area the user focused is the one the page last reported as undo context; notes and
+    // editable fields are the "editor" area.
+    private bool IsLatestUserFocusArea(string area) =>
+        (ResolveUndoContext(_undoContext) is "editable" or "notes" ? "editor" : _undoContext) == area;
+
+    private void PublishClipboardContext(string context, bool copyEnabled, bool pasteEnabled, bool selectAllEnabled) {
+        var payload = JsonSerializer.Serialize(new { context, copyEnabled, pasteEnabled, selectAllEnabled });
+        CircuitMessageBus.Publish(new CircuitMessage("clipboard-context-update", payload, 0, CircuitMessageSource.DekuContainer));
+    }
+
+    private void PublishSelectionContext(string context) =>
+        CircuitMessageBus.Publish(new CircuitMessage("selection-context-update", context, 0, CircuitMessageSource.DekuContainer));
+
+    private VulcanShared.ThoughtPath ThoughtPath => InteractionManager.ThoughtPath;
+
+    private BrainContext? BrainContext => InteractionManager?.BrainContext;
 
     private bool IsFocusedWindowActiveTab() {
 
@@ -887,8 +913,8 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
         if(_menuIconBytesCache.TryGetValue(icon.Id, out var cached)) {
             // An entry with an older modification time is ignored and overwritten after the
             // re-read below.
-            if(cached.Modified == icon.FileModificationDateTime) {
-                return cached.Bytes;
+            if(cached.LastModified == icon.FileModificationDateTime) {
+                return cached.IconBytes;
             }
         }
 
@@ -982,37 +1008,54 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
 
                 case "ThoughtTypes":
                     if(Guid.TryParse(itemId, out var typeId)) {
-                        _ = InvokeAsync(async () => await SetTypeFromMenu(typeId)).EnableExceptionLogging("DekutronContainer.SetTypeFromMenu");
+                        _ = InvokeAsync(async () => await ToggleFocusedThoughtTypeAsync(typeId)).EnableExceptionLogging("DekutronContainer.ToggleFocusedThoughtTypeAsync");
                     }
                     break;
 
                 case "Tags":
                     if(Guid.TryParse(itemId, out var tagId)) {
-                        _ = InvokeAsync(async () => await ToggleTagFromMenu(tagId)).EnableExceptionLogging("DekutronContainer.ToggleTagFromMenu");
+                        _ = InvokeAsync(async () => await ToggleFocusedThoughtTagAsync(tagId)).EnableExceptionLogging("DekutronContainer.ToggleFocusedThoughtTagAsync");
                     }
                     break;
 
                 case "SelectionTypes":
                     if(Guid.TryParse(itemId, out var selectionTypeId)) {
-                        _ = InvokeAsync(async () => await SetSelectionTypeFromMenu(selectionTypeId)).EnableExceptionLogging("DekutronContainer.SetSelectionTypeFromMenu");
+                        _ = InvokeAsync(async () => await ToggleSelectionTypeAsync(selectionTypeId)).EnableExceptionLogging("DekutronContainer.ToggleSelectionTypeAsync");
                     }
                     break;
 
                 case "SelectionTags":
                     if(Guid.TryParse(itemId, out var selectionTagId)) {
-                        _ = InvokeAsync(async () => await ToggleSelectionTagFromMenu(selectionTagId)).EnableExceptionLogging("DekutronContainer.ToggleSelectionTagFromMenu");
+                        _ = InvokeAsync(async () => await ToggleSelectionTagAsync(selectionTagId)).EnableExceptionLogging("DekutronContainer.ToggleSelectionTagAsync");
                     }
                     break;
 
                 case "LinkTypes":
                     if(Guid.TryParse(itemId, out var linkTypeId)) {
-                        _ = InvokeAsync(async () => await SetLinkTypeFromMenu(linkTypeId)).EnableExceptionLogging("DekutronContainer.SetLinkTypeFromMenu");
+                        _ = InvokeAsync(async () => await ApplySelectedLinkTypeAsync(linkTypeId)).EnableExceptionLogging("DekutronContainer.ApplySelectedLinkTypeAsync");
                     }
                     break;
             }
 
         } catch(Exception ex) {
             logger.Error(LogMessage.Create($"Error handling native-menu-dynamic: {ex.Message}"));
+        }
+    }
+
+    private async Task FocusWindowFromMenu(int windowId) {
+        var window = ElectronWindowManager.ValidBrowserWindows.FirstOrDefault(w => w.Id == windowId);
+        if(window == null) {
+            return;
+        }
+        if(await window.IsMinimizedAsync()) {
+            window.Restore();
+        }
+        window.Focus();
+    }
+
+    private async Task ActivateThoughtFromMenu(Guid thoughtId) {
+        if(InteractionManager?.InteractionContext?.Brain is { } brain) {
+            await CoreAppActions.ActivateThoughtAsync(brain.Id, thoughtId);
         }
     }
 

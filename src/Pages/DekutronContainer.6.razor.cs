@@ -1,25 +1,12 @@
 using Deku.Services;
 using Dekutron.Services;
-using KezaCore;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Http;
 using Microsoft.JSInterop;
 using System.Runtime.InteropServices;
-using TheBrain.Core;
-using TheBrain.Core.Model;
-using TheBrain.Core.Model.Rest;
-using TheBrain.Core.Model.Transient;
-using TheBrain.Core.Networking;
-using TheBrain.Core.Response;
-using TheBrain.Sys;
-using TheBrain.Sys.Extension;
-using TheBrain.Sys.IO;
 using TheBrain.Sys.Logging;
 using Venus;
 using Venus.CommandManager;
-using Venus.Shared;
-using VulcanShared;
-using VulcanShared.Pages;
 using VulcanShared.Services;
 
 namespace Dekutron.Pages;

@@ -2,13 +2,8 @@ using System.Text.Json;
 using Deku.Services;
 using Deku.Services.Controls;
 using Deku.Services.Controls.Dialogs;
-using Deku.Services.Pages;
 using Deku.Services.Platform;
 using Dekutron.Services;
-using KezaCore.Services;
-using KezaCore.Services.HttpClient;
-using KezaShared.Constants.RouteData;
-using KezaShared.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.CompilerServices;
 using Microsoft.AspNetCore.Components.Routing;
@@ -17,39 +12,17 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using TheBrain.Client;
-using TheBrain.Core;
-using TheBrain.Core.Events;
-using TheBrain.Model;
 using TheBrain.Sys;
-using TheBrain.Sys.Debugging;
 using TheBrain.Sys.Logging;
 using Venus;
 using Venus.CommandManager;
 using Venus.Controls;
 using Venus.Controls.Dialogs;
 using Venus.Controls.Menu;
-using Venus.EditorPlugins.Shared;
-using Venus.EditorPlugins.Shared.Models;
-using Venus.Helpers;
-using Venus.Services;
 using VulcanShared;
-using VulcanShared.Constants;
-using KezaShared.Constants;
-using VulcanShared.Constants.DataKeys;
-using VulcanShared.Constants.RouteData;
 using VulcanShared.Controls;
 using VulcanShared.Controls.Dialogs;
-using VulcanShared.Helpers;
-using VulcanShared.Model;
-using VulcanShared.Model.DataKeys;
-using VulcanShared.Model.PageData.Settings;
-using VulcanShared.Models;
-using VulcanShared.Pages;
-using VulcanShared.Routing;
 using VulcanShared.Services;
-using VulcanShared.Services.HttpClient;
-using VulcanShared.Services.Platform;
-using KezaServices = KezaCore.Services;
 
 namespace Dekutron.Pages;
 
@@ -102,11 +75,6 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
     private SimpleTextInputDialog _createTypeTagDialog;
     private string _createTypeTagDialogListId;
     private IUpdateHelper _updateHelper;
-    private bool _showMaintenanceMode;
-    private string _maintenanceMessage;
-    private double _maintenanceProgressValue;
-    private IProgress<double> _maintenanceProgress;
-    private bool _maintenanceCompleted;
     private bool _isWorkingOnSync;
     /// <summary>
     /// Set when the user chooses to update; it replaces the page content with a prompt while the
@@ -315,7 +283,7 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
             // The same text serves as both title and placeholder.
             __builder2.AddComponentParameter(76, "Title", _createTypeTagDialogTitle);
             __builder2.AddComponentParameter(77, "Placeholder", _createTypeTagDialogTitle);
-            __builder2.AddComponentParameter(78, "OnSubmitAsync", new Func<string, Task>(SubmitCreateTypeTagAsync));
+            __builder2.AddComponentParameter(78, "OnSubmitAsync", new Func<string, Task>(PerformMenuCreateTypeTagAsync));
             __builder2.AddComponentReferenceCapture(79, __value => _createTypeTagDialog = (SimpleTextInputDialog)__value);
             __builder2.CloseComponent();
             __builder2.CloseElement();
@@ -489,7 +457,7 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
         if (message.WindowId != 0 && message.WindowId != _windowId)
             return;
 
-        if (message.Source == CircuitMessageSource.MainWindow || message.Source == CircuitMessageSource.E2E)
+        if (message.Source is CircuitMessageSource.MainWindow or CircuitMessageSource.E2E or CircuitMessageSource.Server or CircuitMessageSource.ClientHost or CircuitMessageSource.Electron)
         {
             // A targeted message is handled only by the tab whose TabId matches; an untargeted one
             // only by the active tab, so one broadcast is never handled twice in the same window.

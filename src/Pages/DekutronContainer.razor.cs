@@ -7,9 +7,6 @@ using Venus.CommandManager;
 using Venus.Controls.Menu;
 using TheBrain.Sys;
 using TheBrain.Sys.Logging;
-using TheBrain.Client;
-using TheBrain.Client.Model;
-using VulcanShared;
 using VulcanShared.Commands;
 using VulcanShared.Controls;
 using VulcanShared.Services;
@@ -659,7 +656,7 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
 
             // A window id of 0 means none is known yet, so it is read back from JS first.
             if (_windowId == 0)
-                await RecoverWindowIdFromJSAsync();
+                await RestoreWindowIdFromJSAsync();
 
             // Started without awaiting, so the first render returns while this setup waits for
             // readiness.

@@ -40,12 +40,4 @@ public partial class DekutronContainer
 
         await InvokeAsync(StateHasChanged);
     }
-
-    private void OnMaintenanceProgressChanged(object? sender, double value)
-    {
-        _maintenanceProgressValue = value;
-        // Progress events can arrive off the render thread, so the re-render is marshalled through
-        // InvokeAsync.
-        InvokeAsync(StateHasChanged);
-    }
 }

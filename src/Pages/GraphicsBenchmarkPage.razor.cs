@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Venus;
-using Venus.Services;
 using Deku.Services;
 using Microsoft.JSInterop;
 
@@ -314,7 +313,7 @@ public class GraphicsBenchmarkPage : VenusComponentBase, IAsyncDisposable
 		// and remove the canvas from the DOM on its next render
 		var tabManager = WindowTabManagerAccessor.WindowTabManager;
 		if (tabManager != null)
-			await tabManager.NavigateAndUpdateTabsAsync("/", addToHistory: true, saveHistory: true, isGoBack: false);
+			await tabManager.NavigateAndUpdateTabsAsync("/", forceUseCurrentTab: true, showWaitCursor: true);
 	}
 
 	public async ValueTask DisposeAsync()

@@ -1,13 +1,8 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using System.Text.Json;
-using Deku.Services;
 using Dekutron.Services;
-using TheBrain.Core.Model;
-using TheBrain.Sys;
 using TheBrain.Sys.Logging;
-using Venus.ThoughtControls;
-using VulcanShared.ThoughtControls;
 
 namespace Dekutron.Pages;
 

@@ -428,12 +428,12 @@ public class LoadingPage : Venus.VenusComponentBase, IDisposable
         logger.Info(LogMessage.Create($"Reload button: replacing crashed tab {oldTabId} with new tab, route={targetRoute}"));
 
         // Create a new tab for the reload, especially if the old tab crashed and won't respond.
-        var newTab = await _electronTabManager!.CreateTabFromRouteAsync(targetRoute, switchToTab: true);
+        var newTab = await _electronTabManager!.CreateTabFromRouteAsync(targetRoute, activateTab: true);
 
         // Remove the old crashed tab if it exists
         if (oldTabId.HasValue)
         {
-            await _electronTabManager.RemoveTabAsync(oldTabId.Value, skipAppShutdownCheck: false);
+            await _electronTabManager.RemoveTabAsync(oldTabId.Value);
         }
 
         // Set directly here because this page itself does not navigate; the new tab does.

@@ -1,10 +1,8 @@
-using Deku.Services;
 using Deku.Services.Controls;
 using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using TheBrain.Client;
-using VulcanShared;
 using VulcanShared.Controls;
 using VulcanShared.Model;
 using VulcanShared.Pages;

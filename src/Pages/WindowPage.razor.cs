@@ -17,7 +17,6 @@ using ElectronNET.API;
 using Deku.Services.Platform;
 using Deku.Services.Services;
 using Deku.Services;
-using TheBrain.Core.Model;
 using TheBrain.Sys.Logging;
 using TheBrain.Sys;
 using System.Linq;
@@ -378,7 +377,7 @@ namespace Dekutron.Pages
 
                 if (_windowTabManager is ElectronWindowTabManager etm)
                 {
-                    var initialTab = await etm.CreateTabFromRouteAsync(targetRoute);
+                    var initialTab = await etm.CreateTabFromRouteAsync(targetRoute, activateTab: false);
                     // The tab is made active before the pool loads so the pool's first slot is
                     // bound to it.
                     etm.SetActiveTab(initialTab.Id);
@@ -422,7 +421,7 @@ namespace Dekutron.Pages
                     // Short pause after removing tabs before creating the fresh one.
                     await Task.Delay(500);
 
-                    var freshTab = await etm.CreateBrainsTabAsync();
+                    var freshTab = await etm.CreateBrainsTabAsync(activateTab: false);
                     etm.SetActiveTab(freshTab.Id);
 
                     var loadingPath = BrainTabHelper.GetLoadingPageUrl("/brains");
@@ -590,7 +589,7 @@ namespace Dekutron.Pages
                 return;
             }
 
-            if (message.Source == CircuitMessageSource.JavaScript)
+            if (message.Source != CircuitMessageSource.E2E)
             {
                 switch (message.MessageType)
                 {

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using TheBrain.Client;
-using TheBrain.Sys.Caching;
 using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 

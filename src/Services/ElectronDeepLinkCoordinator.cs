@@ -1,5 +1,4 @@
 using Deku.Services;
-using Deku.Services.Platform;
 using ElectronNET.API;
 using TheBrain.Sys.Logging;
 using VulcanShared.Services;
@@ -229,11 +228,10 @@ public class ElectronDeepLinkCoordinator : DeepLinkCoordinatorBase
     /// </summary>
     /// <param name="windowId">The window ID of the container</param>
     /// <returns>The pending deep link URL if one existed, null otherwise</returns>
-    public new string? RegisterContainerAndGetPendingDeepLink(int windowId)
+    public override string? RegisterContainerAndGetPendingDeepLink(int windowId)
     {
         // Non-positive IDs are rejected before reaching the base, which matches the rule in
-        // IsValidWindowIdentifier. These methods use 'new', not override, so only calls through
-        // this type get the check.
+        // IsValidWindowIdentifier.
         if (windowId <= 0) return null;
         return base.RegisterContainerAndGetPendingDeepLink(windowId);
     }
@@ -242,7 +240,7 @@ public class ElectronDeepLinkCoordinator : DeepLinkCoordinatorBase
     /// Unregisters a ClientContainer when it's being disposed.
     /// </summary>
     /// <param name="windowId">The window ID of the container to unregister</param>
-    public new void UnregisterContainer(int windowId)
+    public override void UnregisterContainer(int windowId)
     {
         if (windowId <= 0) return;
         base.UnregisterContainer(windowId);

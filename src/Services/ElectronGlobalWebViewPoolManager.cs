@@ -3,13 +3,11 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Web;
-using Deku.Services.WebEmbed;
 using Deku.Services.WebViewPool;
 using ElectronNET.API;
 using TheBrain.Client;
 using TheBrain.Core;
 using TheBrain.Sys.Logging;
-using VulcanShared;
 
 namespace Dekutron.Services;
 

@@ -4,8 +4,6 @@ using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 using VulcanShared.Model;
 using VulcanShared;
-using Venus;
-using TheBrain.Client;
 using TheBrain.Core;
 using System.Text.Json;
 using System.Linq;
@@ -286,7 +284,7 @@ public class ElectronMenuService
         try
         {
             logger.Info(LogMessage.Create($"Dynamic menu command: list={listId} item={itemId}"));
-            var payloadJson = JsonSerializer.Serialize(new { ListId = listId, ItemId = itemId });
+            var payloadJson = JsonSerializer.Serialize(new { listId, itemId });
             _messageBus.Publish(new CircuitMessage("native-menu-dynamic", payloadJson, 0, CircuitMessageSource.ClientHost));
         }
         catch (Exception ex)

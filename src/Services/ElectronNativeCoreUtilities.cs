@@ -1,6 +1,5 @@
 using TheBrain.Core;
 using TheBrain.Client;
-using TheBrain.Sys.Logging;
 
 namespace Dekutron.Services;
 

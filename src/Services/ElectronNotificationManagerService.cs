@@ -1,7 +1,6 @@
 using Deku.Services.Platform;
 using TheBrain.Core.Model;
 using VulcanShared.Control;
-using Dekutron.Pages;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using TheBrain.Sys;

@@ -3,14 +3,12 @@ using ElectronNET.API;
 using ElectronNET.API.Entities;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Controls;
-using static VulcanShared.ApplicationColors;
 
 namespace Dekutron.Services;
 
 using TheBrain.Client.Data;
 using TheBrain.Client;
 using TheBrain.Core;
-using TheBrain.Core.Model;
 using TheBrain.Sys.Logging;
 using Deku.Services;
 using Deku.Services.Platform;
@@ -434,7 +432,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                 }
                 else
                 {
-                    bounds = (Rectangle)await window.GetBoundsAsync();
+                    var eb = await window.GetBoundsAsync(); bounds = new Rectangle(eb.X, eb.Y, eb.Width, eb.Height);
                 }
 
                 // Skip off-screen windows (offscreen parking) — don't update cache
@@ -932,7 +930,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                 if (brain != null)
                 {
                     electronTab.BrainName = brain.Name;
-                    electronTab.IsRemoteBrain = brain.BrainStatus == TheBrain.Client.BrainStatus.RemoteActive;
+                    electronTab.IsRemoteBrain = brain.BrainStatus == TheBrain.Client.BrainStatus.Remote;
                     var iconManager = _serviceProvider.GetRequiredService<BrainIconManager>();
                     electronTab.BrainIconSrc = iconManager.GetBrainThumbnailPath(brain.Id, brain.AccessContext.UserId);
                 }
@@ -942,7 +940,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                     // the saved brain and user ids.
                     var localizer = _serviceProvider.GetRequiredService<ILocalizer>();
                     electronTab.BrainName = localizer["Button.NewTab"];
-                    electronTab.BrainIconSrc = WelreLioLogoIcon.GetAddress(false, true);
+                    electronTab.BrainIconSrc = TheBrainLogoIcon.GetAddress(false, true);
                     electronTab.IsRemoteBrain = false;
                 }
             }

@@ -1,7 +1,6 @@
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using Microsoft.Maui.Storage;
-using TheBrain.Core.Files;
 using VulcanShared;
 
 namespace Dekutron.Services

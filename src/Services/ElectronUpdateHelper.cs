@@ -8,7 +8,6 @@ using System.Text.Json;
 using TheBrain.Client;
 using TheBrain.Client.Connectors;
 using TheBrain.Core;
-using TheBrain.Core.Model;
 using TheBrain.Core.Model.Api;
 using TheBrain.Sys;
 using TheBrain.Sys.Logging;

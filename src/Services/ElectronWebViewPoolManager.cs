@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Deku.Services;
 using Deku.Services.WebViewPool;
 using TheBrain.Client;
-using TheBrain.Sys;
 using TheBrain.Sys.Logging;
 
 namespace Dekutron.Services;

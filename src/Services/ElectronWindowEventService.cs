@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using Microsoft.JSInterop;
-using TheBrain.Sys;
 using TheBrain.Sys.Logging;
 
 namespace Dekutron.Services;

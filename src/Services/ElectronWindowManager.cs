@@ -1,7 +1,6 @@
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using System.Text.Json;
-using Dekutron.Pages;
 using Deku.Services;
 using Deku.Services.Platform;
 using System.Collections.Concurrent;
@@ -630,8 +629,8 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
     private static void HandleWindowBlurred(int windowId)
     {
         _persistentStateRef?.Persist();
-        _circuitMessageBusRef?.Publish("window-blurred", sender: null, targetWindowId: windowId,
-            source: VulcanShared.Services.CircuitMessageSource.Electron);
+        _circuitMessageBusRef?.Publish("window-blurred", null, windowId,
+            VulcanShared.Services.CircuitMessageSource.Electron);
     }
 
     private static void HandleWindowMaximized(int windowId)
@@ -919,7 +918,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
                 // windowId 0 (the whole session) instead of its own id. The final state is
                 // therefore saved as the complete session rather than as one window's removal.
                 var forceSingle = ids.Count == 1 && ids.Contains(windowId);
-                await state.PersistAsync(immediate: true, windowId: forceSingle ? 0 : windowId);
+                await state.PersistAsync(force: true, excludeWindowId: forceSingle ? 0 : windowId);
             }
 
             if (_globalPoolManagerRef != null)
@@ -1040,9 +1039,20 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
     /// Get the browser window that is currently focused.
     /// Returns the last known focused window if it is still valid, otherwise queries
     /// windows asynchronously and short-circuits on the first focused result.
-    /// Optionally falls back to the first valid window.
+    /// Optionally falls back to the first valid window, records the result as last focused
+    /// (setLastUsed) and logs it (logResult).
     /// </summary>
-    public static async Task<BrowserWindow?> GetFocusedWindowAsync(bool fallbackToFirst)
+    public static async Task<BrowserWindow?> GetFocusedWindowAsync(bool fallbackToFirst = false, bool logResult = false, bool setLastUsed = false)
+    {
+        var focused = await FindFocusedWindowAsync(fallbackToFirst);
+        if (setLastUsed && focused != null)
+            _lastFocusedWindowId = focused.Id;
+        if (logResult)
+            logger.Info(LogMessage.Create($"Focused window: {focused?.Id.ToString() ?? "none"}"));
+        return focused;
+    }
+
+    private static async Task<BrowserWindow?> FindFocusedWindowAsync(bool fallbackToFirst)
     {
         var validWindows = ValidBrowserWindows.ToList();
         if (validWindows.Count == 0)
@@ -1323,7 +1333,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
             var electronState = _persistentState as ElectronPersistentApplicationState;
             if (electronState != null)
             {
-                await electronState.PersistAsync(immediate: true, windowId: 0);
+                await electronState.PersistAsync(force: true, excludeWindowId: 0);
             }
         }
         catch (Exception ex)
@@ -1447,7 +1457,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
             {
                 try
                 {
-                    await tabManager.RemoveTabAsync(tabId, activateOther: false);
+                    await tabManager.RemoveTabAsync(tabId, activateNewTabOnRemoval: false);
                 }
                 catch (Exception ex)
                 {

@@ -72,8 +72,6 @@ public class Rectangle
     public int Width { get; set; }
     public int Height { get; set; }
 
-    public static explicit operator System.Drawing.Rectangle(Rectangle r) => new(r.X, r.Y, r.Width, r.Height);
-
     internal Rectangle Copy() => new() { X = X, Y = Y, Width = Width, Height = Height };
 
     internal bool Contains(double x, double y) => x >= X && x < X + Width && y >= Y && y < Y + Height;

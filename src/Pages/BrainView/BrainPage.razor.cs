@@ -1,43 +1,15 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using TheBrain.Sys;
-using TheBrain.Sys.Logging;
 using VulcanShared;
-using VulcanShared.BusinessLogic;
 using VulcanShared.Model;
-using VulcanShared.Pages.BrainView;
-using VulcanShared.Services;
 using System.Runtime.InteropServices;
 using ElectronNET.API;
 using Deku.Services;
 using Dekutron.Services;
 using Venus;
-using VulcanShared.Controls;
-using VulcanShared.NetworkServices.Api.Models;
-using VulcanShared.Pages;
-using VulcanShared.Pages.KezaScript;
-using VulcanShared.Palettes;
-using VulcanShared.Render;
-using VulcanShared.Services;
-using TheBrain.Sys.Caching;
-using TheBrain.Client.Pages.ExternalAppView;
-using TheBrain.Client.FilesDashboardParts;
-using VulcanShared.BusinessLogic.Helpers;
-using VulcanShared.BusinessLogic.Helpers.AttachmentHelpers;
-using VulcanShared.Pages.BrainView.Dialogs;
-using VulcanShared.Pages.BrainView.InfoPane;
-using VulcanShared.Pages.BrainView.Search;
-using VulcanShared.Pages.Common;
-using KezaCore.Interpreter;
 using TheBrain.Client;
-using TheBrain.Cloud.Core;
-using TheBrain.Cloud.Core.Models;
-using TheBrain.Cloud.Core.ResponseModels;
-using VulcanShared.Pages.Common.Dashboard;
-using VulcanShared.Pages.KeySettingsView;
-using VulcanShared.Services.ToolbarButtons;
 using SkiaSharp;
-using SettingsState = VulcanShared.Pages.BrainView.SettingsState;
 
 namespace Dekutron.Pages.BrainView
 {

@@ -1,0 +1,158 @@
+using System.Text.Json;
+using Dekutron.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using VulcanShared.Model;
+using VulcanShared.Services;
+
+namespace Deku.Services.Controls;
+
+/// <summary>
+/// The window's title bar: menu, back/forward, brains, the tab strip, new tab, BrainBox, settings, account and the
+/// window buttons. Buttons that act on the content publish <c>toolbar-click:*</c> circuit messages (payload
+/// <c>{x,y[,tabId]}</c>, page coordinates of the click) to this window's active content circuit; tab clicks
+/// activate or close tabs through the window's tab manager.
+/// </summary>
+public class DekutronWindowToolbar : ComponentBase, IDisposable
+{
+    [Inject] private ICircuitMessageBus CircuitMessageBus { get; set; } = null!;
+    [Inject] private ICircuitContext CircuitContext { get; set; } = null!;
+    [Inject] private IWindowControlActionService WindowControlActionService { get; set; } = null!;
+    [Inject] private VulcanClientInfo ClientInfo { get; set; } = null!;
+
+    [Parameter] public bool ShowTabs { get; set; }
+    [CascadingParameter(Name = "WindowTabManager")] public IWindowTabManager? WindowTabManager { get; set; }
+
+    private IWindowTabManager? _subscribedTabManager;
+
+    protected override void OnParametersSet()
+    {
+        if (ReferenceEquals(_subscribedTabManager, WindowTabManager))
+            return;
+        if (_subscribedTabManager != null)
+            _subscribedTabManager.OnTabsChanged -= OnTabsChanged;
+        _subscribedTabManager = WindowTabManager;
+        if (_subscribedTabManager != null)
+            _subscribedTabManager.OnTabsChanged += OnTabsChanged;
+    }
+
+    private void OnTabsChanged(object? sender, EventArgs e) => _ = InvokeAsync(StateHasChanged);
+
+    private void Publish(string click, string? payload) =>
+        CircuitMessageBus.Publish("toolbar-click:" + click, payload, CircuitContext.WindowId, CircuitMessageSource.MainWindow);
+
+    private static string Position(MouseEventArgs e, Guid? tabId = null) => tabId is { } id
+        ? JsonSerializer.Serialize(new { x = e.ClientX, y = e.ClientY, tabId = id.ToString() })
+        : JsonSerializer.Serialize(new { x = e.ClientX, y = e.ClientY });
+
+    private async Task ActivateTabAsync(IBrainTab tab)
+    {
+        if (WindowTabManager is ElectronWindowTabManager manager)
+            await manager.ActivateTabAsync(tab);
+    }
+
+    private async Task CloseTabAsync(IBrainTab tab)
+    {
+        if (WindowTabManager != null)
+            await WindowTabManager.RemoveTabAsync(tab.Id);
+    }
+
+    private void OnAccountClicked(MouseEventArgs e)
+    {
+        if (ClientInfo.Account is { IsAuthenticated: true })
+            Publish("account", JsonSerializer.Serialize(new { x = e.ClientX, y = e.ClientY + 8 }));
+        else
+            Publish("login", "/login");
+    }
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "window-toolbar flex items-center gap-1 px-2 bg-vapp-surface-1");
+        builder.AddAttribute(2, "style", "-webkit-app-region: drag; height: 31px;");
+
+        builder.AddContent(3, Button("fa-bars", "Menu", EventCallback.Factory.Create<MouseEventArgs>(this, e => Publish("main-menu", Position(e)))));
+        builder.AddContent(4, Button("fa-arrow-left", "Back", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("back", null))));
+        builder.AddContent(5, Button("fa-arrow-right", "Forward", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("forward", null))));
+        builder.AddContent(6, Button("fa-brain", "Brains", EventCallback.Factory.Create<MouseEventArgs>(this, e => Publish("brains-list", Position(e)))));
+
+        if (ShowTabs && WindowTabManager != null)
+        {
+            var activeTab = WindowTabManager.GetActiveTab();
+            builder.OpenElement(7, "div");
+            builder.AddAttribute(8, "class", "tab-strip flex items-center gap-1 overflow-hidden");
+            foreach (var tab in WindowTabManager.Tabs)
+            {
+                builder.OpenElement(9, "div");
+                builder.SetKey(tab.Id);
+                builder.AddAttribute(10, "class", "tab flex items-center gap-1" + (tab == activeTab ? " active" : ""));
+                builder.AddAttribute(11, "style", "-webkit-app-region: no-drag;");
+                builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => ActivateTabAsync(tab)));
+                builder.AddAttribute(13, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this,
+                    e => Publish("tab-context-menu", Position(e, tab.Id))));
+                builder.AddEventPreventDefaultAttribute(14, "oncontextmenu", true);
+                if (!string.IsNullOrEmpty(tab.BrainIconSrc))
+                {
+                    builder.OpenElement(15, "img");
+                    builder.AddAttribute(16, "src", tab.BrainIconSrc);
+                    builder.AddAttribute(17, "alt", "");
+                    builder.AddAttribute(18, "style", "height:16px");
+                    builder.CloseElement();
+                }
+                builder.OpenElement(19, "span");
+                builder.AddContent(20, tab.IsBrainsListPageTab ? "Brains" : tab.BrainName);
+                builder.CloseElement();
+                builder.OpenElement(21, "button");
+                builder.AddAttribute(22, "class", "tab-close");
+                builder.AddAttribute(23, "title", "Close tab");
+                builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => CloseTabAsync(tab)));
+                builder.AddEventStopPropagationAttribute(25, "onclick", true);
+                builder.AddContent(26, "×");
+                builder.CloseElement();
+                builder.CloseElement();
+            }
+            builder.CloseElement();
+            builder.AddContent(27, Button("fa-plus", "New tab", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("open-brains-tab", null))));
+        }
+
+        builder.OpenElement(28, "div");
+        builder.AddAttribute(29, "class", "flex-1");
+        builder.CloseElement();
+        builder.AddContent(30, Button("fa-inbox", "BrainBox", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("brainbox", null))));
+        builder.AddContent(31, Button("fa-gear", "Settings", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("settings", null))));
+        builder.AddContent(32, Button("fa-circle-user", "Account", EventCallback.Factory.Create<MouseEventArgs>(this, OnAccountClicked)));
+
+        int windowId = CircuitContext.WindowId;
+        builder.AddContent(33, Button("fa-window-minimize", "Minimize", EventCallback.Factory.Create<MouseEventArgs>(this,
+            _ => WindowControlActionService.MinimizeAsync(windowId))));
+        builder.AddContent(34, Button(WindowControlActionService.IsMaximized(windowId) ? "fa-window-restore" : "fa-window-maximize", "Maximize",
+            EventCallback.Factory.Create<MouseEventArgs>(this, async _ =>
+            {
+                await WindowControlActionService.ToggleMaximizeAsync(windowId);
+                StateHasChanged();
+            })));
+        builder.AddContent(35, Button("fa-xmark", "Close", EventCallback.Factory.Create<MouseEventArgs>(this,
+            _ => WindowControlActionService.CloseAsync(windowId))));
+        builder.CloseElement();
+    }
+
+    private static RenderFragment Button(string icon, string title, EventCallback<MouseEventArgs> onClick) => builder =>
+    {
+        builder.OpenElement(0, "button");
+        builder.AddAttribute(1, "class", "toolbar-button");
+        builder.AddAttribute(2, "title", title);
+        builder.AddAttribute(3, "style", "-webkit-app-region: no-drag;");
+        builder.AddAttribute(4, "onclick", onClick);
+        builder.OpenElement(5, "i");
+        builder.AddAttribute(6, "class", "fa " + icon);
+        builder.CloseElement();
+        builder.CloseElement();
+    };
+
+    public void Dispose()
+    {
+        if (_subscribedTabManager != null)
+            _subscribedTabManager.OnTabsChanged -= OnTabsChanged;
+    }
+}

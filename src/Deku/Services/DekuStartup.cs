@@ -1,0 +1,118 @@
+using System.Reflection;
+using TheBrain.Core;
+using TheBrain.Core.KillSwitch;
+using TheBrain.Core.Model;
+using TheBrain.Sys.Logging;
+
+namespace Deku.Services;
+
+/// <summary>The app's start-up contract.</summary>
+public interface IAppStartup
+{
+    event EventHandler? OnStartupFinished;
+    bool ApplicationWasRunning { get; }
+    bool ApplicationPreviouslySurvivedMinimalTime { get; }
+    bool IsStartupFinished { get; }
+    bool IsStartedSuccessfully { get; }
+    Exception? StartupException { get; set; }
+    bool StartupFailed { get; }
+    bool AnotherInstanceIsRunning { get; }
+    bool AppIsExpired { get; }
+    bool NeedsHelpToStart { get; }
+    bool IsInitializingLocalizationForNotStartedControl { get; }
+    bool IsVersionBlocked { get; }
+    KillSwitchRule? BlockedRule { get; }
+    double StartupProgress { get; }
+    Task PrepareForUpdateAsync();
+    Task<bool> RecheckVersionBlockAsync();
+    Task<bool> StartAsync();
+    Task<bool> ExitApplicationAsync(bool isNormalExit, bool writeMetaData);
+}
+
+/// <summary>
+/// Start and exit sequence of the app: the single-instance lock, the marker that tells whether the last run ended
+/// cleanly, localization, and the settings flush on exit.
+/// </summary>
+public class DekuStartup
+{
+    /// <summary>A run that lasted this long counts as having survived start-up.</summary>
+    private static readonly TimeSpan MinimalRunTime = TimeSpan.FromSeconds(30);
+    private const string SurvivedMark = "survived";
+
+    private static readonly ILogger logger = LogManager.GetLogger("Deku.Services.DekuStartup");
+    private readonly CoreConfiguration _coreConfiguration;
+    private readonly BackendPlatformInfo _backendPlatformInfo;
+    private readonly DekuStateManager _stateManager;
+    private readonly string _runningMarkerPath;
+    private FileStream? _instanceLock;
+    private const int StepCount = 3;
+    private int _stepsDone;
+
+    public DekuStartup(CoreConfiguration coreConfiguration, BackendPlatformInfo backendPlatformInfo, DekuStateManager stateManager)
+    {
+        _coreConfiguration = coreConfiguration;
+        _backendPlatformInfo = backendPlatformInfo;
+        _stateManager = stateManager;
+        _runningMarkerPath = Path.Combine(coreConfiguration.ApplicationDataDirectory, "running.marker");
+
+        // A marker left behind means the last run did not exit normally.
+        if (File.Exists(_runningMarkerPath))
+        {
+            ApplicationWasRunning = true;
+            ApplicationPreviouslySurvivedMinimalTime = File.ReadAllText(_runningMarkerPath).Contains(SurvivedMark);
+        }
+    }
+
+    /// <summary>True when the previous run ended without a normal exit.</summary>
+    public bool ApplicationWasRunning { get; }
+
+    /// <summary>True when that previous run had lasted past start-up before it ended.</summary>
+    public bool ApplicationPreviouslySurvivedMinimalTime { get; }
+
+    public double StartupProgress => (double)_stepsDone / StepCount;
+
+    /// <summary>Takes the single-instance lock; false when another instance of the app holds it.</summary>
+    public Task<bool> InitializeSearchAsync()
+    {
+        var lockPath = Path.Combine(_coreConfiguration.ApplicationDataDirectory, "instance.lock");
+        Directory.CreateDirectory(_coreConfiguration.ApplicationDataDirectory);
+        try
+        {
+            _instanceLock ??= new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            _stepsDone = Math.Max(_stepsDone, 1);
+            return Task.FromResult(true);
+        }
+        catch (IOException)
+        {
+            logger.Warn(LogMessage.Create("Another instance holds the instance lock"));
+            return Task.FromResult(false);
+        }
+    }
+
+    public async Task InitializeAsync(Assembly appAssembly)
+    {
+        logger.Info(LogMessage.Create($"Initializing {appAssembly.GetName().Name} {appAssembly.GetName().Version}"));
+        Directory.CreateDirectory(_coreConfiguration.BrainDataDirectory);
+        await File.WriteAllTextAsync(_runningMarkerPath, DateTime.UtcNow.ToString("O"));
+        _stepsDone = 2;
+
+        await Localization.InitializeAsync(_backendPlatformInfo, LanguageSelection.English);
+        _stepsDone = StepCount;
+
+        _ = Task.Delay(MinimalRunTime).ContinueWith(_ =>
+        {
+            if (File.Exists(_runningMarkerPath)) File.AppendAllText(_runningMarkerPath, " " + SurvivedMark);
+        }, TaskScheduler.Default);
+    }
+
+    /// <summary>Lets the installer's new instance start: releases the lock and records a normal exit.</summary>
+    public Task PrepareForUpdateAsync() => PrepareForExitAsync(isNormalExit: true, writeMetaData: true);
+
+    public async Task PrepareForExitAsync(bool isNormalExit, bool writeMetaData)
+    {
+        if (writeMetaData) await _stateManager.AppStateSettings.FlushAsync();
+        if (isNormalExit && File.Exists(_runningMarkerPath)) File.Delete(_runningMarkerPath);
+        _instanceLock?.Dispose();
+        _instanceLock = null;
+    }
+}

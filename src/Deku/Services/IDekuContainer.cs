@@ -1,0 +1,15 @@
+namespace Deku.Services;
+
+/// <summary>The container that wraps every content page of a window.</summary>
+public interface IDekuContainer
+{
+    IDekuMainToolbar DekuMainToolbar { get; }
+    void ShowEulaDialog(bool viewOnly = false);
+}
+
+/// <summary>Back and forward of a container's page history.</summary>
+public interface IDekuMainToolbar
+{
+    void GoBack();
+    void GoForward();
+}

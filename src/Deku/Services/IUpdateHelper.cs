@@ -1,0 +1,12 @@
+namespace Deku.Services;
+
+/// <summary>Checks for a newer version, downloads it and applies it.</summary>
+public interface IUpdateHelper
+{
+    event EventHandler? OnUpdateFailed;
+    event EventHandler? OnApplyUpdateRejected;
+    /// <summary>Raised when the user chose to update, so the container shows the pending-update page.</summary>
+    event Action? OnUpdateTriggered;
+    void BeginInteractiveUpdate();
+    void HandleAutomaticUpdateCheck();
+}

@@ -1,0 +1,7 @@
+namespace TheBrain.Core.Model
+{
+    public enum LanguageSelection
+    {
+        English,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Venus.Services;
+
+public interface IFullscreenService
+{
+    void EnterFullScreen();
+    void ExitFullScreen();
+}

@@ -1,0 +1,54 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using TheBrain.Client;
+using VulcanShared.Control;
+using VulcanShared.Controls.Dialogs;
+
+namespace VulcanShared.Pages;
+
+/// <summary>The list of the user's brains; each row shows the caller's status fragment beside the brain's name.</summary>
+public class BrainsListPage : ComponentBase, IDisposable
+{
+    [Inject] private BrainsListPageLocator Locator { get; set; } = null!;
+    [Inject] private TabState TabState { get; set; } = null!;
+
+    [Parameter] public RenderFragment<ExtendedBrainInfo>? BrainStatusCustomRenderFragment { get; set; }
+
+    public GeneralBrainDialogs GeneralBrainDialogs { get; } = new();
+
+    private List<ExtendedBrainInfo> _brains = new();
+    private Guid _registeredTabId;
+
+    protected override async Task OnInitializedAsync()
+    {
+        _registeredTabId = TabState.TabId;
+        Locator.Register(_registeredTabId, this);
+        _brains = await LoadBrainsAsync();
+    }
+
+    private Task<List<ExtendedBrainInfo>> LoadBrainsAsync() => throw new NotImplementedException("brains");
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "brains-list-page p-4");
+        builder.AddMarkupContent(2, "<h1>Brains</h1>");
+        builder.OpenElement(3, "ul");
+        foreach (var brain in _brains)
+        {
+            builder.OpenElement(4, "li");
+            builder.SetKey(brain.Id);
+            builder.OpenElement(5, "a");
+            builder.AddAttribute(6, "href", $"/brain/{brain.Id}");
+            builder.AddContent(7, brain.Name);
+            builder.CloseElement();
+            if (BrainStatusCustomRenderFragment != null)
+                builder.AddContent(8, BrainStatusCustomRenderFragment(brain));
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.CloseElement();
+    }
+
+    public void Dispose() => Locator.Unregister(_registeredTabId, this);
+}

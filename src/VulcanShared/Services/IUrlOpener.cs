@@ -1,0 +1,6 @@
+namespace VulcanShared.Services;
+
+public interface IUrlOpener
+{
+    Task OpenUrlAsync(string url, bool useSameTarget = false);
+}
