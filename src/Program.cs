@@ -83,6 +83,7 @@ namespace Dekutron
             // different working directory, and relative content paths would otherwise miss.
             var webApplicationOptions = new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory };
             var builder = WebApplication.CreateBuilder(webApplicationOptions);
+            builder.WebHost.UseStaticWebAssets();
             
             DekuUtilities.AppVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             DekuUtilities.OperatingSystemName = System.Environment.OSVersion.VersionString;
@@ -147,6 +148,9 @@ namespace Dekutron
             // this point.
             SetDirectories(coreConfiguration);
             builder.Services.AddSingleton(coreConfiguration);
+            // Stand-in for the kill-switch rules server (stubs/KillSwitchRules): serves the file named by
+            // KillSwitch:RulesFile at CoreConfiguration:KillSwitchRulesUrl.
+            KillSwitchRules.KillSwitchRulesServer.Start(coreConfiguration.KillSwitchRulesUrl, builder.Configuration["KillSwitch:RulesFile"]);
 
             // Create and register the localizer using the shared implementation
             var localizer = new CoreConfigurationLocalizer(coreConfiguration);
@@ -567,6 +571,7 @@ namespace Dekutron
             app.UseAuthorization();
             app.MapControllers();
             app.MapBlazorHub();
+            app.MapRazorPages();
             // Any route not matched above falls back to the _Host page that boots the Blazor UI.
             app.MapFallbackToPage("/_Host");
 

@@ -826,8 +826,12 @@ namespace Dekutron.Pages
                 etm.OnTabActivated -= OnTabActivated;
             }
 
-            // Not awaited; disposal does not wait for the JS call or see its errors.
-            VenusJS.VenusUtilsInvokeVoidAsync("clearHintRedirectMode");
+            // Not awaited; disposal does not wait for the JS call or see its errors. Only a page
+            // that turned the mode on (after its first interactive render) turns it off.
+            if (_hintRedirectObjRef != null)
+            {
+                VenusJS.VenusUtilsInvokeVoidAsync("clearHintRedirectMode");
+            }
 
             _deepLinkObjRef?.Dispose();
             _brainBoxObjRef?.Dispose();

@@ -31,13 +31,13 @@ public class LoggingCircuitHandler : CircuitHandler
 
     public override Task OnConnectionUpAsync( Circuit circuit, CancellationToken cancellationToken )
     {
-        logger.Info( LogMessage.Create( $"Circuit connection up id={circuit.Id} uri={SafeUri()}" ) );
+        logger.Info( LogMessage.Create( $"Circuit connection up id={circuit.Id} uri={SafeUri()} ctxWindowId={circuitContext.WindowId}" ) );
         return Task.CompletedTask;
     }
 
     public override Task OnConnectionDownAsync( Circuit circuit, CancellationToken cancellationToken )
     {
-        logger.Info( LogMessage.Create( $"Circuit connection down id={circuit.Id} uri={SafeUri()}" ) );
+        logger.Info( LogMessage.Create( $"Circuit connection down id={circuit.Id} uri={SafeUri()} ctxWindowId={circuitContext.WindowId}" ) );
         return Task.CompletedTask;
     }
 

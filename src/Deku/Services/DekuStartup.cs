@@ -1,4 +1,6 @@
 using System.Reflection;
+using TheBrain.Client.KillSwitch;
+using VulcanShared.Model;
 using TheBrain.Core;
 using TheBrain.Core.KillSwitch;
 using TheBrain.Core.Model;
@@ -31,7 +33,7 @@ public interface IAppStartup
 
 /// <summary>
 /// Start and exit sequence of the app: the single-instance lock, the marker that tells whether the last run ended
-/// cleanly, localization, and the settings flush on exit.
+/// cleanly, localization, the kill-switch rules fetch, and the settings flush on exit.
 /// </summary>
 public class DekuStartup
 {
@@ -43,16 +45,21 @@ public class DekuStartup
     private readonly CoreConfiguration _coreConfiguration;
     private readonly BackendPlatformInfo _backendPlatformInfo;
     private readonly DekuStateManager _stateManager;
+    private readonly KillSwitchClientService _killSwitchClientService;
+    private readonly VulcanClientInfo _clientInfo;
     private readonly string _runningMarkerPath;
     private FileStream? _instanceLock;
     private const int StepCount = 3;
     private int _stepsDone;
 
-    public DekuStartup(CoreConfiguration coreConfiguration, BackendPlatformInfo backendPlatformInfo, DekuStateManager stateManager)
+    public DekuStartup(CoreConfiguration coreConfiguration, BackendPlatformInfo backendPlatformInfo, DekuStateManager stateManager,
+        KillSwitchClientService killSwitchClientService, VulcanClientInfo clientInfo)
     {
         _coreConfiguration = coreConfiguration;
         _backendPlatformInfo = backendPlatformInfo;
         _stateManager = stateManager;
+        _killSwitchClientService = killSwitchClientService;
+        _clientInfo = clientInfo;
         _runningMarkerPath = Path.Combine(coreConfiguration.ApplicationDataDirectory, "running.marker");
 
         // A marker left behind means the last run did not exit normally.
@@ -93,16 +100,34 @@ public class DekuStartup
     {
         logger.Info(LogMessage.Create($"Initializing {appAssembly.GetName().Name} {appAssembly.GetName().Version}"));
         Directory.CreateDirectory(_coreConfiguration.BrainDataDirectory);
+        // The last signed-in user is the current one until someone signs in.
+        _clientInfo.UserId = _stateManager.AppStateSettings.LastUserId ?? Guid.Empty;
         await File.WriteAllTextAsync(_runningMarkerPath, DateTime.UtcNow.ToString("O"));
         _stepsDone = 2;
 
         await Localization.InitializeAsync(_backendPlatformInfo, LanguageSelection.English);
         _stepsDone = StepCount;
 
+        // This start was decided from the cached rules; the rules fetched now decide the next one.
+        _ = FetchKillSwitchRulesAsync();
+
         _ = Task.Delay(MinimalRunTime).ContinueWith(_ =>
         {
             if (File.Exists(_runningMarkerPath)) File.AppendAllText(_runningMarkerPath, " " + SurvivedMark);
         }, TaskScheduler.Default);
+    }
+
+    private async Task FetchKillSwitchRulesAsync()
+    {
+        try
+        {
+            await _killSwitchClientService.FetchEvaluateAndCacheAsync(forceRefresh: false);
+        }
+        catch (Exception ex)
+        {
+            // Without the rules server the cache stays as it is.
+            logger.Warn(LogMessage.Create($"Kill-switch rules could not be fetched: {ex.Message}"));
+        }
     }
 
     /// <summary>Lets the installer's new instance start: releases the lock and records a normal exit.</summary>
@@ -111,7 +136,8 @@ public class DekuStartup
     public async Task PrepareForExitAsync(bool isNormalExit, bool writeMetaData)
     {
         if (writeMetaData) await _stateManager.AppStateSettings.FlushAsync();
-        if (isNormalExit && File.Exists(_runningMarkerPath)) File.Delete(_runningMarkerPath);
+        // Only the instance holding the lock owns the marker; a second instance leaves the first one's alone.
+        if (isNormalExit && _instanceLock != null && File.Exists(_runningMarkerPath)) File.Delete(_runningMarkerPath);
         _instanceLock?.Dispose();
         _instanceLock = null;
     }

@@ -46,6 +46,10 @@ public class BrainProvider
         return Task.CompletedTask;
     }
 
+    /// <summary>The user's brains found by the last <see cref="PopulateCacheWithRemoteBrainsAsync"/>, by name.</summary>
+    public List<ExtendedBrainInfo> GetUserBrains(Guid userId) =>
+        _cache.Where(e => e.Key.UserId == userId).Select(e => e.Value).OrderBy(b => b.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+
     public Task<Attachment?> GetAttachmentForImageRequestAsync(Guid userId, Guid brainId, Guid attachmentId) =>
         FindAttachmentAsync(userId, brainId, a => a.Id == attachmentId);
 

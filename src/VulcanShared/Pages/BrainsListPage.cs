@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using TheBrain.Client;
 using VulcanShared.Control;
 using VulcanShared.Controls.Dialogs;
+using VulcanShared.Model;
 
 namespace VulcanShared.Pages;
 
@@ -11,6 +12,8 @@ public class BrainsListPage : ComponentBase, IDisposable
 {
     [Inject] private BrainsListPageLocator Locator { get; set; } = null!;
     [Inject] private TabState TabState { get; set; } = null!;
+    [Inject] private BrainProvider BrainProvider { get; set; } = null!;
+    [Inject] private VulcanClientInfo ClientInfo { get; set; } = null!;
 
     [Parameter] public RenderFragment<ExtendedBrainInfo>? BrainStatusCustomRenderFragment { get; set; }
 
@@ -26,7 +29,11 @@ public class BrainsListPage : ComponentBase, IDisposable
         _brains = await LoadBrainsAsync();
     }
 
-    private Task<List<ExtendedBrainInfo>> LoadBrainsAsync() => throw new NotImplementedException("brains");
+    private async Task<List<ExtendedBrainInfo>> LoadBrainsAsync()
+    {
+        await BrainProvider.PopulateCacheWithRemoteBrainsAsync(ClientInfo.UserId);
+        return BrainProvider.GetUserBrains(ClientInfo.UserId);
+    }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -1,4 +1,3 @@
-using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using VulcanShared.Controls;
@@ -8,12 +7,12 @@ namespace Deku.Services.Controls;
 /// <summary>Explains why the app did not start: another instance runs, this release has expired, or this version is blocked.</summary>
 public class NotStartedControl : ComponentBase
 {
-    [Inject] private ElectronStartup Startup { get; set; } = null!;
+    [Inject] private IAppStartup Startup { get; set; } = null!;
 
     private string Reason =>
         Startup.AnotherInstanceIsRunning ? "The app is already running. Switch to the open window, or close it and start again."
         : Startup.AppIsExpired ? "This release has expired. Install the current version to continue."
-        : Startup.IsVersionBlocked ? "This version can no longer be used. Install the current version to continue."
+        : Startup.IsVersionBlocked ? Startup.BlockedRule?.Message ?? "This version can no longer be used. Install the current version to continue."
         : "The app could not start.";
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -106,6 +106,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<EventBus>();
         services.AddSingleton<BrainTabEventBus>();
         services.AddSingleton<BrainProvider>();
+        services.AddSingleton<IClientLogic, ClientLogic>();
         services.AddSingleton<BrainIconManager>();
         services.AddSingleton<MetaBrainManager>();
         services.AddSingleton<BrainPageLocator>();
