@@ -5,16 +5,18 @@ namespace Dekutron.Tests;
 
 /// <summary>
 /// The program as Program.Main joins it, on the Electron stand-in, with its home (app data, brains, lock) in a
-/// fresh temp folder. Program keeps window state in statics, so the tests share one instance.
+/// temp folder: a fresh one, or the given one for a second start. Program keeps window state in statics, so the
+/// tests that start it share one collection and run one after another.
 /// </summary>
-public sealed class DekutronApp : WebApplicationFactory<Program>
+public class DekutronApp : WebApplicationFactory<Program>
 {
-    public DekutronApp()
+    public DekutronApp(string? home, Action<string>? prepareAppData = null)
     {
-        Home = Directory.CreateTempSubdirectory("dekutron-home-").FullName;
+        Home = home ?? Directory.CreateTempSubdirectory("dekutron-home-").FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
         // The special folders resolve only once they exist.
-        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
+        Directory.CreateDirectory(AppData);
+        prepareAppData?.Invoke(AppData);
     }
 
     public string Home { get; }
@@ -33,5 +35,8 @@ public sealed class DekutronApp : WebApplicationFactory<Program>
     }
 }
 
+/// <summary>The instance the start tests share.</summary>
+public sealed class SharedDekutronApp() : DekutronApp(null);
+
 [CollectionDefinition(nameof(DekutronApp))]
-public sealed class DekutronAppCollection : ICollectionFixture<DekutronApp>;
+public sealed class DekutronAppCollection : ICollectionFixture<SharedDekutronApp>;

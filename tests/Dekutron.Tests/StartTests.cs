@@ -1,12 +1,13 @@
 using Dekutron.Services;
 using ElectronNET.API;
 using Microsoft.Extensions.DependencyInjection;
+using Deku.Services;
 using TheBrain.Client;
 
 namespace Dekutron.Tests;
 
 [Collection(nameof(DekutronApp))]
-public class StartTests(DekutronApp app)
+public class StartTests(SharedDekutronApp app)
 {
     [Fact]
     public async Task StartUpSucceedsAndOpensTheFirstWindow()
@@ -35,6 +36,54 @@ public class StartTests(DekutronApp app)
         var html = await app.CreateElectronClient().GetStringAsync("/brains");
 
         Assert.Contains("Garden plans", html);
+    }
+
+    [Fact]
+    public async Task SecondStartWhileTheLockIsHeldReportsAnotherInstance()
+    {
+        using var second = new DekutronApp(app.Home);
+
+        var html = await GetBrainsWhenStartedAsync(second);
+
+        Assert.Contains("The app is already running", html);
+    }
+
+    [Fact]
+    public async Task CachedKillSwitchRuleThatBlocksTheVersionShowsTheNotStartedView()
+    {
+        using var blocked = new DekutronApp(null, appData =>
+        {
+            Directory.CreateDirectory(Path.Combine(appData, "KillSwitch"));
+            File.WriteAllText(Path.Combine(appData, "KillSwitch", "rules.json"), """[{ "minVersion": "1.0", "message": "Version withdrawn" }]""");
+        });
+
+        var html = await GetBrainsWhenStartedAsync(blocked);
+
+        Assert.Contains("Version withdrawn", html);
+        Assert.False(blocked.Services.GetRequiredService<ElectronStartup>().IsStartedSuccessfully);
+    }
+
+    [Fact]
+    public async Task ExitFlushesAChangedSettingThatTheNextStartReads()
+    {
+        string home;
+        using (var first = new DekutronApp(null))
+        {
+            home = first.Home;
+            first.Services.GetRequiredService<DekuStateManager>().AppStateSettings.PendingUpdateVersion = "9.8.7";
+            Assert.True(await first.Services.GetRequiredService<ElectronStartup>().ExitApplicationAsync(true, false));
+        }
+
+        using var next = new DekutronApp(home);
+
+        Assert.Equal("9.8.7", next.Services.GetRequiredService<DekuStateManager>().AppStateSettings.PendingUpdateVersion);
+    }
+
+    private static async Task<string> GetBrainsWhenStartedAsync(DekutronApp instance)
+    {
+        var startup = instance.Services.GetRequiredService<ElectronStartup>();
+        await WaitUntil(() => startup.IsStartupFinished);
+        return await instance.CreateElectronClient().GetStringAsync("/brains");
     }
 
     internal static async Task WaitUntil(Func<bool> condition)
