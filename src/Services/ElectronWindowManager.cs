@@ -1166,8 +1166,9 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
     /// </summary>
     public void RemoveWindowTabManager(int windowId)
     {
-        if (_windowTabManagers.TryRemove(windowId, out _))
+        if (_windowTabManagers.TryRemove(windowId, out var manager))
         {
+            manager.Dispose();
             logger.Info(LogMessage.Create($"Removed window tab manager for window {windowId}"));
         }
     }
