@@ -107,6 +107,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<BrainTabEventBus>();
         services.AddSingleton<BrainProvider>();
         services.AddSingleton<IClientLogic, ClientLogic>();
+        services.AddSingleton<ICoreBlobStore, BrainFolderBlobStore>();
         services.AddSingleton<BrainIconManager>();
         services.AddSingleton<MetaBrainManager>();
         services.AddSingleton<BrainPageLocator>();
