@@ -99,7 +99,7 @@ namespace Dekutron.Controllers
             if (downloadTarget.Path != null)
             {
                 string name = Path.GetFileName(downloadTarget.Path);
-                string contentType = MimeTypeMap.GetMimeType(name);
+                string contentType = MimeTypeMap.GetMimeType(Path.GetExtension(name));
                 // MimeTypeMap's mapping for .log files is overridden so logs open as readable text
                 // instead of being treated as a binary download.
                 if (Path.GetExtension(name).Equals(".log", StringComparison.OrdinalIgnoreCase))
@@ -117,7 +117,7 @@ namespace Dekutron.Controllers
                 var accessContext = await _clientLogic.GetAccessContextAsync(_clientInfo.UserId,
                     downloadTarget.Attachment.BrainId, false);
                 string name = downloadTarget.Attachment.Name;
-                string contentType = MimeTypeMap.GetMimeType(name);
+                string contentType = MimeTypeMap.GetMimeType(Path.GetExtension(name));
 
                 var response = await _coreBlobStore.ReadAttachmentAsync(accessContext, downloadTarget.Attachment);
                 if (response.IsSuccess() && response.Stream != null)
@@ -198,7 +198,7 @@ namespace Dekutron.Controllers
                 if (thumbnailPath == null)
                     return NotFound();
 
-                string contentType = MimeTypeMap.GetMimeType(thumbnailPath);
+                string contentType = MimeTypeMap.GetMimeType(Path.GetExtension(thumbnailPath));
                 return PhysicalFile(thumbnailPath, contentType);
             }
         }
@@ -219,7 +219,7 @@ namespace Dekutron.Controllers
             if (!System.IO.File.Exists(filePath))
                 return NotFound();
 
-            string contentType = MimeTypeMap.GetMimeType(filename);
+            string contentType = MimeTypeMap.GetMimeType(Path.GetExtension(filename));
             return PhysicalFile(filePath, contentType);
         }
 
@@ -262,7 +262,7 @@ namespace Dekutron.Controllers
             if (!System.IO.File.Exists(filePath))
                 return NotFound();
 
-            string contentType = MimeTypeMap.GetMimeType(iconId);
+            string contentType = MimeTypeMap.GetMimeType(Path.GetExtension(iconId));
             return PhysicalFile(filePath, contentType);
         }
 
@@ -279,7 +279,7 @@ namespace Dekutron.Controllers
             if (!System.IO.File.Exists(filePath))
                 return NotFound();
 
-            string contentType = MimeTypeMap.GetMimeType(iconId);
+            string contentType = MimeTypeMap.GetMimeType(Path.GetExtension(iconId));
             return PhysicalFile(filePath, contentType);
         }
 
@@ -320,7 +320,7 @@ namespace Dekutron.Controllers
 
             Attachment attachment;
             attachment = await _brainProvider.GetAttachmentForImageRequestAsync(userId, brainId, attachmentId);
-            string contentType = MimeTypeMap.GetMimeType(filename);
+            string contentType = MimeTypeMap.GetMimeType(Path.GetExtension(filename));
             if (attachment != null)
             {
                 // Image is stored as attachment.
