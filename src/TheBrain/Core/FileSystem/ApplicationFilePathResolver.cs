@@ -15,7 +15,7 @@ namespace TheBrain.Core.FileSystem
             _coreConfiguration = coreConfiguration;
         }
 
-        public string ResolveStockIconsDir() => Path.Combine(AppContext.BaseDirectory, "wwwroot", "stock-icons");
+        public string ResolveStockIconsDir() => Path.Combine(AppContext.BaseDirectory, "stock-icons");
 
         public string ResolveCustomIconsDir() => Path.Combine(_coreConfiguration.ApplicationDataDirectory, "CustomIcons");
 
