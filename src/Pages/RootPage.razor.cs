@@ -69,8 +69,14 @@ public class RootPage : Venus.VenusComponentBase, IDisposable
         // allowed, even with no account.
         if (ClientInfo.Account != null && ClientInfo.Account.IsAuthenticated || DeviceSettings.AllowOfflineAccess)
         {
-            builder.OpenComponent<BrainsListPage>(16);
-            builder.AddComponentParameter(17, "BrainStatusCustomRenderFragment", SyncButtonRenderFragment);
+            // Inside the container, which opens the brain chosen in the list in this tab.
+            builder.OpenComponent<DekutronContainer>(16);
+            builder.AddAttribute(17, "PageFragment", (RenderFragment)(pageBuilder =>
+            {
+                pageBuilder.OpenComponent<BrainsListPage>(0);
+                pageBuilder.AddComponentParameter(1, "BrainStatusCustomRenderFragment", SyncButtonRenderFragment);
+                pageBuilder.CloseComponent();
+            }));
             builder.CloseComponent();
             return;
         }

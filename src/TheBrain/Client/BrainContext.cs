@@ -30,6 +30,8 @@ public class BrainContext
 
     public BrainGraph BrainGraph { get; }
 
+    public BrainSettings BrainSettings => _data.Settings;
+
     /// <summary>Raised when a thought or link is about to become the active one.</summary>
     public event EventHandler<ActivatingEventArgs>? ActivatingThought;
 
@@ -110,7 +112,35 @@ public class BrainContext
             link.TypeId = linkTypeId;
         }, EntityType.Link);
 
+    // Notes
+
+    public Task SetNotesAsync(Guid thoughtId, string notes) =>
+        ChangeAsync("Edit Notes", [thoughtId], () =>
+        {
+            var thought = _data.FindThought(thoughtId) ?? throw new KeyNotFoundException($"Thought {thoughtId} not found.");
+            thought.Notes = notes;
+        });
+
     // Reading
+
+    /// <summary>The thought the brain opens at when no thought is named: its first normal thought.</summary>
+    public Guid? GetHomeThoughtId()
+    {
+        lock (_gate)
+            return _data.Thoughts.FirstOrDefault(t => t.Kind == ThoughtKind.Normal && !t.IsQuark)?.Id;
+    }
+
+    public Link? FindLink(Guid linkId)
+    {
+        lock (_gate)
+            return _data.Links.FirstOrDefault(l => l.Id == linkId);
+    }
+
+    public CalendarEvent? FindCalendarEvent(Guid eventId)
+    {
+        lock (_gate)
+            return _file.Events.FirstOrDefault(e => e.Id == eventId);
+    }
 
     /// <summary>The thought with its tags and, when asked, the thoughts linked to it (at most <paramref name="maxLinked"/>).</summary>
     public Task<DataResponse<ThoughtGraph>> GetThoughtGraphAsync(Guid thoughtId, bool includeLinked = false, int? maxLinked = null)

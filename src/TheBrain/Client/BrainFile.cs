@@ -23,6 +23,7 @@ public class BrainFile
     public List<Link> LinkTypes { get; set; } = new();
     public List<Attachment> Attachments { get; set; } = new();
     public List<Guid> Pins { get; set; } = new();
+    public List<CalendarEvent> Events { get; set; } = new();
 
     public static string GetUserFolder(CoreConfiguration configuration, Guid userId) =>
         Path.Combine(configuration.BrainDataDirectory, userId.ToString());

@@ -16,8 +16,16 @@ public class MetaBrainManager
         _configuration = configuration;
     }
 
+    /// <summary>A new, empty inbox: one thought, the one the inbox opens at, that new items are linked to.</summary>
+    public static BrainFile NewInbox(Guid brainId) => new()
+    {
+        Id = brainId,
+        Name = "BrainBox",
+        Thoughts = [new Thought { Id = Guid.NewGuid(), Name = "BrainBox" }]
+    };
+
     /// <summary>
-    /// Adds a thought named after the file or folder to the inbox and attaches the item to it: a file
+    /// Adds a thought named after the file or folder to the inbox, linked to its first thought, and attaches the item to it: a file
     /// is copied into the brain, a folder is attached by its path. An item of the same name already
     /// in the inbox is refused with <see cref="AlreadyExistsError"/>.
     /// </summary>
@@ -38,7 +46,7 @@ public class MetaBrainManager
         await _gate.WaitAsync();
         try
         {
-            var brain = BrainFile.Load(folder) ?? new BrainFile { Id = brainId, Name = "BrainBox" };
+            var brain = BrainFile.Load(folder) ?? NewInbox(brainId);
             if (brain.Attachments.Any(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase)))
             {
                 result.Errors.Add(AlreadyExistsError);
@@ -67,6 +75,8 @@ public class MetaBrainManager
                 attachment.Location = new Uri(Path.GetFullPath(path)).AbsoluteUri;
             }
 
+            if (brain.Thoughts.FirstOrDefault(t => t.Kind == ThoughtKind.Normal) is { } home)
+                brain.Links.Add(new Link { Id = Guid.NewGuid(), ThoughtIdA = home.Id, ThoughtIdB = thought.Id });
             brain.Thoughts.Add(thought);
             brain.Attachments.Add(attachment);
             brain.Save(folder);

@@ -29,6 +29,9 @@ namespace TheBrain.Core.Model
         public Color? CachedForegroundColor { get; set; }
         public ImageRequest IconImageRequest { get; set; }
 
+        /// <summary>The thought's notes, as plain text.</summary>
+        public string Notes { get; set; } = "";
+
         /// <summary>The brain the thought belongs to; set by whoever loads it.</summary>
         [JsonIgnore, IgnoreDataMember]
         public BrainData Brain { get; set; } = null!;
