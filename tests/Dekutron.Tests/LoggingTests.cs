@@ -2,6 +2,8 @@ using TheBrain.Sys.Logging;
 
 namespace Dekutron.Tests;
 
+// Program sets the log directory of the same static LogManager, so this runs apart from the app tests.
+[Collection(nameof(DekutronApp))]
 public class LoggingTests
 {
     [Fact]

@@ -9,7 +9,18 @@ public class VulcanJS
 
     public VulcanJS(IJSRuntime js) => _js = js;
 
-    /// <summary>Calls <c>window.vulcanGestureRecognizer.&lt;identifier&gt;(args)</c> (swipe gestures).</summary>
-    public ValueTask GestureRecognizerJSInvokeVoidAsync(string identifier, params object[] args)
-        => _js.InvokeVoidAsync($"vulcanGestureRecognizer.{identifier}", args);
+    /// <summary>
+    /// Calls <c>window.vulcanGestureRecognizer.&lt;identifier&gt;(args)</c> (swipe gestures). A page without a live
+    /// script connection (statically prerendered, or its circuit gone) has no recognizer, so there is nothing to call.
+    /// </summary>
+    public async ValueTask GestureRecognizerJSInvokeVoidAsync(string identifier, params object[] args)
+    {
+        try
+        {
+            await _js.InvokeVoidAsync($"vulcanGestureRecognizer.{identifier}", args);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or JSDisconnectedException)
+        {
+        }
+    }
 }
