@@ -44,6 +44,20 @@ namespace TheBrain.Core
         public void UnsubscribeFromAccountChanged(Guid clientId, Func<object?, AccountChangedEventArgs, Task> handler) =>
             Remove(_accountHandlers, clientId, handler);
 
+        /// <summary>Tells the client's subscribers that the signed-in account changed.</summary>
+        public async Task RaiseAccountChangedAsync(Guid clientId, AccountChangedEventArgs args)
+        {
+            List<Func<object?, AccountChangedEventArgs, Task>> handlers;
+            lock (_accountHandlers)
+            {
+                handlers = _accountHandlers.TryGetValue(clientId, out var list) ? list.ToList() : new();
+            }
+            foreach (var handler in handlers)
+            {
+                await handler(this, args);
+            }
+        }
+
         private void Add<T>(Dictionary<Guid, List<T>> handlers, Guid key, T handler)
         {
             lock (handlers)
