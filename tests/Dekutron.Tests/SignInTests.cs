@@ -98,6 +98,8 @@ internal sealed class SignInCircuit : IAsyncDisposable
         _context.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
     }
 
+    public T Service<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
+
     public IRenderedComponent<T> Render<T>() where T : IComponent => _context.Render<T>();
 
     public async ValueTask DisposeAsync()

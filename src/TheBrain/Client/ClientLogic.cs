@@ -19,10 +19,12 @@ public class ClientLogic : IClientLogic
     public const string ThumbnailFileName = "thumbnail.png";
 
     private readonly CoreConfiguration _configuration;
+    private readonly IServerLogicConnectorFactory _serverLogicConnectorFactory;
 
-    public ClientLogic(CoreConfiguration configuration)
+    public ClientLogic(CoreConfiguration configuration, IServerLogicConnectorFactory serverLogicConnectorFactory)
     {
         _configuration = configuration;
+        _serverLogicConnectorFactory = serverLogicConnectorFactory;
     }
 
     /// <summary>Whether <paramref name="directory"/> holds user folders (folders named by a user id).</summary>
@@ -41,7 +43,7 @@ public class ClientLogic : IClientLogic
     }
 
     public Task<IServerLogicConnector> GetServerLogicConnectorAsync(Guid userId) =>
-        throw new NotImplementedException("brains");
+        Task.FromResult(_serverLogicConnectorFactory.Create(userId));
 
     public Task<string?> GetBrainThumbnailPathAsync(ExtendedBrainInfo brainInfo)
     {

@@ -19,6 +19,7 @@ public class VulcanCommandManager
         ["MainMenu.Edit.Undo"] = im => new UndoCommand(im),
         ["cmd-redo"] = im => new RedoCommand(im),
         ["MainMenu.Edit.Redo"] = im => new RedoCommand(im),
+        [SyncBrainCommand.Id] = im => new SyncBrainCommand(im),
     };
 
     /// <summary>A new instance of the command with this id, or null for an id no command has. The caller disposes it.</summary>

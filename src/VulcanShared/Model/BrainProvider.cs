@@ -9,41 +9,64 @@ namespace VulcanShared.Model;
 public class BrainProvider
 {
     private readonly CoreConfiguration _configuration;
+    private readonly IClientLogic _clientLogic;
     private readonly ConcurrentDictionary<(Guid UserId, Guid BrainId), ExtendedBrainInfo> _cache = new();
 
-    public BrainProvider(CoreConfiguration configuration)
+    public BrainProvider(CoreConfiguration configuration, IClientLogic clientLogic)
     {
         _configuration = configuration;
+        _clientLogic = clientLogic;
     }
 
-    /// <summary>The brain, or null when the user has no such brain on this device.</summary>
+    /// <summary>
+    /// The brain, or null when the user has no such brain on this device nor, as far as the last
+    /// <see cref="PopulateCacheWithRemoteBrainsAsync"/> found, on the server (a <see cref="BrainStatus.Remote"/> brain).
+    /// </summary>
     public Task<ExtendedBrainInfo?> TryGetBrainAsync(Guid userId, Guid brainId)
     {
-        if (_cache.TryGetValue((userId, brainId), out var cached) && Directory.Exists(cached.FolderPath))
+        _cache.TryGetValue((userId, brainId), out var cached);
+        if (cached != null && cached.BrainStatus != BrainStatus.Remote && Directory.Exists(cached.FolderPath))
             return Task.FromResult<ExtendedBrainInfo?>(cached);
 
         var folder = BrainFile.GetFolder(_configuration, userId, brainId);
         var info = BrainFile.Load(folder)?.ToInfo(userId, folder);
         if (info != null)
             _cache[(userId, brainId)] = info;
-        return Task.FromResult(info);
+        return Task.FromResult(info ?? (cached?.BrainStatus == BrainStatus.Remote ? cached : null));
     }
 
-    /// <summary>Re-reads every brain folder of the user, so brains that arrived since (remote ones included) are found.</summary>
-    public Task PopulateCacheWithRemoteBrainsAsync(Guid userId)
+    /// <summary>
+    /// Re-reads every brain folder of the user, so brains that arrived since are found, and adds the brains the
+    /// server keeps for the user that are not on this device, as <see cref="BrainStatus.Remote"/>.
+    /// </summary>
+    public async Task PopulateCacheWithRemoteBrainsAsync(Guid userId)
     {
         var userFolder = BrainFile.GetUserFolder(_configuration, userId);
         foreach (var key in _cache.Keys.Where(k => k.UserId == userId))
             _cache.TryRemove(key, out _);
-        if (!Directory.Exists(userFolder))
-            return Task.CompletedTask;
 
-        foreach (var folder in Directory.EnumerateDirectories(userFolder))
+        if (Directory.Exists(userFolder))
         {
-            if (Guid.TryParse(Path.GetFileName(folder), out var brainId) && BrainFile.Load(folder) is { } brain)
-                _cache[(userId, brainId)] = brain.ToInfo(userId, folder);
+            foreach (var folder in Directory.EnumerateDirectories(userFolder))
+            {
+                if (Guid.TryParse(Path.GetFileName(folder), out var brainId) && BrainFile.Load(folder) is { } brain)
+                    _cache[(userId, brainId)] = brain.ToInfo(userId, folder);
+            }
         }
-        return Task.CompletedTask;
+
+        var connector = await _clientLogic.GetServerLogicConnectorAsync(userId);
+        foreach (var remote in await connector.GetBrainsAsync())
+        {
+            // A remote brain's folder is where it will be kept once it is fetched.
+            _cache.TryAdd((userId, remote.Id), new ExtendedBrainInfo
+            {
+                Id = remote.Id,
+                Name = remote.Name,
+                BrainStatus = BrainStatus.Remote,
+                AccessContext = new AccessContext { UserId = userId, AccessType = AccessType.Read },
+                FolderPath = BrainFile.GetFolder(_configuration, userId, remote.Id)
+            });
+        }
     }
 
     /// <summary>The user's brains found by the last <see cref="PopulateCacheWithRemoteBrainsAsync"/>, by name.</summary>

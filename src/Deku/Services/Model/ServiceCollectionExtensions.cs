@@ -149,11 +149,6 @@ public static class ServiceCollectionExtensions
     {
     }
 
-    /// <summary>The contract has no members yet: one instance stands for it.</summary>
-    private sealed class ServerLogicConnectorFactory : IServerLogicConnectorFactory
-    {
-    }
-
     /// <summary>Resolves services from the scope it was created in.</summary>
     private sealed class ServiceProviderDependencyResolver(IServiceProvider serviceProvider) : IDependencyResolver
     {
