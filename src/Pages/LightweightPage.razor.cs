@@ -87,6 +87,9 @@ public class LightweightPage : ComponentBase
 		}
 
 		_parameters = DecodeParameters(Params);
+		// A component that takes a WindowId parameter is told its window, which the opener puts only in the URL.
+		if (_componentType.GetProperty("WindowId")?.IsDefined(typeof(ParameterAttribute), true) == true)
+			(_parameters ??= new())["WindowId"] = WindowId;
 
 		logger.Info(LogMessage.Create($"Lightweight page rendering component '{Component}' for window {WindowId}"));
 	}

@@ -1,0 +1,33 @@
+using Deku.Services.Platform;
+using Dekutron.Services;
+using ElectronNET.API;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Dekutron.Tests;
+
+[Collection(nameof(DekutronApp))]
+public class LightweightWindowTests(SharedDekutronApp app)
+{
+    [Fact]
+    public async Task BridgeOpensASmallWindowThatShowsTheRegisteredComponentAndClosingDestroysIt()
+    {
+        var windowManager = app.Services.GetRequiredService<ElectronWindowManager>();
+        var before = ElectronStandIn.Windows.Select(w => w.Id).ToList();
+
+        await app.Services.GetRequiredService<IDekuBridge>().TestLightweightWindowAsync();
+
+        var window = Assert.Single(ElectronStandIn.Windows, w => !before.Contains(w.Id));
+        Assert.Equal((350, 200, true, true), (window.Width, window.Height, window.AlwaysOnTop, window.Visible));
+        var url = new Uri(window.Url);
+        Assert.Equal("/lightweight", url.AbsolutePath);
+        var html = await app.CreateElectronClient().GetStringAsync(url.PathAndQuery);
+        Assert.Contains("Lightweight Window Test", html);
+        Assert.Contains("Message: Hello from Debug menu!", html);
+        Assert.Contains($"Window ID: {window.Id}", html);
+
+        await windowManager.CloseLightweightWindowAsync(window.Id);
+
+        Assert.DoesNotContain(ElectronStandIn.Windows, w => w.Id == window.Id);
+        Assert.Null(windowManager.GetLightweightWindow(window.Id));
+    }
+}
