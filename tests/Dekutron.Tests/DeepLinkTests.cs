@@ -2,6 +2,7 @@ using Bunit;
 using Deku.Services;
 using Dekutron.Pages;
 using Dekutron.Services;
+using ElectronNET.API;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,22 +12,22 @@ using VulcanShared.Services;
 namespace Dekutron.Tests;
 
 [Collection(nameof(DekutronApp))]
-public class DeepLinkTests(SharedDekutronApp app)
+public class DeepLinkTests
 {
     [Fact]
     public async Task LinksOpenTheirBrainInTheWindowAndALinkBeforeTheWindowIsReadyWaitsForIt()
     {
+        var (app, windowId) = await AppCircuit.StartAppAsync();
+        using var started = app;
         var first = NewBrain(app, "First linked brain");
         var second = NewBrain(app, "Second linked brain");
-        await using var window = new AppCircuit(app, "/window?windowId=1");
+        await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
         var windowPage = window.Render<WindowPage>();
-        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(1)!;
+        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!;
 
-        // No content view of window 1 has registered yet: the link waits for it.
+        // No content view of the window has registered yet: the link waits for it.
         await app.Services.GetRequiredService<IDeepLinkCoordinator>().HandleDeepLinkAsync($"brain://brain/{first}");
-        await using var content = new AppCircuit(app, "/brains?poolView=true&windowId=1");
-        content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: 1);
-        content.Render<DekutronContainer>();
+        await using var content = AppCircuit.ContentView(app, windowId, out _);
         await StartTests.WaitUntil(() => tabs.GetActiveTab()?.BrainId == first);
 
         windowPage.Instance.HandleDeepLinkFromElectron($"brain://brain/{second}");
@@ -66,6 +67,25 @@ internal sealed class AppCircuit : IAsyncDisposable
         var url = "http://localhost" + path;
         ((IHostEnvironmentNavigationManager)_scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize("http://localhost/", url);
         _context.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
+    }
+
+    /// <summary>Starts the program with a fresh home (Program's statics then serve it) and waits for its first window.</summary>
+    public static async Task<(DekutronApp App, int WindowId)> StartAppAsync()
+    {
+        var before = ElectronStandIn.Windows.Select(w => w.Id).DefaultIfEmpty().Max();
+        var app = new DekutronApp(null);
+        _ = app.Services;
+        await StartTests.WaitUntil(() => ElectronStandIn.Windows.Any(w => w.Id > before));
+        return (app, ElectronStandIn.Windows.First(w => w.Id > before).Id);
+    }
+
+    /// <summary>A content view of the window (a tab's BrowserView) showing the DekutronContainer.</summary>
+    public static AppCircuit ContentView(DekutronApp app, int windowId, out IRenderedComponent<DekutronContainer> container)
+    {
+        var content = new AppCircuit(app, $"/brains?poolView=true&windowId={windowId}");
+        content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+        container = content.Render<DekutronContainer>();
+        return content;
     }
 
     public T Service<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();

@@ -6,11 +6,13 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dekutron.Tests;
 
 [Collection(nameof(DekutronApp))]
-public class LightweightWindowTests(SharedDekutronApp app)
+public class LightweightWindowTests
 {
     [Fact]
     public async Task BridgeOpensASmallWindowThatShowsTheRegisteredComponentAndClosingDestroysIt()
     {
+        var (app, _) = await AppCircuit.StartAppAsync();
+        using var started = app;
         var windowManager = app.Services.GetRequiredService<ElectronWindowManager>();
         var before = ElectronStandIn.Windows.Select(w => w.Id).ToList();
 

@@ -2,6 +2,8 @@ using TheBrain.Sys.Logging;
 
 namespace Dekutron.Tests;
 
+// Program's start sets the log folder too.
+[Collection(nameof(DekutronApp))]
 public class LoggingTests
 {
     [Fact]
