@@ -69,8 +69,14 @@ public class RootPage : Venus.VenusComponentBase, IDisposable
         // allowed, even with no account.
         if (ClientInfo.Account != null && ClientInfo.Account.IsAuthenticated || DeviceSettings.AllowOfflineAccess)
         {
-            builder.OpenComponent<BrainsListPage>(16);
-            builder.AddComponentParameter(17, "BrainStatusCustomRenderFragment", SyncButtonRenderFragment);
+            // In the window's shell, as every content page: it takes the toolbar's clicks and the deep links.
+            builder.OpenComponent<DekutronContainer>(19);
+            builder.AddAttribute(20, "PageFragment", (RenderFragment)(pageBuilder =>
+            {
+                pageBuilder.OpenComponent<BrainsListPage>(16);
+                pageBuilder.AddComponentParameter(17, "BrainStatusCustomRenderFragment", SyncButtonRenderFragment);
+                pageBuilder.CloseComponent();
+            }));
             builder.CloseComponent();
             return;
         }

@@ -25,9 +25,9 @@ public class DeepLinkTests
         var windowPage = window.Render<WindowPage>();
         var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!;
 
-        // No content view of the window has registered yet: the link waits for it.
+        // No content view of the window has registered yet: the link waits for the brains list's.
         await app.Services.GetRequiredService<IDeepLinkCoordinator>().HandleDeepLinkAsync($"brain://brain/{first}");
-        await using var content = AppCircuit.ContentView(app, windowId, out _);
+        await using var content = AppCircuit.BrainsView(app, windowId, out _);
         await StartTests.WaitUntil(() => tabs.GetActiveTab()?.BrainId == first);
 
         windowPage.Instance.HandleDeepLinkFromElectron($"brain://brain/{second}");
@@ -74,17 +74,17 @@ internal sealed class AppCircuit : IAsyncDisposable
     {
         var before = ElectronStandIn.Windows.Select(w => w.Id).DefaultIfEmpty().Max();
         var app = new DekutronApp(null);
-        _ = app.Services;
-        await StartTests.WaitUntil(() => ElectronStandIn.Windows.Any(w => w.Id > before));
+        var startup = app.Services.GetRequiredService<ElectronStartup>();
+        await StartTests.WaitUntil(() => startup.IsStartupFinished && ElectronStandIn.Windows.Any(w => w.Id > before));
         return (app, ElectronStandIn.Windows.First(w => w.Id > before).Id);
     }
 
-    /// <summary>A content view of the window (a tab's BrowserView) showing the DekutronContainer.</summary>
-    public static AppCircuit ContentView(DekutronApp app, int windowId, out IRenderedComponent<DekutronContainer> container)
+    /// <summary>A content view of the window (a tab's BrowserView) showing the brains list, in its DekutronContainer.</summary>
+    public static AppCircuit BrainsView(DekutronApp app, int windowId, out IRenderedComponent<DekutronContainer> container)
     {
         var content = new AppCircuit(app, $"/brains?poolView=true&windowId={windowId}");
         content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
-        container = content.Render<DekutronContainer>();
+        container = content.Render<RootPage>().FindComponent<DekutronContainer>();
         return content;
     }
 

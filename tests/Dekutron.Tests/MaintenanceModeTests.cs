@@ -17,8 +17,8 @@ public class MaintenanceModeTests
         using var started = app;
         await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
         var windowPage = window.Render<WindowPage>();
-        await using var firstTab = AppCircuit.ContentView(app, windowId, out var firstContainer);
-        await using var secondTab = AppCircuit.ContentView(app, windowId, out var secondContainer);
+        await using var firstTab = AppCircuit.BrainsView(app, windowId, out var firstContainer);
+        await using var secondTab = AppCircuit.BrainsView(app, windowId, out var secondContainer);
         var containers = new[] { firstContainer, secondContainer };
         // The toolbar as a tall title bar sets it.
         await app.Services.GetRequiredService<ElectronGlobalWebViewPoolManager>().SetToolbarHeightAsync(48);
