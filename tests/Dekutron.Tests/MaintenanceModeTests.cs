@@ -22,9 +22,9 @@ public class MaintenanceModeTests
         var containers = new[] { firstContainer, secondContainer };
         // The toolbar as a tall title bar sets it.
         await app.Services.GetRequiredService<ElectronGlobalWebViewPoolManager>().SetToolbarHeightAsync(48);
+        Assert.NotEmpty(windowPage.FindAll(".window-toolbar"));
         var windowManager = app.Services.GetRequiredService<IWindowManager>();
         var finish = new TaskCompletionSource();
-        Assert.NotEmpty(windowPage.FindAll(".window-toolbar"));
 
         var maintenance = windowManager.EnterMaintenanceModeAsync("Upgrading your brains", async progress =>
         {
@@ -41,6 +41,7 @@ public class MaintenanceModeTests
             });
         }
         windowPage.WaitForAssertion(() => Assert.Empty(windowPage.FindAll(".window-toolbar")));
+        Assert.NotEmpty(ElectronStandIn.Views);
         Assert.All(ElectronStandIn.Views, v => Assert.Equal(32, v.Y));
 
         finish.SetResult();
