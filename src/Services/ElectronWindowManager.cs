@@ -39,7 +39,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
     private const int MOVE_DEBOUNCE_MS = 150;
 
     // Track window as it's created (for event handlers)
-    private static readonly TaskCompletionSource<BrowserWindow> _firstWindowTcs = new();
+    private static TaskCompletionSource<BrowserWindow> _firstWindowTcs = new();
     private static BrowserWindow? _firstWindow;
 
     // Cascade offset for windows repositioned onto the primary display
@@ -273,6 +273,11 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
         Func<Task>? onAppExitAsync,
         Func<Task>? onPostStartupAsync)
     {
+        // A completed source holds the first window of an earlier start in this process (tests
+        // start Program more than once): this start waits for its own first window.
+        if (_firstWindowTcs.Task.IsCompleted)
+            _firstWindowTcs = new();
+
         // Store references for event handlers and post-startup tasks
         _persistentStateRef = persistentState;
         _startupChecksServiceRef = startupChecksService;

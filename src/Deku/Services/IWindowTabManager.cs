@@ -40,7 +40,21 @@ public interface IWindowTabManagerAccessor
     void SetWindowTabManager(IWindowTabManager windowTabManager);
 }
 
-/// <summary>Moves tabs between windows; callers only resolve it.</summary>
+/// <summary>
+/// Moves a tab between windows: dragged out of its window's tab bar, it goes into the window under the pointer
+/// (whose tab bar is highlighted while the tab is over it) or, over no window, pops out into a new one.
+/// </summary>
 public interface ICrossWindowTabService
 {
+    /// <summary>While a tab is dragged: highlights the tab bar of the other window under the point; returns its id.</summary>
+    Task<int?> DragTabOverAsync(int sourceWindowId, double screenX, double screenY);
+
+    /// <summary>The tab is dropped at the point: moved into the window there, or popped out when there is none.</summary>
+    Task DropTabAsync(Guid tabId, int sourceWindowId, double screenX, double screenY);
+
+    /// <summary>Moves the tab, with its state and its view, into the target window and activates it there.</summary>
+    Task<bool> MoveTabToWindowAsync(Guid tabId, int sourceWindowId, int targetWindowId);
+
+    /// <summary>Opens a new window at the point with the tab's route and state, and closes the tab here; returns the window id.</summary>
+    Task<int> PopOutTabAsync(Guid tabId, int sourceWindowId, double screenX, double screenY);
 }
