@@ -1,7 +1,9 @@
 using AccountService;
+using Bunit;
 using Deku.Services;
 using Dekutron.Pages;
 using Dekutron.Services;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using TheBrain.Client;
@@ -32,6 +34,26 @@ public class RemoteBrainTests
         await StartTests.WaitUntil(() => tabs.GetActiveTab()?.BrainId == brainId);
         var local = BrainFile.Load(Path.Combine(app.Brains, userId.ToString(), brainId.ToString()));
         Assert.Equal(("Field notes", BrainStatus.Cloud), (local?.Name, local?.Status));
+    }
+
+    [Fact]
+    public async Task ChoosingABrainKeptOnlyOnTheServerInTheListFetchesItAndThenOpensIt()
+    {
+        using var app = new DekutronApp(null);
+        var userId = await SignInAsync(app);
+        var brainId = Guid.NewGuid();
+        new BrainFile { Id = brainId, Name = "Field notes", Status = BrainStatus.Cloud }.Save(ServerFolder(app, userId, brainId));
+        await StartTests.WaitUntil(() => app.Services.GetRequiredService<ElectronStartup>().IsStartupFinished);
+        var windowId = (await ElectronWindowManager.GetFocusedWindowAsync())!.Id;
+        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetOrCreateWindowTabManager(windowId, app.Services);
+        await using var content = new SignInCircuit(app, $"/brains?poolView=true&windowId={windowId}");
+        content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+
+        var page = content.Render<RootPage>();
+        await page.WaitForElement($"a[href='/brain/{brainId}']").ClickAsync(new MouseEventArgs());
+
+        await StartTests.WaitUntil(() => tabs.GetActiveTab()?.BrainId == brainId);
+        Assert.Equal("Field notes", BrainFile.Load(LocalFolder(app, userId, brainId))?.Name);
     }
 
     [Fact]

@@ -62,7 +62,7 @@ public class BrainsListPage : ComponentBase, IDisposable
             builder.SetKey(brain.Id);
             builder.OpenElement(5, "a");
             builder.AddAttribute(6, "href", Utils.GetBrainRoute(brain.Id));
-            builder.AddAttribute(7, "onclick", EventCallback.Factory.Create(this, () => CoreAppActions.OpenBrainAsync(brain.Id)));
+            builder.AddAttribute(7, "onclick", EventCallback.Factory.Create(this, () => OpenAsync(brain)));
             builder.AddEventPreventDefaultAttribute(8, "onclick", true);
             builder.AddContent(9, brain.Name);
             builder.CloseElement();
@@ -73,6 +73,11 @@ public class BrainsListPage : ComponentBase, IDisposable
         builder.CloseElement();
         builder.CloseElement();
     }
+
+    // A brain only on the server takes the way of a brain link, whose container fetches it by Brain.Sync before it opens.
+    private Task OpenAsync(ExtendedBrainInfo brain) => brain.BrainStatus == BrainStatus.Remote
+        ? CoreAppActions.OnOpenBrainLink!($"brain://brain/{brain.Id}")
+        : CoreAppActions.OpenBrainAsync(brain.Id);
 
     public void Dispose() => Locator.Unregister(_registeredTabId, this);
 }
