@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using TheBrain.Client;
+using VulcanShared;
 using VulcanShared.Services;
 
 namespace Dekutron.Tests;
@@ -78,6 +79,45 @@ public class ContainerShellTests(SharedDekutronApp app)
         container.Instance.DisplayVenusSessionAlert("The session ended.", "Signed out");
         page.WaitForAssertion(() => Assert.Contains("The session ended.", page.Find(".alert-dialog").TextContent));
         Assert.True(downloaded);
+    }
+
+    [Fact]
+    public async Task TheContainerFollowsItsWindowIdFromThePageOrASlotMoveAndLetsGoOfTheWindowWhenDisposed()
+    {
+        var (started, firstWindow) = await AppCircuit.StartAppAsync();
+        using var ownApp = started;
+        var windows = ownApp.Services.GetRequiredService<ElectronWindowManager>();
+        var secondWindow = await windows.CreateNewWindowInternalAsync(100, 100, 1000, 700, "/brains");
+        var secondTabs = windows.GetOrCreateWindowTabManager(secondWindow, ownApp.Services);
+        var brain = DeepLinkTests.NewBrain(ownApp, "Moved brain");
+        var messages = new List<CircuitMessage>();
+        var bus = ownApp.Services.GetRequiredService<ICircuitMessageBus>();
+        bus.OnMessage += (_, m) => { lock (messages) messages.Add(m); };
+        bool DeepLinkSentTo(int windowId) { lock (messages) return messages.Any(m => m.MessageType == "deep-link" && m.WindowId == windowId); }
+
+        // A content view whose address lost its window id reads it back from the page.
+        var content = new AppCircuit(ownApp, "/brains?poolView=true");
+        content.JSInterop.Setup<int>("eval", "parseInt(window.dekutronWindowId) || 0").SetResult(firstWindow);
+        var context = content.Service<ElectronCircuitContext>();
+        content.Render<RootPage>();
+        await StartTests.WaitUntil(() => context.WindowId == firstWindow);
+        lock (messages)
+            Assert.Contains(messages, m => m.MessageType == "navigation-state-update" && m.WindowId == firstWindow);
+
+        // Its slot moves to the second window: tabs open there and the window's deep links reach it.
+        context.UpdateWindowId(secondWindow);
+        await content.Service<ICoreAppActions>().OnNavigateToBrain!(new NavigateToBrainEventArgs { Route = $"/brain/{brain}" });
+        Assert.Equal(brain, secondTabs.GetActiveTab()?.BrainId);
+        var coordinator = ownApp.Services.GetRequiredService<IDeepLinkCoordinator>();
+        await coordinator.HandleDeepLinkAsync($"brain://brain/{brain}");
+        Assert.True(DeepLinkSentTo(secondWindow));
+
+        // Once the view is gone the window's links wait for its next content view.
+        await content.DisposeAsync();
+        lock (messages) messages.Clear();
+        await coordinator.HandleDeepLinkAsync($"brain://brain/{brain}");
+        Assert.False(DeepLinkSentTo(secondWindow));
+        Assert.Equal($"brain://brain/{brain}", coordinator.RegisterContainerAndGetPendingDeepLink(secondWindow));
     }
 
     /// <summary>A page in the container that shows what the container cascades to it.</summary>

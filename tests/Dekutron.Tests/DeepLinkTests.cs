@@ -90,6 +90,9 @@ internal sealed class AppCircuit : IAsyncDisposable
 
     public T Service<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
 
+    /// <summary>The page's JS as bunit plays it (loose: unplanned calls answer default).</summary>
+    public BunitJSInterop JSInterop => _context.JSInterop;
+
     public IRenderedComponent<T> Render<T>() where T : IComponent => _context.Render<T>();
 
     public async ValueTask DisposeAsync()
