@@ -69,11 +69,11 @@ internal sealed class AppCircuit : IAsyncDisposable
         _context.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
     }
 
-    /// <summary>Starts the program with a fresh home (Program's statics then serve it) and waits for its first window.</summary>
-    public static async Task<(DekutronApp App, int WindowId)> StartAppAsync()
+    /// <summary>Starts the program with a fresh home (Program's statics then serve it), or the one given, and waits for its first window.</summary>
+    public static async Task<(DekutronApp App, int WindowId)> StartAppAsync(Func<DekutronApp>? create = null)
     {
         var before = ElectronStandIn.Windows.Select(w => w.Id).DefaultIfEmpty().Max();
-        var app = new DekutronApp(null);
+        var app = create?.Invoke() ?? new DekutronApp(null);
         var startup = app.Services.GetRequiredService<ElectronStartup>();
         await StartTests.WaitUntil(() => startup.IsStartupFinished && ElectronStandIn.Windows.Any(w => w.Id > before));
         return (app, ElectronStandIn.Windows.First(w => w.Id > before).Id);
