@@ -79,11 +79,16 @@ internal sealed class AppCircuit : IAsyncDisposable
         return (app, ElectronStandIn.Windows.First(w => w.Id > before).Id);
     }
 
-    /// <summary>A content view of the window (a tab's BrowserView) showing the brains list, in its DekutronContainer.</summary>
-    public static AppCircuit BrainsView(DekutronApp app, int windowId, out IRenderedComponent<DekutronContainer> container)
+    /// <summary>
+    /// A content view of the window (a tab's BrowserView) showing the brains list, in its DekutronContainer; for the
+    /// given tab, as the loading page hands the view its tab's state, or for none.
+    /// </summary>
+    public static AppCircuit BrainsView(DekutronApp app, int windowId, out IRenderedComponent<DekutronContainer> container, IBrainTab? tab = null)
     {
         var content = new AppCircuit(app, $"/brains?poolView=true&windowId={windowId}");
         content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+        if (tab != null)
+            content.Service<TabState>().SetProxyTabState(tab.TabState);
         container = content.Render<RootPage>().FindComponent<DekutronContainer>();
         return content;
     }

@@ -59,16 +59,16 @@ public class RemoteBrainTests
         Assert.Equal("New name", BrainFile.Load(LocalFolder(app, userId, changedOnServer))?.Name);
     }
 
-    private static async Task<Guid> SignInAsync(DekutronApp app)
+    internal static async Task<Guid> SignInAsync(DekutronApp app)
     {
         var accounts = new AccountStore(app.Services.GetRequiredService<IConfiguration>()["AccountService:AccountsFile"]!);
         accounts.CreateAccount("ada@example.com", "analytical");
         return (await app.Services.GetRequiredService<IUserManager>().SignInAsync("ada@example.com", "analytical"))!.Value;
     }
 
-    private static string LocalFolder(DekutronApp app, Guid userId, Guid brainId) =>
+    internal static string LocalFolder(DekutronApp app, Guid userId, Guid brainId) =>
         Path.Combine(app.Brains, userId.ToString(), brainId.ToString());
 
-    private static string ServerFolder(DekutronApp app, Guid userId, Guid brainId) =>
+    internal static string ServerFolder(DekutronApp app, Guid userId, Guid brainId) =>
         Path.Combine(app.Services.GetRequiredService<IConfiguration>()["SyncServer:BrainsFolder"]!, userId.ToString(), brainId.ToString());
 }

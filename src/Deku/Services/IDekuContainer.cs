@@ -5,6 +5,9 @@ public interface IDekuContainer
 {
     IDekuMainToolbar DekuMainToolbar { get; }
     void ShowEulaDialog(bool viewOnly = false);
+
+    /// <summary>Opens what waits in the native handlers: a file opened with the app, a reminder clicked, files sent to the BrainBox.</summary>
+    void HandlePendingLaunchAndActivationRequests();
 }
 
 /// <summary>Back and forward of a container's page history.</summary>

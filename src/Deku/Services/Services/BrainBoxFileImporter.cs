@@ -1,29 +1,34 @@
-using TheBrain.Client;
+using Deku.Services.Platform;
 using TheBrain.Sys.Logging;
-using VulcanShared.Model;
 
 namespace Deku.Services.Services;
 
-/// <summary>Adds files and folders the desktop sends ("Send to BrainBox") to the signed-in user's BrainBox.</summary>
+/// <summary>
+/// Adds files and folders the desktop sends ("Send to BrainBox") to the signed-in user's BrainBox. They arrive as
+/// an activation request does: they wait in <see cref="INativeHandlersBase.PendingInspectableActivationRequest"/>
+/// and the current container attaches them and announces the result; with no container yet, the next one to
+/// render or take focus does.
+/// </summary>
 public class BrainBoxFileImporter
 {
     private static readonly ILogger logger = LogManager.GetLogger("Deku.Services.Services.BrainBoxFileImporter");
-    private readonly MetaBrainManager _metaBrainManager;
-    private readonly VulcanClientInfo _clientInfo;
+    private readonly INativeHandlersBase _nativeHandlers;
+    private readonly IDekuContainerLocator _containerLocator;
 
-    public BrainBoxFileImporter(MetaBrainManager metaBrainManager, VulcanClientInfo clientInfo)
+    public BrainBoxFileImporter(INativeHandlersBase nativeHandlers, IDekuContainerLocator containerLocator)
     {
-        _metaBrainManager = metaBrainManager;
-        _clientInfo = clientInfo;
+        _nativeHandlers = nativeHandlers;
+        _containerLocator = containerLocator;
     }
 
-    public async Task AddFilesToBrainBoxAsync(string[] paths)
+    public Task AddFilesToBrainBoxAsync(string[] paths)
     {
-        foreach (var path in paths)
-        {
-            var result = await _metaBrainManager.AttachFileOrFolderToInboxAsync(_clientInfo.UserId, path);
-            if (!result.IsSuccess())
-                logger.Warn(LogMessage.Create($"Could not add {path} to BrainBox"));
-        }
+        // Files sent again before a container took the earlier ones are added to them.
+        _nativeHandlers.PendingInspectableActivationRequest = [.. _nativeHandlers.PendingInspectableActivationRequest ?? [], .. paths];
+        if (_containerLocator.Current is { } container)
+            container.HandlePendingLaunchAndActivationRequests();
+        else
+            logger.Info(LogMessage.Create($"{paths.Length} BrainBox file(s) wait for a container"));
+        return Task.CompletedTask;
     }
 }
