@@ -69,21 +69,26 @@ internal sealed class AppCircuit : IAsyncDisposable
         _context.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
     }
 
-    /// <summary>Starts the program with a fresh home (Program's statics then serve it) and waits for its first window.</summary>
-    public static async Task<(DekutronApp App, int WindowId)> StartAppAsync()
+    /// <summary>Starts the program with a fresh home (Program's statics then serve it), or the one given, and waits for its first window.</summary>
+    public static async Task<(DekutronApp App, int WindowId)> StartAppAsync(Func<DekutronApp>? create = null)
     {
         var before = ElectronStandIn.Windows.Select(w => w.Id).DefaultIfEmpty().Max();
-        var app = new DekutronApp(null);
+        var app = create?.Invoke() ?? new DekutronApp(null);
         var startup = app.Services.GetRequiredService<ElectronStartup>();
         await StartTests.WaitUntil(() => startup.IsStartupFinished && ElectronStandIn.Windows.Any(w => w.Id > before));
         return (app, ElectronStandIn.Windows.First(w => w.Id > before).Id);
     }
 
-    /// <summary>A content view of the window (a tab's BrowserView) showing the brains list, in its DekutronContainer.</summary>
-    public static AppCircuit BrainsView(DekutronApp app, int windowId, out IRenderedComponent<DekutronContainer> container)
+    /// <summary>
+    /// A content view of the window (a tab's BrowserView) showing the brains list, in its DekutronContainer; for the
+    /// given tab, as the loading page hands the view its tab's state, or for none.
+    /// </summary>
+    public static AppCircuit BrainsView(DekutronApp app, int windowId, out IRenderedComponent<DekutronContainer> container, IBrainTab? tab = null)
     {
         var content = new AppCircuit(app, $"/brains?poolView=true&windowId={windowId}");
         content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+        if (tab != null)
+            content.Service<TabState>().SetProxyTabState(tab.TabState);
         container = content.Render<RootPage>().FindComponent<DekutronContainer>();
         return content;
     }
