@@ -76,7 +76,10 @@ internal sealed class AppCircuit : IAsyncDisposable
         var app = create?.Invoke() ?? new DekutronApp(null);
         var startup = app.Services.GetRequiredService<ElectronStartup>();
         await StartTests.WaitUntil(() => startup.IsStartupFinished && ElectronStandIn.Windows.Any(w => w.Id > before));
-        return (app, ElectronStandIn.Windows.First(w => w.Id > before).Id);
+        var windowId = ElectronStandIn.Windows.First(w => w.Id > before).Id;
+        // Windows of apps started before stay in the stand-in; the person works in this one.
+        ElectronStandIn.FocusWindow(windowId);
+        return (app, windowId);
     }
 
     /// <summary>
