@@ -92,6 +92,9 @@ internal sealed class AppCircuit : IAsyncDisposable
 
     public IRenderedComponent<T> Render<T>() where T : IComponent => _context.Render<T>();
 
+    public IRenderedComponent<T> Render<T>(Action<ComponentParameterCollectionBuilder<T>> parameters) where T : IComponent =>
+        _context.Render(parameters);
+
     public async ValueTask DisposeAsync()
     {
         await _context.DisposeAsync();

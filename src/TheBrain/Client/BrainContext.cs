@@ -235,20 +235,51 @@ public class BrainContext
         return Task.FromResult<AttachmentBlob?>(new AttachmentBlob(stream));
     }
 
-    /// <summary>Names of the changes made in this session, the latest last. Undoing is not done here, so nothing is redoable yet.</summary>
+    /// <summary>The changes made in this session that can be undone and redone, the latest last.</summary>
     public Task<UndoRedoStack> GetUndoRedoStackAsync()
     {
         lock (_gate)
             return Task.FromResult(new UndoRedoStack(_undoItems.ToList(), _redoItems.ToList()));
     }
 
+    /// <summary>Takes back the latest change and saves the brain; false when there is none.</summary>
+    public Task<bool> UndoAsync() => StepAsync(_undoItems, _redoItems, undo: true);
+
+    /// <summary>Makes the latest undone change again and saves the brain; false when there is none.</summary>
+    public Task<bool> RedoAsync() => StepAsync(_redoItems, _undoItems, undo: false);
+
+    private async Task<bool> StepAsync(List<UndoRedoItem> from, List<UndoRedoItem> to, bool undo)
+    {
+        UndoRedoItem item;
+        lock (_gate)
+        {
+            if (from.Count == 0)
+                return false;
+            item = from[^1];
+            from.RemoveAt(from.Count - 1);
+            if (undo)
+                item.Undo(_data);
+            else
+                item.Redo(_data);
+            _file.Save(_info.FolderPath);
+            to.Add(item);
+        }
+        await BrainGraph.RaiseDataEvictedAsync(new DataChangedEventArgs(item.EntityType, item.Ids));
+        return true;
+    }
+
     private async Task ChangeAsync(string actionName, List<Guid> ids, Action change, EntityType entityType = EntityType.Thought)
     {
         lock (_gate)
         {
+            // What the change touches is kept as it was before and after, so it can be undone and redone.
+            var before = EntityState.Capture(_data, ids);
+            var thoughtCount = _data.Thoughts.Count;
             change();
+            var created = _data.Thoughts.Skip(thoughtCount).ToList();
+            var after = EntityState.Capture(_data, ids);
             _file.Save(_info.FolderPath);
-            _undoItems.Add(new UndoRedoItem(actionName));
+            _undoItems.Add(new UndoRedoItem(actionName, entityType, ids, before, after, created));
             _redoItems.Clear();
         }
         await BrainGraph.RaiseDataEvictedAsync(new DataChangedEventArgs(entityType, ids));
@@ -415,7 +446,96 @@ public class TypeTree<T>
     public TreeNode<T> RootNode { get; }
 }
 
-public record UndoRedoItem(string ActionName);
+/// <summary>
+/// One change of the brain: its name, and the state of the thoughts and links it touched before and after it, with
+/// the types or tags it created.
+/// </summary>
+public class UndoRedoItem
+{
+    private readonly List<EntityState> _before;
+    private readonly List<EntityState> _after;
+    private readonly List<Thought> _created;
+
+    internal UndoRedoItem(string actionName, EntityType entityType, List<Guid> ids, List<EntityState> before,
+        List<EntityState> after, List<Thought> created)
+    {
+        ActionName = actionName;
+        EntityType = entityType;
+        Ids = ids;
+        _before = before;
+        _after = after;
+        _created = created;
+    }
+
+    public string ActionName { get; }
+
+    public EntityType EntityType { get; }
+
+    public IReadOnlyList<Guid> Ids { get; }
+
+    internal void Undo(BrainData data)
+    {
+        _before.ForEach(s => s.Apply());
+        data.Thoughts.RemoveAll(_created.Contains);
+    }
+
+    internal void Redo(BrainData data)
+    {
+        data.Thoughts.AddRange(_created.Where(t => !data.Thoughts.Contains(t)));
+        _after.ForEach(s => s.Apply());
+    }
+}
+
+/// <summary>The changeable values of one thought (type, tags, notes) or link (type) at one moment.</summary>
+internal sealed class EntityState
+{
+    private readonly Thought? _thought;
+    private readonly Link? _link;
+    private readonly Guid? _typeId;
+    private readonly List<Guid> _tagIds = [];
+    private readonly string _notes = "";
+
+    private EntityState(Thought thought)
+    {
+        _thought = thought;
+        _typeId = thought.TypeId;
+        _tagIds = thought.TagIds.ToList();
+        _notes = thought.Notes;
+    }
+
+    private EntityState(Link link)
+    {
+        _link = link;
+        _typeId = link.TypeId;
+    }
+
+    public static List<EntityState> Capture(BrainData data, IEnumerable<Guid> ids)
+    {
+        var states = new List<EntityState>();
+        foreach (var id in ids)
+        {
+            if (data.FindThought(id) is { } thought)
+                states.Add(new EntityState(thought));
+            else if (data.Links.FirstOrDefault(l => l.Id == id) is { } link)
+                states.Add(new EntityState(link));
+        }
+        return states;
+    }
+
+    public void Apply()
+    {
+        if (_thought != null)
+        {
+            _thought.TypeId = _typeId;
+            _thought.TagIds = _tagIds.ToList();
+            _thought.Notes = _notes;
+        }
+        else if (_link != null)
+        {
+            _link.TypeId = _typeId;
+        }
+    }
+}
 
 public class UndoRedoStack
 {

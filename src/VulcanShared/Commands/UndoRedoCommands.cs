@@ -50,5 +50,9 @@ public abstract class UndoRedoCommandBase : VulcanCommandBaseFullyAsync
         return Task.FromResult((_isUndo ? stack?.UndoItems?.Count ?? 0 : stack?.RedoItems?.Count ?? 0) > 0);
     }
 
-    protected override Task ExecuteAsync() => throw new NotImplementedException("container");
+    protected override async Task ExecuteAsync()
+    {
+        if (InteractionManager.BrainContext is { } brain)
+            await (_isUndo ? brain.UndoAsync() : brain.RedoAsync());
+    }
 }
