@@ -33,7 +33,8 @@ public class NavigateHistoryCommand : VulcanCommandBaseFullyAsync
 
 /// <summary>
 /// "MainMenu.File.CloseTab" and "MainMenu.File.CloseOtherTabs": close the tab a tab's context menu was opened on
-/// (<see cref="DekuInteractionManager.TargetTab"/>), else the window's active tab, or every other tab of the window.
+/// (<see cref="DekuInteractionManager.TargetTab"/> when the command is made), else the window's active tab, or every
+/// other tab of the window.
 /// </summary>
 public class CloseTabsCommand : VulcanCommandBaseFullyAsync
 {
@@ -45,11 +46,14 @@ public class CloseTabsCommand : VulcanCommandBaseFullyAsync
     public CloseTabsCommand(VulcanInteractionManager interactionManager, bool others) : base(interactionManager)
     {
         _others = others;
+        _targetTab = (interactionManager as DekuInteractionManager)?.TargetTab;
     }
+
+    private readonly IBrainTab? _targetTab;
 
     private IWindowTabManager? Tabs => InteractionManager.ServiceProvider.GetService<IWindowTabManagerAccessor>()?.WindowTabManager;
 
-    private IBrainTab? Tab => (InteractionManager as DekuInteractionManager)?.TargetTab ?? Tabs?.GetActiveTab();
+    private IBrainTab? Tab => _targetTab ?? Tabs?.GetActiveTab();
 
     public override Task<bool> CanExecuteAsync() =>
         Task.FromResult(Tab != null && (!_others || Tabs!.Tabs.Count > 1));

@@ -1,3 +1,4 @@
+using Deku.Services;
 using TheBrain.Client;
 using TheBrain.Sys;
 using TheBrain.Sys.Logging;
@@ -120,6 +121,9 @@ public class VulcanCommandManager
                 IsChecked = command.IsChecked()
             });
         }
+        // The tab menu's commands took the tab it was opened on; later commands act on the active tab again.
+        if (interactionManager is DekuInteractionManager deku)
+            deku.TargetTab = null;
         return new MenuData(items);
     }
 

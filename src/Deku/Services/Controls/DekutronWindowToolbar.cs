@@ -25,6 +25,25 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     [CascadingParameter(Name = "WindowTabManager")] public IWindowTabManager? WindowTabManager { get; set; }
 
     private IWindowTabManager? _subscribedTabManager;
+    private bool _canGoBack;
+    private bool _canGoForward;
+
+    protected override void OnInitialized()
+    {
+        // The active content view answers with navigation-state-update, and sends it again whenever its history moves.
+        CircuitMessageBus.OnMessage += OnCircuitMessage;
+        CircuitMessageBus.Publish("request-navigation-state", null, CircuitContext.WindowId, CircuitMessageSource.MainWindow);
+    }
+
+    private void OnCircuitMessage(object? sender, CircuitMessage message)
+    {
+        if (message.MessageType != "navigation-state-update" || message.WindowId != CircuitContext.WindowId || message.Payload == null)
+            return;
+        using var state = JsonDocument.Parse(message.Payload);
+        _canGoBack = state.RootElement.GetProperty("canGoBack").GetBoolean();
+        _canGoForward = state.RootElement.GetProperty("canGoForward").GetBoolean();
+        _ = InvokeAsync(StateHasChanged);
+    }
 
     protected override void OnParametersSet()
     {
@@ -73,8 +92,8 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
         builder.AddAttribute(2, "style", "-webkit-app-region: drag; height: 31px;");
 
         builder.AddContent(3, Button("fa-bars", "Menu", EventCallback.Factory.Create<MouseEventArgs>(this, e => Publish("main-menu", Position(e)))));
-        builder.AddContent(4, Button("fa-arrow-left", "Back", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("back", null))));
-        builder.AddContent(5, Button("fa-arrow-right", "Forward", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("forward", null))));
+        builder.AddContent(4, Button("fa-arrow-left", "Back", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("back", null)), _canGoBack));
+        builder.AddContent(5, Button("fa-arrow-right", "Forward", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("forward", null)), _canGoForward));
         builder.AddContent(6, Button("fa-brain", "Brains", EventCallback.Factory.Create<MouseEventArgs>(this, e => Publish("brains-list", Position(e)))));
 
         if (ShowTabs && WindowTabManager != null)
@@ -137,21 +156,23 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private static RenderFragment Button(string icon, string title, EventCallback<MouseEventArgs> onClick) => builder =>
+    private static RenderFragment Button(string icon, string title, EventCallback<MouseEventArgs> onClick, bool enabled = true) => builder =>
     {
         builder.OpenElement(0, "button");
         builder.AddAttribute(1, "class", "toolbar-button");
         builder.AddAttribute(2, "title", title);
-        builder.AddAttribute(3, "style", "-webkit-app-region: no-drag;");
-        builder.AddAttribute(4, "onclick", onClick);
-        builder.OpenElement(5, "i");
-        builder.AddAttribute(6, "class", "fa " + icon);
+        builder.AddAttribute(3, "disabled", !enabled);
+        builder.AddAttribute(4, "style", "-webkit-app-region: no-drag;");
+        builder.AddAttribute(5, "onclick", onClick);
+        builder.OpenElement(6, "i");
+        builder.AddAttribute(7, "class", "fa " + icon);
         builder.CloseElement();
         builder.CloseElement();
     };
 
     public void Dispose()
     {
+        CircuitMessageBus.OnMessage -= OnCircuitMessage;
         if (_subscribedTabManager != null)
             _subscribedTabManager.OnTabsChanged -= OnTabsChanged;
     }
