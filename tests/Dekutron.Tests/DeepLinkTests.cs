@@ -92,14 +92,15 @@ internal sealed class AppCircuit : IAsyncDisposable
 
     public IRenderedComponent<T> Render<T>() where T : IComponent => _context.Render<T>();
 
-    public IRenderedComponent<T> Render<T>(Action<ComponentParameterCollectionBuilder<T>> parameters) where T : IComponent =>
-        _context.Render(parameters);
-
     public async ValueTask DisposeAsync()
     {
         await _context.DisposeAsync();
         _scope.Dispose();
     }
+
+    /// <summary>A page with the parameters the router would give it.</summary>
+    public IRenderedComponent<T> Render<T>(Action<ComponentParameterCollectionBuilder<T>> parameters) where T : IComponent =>
+        _context.Render(parameters);
 
     /// <summary>bunit's services first, then the program's; components that ask for the provider get this one.</summary>
     private sealed class Provider(ServiceProvider own, IServiceProvider program) : IServiceProvider, IServiceScopeFactory, IServiceScope
