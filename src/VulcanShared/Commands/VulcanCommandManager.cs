@@ -31,7 +31,7 @@ public class VulcanCommandManager
         [CloseTabsCommand.CloseOtherTabsId] = im => new CloseTabsCommand(im, others: true),
     };
 
-    // The in-page menus: (label, command id) per item; a null id is a custom fragment the container renders.
+    // The in-page menus: (label, command id) per item; an empty id makes the label a custom fragment the container renders.
     private static readonly Dictionary<string, (string Label, string Id)[]> Menus = new(StringComparer.Ordinal)
     {
         ["MainToolbarMenu"] =
@@ -140,7 +140,7 @@ public class VulcanCommandManager
         for (var i = names.Count - 1; i >= 0; i--)
         {
             var id = $"{(isUndo ? "undo" : "redo")}-{names.Count - 1 - i}";
-            // Picking an entry undoes (or redoes) it and every later one.
+            // Picking an entry undoes (or redoes) it and the entries listed above it.
             var steps = names.Count - i;
             items.Add(new MenuItem(names[i] ?? "", id)
             {
