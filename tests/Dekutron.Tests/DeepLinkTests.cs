@@ -109,6 +109,10 @@ internal sealed class AppCircuit : IAsyncDisposable
         _scope.Dispose();
     }
 
+    /// <summary>A page with the parameters the router would give it.</summary>
+    public IRenderedComponent<T> Render<T>(Action<ComponentParameterCollectionBuilder<T>> parameters) where T : IComponent =>
+        _context.Render(parameters);
+
     /// <summary>bunit's services first, then the program's; components that ask for the provider get this one.</summary>
     private sealed class Provider(ServiceProvider own, IServiceProvider program) : IServiceProvider, IServiceScopeFactory, IServiceScope
     {
