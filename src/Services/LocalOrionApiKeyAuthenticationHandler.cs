@@ -35,9 +35,8 @@ public class LocalOrionApiKeyAuthenticationHandler : AuthenticationHandler<Authe
             return Task.FromResult(AuthenticateResult.NoResult());
         }
 
-        // The key is taken from the parameter after the scheme, e.g. "Bearer abc" gives "abc"; a
-        // bare value with no scheme leaves Parameter empty and fails.
-        var apiKey = headerValue.Parameter;
+        // The key is taken as LocalOrionApiKeyMiddleware takes it: after "Bearer ", else the whole value.
+        var apiKey = headerValue.Scheme.Equals("Bearer", StringComparison.OrdinalIgnoreCase) ? headerValue.Parameter : authHeader.ToString();
         if (string.IsNullOrEmpty(apiKey))
         {
             return Task.FromResult(AuthenticateResult.Fail("Invalid API Key"));

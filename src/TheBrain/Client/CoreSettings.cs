@@ -17,17 +17,35 @@ public class CoreSettings
         _configuration = configuration;
     }
 
+    /// <summary>The user's Local API key, created and kept on first use.</summary>
+    public string GetOrCreateLocalApiKey(Guid userId)
+    {
+        lock (_configuration)
+        {
+            var keys = ReadLocalApiKeys();
+            var existing = keys.FirstOrDefault(k => k.Value == userId).Key;
+            if (existing != null)
+                return existing;
+
+            var key = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+            keys[key] = userId;
+            SqliteClientDataConnectionManager.WriteMetaSettingDirect(_configuration, LocalApiKeysSetting, JsonSerializer.Serialize(keys));
+            return key;
+        }
+    }
+
     /// <summary>The user a Local API key belongs to, or null for an unknown key.</summary>
     public Guid? FindUserForLocalApiKey(string apiKey)
     {
         if (string.IsNullOrWhiteSpace(apiKey))
             return null;
 
-        var json = SqliteClientDataConnectionManager.ReadMetaSettingDirect(_configuration, LocalApiKeysSetting);
-        if (string.IsNullOrEmpty(json))
-            return null;
+        return ReadLocalApiKeys().TryGetValue(apiKey.Trim(), out var userId) ? userId : null;
+    }
 
-        var keys = JsonSerializer.Deserialize<Dictionary<string, Guid>>(json);
-        return keys != null && keys.TryGetValue(apiKey.Trim(), out var userId) ? userId : null;
+    private Dictionary<string, Guid> ReadLocalApiKeys()
+    {
+        var json = SqliteClientDataConnectionManager.ReadMetaSettingDirect(_configuration, LocalApiKeysSetting);
+        return string.IsNullOrEmpty(json) ? new() : JsonSerializer.Deserialize<Dictionary<string, Guid>>(json) ?? new();
     }
 }

@@ -82,10 +82,13 @@ public class SettingsCommand : VulcanCommandBaseFullyAsync
 
     protected override Task ExecuteAsync()
     {
-        var settings = InteractionManager.ServiceProvider.GetRequiredService<Model.VulcanClientInfo>().UserSettings;
+        var clientInfo = InteractionManager.ServiceProvider.GetRequiredService<Model.VulcanClientInfo>();
+        var settings = clientInfo.UserSettings;
+        var apiKey = InteractionManager.ServiceProvider.GetRequiredService<TheBrain.Client.CoreSettings>().GetOrCreateLocalApiKey(clientInfo.UserId);
         Session.DisplayAlert(
             $"Window theme: {settings.DekuWindowTheme}\nTall title bar: {(settings.TallTitleBar ? "on" : "off")}\n" +
-            $"Capitalize new thought names: {(settings.AutoCapitalizeThoughtNameOnCreation ? "on" : "off")}", "Settings");
+            $"Capitalize new thought names: {(settings.AutoCapitalizeThoughtNameOnCreation ? "on" : "off")}\n\n" +
+            $"User > Local API Key: {apiKey}", "Settings");
         return Task.CompletedTask;
     }
 }

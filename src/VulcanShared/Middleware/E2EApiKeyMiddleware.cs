@@ -71,39 +71,17 @@ public class E2EApiKeyMiddleware
 
         int.TryParse(context.Request.Query["windowId"], out var windowId);
         var bus = context.RequestServices.GetRequiredService<ICircuitMessageBus>();
-        var answer = new TaskCompletionSource<CircuitMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        void OnMessage(object? sender, CircuitMessage message)
+        var reply = await E2ETestService.RunInWindowAsync(bus, command, payload, correlationId, windowId, Timeout, context.RequestAborted);
+        if (reply == null)
         {
-            if (message.MessageType is not (E2ETestService.CompletedMessageType or E2ETestService.ErrorMessageType)
-                || string.IsNullOrEmpty(message.Payload))
-                return;
-            using var doc = JsonDocument.Parse(message.Payload);
-            if (doc.RootElement.TryGetProperty("correlationId", out var cid) && cid.GetString() == correlationId)
-                answer.TrySetResult(message);
+            context.Response.StatusCode = StatusCodes.Status504GatewayTimeout;
+            return;
         }
 
-        bus.OnMessage += OnMessage;
-        try
-        {
-            bus.Publish($"e2e:{command}", payload, windowId, CircuitMessageSource.E2E);
-            var finished = await Task.WhenAny(answer.Task, Task.Delay(Timeout, context.RequestAborted));
-            if (finished != answer.Task)
-            {
-                context.Response.StatusCode = StatusCodes.Status504GatewayTimeout;
-                return;
-            }
-
-            var reply = answer.Task.Result;
-            context.Response.StatusCode = reply.MessageType == E2ETestService.CompletedMessageType
-                ? StatusCodes.Status200OK
-                : StatusCodes.Status500InternalServerError;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.Payload!);
-        }
-        finally
-        {
-            bus.OnMessage -= OnMessage;
-        }
+        context.Response.StatusCode = reply.MessageType == E2ETestService.CompletedMessageType
+            ? StatusCodes.Status200OK
+            : StatusCodes.Status500InternalServerError;
+        context.Response.ContentType = "application/json";
+        await context.Response.WriteAsync(reply.Payload!);
     }
 }

@@ -19,4 +19,35 @@ public class E2ETestService : IE2ETestService
     /// <summary>Tells the waiting caller that the command with this correlation id failed.</summary>
     public static void SignalError(ICircuitMessageBus bus, string correlationId, string error)
         => bus.Publish(ErrorMessageType, JsonSerializer.Serialize(new { correlationId, error }), 0, CircuitMessageSource.Client);
+
+    /// <summary>
+    /// Publishes <c>e2e:{command}</c> to the window's container, which runs it through its ICoreAppActions, and
+    /// waits for the completion or error signalled for <paramref name="correlationId"/>; null when none came in time.
+    /// </summary>
+    public static async Task<CircuitMessage?> RunInWindowAsync(ICircuitMessageBus bus, string command, string payload,
+        string correlationId, int windowId, TimeSpan timeout, CancellationToken cancellationToken)
+    {
+        var answer = new TaskCompletionSource<CircuitMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        void OnMessage(object? sender, CircuitMessage message)
+        {
+            if (message.MessageType is not (CompletedMessageType or ErrorMessageType) || string.IsNullOrEmpty(message.Payload))
+                return;
+            using var doc = JsonDocument.Parse(message.Payload);
+            if (doc.RootElement.TryGetProperty("correlationId", out var cid) && cid.GetString() == correlationId)
+                answer.TrySetResult(message);
+        }
+
+        bus.OnMessage += OnMessage;
+        try
+        {
+            bus.Publish($"e2e:{command}", payload, windowId, CircuitMessageSource.E2E);
+            var finished = await Task.WhenAny(answer.Task, Task.Delay(timeout, cancellationToken));
+            return finished == answer.Task ? answer.Task.Result : null;
+        }
+        finally
+        {
+            bus.OnMessage -= OnMessage;
+        }
+    }
 }

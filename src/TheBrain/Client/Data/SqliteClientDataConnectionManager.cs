@@ -20,4 +20,21 @@ public static class SqliteClientDataConnectionManager
         command.Parameters.AddWithValue("$name", key);
         return command.ExecuteScalar() as string;
     }
+
+    /// <summary>Stores the raw JSON <paramref name="value"/> under <paramref name="key"/>, creating the database and table when absent.</summary>
+    public static void WriteMetaSettingDirect(CoreConfiguration config, string key, string value)
+    {
+        var path = Path.Combine(config.ApplicationDataDirectory, "MetaDB", "WelreLioMeta.db");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+
+        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "CREATE TABLE IF NOT EXISTS MetaSettings (Name TEXT PRIMARY KEY, Value TEXT);" +
+                              "INSERT INTO MetaSettings (Name, Value) VALUES ($name, $value) " +
+                              "ON CONFLICT(Name) DO UPDATE SET Value = excluded.Value";
+        command.Parameters.AddWithValue("$name", key);
+        command.Parameters.AddWithValue("$value", value);
+        command.ExecuteNonQuery();
+    }
 }
