@@ -66,8 +66,7 @@ public class LocalApiTests(SharedDekutronApp shared)
 
         await page.InvokeAsync(() => container.Instance.ExecuteNativeMenuCommand("MainMenu.Settings"));
         var shown = page.WaitForElement(".alert-dialog").TextContent;
-        var key = System.Text.RegularExpressions.Regex.Match(shown, @"User > Local API Key: (\w+)").Groups[1].Value;
-        Assert.True(key.Length > 0, shown);
+        var key = System.Text.RegularExpressions.Regex.Match(shown, @"User > Local API Key: ([0-9a-f]{48})").Groups[1].Value;
         Assert.Equal(content.Service<VulcanClientInfo>().UserId, app.Services.GetRequiredService<CoreSettings>().FindUserForLocalApiKey(key));
 
         var client = app.CreateClient();
