@@ -693,12 +693,10 @@ namespace Dekutron.Services
                         outlineStack.Push((Math.Max(1, heading.Level), outline));
                     }
 
-                    // This replaces the plain page destination set by Outlines.Add with an
-                    // explicit /FitH entry, so the viewer jumps to the heading's vertical position
-                    // and not only to the top of the page.
-                    var dest = new PdfArray(document);
-                    dest.Elements.Add(targetPage.Reference);
-                    dest.Elements.Add(new PdfName("/FitH"));
+                    // This replaces the plain page destination set by Outlines.Add with a /FitH
+                    // one, so the viewer jumps to the heading's vertical position and not only to
+                    // the top of the page. It is set through the outline's own properties, because
+                    // Save writes /Dest from them and would drop a hand-built entry.
 
                     // PdfPig reports glyph tops in PDF user space, where the origin is at the
                     // bottom left. That is the same space /FitH expects, so the value is used as
@@ -713,8 +711,8 @@ namespace Dekutron.Services
                     if (top > targetPage.Height)
                         top = targetPage.Height;
 
-                    dest.Elements.Add(new PdfReal(top));
-                    outline.Elements["/Dest"] = dest;
+                    outline.PageDestinationType = PdfPageDestinationType.FitH;
+                    outline.Top = top;
                 }
 
                 using var outputStream = new MemoryStream();
