@@ -4,6 +4,7 @@ using TheBrain.Sys.Logging;
 
 namespace Dekutron.Tests;
 
+[Collection(nameof(DekutronApp))]
 public class HostHookTests
 {
     private sealed class RecordingLogger : ILogger
