@@ -123,17 +123,21 @@ public class Dialog
     }
 }
 
-/// <summary>The desktop's shell: the stand-in writes what it would open to the console.</summary>
+/// <summary>The desktop's shell: the stand-in writes what it would open to the console and keeps it.</summary>
 public class Shell
 {
-    internal Shell()
-    {
-    }
+    private readonly Host _host;
+
+    internal Shell(Host host) => _host = host;
 
     /// <summary>Returns "" (no error).</summary>
     public Task<string> OpenExternalAsync(string url)
     {
         Host.Log($"opens {url} in the browser");
+        lock (_host.Gate)
+        {
+            _host.Opened.Add(url);
+        }
         return Task.FromResult("");
     }
 
@@ -145,6 +149,10 @@ public class Shell
             return Task.FromResult($"Failed to open path: {path} does not exist");
         }
         Host.Log($"opens {path}");
+        lock (_host.Gate)
+        {
+            _host.Opened.Add(path);
+        }
         return Task.FromResult("");
     }
 }

@@ -160,6 +160,39 @@ public static class ElectronStandIn
         }
     }
 
+    /// <summary>The URLs the shell opened in the browser and the paths it opened with their application, in order.</summary>
+    public static IReadOnlyList<string> Opened
+    {
+        get
+        {
+            lock (Host.Gate)
+            {
+                return Host.Opened.ToList();
+            }
+        }
+    }
+
+    /// <summary>The user moves the mouse to this point of the screen.</summary>
+    public static void MoveCursor(int x, int y)
+    {
+        lock (Host.Gate)
+        {
+            Host.Cursor = new Point { X = x, Y = y };
+        }
+    }
+
+    /// <summary>The drag overlay shown (its icon URL and glow colour), or null when none is.</summary>
+    public static (string Image, string Color)? DragFeedback
+    {
+        get
+        {
+            lock (Host.Gate)
+            {
+                return Host.DragFeedback;
+            }
+        }
+    }
+
     /// <summary>The update install the app asked for (QuitAndInstall, or on quit), if any.</summary>
     public static InstallRequest? InstallRequest
     {

@@ -51,6 +51,9 @@ internal sealed class Host
     internal Point Cursor = new() { X = 960, Y = 520 };
     internal (string Image, string Color)? DragFeedback;
 
+    /// <summary>The URLs and paths the shell opened, in order.</summary>
+    internal readonly List<string> Opened = [];
+
     /// <summary>The clipboard: bytes by MIME type (text as UTF-8, images as PNG), in the order written.</summary>
     internal readonly Dictionary<string, byte[]> Clipboard = [];
 
@@ -71,7 +74,7 @@ internal sealed class Host
         WindowManager = new WindowManager(this);
         Menu = new Menu(this);
         Dialog = new Dialog();
-        Shell = new Shell();
+        Shell = new Shell(this);
         Notification = new Notification(this);
         Screen = new Screen();
         PowerMonitor = new PowerMonitor();
