@@ -22,8 +22,8 @@ public abstract class ExternalAuthProviderBase : IExternalAuthProvider
 
     protected abstract Task OpenBrowserAsync(string url);
 
-    /// <summary>Opens the sign-in page and waits for its callback URL.</summary>
-    protected async Task<string> WaitForSignInCallbackAsync(string signInUrl, CancellationToken cancellationToken)
+    /// <summary>Opens the sign-in page and waits for its callback URL; a newer sign-in cancels the one that waits.</summary>
+    public async Task<string> SignInAsync(string signInUrl, CancellationToken cancellationToken)
     {
         var callback = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         Interlocked.Exchange(ref _pendingCallback, callback)?.TrySetCanceled();
