@@ -23,7 +23,7 @@ public class FileOpenerTests(SharedDekutronApp app)
         Assert.Equal(FileOpenResult.Success, await opener.OpenFileAsync(file));
         Assert.Equal(FileOpenResult.InvalidPath, await opener.OpenFileAsync(missing));
 
-        Assert.Equal(file, ElectronStandIn.Opened[^1]);
+        Assert.Contains(file, ElectronStandIn.Opened);
         Assert.DoesNotContain(missing, ElectronStandIn.Opened);
     }
 

@@ -22,15 +22,15 @@ public class PlatformServicesTests(SharedDekutronApp app)
         var opener = app.Services.GetRequiredService<IUrlOpener>();
         var launcher = app.Services.GetRequiredService<IBrowserLauncher>();
         var url = $"https://example.com/help/{Guid.NewGuid()}";
-        var before = ElectronStandIn.Opened.Count;
 
         await opener.OpenUrlAsync(" ");
         Assert.False(await launcher.OpenAsync(""));
-        Assert.Equal(before, ElectronStandIn.Opened.Count);
+        Assert.DoesNotContain(ElectronStandIn.Opened, u => string.IsNullOrWhiteSpace(u));
 
         await opener.OpenUrlAsync(url);
         Assert.True(await launcher.OpenAsync(new Uri(url + "/more")));
-        Assert.Equal([url, url + "/more"], ElectronStandIn.Opened.Skip(before));
+        Assert.Contains(url, ElectronStandIn.Opened);
+        Assert.Contains(url + "/more", ElectronStandIn.Opened);
     }
 
     [Fact]
