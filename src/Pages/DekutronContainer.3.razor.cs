@@ -518,7 +518,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 // One extra slot holds the trailing "New Type..." entry.
                 var dynamicItems = new List<DynamicMenuItem>(types.Count + 1);
                 foreach(var t in types) {
-                    dynamicItems.Add(await RenderThoughtMenuItemAsync(brain, t, t.Id == thought.Type.Id, iconDir, thought.Brain.Settings));
+                    dynamicItems.Add(await RenderThoughtMenuItemAsync(brain, t, t.Id == thought.Type?.Id, iconDir, thought.Brain.Settings));
                 }
 
                 dynamicItems.Add(new DynamicMenuItem { Id = "create-new", Label = "New Type...", Action = "create-new" });
@@ -557,7 +557,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
 
                 var selectedIds = InteractionManager?.SelectedThoughts
                     ?.Where(th => th != null && !th.IsQuark)
-                        .Select(th => th.Type.Id)
+                        .Select(th => th.Type?.Id)
                             .ToHashSet();
 
                 var iconDir = GetMenuIconDir();
@@ -626,7 +626,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 foreach(var (entry, indentLevel) in FlattenTree(hierarchy, t => t.CleanedUpName)) {
                     // Link types are rendered as text icons and need no image bytes, so this call
                     // is synchronous.
-                    dynamicItems.Add(RenderLinkTypeMenuItem(entry, entry.Id == link.Type.Id, iconDir, brainSettings, indentLevel));
+                    dynamicItems.Add(RenderLinkTypeMenuItem(entry, entry.Id == link.Type?.Id, iconDir, brainSettings, indentLevel));
                 }
 
                 return dynamicItems;

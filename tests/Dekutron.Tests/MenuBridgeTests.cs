@@ -1,0 +1,196 @@
+using System.Reflection;
+using System.Text.Json;
+using Bunit;
+using Dekutron.Pages;
+using Dekutron.Services;
+using Microsoft.Extensions.DependencyInjection;
+using TheBrain.Client;
+using TheBrain.Core.Model;
+using VulcanShared.Model;
+using VulcanShared.Services;
+
+namespace Dekutron.Tests;
+
+/// <summary>
+/// The native menu's bridge to the content: the catalog the menu announces, the state the focused tab's container
+/// pushes back, and the menu's clicks. The menu itself is built on macOS only; its clicks are sent here as its items
+/// send them.
+/// </summary>
+[Collection(nameof(DekutronApp))]
+public class MenuBridgeTests
+{
+    private static readonly string[] CommandIds = ["MainMenu.Edit.Undo", "MainMenu.Edit.Redo", "Brain.SyncBrain"];
+    private static readonly string[] ListIds = ["ThoughtTypes", "Tags", "SelectionTypes", "SelectionTags", "LinkTypes", "PinnedThoughts", "WindowList"];
+
+    [Fact]
+    public async Task TheFocusedTabsContainerPushesTheMenuStateOfItsFocusedThoughtOnceForEachChange()
+    {
+        await using var kitchen = await KitchenAsync();
+        kitchen.Register();
+
+        var snapshot = await kitchen.NextSnapshotAsync(s => s.Lists?["Tags"].Count > 0);
+
+        Assert.Equal("Thought", snapshot.FocusKind);
+        Assert.True(snapshot.HasSelection);
+        Assert.Equal(CommandIds, snapshot.Items.Select(i => i.Id));
+        // Nothing to undo yet.
+        Assert.False(snapshot.Items[0].Enabled);
+        // Basil has no type yet.
+        Assert.Equal([("Herb", false), ("Spice", false), ("New Type...", false)],
+            snapshot.Lists!["ThoughtTypes"].Select(i => (i.Label, i.Checked)));
+        Assert.Equal([("Green", true), ("Fresh", false), ("Create New Tag...", false)],
+            snapshot.Lists["Tags"].Select(i => (i.Label, i.Checked)));
+        Assert.Equal([("Green", true), ("Fresh", false)], snapshot.Lists["SelectionTags"].Select(i => (i.Label, i.Checked)));
+        Assert.Contains(snapshot.Lists["WindowList"], i => i.Id == kitchen.WindowId.ToString() && i.Checked);
+        // A change the menu shows (the type, and undo now has something) is pushed, and each push differs from the one before.
+        await kitchen.Brain.SetTypeAsync(kitchen.Basil.Id, kitchen.Spice.Id);
+        kitchen.Register();
+        snapshot = await kitchen.NextSnapshotAsync(s => s.Items[0].Enabled);
+        Assert.Equal([("Herb", false), ("Spice", true)], snapshot.Lists!["SelectionTypes"].Select(i => (i.Label, i.Checked)));
+        Assert.All(kitchen.Pushes.Zip(kitchen.Pushes.Skip(1)), pair => Assert.NotEqual(pair.First, pair.Second));
+    }
+
+    [Fact]
+    public async Task DynamicMenuClicksSetTheFocusedThoughtsTypeAndToggleItsTag()
+    {
+        await using var kitchen = await KitchenAsync();
+        var menu = kitchen.App.Services.GetRequiredService<ElectronMenuService>();
+
+        Click(menu, "ExecuteDynamicCommand", "ThoughtTypes", kitchen.Spice.Id.ToString());
+        await StartTests.WaitUntil(() => kitchen.Saved().TypeId == kitchen.Spice.Id);
+        Click(menu, "ExecuteDynamicCommand", "Tags", kitchen.Fresh.Id.ToString());
+        await StartTests.WaitUntil(() => kitchen.Saved().TagIds.Contains(kitchen.Fresh.Id));
+        Click(menu, "ExecuteDynamicCommand", "Tags", kitchen.Green.Id.ToString());
+        await StartTests.WaitUntil(() => !kitchen.Saved().TagIds.Contains(kitchen.Green.Id));
+
+        Assert.Equal([kitchen.Fresh.Id], kitchen.Saved().TagIds);
+    }
+
+    [Fact]
+    public async Task AMenuCommandRunsOnTheFocusedTabAndIsFollowedByTheUndoRedoLabels()
+    {
+        await using var kitchen = await KitchenAsync();
+        var menu = kitchen.App.Services.GetRequiredService<ElectronMenuService>();
+        await kitchen.Brain.SetTypeAsync(kitchen.Basil.Id, kitchen.Herb.Id);
+        // The page reports that the notes have the keyboard focus: their undo stack is the one the menu names.
+        await kitchen.Container.InvokeAsync(() => kitchen.Container.Instance.UndoContextChangedAsync("notes"));
+
+        Click(menu, "ExecuteCommand", "MainMenu.Edit.Undo");
+
+        await StartTests.WaitUntil(() => kitchen.Saved().TypeId == null);
+        await StartTests.WaitUntil(() => kitchen.Labels.Any(l => l.Contains("\"redoEnabled\":true")));
+        var labels = JsonDocument.Parse(kitchen.Labels.Last()).RootElement;
+        Assert.False(labels.GetProperty("undoEnabled").GetBoolean());
+        Assert.False(string.IsNullOrEmpty(labels.GetProperty("redoLabel").GetString()));
+    }
+
+    /// <summary>The menu shows a command's first bound key combination in the native menu's accelerator form.</summary>
+    [Theory]
+    [InlineData("z", false, true, true, false, "Control+Shift+Z")]
+    [InlineData("ArrowLeft", true, false, false, false, "Alt+Left")]
+    [InlineData(" ", false, false, false, false, "Space")]
+    [InlineData("F5", false, true, false, true, "Super+Control+F5")]
+    public void AKeyBindingBecomesAnAccelerator(string key, bool alt, bool control, bool shift, bool meta, string accelerator)
+    {
+        var bindings = new List<KeyboardInputBinding>
+        {
+            new() { Key = "" },
+            new() { Key = key, Alt = alt, Control = control, Shift = shift, Meta = meta }
+        };
+
+        Assert.Equal(accelerator, ElectronAcceleratorConverter.GetFirstAccelerator(bindings));
+    }
+
+    /// <summary>A native menu item's click, as the macOS menu runs it.</summary>
+    private static void Click(ElectronMenuService menu, string handler, params object[] args) =>
+        typeof(ElectronMenuService).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(menu, args);
+
+    private static async Task<Kitchen> KitchenAsync()
+    {
+        var (app, windowId) = await AppCircuit.StartAppAsync();
+        var brainId = DeepLinkTests.NewBrain(app, "Kitchen");
+        var folder = Path.Combine(app.Brains, Guid.Empty.ToString(), brainId.ToString());
+        var herb = new Thought { Id = Guid.NewGuid(), Name = "Herb", Kind = ThoughtKind.Type };
+        var spice = new Thought { Id = Guid.NewGuid(), Name = "Spice", Kind = ThoughtKind.Type };
+        var green = new Thought { Id = Guid.NewGuid(), Name = "Green", Kind = ThoughtKind.Tag };
+        var fresh = new Thought { Id = Guid.NewGuid(), Name = "Fresh", Kind = ThoughtKind.Tag };
+        var basil = new Thought { Id = Guid.NewGuid(), Name = "Basil", TagIds = [green.Id] };
+        var brainFile = BrainFile.Load(folder)!;
+        brainFile.Thoughts.AddRange([herb, spice, green, fresh, basil]);
+        brainFile.Save(folder);
+        var window = new AppCircuit(app, $"/window?windowId={windowId}");
+        window.Render<WindowPage>();
+        var content = new AppCircuit(app, $"/brain/{brainId}/{basil.Id}?poolView=true&windowId={windowId}");
+        content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+        var page = content.Render<Dekutron.Pages.BrainView.BrainPage>(p => p
+            .Add(x => x.BrainIdString, brainId.ToString()).Add(x => x.ThoughtIdString, basil.Id.ToString()));
+        var brainPage = page.FindComponent<VulcanShared.Pages.BrainView.BrainPage>();
+        await StartTests.WaitUntil(() => brainPage.Instance.ActionThought != null);
+        return new Kitchen(app, windowId, window, content, page.FindComponent<DekutronContainer>(), brainPage.Instance.BrainContext!,
+            folder, basil, herb, spice, green, fresh);
+    }
+
+    private sealed class Kitchen : IAsyncDisposable
+    {
+        private readonly AppCircuit _window, _content;
+        private readonly string _folder;
+        private readonly CircuitMessageBus _bus;
+
+        public Kitchen(DekutronApp app, int windowId, AppCircuit window, AppCircuit content, IRenderedComponent<DekutronContainer> container,
+            BrainContext brain, string folder, Thought basil, Thought herb, Thought spice, Thought green, Thought fresh)
+        {
+            (App, WindowId, _window, _content, Container, Brain, _folder) = (app, windowId, window, content, container, brain, folder);
+            (Basil, Herb, Spice, Green, Fresh) = (basil, herb, spice, green, fresh);
+            _bus = app.Services.GetRequiredService<CircuitMessageBus>();
+            _bus.OnMessage += OnMessage;
+        }
+
+        public DekutronApp App { get; }
+        public int WindowId { get; }
+        public IRenderedComponent<DekutronContainer> Container { get; }
+        public BrainContext Brain { get; }
+        public Thought Basil { get; }
+        public Thought Herb { get; }
+        public Thought Spice { get; }
+        public Thought Green { get; }
+        public Thought Fresh { get; }
+        public List<string> Pushes { get; } = [];
+        public List<string> Labels { get; } = [];
+
+        /// <summary>Announces the menu's catalog, as the menu does when it is set up or asked.</summary>
+        public void Register() => _bus.Publish(new CircuitMessage("menu-command-ids", JsonSerializer.Serialize(new MenuRegistration
+        {
+            CommandIds = [.. CommandIds], DynamicListIds = [.. ListIds]
+        }), 0, CircuitMessageSource.ClientHost));
+
+        public async Task<MenuStateSnapshot> NextSnapshotAsync(Func<MenuStateSnapshot, bool> condition)
+        {
+            MenuStateSnapshot? found = null;
+            await StartTests.WaitUntil(() =>
+            {
+                lock (Pushes)
+                    found = Pushes.Select(p => JsonSerializer.Deserialize<MenuStateSnapshot>(p)!).LastOrDefault(condition);
+                return found != null;
+            });
+            return found!;
+        }
+
+        public Thought Saved() => BrainFile.Load(_folder)!.Thoughts.Single(t => t.Id == Basil.Id);
+
+        private void OnMessage(object? sender, CircuitMessage message)
+        {
+            var list = message.MessageType switch { "menu-state-update" => Pushes, "undo-redo-labels-update" => Labels, _ => null };
+            if (list != null)
+                lock (list)
+                    list.Add(message.Payload!);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            _bus.OnMessage -= OnMessage;
+            await _content.DisposeAsync();
+            await _window.DisposeAsync();
+            App.Dispose();
+        }
+    }
+}
