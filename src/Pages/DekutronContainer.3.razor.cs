@@ -515,13 +515,11 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 var iconDir = GetMenuIconDir();
                 var types = await thought.GetTypes();
 
-                // One extra slot holds the trailing "New Type..." entry.
                 var dynamicItems = new List<DynamicMenuItem>(types.Count + 1);
                 foreach(var t in types) {
                     dynamicItems.Add(await RenderThoughtMenuItemAsync(brain, t, t.Id == thought.Type?.Id, iconDir, thought.Brain.Settings));
                 }
 
-                dynamicItems.Add(new DynamicMenuItem { Id = "create-new", Label = "New Type...", Action = "create-new" });
                 return dynamicItems;
             }
 
@@ -543,7 +541,6 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                     dynamicItems.Add(await RenderThoughtMenuItemAsync(brain, t, selectedTags.Any(s => s.Id == t.Id), iconDir, tagThought.Brain.Settings));
                 }
 
-                dynamicItems.Add(new DynamicMenuItem { Id = "create-new", Label = "Create New Tag...", Action = "create-new" });
                 return dynamicItems;
             }
 
@@ -982,7 +979,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
             var listId = root.GetProperty("listId") .GetString()!;
             var itemId = root.GetProperty("itemId").GetString()!;
 
-            // Submenu-end "Create New..." sentinel.
+            // The submenu's leading "New Type..."/"New Tag..." entry (ElectronMenuService.CREATE_NEW_DYNAMIC_ITEM_ID).
             if(itemId == "create-new") {
                 ShowCreateTypeTagDialog(listId);
                 return;

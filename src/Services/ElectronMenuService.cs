@@ -139,7 +139,7 @@ public class ElectronMenuService
             if (string.IsNullOrEmpty(item.Id)) continue;
             bool hadState = _currentMenuState.TryGetValue(item.Id, out var existing);
             if (!hadState || existing!.Enabled != item.Enabled || existing.Checked != item.Checked ||
-                existing.Title != item.Title)
+                existing.Title != item.Title || existing.Visible != item.Visible)
             {
                 _currentMenuState[item.Id] = item;
                 changed = true;

@@ -3,6 +3,8 @@ using System.Text.Json;
 using Bunit;
 using Dekutron.Pages;
 using Dekutron.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using TheBrain.Client;
 using TheBrain.Core.Model;
@@ -36,10 +38,9 @@ public class MenuBridgeTests
         // Nothing to undo yet.
         Assert.False(snapshot.Items[0].Enabled);
         // Basil has no type yet.
-        Assert.Equal([("Herb", false), ("Spice", false), ("New Type...", false)],
-            snapshot.Lists!["ThoughtTypes"].Select(i => (i.Label, i.Checked)));
-        Assert.Equal([("Green", true), ("Fresh", false), ("Create New Tag...", false)],
-            snapshot.Lists["Tags"].Select(i => (i.Label, i.Checked)));
+        // (The menu puts its own "New ..." entry before each list.)
+        Assert.Equal([("Herb", false), ("Spice", false)], snapshot.Lists!["ThoughtTypes"].Select(i => (i.Label, i.Checked)));
+        Assert.Equal([("Green", true), ("Fresh", false)], snapshot.Lists["Tags"].Select(i => (i.Label, i.Checked)));
         Assert.Equal([("Green", true), ("Fresh", false)], snapshot.Lists["SelectionTags"].Select(i => (i.Label, i.Checked)));
         Assert.Contains(snapshot.Lists["WindowList"], i => i.Id == kitchen.WindowId.ToString() && i.Checked);
         // A change the menu shows (the type, and undo now has something) is pushed, and each push differs from the one before.
@@ -51,7 +52,7 @@ public class MenuBridgeTests
     }
 
     [Fact]
-    public async Task DynamicMenuClicksSetTheFocusedThoughtsTypeAndToggleItsTag()
+    public async Task DynamicMenuClicksSetTheFocusedThoughtsTypeToggleItsTagAndCreateATag()
     {
         await using var kitchen = await KitchenAsync();
         var menu = kitchen.App.Services.GetRequiredService<ElectronMenuService>();
@@ -64,6 +65,14 @@ public class MenuBridgeTests
         await StartTests.WaitUntil(() => !kitchen.Saved().TagIds.Contains(kitchen.Green.Id));
 
         Assert.Equal([kitchen.Fresh.Id], kitchen.Saved().TagIds);
+
+        // "New Tag..." asks for the name in the text dialog.
+        Click(menu, "ExecuteDynamicCommand", "Tags", ElectronMenuService.CREATE_NEW_DYNAMIC_ITEM_ID);
+        var input = kitchen.Container.WaitForElement(".modal input");
+        await input.InputAsync(new ChangeEventArgs { Value = "Peppery" });
+        await kitchen.Container.FindAll(".modal-buttons button").Last().ClickAsync(new MouseEventArgs());
+        await StartTests.WaitUntil(() => kitchen.Saved().TagIds.Count == 2);
+        Assert.Equal("Peppery", BrainFile.Load(kitchen.Folder)!.Thoughts.Single(t => t.Id == kitchen.Saved().TagIds[1]).Name);
     }
 
     [Fact]
@@ -174,6 +183,8 @@ public class MenuBridgeTests
             });
             return found!;
         }
+
+        public string Folder => _folder;
 
         public Thought Saved() => BrainFile.Load(_folder)!.Thoughts.Single(t => t.Id == Basil.Id);
 
