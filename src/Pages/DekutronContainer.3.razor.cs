@@ -246,8 +246,6 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
     private void PublishSelectionContext(string context) =>
         CircuitMessageBus.Publish(new CircuitMessage("selection-context-update", context, 0, CircuitMessageSource.DekuContainer));
 
-    private VulcanShared.ThoughtPath ThoughtPath => InteractionManager.ThoughtPath;
-
     private BrainContext? BrainContext => InteractionManager?.BrainContext;
 
     private bool IsFocusedWindowActiveTab() {
@@ -499,11 +497,8 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 return BuildWindowList();
 
             case "PinnedThoughts":
-                // Yields at most one item, the current path thought, or none when the path is
-                // empty.
-                return ThoughtPath.All.Count == 0
-                    ? []
-                    : [new DynamicMenuItem { Id = ThoughtPath.Current.Thought.Id.ToString(), Label = ThoughtPath.Current.Thought.CleanedUpName }];
+                // The brain's pins, the focused one checked.
+                return await BuildDynamicListMenuItems(listId);
 
             case "ThoughtTypes": {
 

@@ -62,16 +62,6 @@ public class ActiveBrainDialogs
     public bool IsBrainBoxDialogShowing { get; set; }
 }
 
-public record ThoughtPathEntry(Thought Thought);
-
-/// <summary>The thoughts visited in the brain view; the last one is the current.</summary>
-public class ThoughtPath
-{
-    public List<ThoughtPathEntry> All { get; } = [];
-
-    public ThoughtPathEntry Current => All[^1];
-}
-
 /// <summary>Per-page access to the brain being worked on, used by the commands and the container.</summary>
 public class VulcanInteractionManager
 {
@@ -97,8 +87,6 @@ public class VulcanInteractionManager
 
     /// <summary>The brain page's dialogs, set by the page once it is shown.</summary>
     public GeneralBrainDialogs? GeneralBrainDialogs { get; set; }
-
-    public ThoughtPath ThoughtPath { get; } = new();
 
     /// <summary>Binds the manager to the page; <paramref name="brainContextBrainInfo"/> names the brain to work on.</summary>
     public virtual void Initialize(IPageContext pageContext, ExtendedBrainInfo? brainContextBrainInfo = null)

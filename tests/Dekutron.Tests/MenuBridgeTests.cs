@@ -40,8 +40,12 @@ public class MenuBridgeTests
         // Basil has no type yet.
         // (The menu puts its own "New ..." entry before each list.)
         Assert.Equal([("Herb", false), ("Spice", false)], snapshot.Lists!["ThoughtTypes"].Select(i => (i.Label, i.Checked)));
+        // The menu shows Herb's icon, drawn to a PNG file.
+        Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(snapshot.Lists["ThoughtTypes"][0].IconPath!), 1, 3));
+        Assert.Null(snapshot.Lists["ThoughtTypes"][1].IconPath);
         Assert.Equal([("Green", true), ("Fresh", false)], snapshot.Lists["Tags"].Select(i => (i.Label, i.Checked)));
         Assert.Equal([("Green", true), ("Fresh", false)], snapshot.Lists["SelectionTags"].Select(i => (i.Label, i.Checked)));
+        Assert.Equal([("Spice", false), ("Basil", true)], snapshot.Lists["PinnedThoughts"].Select(i => (i.Label, i.Checked)));
         Assert.Contains(snapshot.Lists["WindowList"], i => i.Id == kitchen.WindowId.ToString() && i.Checked);
         // A change the menu shows (the type, and undo now has something) is pushed, and each push differs from the one before.
         await kitchen.Brain.SetTypeAsync(kitchen.Basil.Id, kitchen.Spice.Id);
@@ -119,13 +123,26 @@ public class MenuBridgeTests
         var (app, windowId) = await AppCircuit.StartAppAsync();
         var brainId = DeepLinkTests.NewBrain(app, "Kitchen");
         var folder = Path.Combine(app.Brains, Guid.Empty.ToString(), brainId.ToString());
-        var herb = new Thought { Id = Guid.NewGuid(), Name = "Herb", Kind = ThoughtKind.Type };
+        // Herb has an icon: a picture attached to it.
+        var herb = new Thought
+        {
+            Id = Guid.NewGuid(), Name = "Herb", Kind = ThoughtKind.Type,
+            IconImageRequest = new ImageRequest { RequestType = ImageRequestType.AttachmentId, Path = "herb.png" }
+        };
         var spice = new Thought { Id = Guid.NewGuid(), Name = "Spice", Kind = ThoughtKind.Type };
         var green = new Thought { Id = Guid.NewGuid(), Name = "Green", Kind = ThoughtKind.Tag };
         var fresh = new Thought { Id = Guid.NewGuid(), Name = "Fresh", Kind = ThoughtKind.Tag };
         var basil = new Thought { Id = Guid.NewGuid(), Name = "Basil", TagIds = [green.Id] };
         var brainFile = BrainFile.Load(folder)!;
         brainFile.Thoughts.AddRange([herb, spice, green, fresh, basil]);
+        brainFile.Pins.AddRange([spice.Id, basil.Id]);
+        File.WriteAllBytes(Path.Combine(folder, "herb.png"), Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+        brainFile.Attachments.Add(new Attachment
+        {
+            Id = Guid.NewGuid(), BrainId = brainId, SourceId = herb.Id, SourceEntityType = Attachment.EntityType.IconAttachment,
+            Location = "herb.png", FileModificationDateTime = DateTime.UtcNow
+        });
         brainFile.Save(folder);
         var window = new AppCircuit(app, $"/window?windowId={windowId}");
         window.Render<WindowPage>();
