@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Text.Json;
 using Bunit;
+using ElectronNET.API;
 using Dekutron.Pages;
 using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
@@ -56,7 +57,7 @@ public class MenuBridgeTests
     }
 
     [Fact]
-    public async Task DynamicMenuClicksSetTheFocusedThoughtsTypeToggleItsTagAndCreateATag()
+    public async Task DynamicMenuClicksSetTheFocusedThoughtsTypeToggleItsTagCreateATagAndFocusAWindow()
     {
         await using var kitchen = await KitchenAsync();
         var menu = kitchen.App.Services.GetRequiredService<ElectronMenuService>();
@@ -77,6 +78,15 @@ public class MenuBridgeTests
         await kitchen.Container.FindAll(".modal-buttons button").Last().ClickAsync(new MouseEventArgs());
         await StartTests.WaitUntil(() => kitchen.Saved().TagIds.Count == 2);
         Assert.Equal("Peppery", BrainFile.Load(kitchen.Folder)!.Thoughts.Single(t => t.Id == kitchen.Saved().TagIds[1]).Name);
+
+        // The Window menu lists the windows; picking another one brings it to the front.
+        var other = await kitchen.App.Services.GetRequiredService<ElectronWindowManager>().CreateNewWindowInternalAsync(100, 100, 1000, 700, "/brains");
+        await using var otherWindow = new AppCircuit(kitchen.App, $"/window?windowId={other}");
+        otherWindow.Render<WindowPage>();
+        ElectronStandIn.FocusWindow(kitchen.WindowId);
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == kitchen.WindowId);
+        Click(menu, "ExecuteDynamicCommand", "WindowList", other.ToString());
+        await StartTests.WaitUntil(() => ElectronStandIn.Windows.Single(w => w.Id == other).Focused);
     }
 
     [Fact]
