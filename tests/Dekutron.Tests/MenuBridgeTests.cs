@@ -53,7 +53,10 @@ public class MenuBridgeTests
         kitchen.Register();
         snapshot = await kitchen.NextSnapshotAsync(s => s.Items[0].Enabled);
         Assert.Equal([("Herb", false), ("Spice", true)], snapshot.Lists!["SelectionTypes"].Select(i => (i.Label, i.Checked)));
-        Assert.All(kitchen.Pushes.Zip(kitchen.Pushes.Skip(1)), pair => Assert.NotEqual(pair.First, pair.Second));
+        List<string> pushes;
+        lock (kitchen.Pushes)
+            pushes = [.. kitchen.Pushes];
+        Assert.All(pushes.Zip(pushes.Skip(1)), pair => Assert.NotEqual(pair.First, pair.Second));
     }
 
     [Fact]
