@@ -246,8 +246,6 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
     private void PublishSelectionContext(string context) =>
         CircuitMessageBus.Publish(new CircuitMessage("selection-context-update", context, 0, CircuitMessageSource.DekuContainer));
 
-    private VulcanShared.ThoughtPath ThoughtPath => InteractionManager.ThoughtPath;
-
     private BrainContext? BrainContext => InteractionManager?.BrainContext;
 
     private bool IsFocusedWindowActiveTab() {
@@ -499,11 +497,8 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 return BuildWindowList();
 
             case "PinnedThoughts":
-                // Yields at most one item, the current path thought, or none when the path is
-                // empty.
-                return ThoughtPath.All.Count == 0
-                    ? []
-                    : [new DynamicMenuItem { Id = ThoughtPath.Current.Thought.Id.ToString(), Label = ThoughtPath.Current.Thought.CleanedUpName }];
+                // The brain's pins, the focused one checked.
+                return await BuildDynamicListMenuItems(listId);
 
             case "ThoughtTypes": {
 
@@ -515,13 +510,11 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 var iconDir = GetMenuIconDir();
                 var types = await thought.GetTypes();
 
-                // One extra slot holds the trailing "New Type..." entry.
                 var dynamicItems = new List<DynamicMenuItem>(types.Count + 1);
                 foreach(var t in types) {
-                    dynamicItems.Add(await RenderThoughtMenuItemAsync(brain, t, t.Id == thought.Type.Id, iconDir, thought.Brain.Settings));
+                    dynamicItems.Add(await RenderThoughtMenuItemAsync(brain, t, t.Id == thought.Type?.Id, iconDir, thought.Brain.Settings));
                 }
 
-                dynamicItems.Add(new DynamicMenuItem { Id = "create-new", Label = "New Type...", Action = "create-new" });
                 return dynamicItems;
             }
 
@@ -543,7 +536,6 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                     dynamicItems.Add(await RenderThoughtMenuItemAsync(brain, t, selectedTags.Any(s => s.Id == t.Id), iconDir, tagThought.Brain.Settings));
                 }
 
-                dynamicItems.Add(new DynamicMenuItem { Id = "create-new", Label = "Create New Tag...", Action = "create-new" });
                 return dynamicItems;
             }
 
@@ -557,7 +549,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
 
                 var selectedIds = InteractionManager?.SelectedThoughts
                     ?.Where(th => th != null && !th.IsQuark)
-                        .Select(th => th.Type.Id)
+                        .Select(th => th.Type?.Id)
                             .ToHashSet();
 
                 var iconDir = GetMenuIconDir();
@@ -626,7 +618,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 foreach(var (entry, indentLevel) in FlattenTree(hierarchy, t => t.CleanedUpName)) {
                     // Link types are rendered as text icons and need no image bytes, so this call
                     // is synchronous.
-                    dynamicItems.Add(RenderLinkTypeMenuItem(entry, entry.Id == link.Type.Id, iconDir, brainSettings, indentLevel));
+                    dynamicItems.Add(RenderLinkTypeMenuItem(entry, entry.Id == link.Type?.Id, iconDir, brainSettings, indentLevel));
                 }
 
                 return dynamicItems;
@@ -982,7 +974,7 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
             var listId = root.GetProperty("listId") .GetString()!;
             var itemId = root.GetProperty("itemId").GetString()!;
 
-            // Submenu-end "Create New..." sentinel.
+            // The submenu's leading "New Type..."/"New Tag..." entry (ElectronMenuService.CREATE_NEW_DYNAMIC_ITEM_ID).
             if(itemId == "create-new") {
                 ShowCreateTypeTagDialog(listId);
                 return;
