@@ -134,6 +134,10 @@ public class Shell
     public Task<string> OpenExternalAsync(string url)
     {
         Host.Log($"opens {url} in the browser");
+        lock (Host.Current.Gate)
+        {
+            Host.Current.OpenedUrls.Add(url);
+        }
         return Task.FromResult("");
     }
 

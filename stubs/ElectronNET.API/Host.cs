@@ -58,6 +58,7 @@ internal sealed class Host
     internal readonly List<NotificationOptions> Notifications = [];
     internal readonly List<PrinterInfo> Printers = [new() { Name = "stand-in-printer", DisplayName = "Stand-in Printer", IsDefault = true }];
     internal readonly List<PrintJob> PrintJobs = [];
+    internal readonly List<string> OpenedUrls = [];
     internal InstallRequest? InstallRequest;
     internal bool Quitting;
 
