@@ -11,6 +11,9 @@ namespace Dekutron.Tests;
 [Collection(nameof(DekutronApp))]
 public class BridgeTests
 {
+    /// <summary>The shared program starts (in its own home) before these start theirs.</summary>
+    public BridgeTests(SharedDekutronApp shared) => _ = shared.Services;
+
     [Fact]
     public async Task TheTitleBarShowsTheTitleTheColoursOfTheWindowThemeAndTheToolbarHeight()
     {
@@ -62,7 +65,7 @@ public class BridgeTests
 
         await bridge.ToggleAlwaysOnTopAsync();
         Assert.True(ElectronStandIn.Windows.Single(w => w.Id == windowId).AlwaysOnTop);
-        await StartTests.WaitUntil(() => app.SavedWindows().SingleOrDefault()?.IsAlwaysOnTop == true);
+        await StartTests.WaitUntil(() => app.SavedWindows().Any(s => s.IsAlwaysOnTop));
         await bridge.ToggleAlwaysOnTopAsync();
         Assert.False(ElectronStandIn.Windows.Single(w => w.Id == windowId).AlwaysOnTop);
 

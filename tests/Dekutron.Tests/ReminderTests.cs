@@ -10,6 +10,9 @@ namespace Dekutron.Tests;
 [Collection(nameof(DekutronApp))]
 public class ReminderTests
 {
+    /// <summary>The shared program starts (in its own home) before these start theirs.</summary>
+    public ReminderTests(SharedDekutronApp shared) => _ = shared.Services;
+
     [Fact]
     public async Task RemindersShowWhenDueOrRescheduledNotWhenCancelledAndAClickOpensItsThought()
     {

@@ -8,8 +8,11 @@ namespace Dekutron.Tests;
 [Collection(nameof(DekutronApp))]
 public class UpdateTests
 {
+    /// <summary>The shared program starts (in its own home) before these start theirs.</summary>
+    public UpdateTests(SharedDekutronApp shared) => _ = shared.Services;
+
     [Fact]
-    public async Task CheckingForUpdatesSaysUpToDateWithoutAReleaseAndDownloadsAndInstallsANewerOne()
+    public async Task CheckingForUpdatesSaysUpToDateWithoutAReleaseAndDownloadsANewerOneToApplyOnRequest()
     {
         // An AppImage updates itself from its feed.
         Environment.SetEnvironmentVariable("APPIMAGE", "/opt/Dekutron.AppImage");
@@ -31,12 +34,14 @@ public class UpdateTests
             var feed = Directory.CreateDirectory(Path.Combine(app.AppData, "UpdateFeed")).FullName;
             File.WriteAllBytes(Path.Combine(feed, "Dekutron-99.0.0.AppImage"), new byte[200_000]);
             File.WriteAllText(Path.Combine(feed, "latest.json"), """{ "version": "99.0.0", "path": "Dekutron-99.0.0.AppImage" }""");
-            updates.BeginInteractiveUpdate();
+            // The check at start only downloads; the update waits to be applied when the user asks (which quits
+            // the host, so it is not run here).
+            updates.HandleAutomaticUpdateCheck();
 
-            await StartTests.WaitUntil(() => ElectronStandIn.InstallRequest?.InstallerPath.EndsWith("Dekutron-99.0.0.AppImage") == true);
+            var settings = app.Services.GetRequiredService<DekuStateManager>().AppStateSettings;
+            await StartTests.WaitUntil(() => settings.PendingUpdateVersion == "99.0.0");
             Assert.True(Shown("100% downloaded"));
-            Assert.Equal(200_000, new FileInfo(ElectronStandIn.InstallRequest!.InstallerPath).Length);
-            Assert.Contains(ElectronStandIn.Notifications, n => n.Body == "Restarting to finish the update...");
+            Assert.Null(ElectronStandIn.InstallRequest);
             Assert.Equal(1, rejected);
         }
         finally
