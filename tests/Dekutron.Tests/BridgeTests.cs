@@ -55,7 +55,7 @@ public class BridgeTests
     }
 
     [Fact]
-    public async Task AlwaysOnTopTogglesUrlsOpenOutsideAndDevToolsOpenOnlyAfterTheEmailsPassword()
+    public async Task AlwaysOnTopIsKeptForTheNextStartUrlsOpenOutsideAndDevToolsOpenOnlyAfterTheEmailsPassword()
     {
         using var app = await WindowLayoutTests.LayoutApp.StartAsync();
         await using var window = await app.OpenFirstWindowAsync();
@@ -65,6 +65,7 @@ public class BridgeTests
 
         await bridge.ToggleAlwaysOnTopAsync();
         Assert.True(ElectronStandIn.Windows.Single(w => w.Id == windowId).AlwaysOnTop);
+        await StartTests.WaitUntil(() => app.SavedWindows().Any(s => s.IsAlwaysOnTop));
         await bridge.ToggleAlwaysOnTopAsync();
         Assert.False(ElectronStandIn.Windows.Single(w => w.Id == windowId).AlwaysOnTop);
 
