@@ -17,43 +17,61 @@ public class RemoteBrainTests
     [Fact]
     public async Task ALinkToABrainKeptOnlyOnTheServerFetchesItAndThenOpensIt()
     {
-        using var app = new DekutronApp(null);
-        var userId = await SignInAsync(app);
-        var brainId = Guid.NewGuid();
-        new BrainFile { Id = brainId, Name = "Field notes", Status = BrainStatus.Cloud }.Save(ServerFolder(app, userId, brainId));
-        // The link goes to the focused window: other apps of this test run may have opened windows before this one.
-        await StartTests.WaitUntil(() => app.Services.GetRequiredService<ElectronStartup>().IsStartupFinished);
-        var windowId = (await ElectronWindowManager.GetFocusedWindowAsync())!.Id;
-        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetOrCreateWindowTabManager(windowId, app.Services);
-        await using var content = new SignInCircuit(app, $"/brains?poolView=true&windowId={windowId}");
-        content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
-        content.Render<DekutronContainer>();
+        await using var remote = await RemoteBrainWindow.StartAsync();
+        remote.Content.Render<DekutronContainer>();
 
-        await content.Service<ICoreAppActions>().OnOpenBrainLink!($"brain://brain/{brainId}");
+        await remote.Content.Service<ICoreAppActions>().OnOpenBrainLink!($"brain://brain/{remote.BrainId}");
 
-        await StartTests.WaitUntil(() => tabs.GetActiveTab()?.BrainId == brainId);
-        var local = BrainFile.Load(Path.Combine(app.Brains, userId.ToString(), brainId.ToString()));
+        await StartTests.WaitUntil(() => remote.Tabs.GetActiveTab()?.BrainId == remote.BrainId);
+        var local = BrainFile.Load(remote.LocalFolder);
         Assert.Equal(("Field notes", BrainStatus.Cloud), (local?.Name, local?.Status));
     }
 
     [Fact]
     public async Task ChoosingABrainKeptOnlyOnTheServerInTheListFetchesItAndThenOpensIt()
     {
-        using var app = new DekutronApp(null);
-        var userId = await SignInAsync(app);
-        var brainId = Guid.NewGuid();
-        new BrainFile { Id = brainId, Name = "Field notes", Status = BrainStatus.Cloud }.Save(ServerFolder(app, userId, brainId));
-        await StartTests.WaitUntil(() => app.Services.GetRequiredService<ElectronStartup>().IsStartupFinished);
-        var windowId = (await ElectronWindowManager.GetFocusedWindowAsync())!.Id;
-        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetOrCreateWindowTabManager(windowId, app.Services);
-        await using var content = new SignInCircuit(app, $"/brains?poolView=true&windowId={windowId}");
-        content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+        await using var remote = await RemoteBrainWindow.StartAsync();
 
-        var page = content.Render<RootPage>();
-        await page.WaitForElement($"a[href='/brain/{brainId}']").ClickAsync(new MouseEventArgs());
+        var page = remote.Content.Render<RootPage>();
+        await page.WaitForElement($"a[href='/brain/{remote.BrainId}']").ClickAsync(new MouseEventArgs());
 
-        await StartTests.WaitUntil(() => tabs.GetActiveTab()?.BrainId == brainId);
-        Assert.Equal("Field notes", BrainFile.Load(LocalFolder(app, userId, brainId))?.Name);
+        await StartTests.WaitUntil(() => remote.Tabs.GetActiveTab()?.BrainId == remote.BrainId);
+        Assert.Equal("Field notes", BrainFile.Load(remote.LocalFolder)?.Name);
+    }
+
+    /// <summary>
+    /// A signed-in app with a brain kept only in the sync stand-in's folder, and a content view of the focused window
+    /// (other apps of this test run may have opened windows before this one).
+    /// </summary>
+    private sealed class RemoteBrainWindow : IAsyncDisposable
+    {
+        private DekutronApp _app = null!;
+
+        public Guid BrainId { get; } = Guid.NewGuid();
+        public string LocalFolder { get; private set; } = "";
+        public ElectronWindowTabManager Tabs { get; private set; } = null!;
+        public SignInCircuit Content { get; private set; } = null!;
+
+        public static async Task<RemoteBrainWindow> StartAsync()
+        {
+            var remote = new RemoteBrainWindow { _app = new DekutronApp(null) };
+            var app = remote._app;
+            var userId = await SignInAsync(app);
+            new BrainFile { Id = remote.BrainId, Name = "Field notes", Status = BrainStatus.Cloud }.Save(ServerFolder(app, userId, remote.BrainId));
+            remote.LocalFolder = LocalFolder(app, userId, remote.BrainId);
+            await StartTests.WaitUntil(() => app.Services.GetRequiredService<ElectronStartup>().IsStartupFinished);
+            var windowId = (await ElectronWindowManager.GetFocusedWindowAsync())!.Id;
+            remote.Tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetOrCreateWindowTabManager(windowId, app.Services);
+            remote.Content = new SignInCircuit(app, $"/brains?poolView=true&windowId={windowId}");
+            remote.Content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+            return remote;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Content.DisposeAsync();
+            _app.Dispose();
+        }
     }
 
     [Fact]
