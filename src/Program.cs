@@ -151,6 +151,9 @@ namespace Dekutron
             // Stand-in for the kill-switch rules server (stubs/KillSwitchRules): serves the file named by
             // KillSwitch:RulesFile at CoreConfiguration:KillSwitchRulesUrl.
             KillSwitchRules.KillSwitchRulesServer.Start(coreConfiguration.KillSwitchRulesUrl, builder.Configuration["KillSwitch:RulesFile"]);
+            // Stand-in for the update service (stubs/UpdateService): answers update checks at
+            // CoreConfiguration:UpdateServiceUrl from the feed folder named by UpdateService:FeedFolder.
+            UpdateService.UpdateServiceServer.Start(coreConfiguration.UpdateServiceUrl, builder.Configuration["UpdateService:FeedFolder"]);
 
             // Create and register the localizer using the shared implementation
             var localizer = new CoreConfigurationLocalizer(coreConfiguration);

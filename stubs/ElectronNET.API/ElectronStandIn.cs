@@ -6,7 +6,7 @@ using ElectronNET.API.Entities;
 namespace ElectronNET.API;
 
 public record WindowSnapshot(int Id, string Url, string Title, int X, int Y, int Width, int Height,
-    bool Visible, bool Focused, bool Minimized, bool Maximized, bool FullScreen, bool AlwaysOnTop, bool TabBarHighlighted);
+    bool Visible, bool Focused, bool Minimized, bool Maximized, bool FullScreen, bool AlwaysOnTop, bool TabBarHighlighted, bool DevToolsOpen = false);
 
 /// <summary>A BrowserView; its bounds fill its window's width below the toolbar height.</summary>
 public record ViewSnapshot(int Id, int WindowId, string Url, bool Shown, int X, int Y, int Width, int Height);
@@ -117,7 +117,7 @@ public static class ElectronStandIn
             {
                 return Host.Windows.Select(w => new WindowSnapshot(w.Id, w.Url, w.Title, w.Bounds.X, w.Bounds.Y,
                     w.Bounds.Width, w.Bounds.Height, w.Visible, Host.Focused == w, w.Minimized, w.Maximized,
-                    w.FullScreen, w.AlwaysOnTop, w.TabBarHighlighted)).ToList();
+                    w.FullScreen, w.AlwaysOnTop, w.TabBarHighlighted, w.DevToolsOpen)).ToList();
             }
         }
     }

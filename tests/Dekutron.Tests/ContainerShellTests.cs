@@ -43,7 +43,9 @@ public class ContainerShellTests(SharedDekutronApp app)
     {
         var (started, windowId) = await AppCircuit.StartAppAsync();
         using var ownApp = started;
-        ownApp.Services.GetRequiredService<DekuStateManager>().AppStateSettings.PendingUpdateVersion = "99.0";
+        // Pending from before and not newer than this version: the check that follows finds nothing to apply, so
+        // this app does not quit to install (the host stand-in is shared by the apps of the test run).
+        ownApp.Services.GetRequiredService<DekuStateManager>().AppStateSettings.PendingUpdateVersion = "1.0";
         await using var content = new AppCircuit(ownApp, $"/venus?poolView=true&windowId={windowId}");
         var page = content.Render<App>();
         var container = page.FindComponent<DekutronContainer>();

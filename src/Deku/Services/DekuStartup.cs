@@ -33,7 +33,7 @@ public interface IAppStartup
 
 /// <summary>
 /// Start and exit sequence of the app: the single-instance lock, the marker that tells whether the last run ended
-/// cleanly, localization, the kill-switch rules fetch, and the settings flush on exit.
+/// cleanly, localization, the kill-switch rules fetch, the reminders' clock, and the settings flush on exit.
 /// </summary>
 public class DekuStartup
 {
@@ -47,14 +47,16 @@ public class DekuStartup
     private readonly DekuStateManager _stateManager;
     private readonly KillSwitchClientService _killSwitchClientService;
     private readonly VulcanClientInfo _clientInfo;
+    private readonly Platform.INotificationManagerService _notificationManager;
     private readonly string _runningMarkerPath;
     private FileStream? _instanceLock;
     private const int StepCount = 3;
     private int _stepsDone;
 
     public DekuStartup(CoreConfiguration coreConfiguration, BackendPlatformInfo backendPlatformInfo, DekuStateManager stateManager,
-        KillSwitchClientService killSwitchClientService, VulcanClientInfo clientInfo)
+        KillSwitchClientService killSwitchClientService, VulcanClientInfo clientInfo, Platform.INotificationManagerService notificationManager)
     {
+        _notificationManager = notificationManager;
         _coreConfiguration = coreConfiguration;
         _backendPlatformInfo = backendPlatformInfo;
         _stateManager = stateManager;
@@ -110,6 +112,9 @@ public class DekuStartup
 
         // This start was decided from the cached rules; the rules fetched now decide the next one.
         _ = FetchKillSwitchRulesAsync();
+
+        // Reminders scheduled for later are shown once the notification manager watches the clock.
+        await _notificationManager.InitializeAsync();
 
         _ = Task.Delay(MinimalRunTime).ContinueWith(_ =>
         {

@@ -19,6 +19,9 @@ namespace TheBrain.Core
         /// <summary>Where the kill-switch rules are fetched from; none means the cached rules are all there is.</summary>
         public string? KillSwitchRulesUrl { get; set; }
 
+        /// <summary>Where update checks ask for the latest version of a channel; none means no update is looked for.</summary>
+        public string? UpdateServiceUrl { get; set; }
+
         public static CoreConfiguration GetConfiguration(IConfiguration configuration) =>
             configuration.GetSection(SectionName).Get<CoreConfiguration>() ?? new CoreConfiguration();
     }

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Deku.Services.Platform;
 using TheBrain.Client;
 using TheBrain.Client.Connectors;
@@ -27,7 +28,8 @@ public abstract class UpdateHelperBase : IUpdateHelper
     private static readonly ILogger logger = LogManager.GetLogger("Deku.Services.Deployment.UpdateHelperBase");
     private readonly DekuStateManager _dekuStateManager;
     private readonly VulcanClientInfo _clientInfo;
-    private readonly IPlatformApp _platformApp;
+    private readonly CoreConfiguration _coreConfiguration;
+    private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
     protected readonly ILocalizer _localizer;
     protected readonly BackendPlatformInfo _backendPlatformInfo;
     private int _running;
@@ -49,7 +51,7 @@ public abstract class UpdateHelperBase : IUpdateHelper
         _localizer = localizer;
         _clientInfo = clientInfo;
         _backendPlatformInfo = backendPlatformInfo;
-        _platformApp = platformApp;
+        _coreConfiguration = coreConfiguration;
     }
 
     public event EventHandler? OnUpdateFailed;
@@ -96,8 +98,22 @@ public abstract class UpdateHelperBase : IUpdateHelper
             {
                 const DistributionChannel channel = DistributionChannel.PROD;
                 var found = await CheckForUpdateAsync(channel);
-                if (found == null || !SupportsFeedUrl)
+                if (found == null)
                 {
+                    if (interactive)
+                    {
+                        _clientInfo.AddNotification(new VenusNotification(NotificationType.Information, Guid.NewGuid())
+                        {
+                            Title = _localizer["UpdateDialog.UpToDateTitle"],
+                            Description = _localizer["UpdateDialog.UpToDate"]
+                        });
+                        OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty);
+                    }
+                    return;
+                }
+                if (!SupportsFeedUrl)
+                {
+                    logger.Info(LogMessage.Create($"Version {found.Value.Version} is out; this installer type ({_backendPlatformInfo.InstallerType}) does not update itself"));
                     if (interactive) OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty);
                     return;
                 }
@@ -111,13 +127,6 @@ public abstract class UpdateHelperBase : IUpdateHelper
             }
 
             if (!interactive) return;
-            // An app that was not installed by its installer cannot replace itself.
-            if (!_platformApp.IsPackaged)
-            {
-                logger.Info(LogMessage.Create($"Update {version} not applied: the app is not packaged"));
-                OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty);
-                return;
-            }
             settings.PendingUpdateVersion = null;
             await settings.FlushAsync();
             if (!await ApplyUpdateAsync(version, isExeInstall))
@@ -135,6 +144,26 @@ public abstract class UpdateHelperBase : IUpdateHelper
     }
 
     /// <summary>Asks the update service for the newest version of the channel; null when this one is current.</summary>
-    private Task<(UpdateInfo Info, Version Version)?> CheckForUpdateAsync(DistributionChannel channel) =>
-        throw new NotImplementedException("platform");
+    private async Task<(UpdateInfo Info, Version Version)?> CheckForUpdateAsync(DistributionChannel channel)
+    {
+        var serviceUrl = _coreConfiguration.UpdateServiceUrl;
+        if (string.IsNullOrEmpty(serviceUrl)) return null;
+        using var response = await http.GetAsync($"{serviceUrl}?channel={channel}");
+        // No release on the channel.
+        if (response.StatusCode == System.Net.HttpStatusCode.NotFound) return null;
+        response.EnsureSuccessStatusCode();
+        var answer = await response.Content.ReadFromJsonAsync<UpdateServiceAnswer>();
+        if (answer == null || !Version.TryParse(answer.Version, out var latest))
+            throw new InvalidOperationException($"The update service gave no version for channel {channel}");
+        logger.Info(LogMessage.Create($"Channel {channel}: version {latest}, this is {_backendPlatformInfo.ApplicationVersion}"));
+        if (latest <= _backendPlatformInfo.ApplicationVersion) return null;
+        return (new UpdateInfo { FeedUrl = answer.FeedUrl }, latest);
+    }
+
+    /// <summary>The update service's answer: the channel's latest version and the feed it downloads from.</summary>
+    private sealed class UpdateServiceAnswer
+    {
+        public string? Version { get; set; }
+        public string? FeedUrl { get; set; }
+    }
 }
