@@ -16,8 +16,6 @@ public class ElectronWindowStateService : IWindowStateService
 
     public void SetFullscreen(int windowId, bool isFullscreen) => _fullscreen[windowId] = isFullscreen;
 
-    public bool IsFullscreen(int windowId) => _fullscreen.TryGetValue(windowId, out var isFullscreen) && isFullscreen;
-
     /// <summary>Forgets a closed window.</summary>
     public void RemoveWindow(int windowId)
     {

@@ -42,11 +42,10 @@ public class WindowEventTests
         var controls = app.Services.GetRequiredService<ElectronWindowControlActionService>();
         await WaitUntil(() => controls.IsMaximized(second.Id));
         var fullscreen = app.Services.GetRequiredService<IFullscreenService>();
-        var states = app.Services.GetRequiredService<ElectronWindowStateService>();
         fullscreen.EnterFullScreen();
-        await WaitUntil(() => app.Snapshot(second.Id)!.FullScreen && states.IsFullscreen(second.Id));
+        await WaitUntil(() => app.Snapshot(second.Id)!.FullScreen);
         fullscreen.ExitFullScreen();
-        await WaitUntil(() => !app.Snapshot(second.Id)!.FullScreen && !states.IsFullscreen(second.Id));
+        await WaitUntil(() => !app.Snapshot(second.Id)!.FullScreen);
 
         // The machine sleeps (raised until the power monitor, which subscribes a little after start, hears it).
         var power = app.Services.GetRequiredService<ElectronPowerMonitorService>();

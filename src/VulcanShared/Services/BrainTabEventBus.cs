@@ -1,9 +1,7 @@
 namespace VulcanShared.Services;
 
-/// <summary>Asks every window's tab manager to refresh its tabs' brain names and icons.</summary>
+/// <summary>Asks every window's tab manager to refresh its tabs' brain names and icons; nothing in this shell asks for it.</summary>
 public class BrainTabEventBus
 {
     public event EventHandler? UpdateBrainTabsRequested;
-
-    public void RequestUpdateBrainTabs() => UpdateBrainTabsRequested?.Invoke(this, EventArgs.Empty);
 }
