@@ -1,12 +1,17 @@
+using SkiaSharp;
+
 namespace VulcanShared;
 
 /// <summary>
-/// Icon images of the native menu: <c>wwwroot/images/menu-icons/&lt;name&gt;.png</c> under the app folder, by icon
-/// name (e.g. "plus", "circle-user") or by the command the item runs.
+/// Icon images of the native menu, by icon name (e.g. "plus", "circle-user") or by the command the item runs: the
+/// icon's symbol (the same kind of stand-in symbols the page styles give the icon classes) drawn once to a PNG in
+/// the menu-icon folder under the temp folder.
 /// </summary>
 public static class MenuIconCatalog
 {
-    private static readonly string IconDirectory = Path.Combine(AppContext.BaseDirectory, "wwwroot", "images", "menu-icons");
+    private const int IconSize = 16;
+    private static readonly string IconDirectory = Path.Combine(Path.GetTempPath(), "thebrain-menu-icons");
+    private static readonly object Gate = new();
 
     private static readonly Dictionary<string, string> IconNameByCommand = new()
     {
@@ -17,15 +22,40 @@ public static class MenuIconCatalog
         ["View.SetNavigationMode"] = "compass"
     };
 
-    /// <summary>The icon file for a name, or null when there is none.</summary>
+    private static readonly Dictionary<string, string> SymbolByIconName = new()
+    {
+        ["plus"] = "+", ["circle-user"] = "\u263A", ["file-import"] = "\u2193", ["file-export"] = "\u2191",
+        ["rotate-left"] = "\u21BA", ["rotate-right"] = "\u21BB", ["paragraph"] = "\u00B6", ["table"] = "\u25A6",
+        ["list-tree"] = "\u2261", ["copy"] = "\u2750", ["compass"] = "\u25CE", ["diagram-project"] = "\u25C8",
+        ["table-columns"] = "\u25A5", ["text-height"] = "\u2195", ["arrow-down-short-wide"] = "\u21E3",
+        ["toolbox"] = "\u25A4", ["link"] = "\u221E", ["image"] = "\u25A3", ["share-nodes"] = "\u22C8",
+        ["paperclip"] = "\u2282", ["tag"] = "\u25C7"
+    };
+
+    /// <summary>The icon file for a name, or null when the name has no symbol.</summary>
     public static string? GetIconPathForIconName(string iconName)
     {
         // Font Awesome style names may carry a family prefix ("fa-brands markdown").
-        var name = iconName.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
-        if (string.IsNullOrEmpty(name))
+        var name = iconName.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.Replace("fa-", "");
+        if (name == null || !SymbolByIconName.TryGetValue(name, out var symbol))
             return null;
-        var path = Path.Combine(IconDirectory, name + ".png");
-        return File.Exists(path) ? path : null;
+        var path = Path.Combine(IconDirectory, "symbol-" + name + ".png");
+        lock (Gate)
+        {
+            if (!File.Exists(path))
+            {
+                using var surface = SKSurface.Create(new SKImageInfo(IconSize, IconSize, SKColorType.Rgba8888, SKAlphaType.Premul));
+                surface.Canvas.Clear(SKColors.Transparent);
+                using var font = new SKFont(SKTypeface.Default, IconSize * 0.8f);
+                using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+                surface.Canvas.DrawText(symbol, IconSize / 2f, IconSize * 0.8f, SKTextAlign.Center, font, paint);
+                using var image = surface.Snapshot();
+                using var png = image.Encode(SKEncodedImageFormat.Png, 100);
+                Directory.CreateDirectory(IconDirectory);
+                File.WriteAllBytes(path, png.ToArray());
+            }
+        }
+        return path;
     }
 
     /// <summary>The icon file for a command id, or null when the command has none.</summary>

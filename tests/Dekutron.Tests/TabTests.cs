@@ -34,18 +34,19 @@ public class TabTests
         await window.Tabs.CreateBrainsTabAsync(activateTab: true);
 
         await WaitUntil(() => window.TabTitles() == "Garden plans|*Brains");
-        window.Page.FindAll(".tab")[0].Click();
+        // Found and clicked in one go on the renderer, so a re-render in between cannot drop the handler.
+        await window.Page.InvokeAsync(() => window.Page.FindAll(".tab")[0].Click());
         await WaitUntil(() => window.TabTitles() == "*Garden plans|Brains"
             && window.ShownViewOf(window.Tabs.Tabs[0]) && !window.ShownViewOf(window.Tabs.Tabs[1]));
 
-        window.Page.FindAll(".tab-close")[0].Click();
+        await window.Page.InvokeAsync(() => window.Page.FindAll(".tab-close")[0].Click());
         await WaitUntil(() => window.TabTitles() == "*Brains" && window.ShownViewOf(window.Tabs.Tabs[0]));
 
-        window.Page.Find("button[title=Maximize]").Click();
+        await window.Page.InvokeAsync(() => window.Page.Find("button[title=Maximize]").Click());
         await WaitUntil(() => window.Snapshot()?.Maximized == true);
-        window.Page.Find("button[title=Minimize]").Click();
+        await window.Page.InvokeAsync(() => window.Page.Find("button[title=Minimize]").Click());
         await WaitUntil(() => window.Snapshot()?.Minimized == true);
-        window.Page.Find("button[title=Close]").Click();
+        await window.Page.InvokeAsync(() => window.Page.Find("button[title=Close]").Click());
         await WaitUntil(() => window.Snapshot() == null);
     }
 
