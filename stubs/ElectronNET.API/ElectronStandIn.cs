@@ -1,5 +1,5 @@
 // Stand-in for the Electron host (Electron.NET API): the host events a person causes (closing or focusing a
-// window, clicking a menu item or a notification, the machine sleeping and waking), and the state tests read.
+// window, clicking a notification, the machine sleeping and waking), and the state tests read.
 
 using ElectronNET.API.Entities;
 
@@ -33,62 +33,6 @@ public static class ElectronStandIn
         var window = Find(windowId);
         window?.Focus();
         return window != null;
-    }
-
-    /// <summary>
-    /// The user clicks an application-menu item, found by its labels from the menu bar down (e.g. "Window",
-    /// "Minimize"). A checkbox toggles and a radio item checks before its click handler runs; the minimize, zoom
-    /// and front roles act on the windows. False when there is no such visible, enabled item.
-    /// </summary>
-    public static bool ClickMenuItem(params string[] labelPath)
-    {
-        MenuItem? item = null;
-        MenuItem[]? siblings;
-        BrowserWindow? focused;
-        lock (Host.Gate)
-        {
-            siblings = Host.ApplicationMenu;
-            MenuItem[]? level = siblings;
-            foreach (var label in labelPath)
-            {
-                siblings = level;
-                item = level?.FirstOrDefault(i => i.Visible && i.Label == label);
-                level = item?.Submenu;
-            }
-            if (item == null || !item.Enabled || item.Type is MenuType.separator or MenuType.submenu)
-            {
-                return false;
-            }
-            focused = Host.Focused;
-            if (item.Type == MenuType.checkbox)
-            {
-                item.Checked = !item.Checked;
-            }
-            if (item.Type == MenuType.radio)
-            {
-                foreach (var other in siblings!.Where(i => i.Type == MenuType.radio))
-                {
-                    other.Checked = other == item;
-                }
-            }
-        }
-        item.Click?.Invoke();
-        switch (item.Role)
-        {
-            case MenuRole.minimize:
-                focused?.Minimize();
-                break;
-            case MenuRole.zoom when focused != null:
-                if (focused.Maximized) focused.Unmaximize(); else focused.Maximize();
-                break;
-            case MenuRole.front:
-                foreach (var window in Electron.WindowManager.BrowserWindows)
-                {
-                    window.ShowInactive();
-                }
-                break;
-        }
-        return true;
     }
 
     /// <summary>The machine goes to sleep.</summary>
@@ -204,9 +148,6 @@ public static class ElectronStandIn
             }
         }
     }
-
-    /// <summary>Starts the host afresh: no windows, views, clipboard, menu, notifications, jobs or handlers.</summary>
-    public static void Reset() => Host.Current = new Host();
 
     private static BrowserWindow? Find(int windowId)
     {

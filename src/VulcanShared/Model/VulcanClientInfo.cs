@@ -8,7 +8,6 @@ public class VulcanClientInfo
     private readonly object _gate = new();
     private readonly List<VenusNotification> _notifications = new();
     private Dictionary<string, List<KeyboardInputBinding>> _inputBindings = new();
-    private bool _isPresentationMode;
 
     /// <summary>How long <see cref="ShowNotificationAndAutoDismissAsync"/> keeps a notification.</summary>
     private static readonly TimeSpan AutoDismissDelay = TimeSpan.FromSeconds(5);
@@ -35,30 +34,11 @@ public class VulcanClientInfo
         get { lock (_gate) return _notifications.ToList(); }
     }
 
-    public bool IsPresentationMode
-    {
-        get => _isPresentationMode;
-        set
-        {
-            if (_isPresentationMode == value)
-                return;
-            _isPresentationMode = value;
-            PresentationModeChanged?.Invoke(this, value);
-        }
-    }
-
     /// <summary>Keyboard bindings by command id (a copy).</summary>
     public Dictionary<string, List<KeyboardInputBinding>> GetLoadedInputBindings()
     {
         lock (_gate)
             return _inputBindings.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
-    }
-
-    public void SetInputBindings(Dictionary<string, List<KeyboardInputBinding>> bindings)
-    {
-        lock (_gate)
-            _inputBindings = bindings.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
-        KeyboardShortcutsChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void AddNotification(VenusNotification notification)

@@ -4,6 +4,4 @@ namespace VulcanShared.Services;
 public class BrainTabEventBus
 {
     public event EventHandler? UpdateBrainTabsRequested;
-
-    public void RequestUpdateBrainTabs() => UpdateBrainTabsRequested?.Invoke(this, EventArgs.Empty);
 }

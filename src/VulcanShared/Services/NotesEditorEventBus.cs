@@ -11,15 +11,6 @@ public class NotesEditorEventBus
 
     /// <summary>True while the editor holds any text.</summary>
     public bool HasText { get; set; }
-
-    /// <summary>Records a command's enabled state and tells the subscribers when it changed.</summary>
-    public void SetCommandState(string commandId, bool isEnabled)
-    {
-        if (_commandStates.TryGetValue(commandId, out var old) && old == isEnabled)
-            return;
-        _commandStates[commandId] = isEnabled;
-        CommandStateChanged?.Invoke(commandId, isEnabled);
-    }
 }
 
 /// <summary>Joins a rich-text editor to the app; the most recently created one is the current editor.</summary>
