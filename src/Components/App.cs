@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
 using Venus;
 using Venus.Controls.Dialogs;
+using VulcanShared.Controls;
 
 namespace Dekutron.Components;
 
@@ -10,7 +11,7 @@ namespace Dekutron.Components;
 /// Root component that _Host renders: routes the address to the pages of this assembly (their [Route]
 /// attributes), or shows <see cref="NotFoundPage"/>. Beside each page it renders the circuit's alert dialog
 /// (VenusSession.DisplayAlert), made anew with the page, so a page that renders its own (the loading page)
-/// takes the session's alert while it is shown and the next page gets this one back.
+/// takes the session's alert while it is shown and the next page gets this one back; and the client's notifications.
 /// </summary>
 public class App : ComponentBase
 {
@@ -29,6 +30,8 @@ public class App : ComponentBase
             found.OpenComponent<AlertAndStatusDialog>(2);
             found.SetKey(routeData.PageType);
             found.AddComponentReferenceCapture(3, dialog => VenusSession.AlertAndStatusDialog = (AlertAndStatusDialog)dialog);
+            found.CloseComponent();
+            found.OpenComponent<NotificationList>(4);
             found.CloseComponent();
         }));
         builder.CloseComponent();

@@ -4,7 +4,10 @@ using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using Dekutron.Components;
 using Venus.Demo;
+using Venus.Model;
+using VulcanShared.Model;
 
 namespace Dekutron.Tests;
 
@@ -26,6 +29,26 @@ public class PageTests(SharedDekutronApp app)
         await demo.FindAll(".menu-item").Single(i => i.TextContent == "First item").ClickAsync(new MouseEventArgs());
         demo.WaitForAssertion(() => Assert.Contains("Clicked: demo-1", demo.Markup));
         Assert.Empty(demo.FindAll(".menu-item"));
+    }
+
+    [Fact]
+    public async Task NotificationsShowBesideThePageAProgressReportReplacesItselfAndDismissingRemovesIt()
+    {
+        await StartTests.WaitUntil(() => app.Services.GetRequiredService<ElectronStartup>().IsStartupFinished);
+        await using var content = new AppCircuit(app, "/venus?poolView=true&windowId=1");
+        var page = content.Render<App>();
+        var clientInfo = app.Services.GetRequiredService<VulcanClientInfo>();
+        var id = Guid.NewGuid();
+
+        clientInfo.AddNotification(new VenusNotification(NotificationType.Information, id) { Title = "Downloading Update", Description = "10% downloaded" });
+        clientInfo.AddNotification(new VenusNotification(NotificationType.Information, id) { Title = "Downloading Update", Description = "60% downloaded" });
+        // Other tests' notifications may be up in this shared program.
+        IEnumerable<AngleSharp.Dom.IElement> Download() => page.FindAll(".notification").Where(n => n.TextContent.StartsWith("Downloading Update"));
+        page.WaitForAssertion(() => Assert.Equal("Downloading Update60% downloaded✕", Assert.Single(Download()).TextContent));
+
+        await page.InvokeAsync(() => Download().Single().QuerySelector("button")!.Click());
+        Assert.Empty(Download());
+        Assert.DoesNotContain(clientInfo.Notifications, n => n.Id == id);
     }
 
     [Fact]

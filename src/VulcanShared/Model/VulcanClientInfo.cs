@@ -42,10 +42,28 @@ public class VulcanClientInfo
             return _inputBindings.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
     }
 
+    /// <summary>Raised when a notification is shown, updated or dismissed.</summary>
+    public event Action? NotificationsChanged;
+
+    /// <summary>Shows the notification; one with the same id (a progress report) is replaced.</summary>
     public void AddNotification(VenusNotification notification)
     {
         lock (_gate)
-            _notifications.Add(notification);
+        {
+            var index = _notifications.FindIndex(n => n.Id == notification.Id);
+            if (index >= 0)
+                _notifications[index] = notification;
+            else
+                _notifications.Add(notification);
+        }
+        NotificationsChanged?.Invoke();
+    }
+
+    public void DismissNotification(Guid id)
+    {
+        lock (_gate)
+            _notifications.RemoveAll(n => n.Id == id);
+        NotificationsChanged?.Invoke();
     }
 
     /// <summary>Shows the notification and removes it again after <see cref="AutoDismissDelay"/>.</summary>
@@ -53,8 +71,7 @@ public class VulcanClientInfo
     {
         AddNotification(notification);
         await Task.Delay(AutoDismissDelay);
-        lock (_gate)
-            _notifications.Remove(notification);
+        DismissNotification(notification.Id);
     }
 }
 
