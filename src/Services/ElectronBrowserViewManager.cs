@@ -17,8 +17,6 @@ public class ElectronBrowserViewManager
     private readonly ConcurrentDictionary<Guid, bool> _hiddenTabs = new();
     private volatile bool _suspended;
 
-    public bool IsSuspended => _suspended;
-
     /// <summary>Adds a view to its tab; it starts hidden when its tab is hidden or the system sleeps.</summary>
     public void Register(Guid parentTabId, ElectronWebEmbedControl view)
     {

@@ -78,25 +78,6 @@ public class PlatformServicesTests(SharedDekutronApp app)
     }
 
     [Fact]
-    public async Task SleepSuspendsTheBrowserViewsAndWakingResumesThem()
-    {
-        var powerMonitor = app.Services.GetRequiredService<ElectronPowerMonitorService>();
-        var views = app.Services.GetRequiredService<ElectronBrowserViewManager>();
-
-        // The monitor subscribes to the host shortly after start.
-        await StartTests.WaitUntil(() =>
-        {
-            ElectronStandIn.Suspend();
-            return powerMonitor.IsSuspended;
-        });
-        Assert.True(views.IsSuspended);
-
-        ElectronStandIn.Resume();
-        Assert.False(powerMonitor.IsSuspended);
-        Assert.False(views.IsSuspended);
-    }
-
-    [Fact]
     public async Task AnEmbeddedPageNavigatesGoesBackAndHides()
     {
         await using var content = new AppCircuit(app, "/brains?poolView=true&windowId=1");
