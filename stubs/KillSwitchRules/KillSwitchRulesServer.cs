@@ -1,7 +1,7 @@
 // Stand-in for the kill-switch rules server: serves the local rules file named by a setting at the rules address
 // the app fetches, on this machine.
 
-using System.Net;
+using LocalJsonServer;
 
 namespace KillSwitchRules;
 
@@ -12,7 +12,7 @@ namespace KillSwitchRules;
 /// </summary>
 public static class KillSwitchRulesServer
 {
-    private static HttpListener? _listener;
+    private static bool _listening;
     private static string? _rulesFile;
 
     /// <summary>Starts serving <paramref name="rulesFile"/> at <paramref name="rulesUrl"/>; does nothing when either is unset.</summary>
@@ -24,55 +24,14 @@ public static class KillSwitchRulesServer
         }
         // The latest setting wins, so a later start in the same process serves its own file.
         _rulesFile = rulesFile;
-        if (_listener != null)
+        if (_listening)
         {
             return;
         }
-
-        var url = new Uri(rulesUrl);
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"{url.Scheme}://{url.Authority}/");
-        try
+        _listening = LocalJsonListener.Start(new Uri(rulesUrl), async _ => File.Exists(_rulesFile) ? await File.ReadAllBytesAsync(_rulesFile!) : null, Log);
+        if (_listening)
         {
-            listener.Start();
-        }
-        catch (HttpListenerException ex)
-        {
-            Log($"{url.Authority} is taken ({ex.Message}); the server there answers");
-            return;
-        }
-        _listener = listener;
-        Log($"serves {rulesFile} at {rulesUrl}");
-        _ = ServeAsync(listener, url.AbsolutePath);
-    }
-
-    private static async Task ServeAsync(HttpListener listener, string path)
-    {
-        while (listener.IsListening)
-        {
-            var context = await listener.GetContextAsync();
-            var response = context.Response;
-            try
-            {
-                var file = _rulesFile;
-                if (context.Request.HttpMethod != "GET" || context.Request.Url?.AbsolutePath != path || !File.Exists(file))
-                {
-                    response.StatusCode = 404;
-                    continue;
-                }
-                var body = await File.ReadAllBytesAsync(file);
-                response.ContentType = "application/json";
-                response.ContentLength64 = body.Length;
-                await response.OutputStream.WriteAsync(body);
-            }
-            catch (Exception ex)
-            {
-                Log($"a request failed: {ex.Message}");
-            }
-            finally
-            {
-                response.Close();
-            }
+            Log($"serves {rulesFile} at {rulesUrl}");
         }
     }
 

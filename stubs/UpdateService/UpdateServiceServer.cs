@@ -3,6 +3,7 @@
 
 using System.Net;
 using System.Text.Json;
+using LocalJsonServer;
 
 namespace UpdateService;
 
@@ -14,7 +15,7 @@ namespace UpdateService;
 /// </summary>
 public static class UpdateServiceServer
 {
-    private static HttpListener? _listener;
+    private static bool _listening;
     private static string? _feedFolder;
 
     /// <summary>Starts answering at <paramref name="serviceUrl"/> from <paramref name="feedFolder"/>; does nothing when either is unset.</summary>
@@ -26,61 +27,29 @@ public static class UpdateServiceServer
         }
         // The latest setting wins, so a later start in the same process serves its own feed.
         _feedFolder = Path.GetFullPath(feedFolder);
-        if (_listener != null)
+        if (_listening)
         {
             return;
         }
-
-        var url = new Uri(serviceUrl);
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"{url.Scheme}://{url.Authority}/");
-        try
+        _listening = LocalJsonListener.Start(new Uri(serviceUrl), AnswerAsync, Log);
+        if (_listening)
         {
-            listener.Start();
+            Log($"answers update checks at {serviceUrl} from the feed {_feedFolder}");
         }
-        catch (HttpListenerException ex)
-        {
-            Log($"{url.Authority} is taken ({ex.Message}); the server there answers");
-            return;
-        }
-        _listener = listener;
-        Log($"answers update checks at {serviceUrl} from the feed {_feedFolder}");
-        _ = ServeAsync(listener, url.AbsolutePath);
     }
 
-    private static async Task ServeAsync(HttpListener listener, string path)
+    private static async Task<byte[]?> AnswerAsync(HttpListenerRequest request)
     {
-        while (listener.IsListening)
+        var folder = _feedFolder!;
+        var latest = Path.Combine(folder, "latest.json");
+        if (!File.Exists(latest))
         {
-            var context = await listener.GetContextAsync();
-            var response = context.Response;
-            try
-            {
-                var folder = _feedFolder!;
-                var latest = Path.Combine(folder, "latest.json");
-                if (context.Request.HttpMethod != "GET" || context.Request.Url?.AbsolutePath != path || !File.Exists(latest))
-                {
-                    response.StatusCode = 404;
-                    continue;
-                }
-                using var feed = JsonDocument.Parse(await File.ReadAllTextAsync(latest));
-                var version = feed.RootElement.GetProperty("version").GetString();
-                Log($"channel {context.Request.QueryString["channel"]}: version {version}");
-                var body = JsonSerializer.SerializeToUtf8Bytes(new { version, feedUrl = new Uri(folder).AbsoluteUri });
-                response.ContentType = "application/json";
-                response.ContentLength64 = body.Length;
-                await response.OutputStream.WriteAsync(body);
-            }
-            catch (Exception ex)
-            {
-                Log($"a request failed: {ex.Message}");
-                response.StatusCode = 500;
-            }
-            finally
-            {
-                response.Close();
-            }
+            return null;
         }
+        using var feed = JsonDocument.Parse(await File.ReadAllTextAsync(latest));
+        var version = feed.RootElement.GetProperty("version").GetString();
+        Log($"channel {request.QueryString["channel"]}: version {version}");
+        return JsonSerializer.SerializeToUtf8Bytes(new { version, feedUrl = new Uri(folder).AbsoluteUri });
     }
 
     private static void Log(string message) => Console.WriteLine($"update service stand-in: {message}");
