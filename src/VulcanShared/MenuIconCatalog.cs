@@ -1,11 +1,11 @@
-using SkiaSharp;
+using Dekutron.Services;
 
 namespace VulcanShared;
 
 /// <summary>
 /// Icon images of the native menu, by icon name (e.g. "plus", "circle-user") or by the command the item runs: the
 /// icon's symbol (the same kind of stand-in symbols the page styles give the icon classes) drawn once to a PNG in
-/// the menu-icon folder under the temp folder.
+/// the menu-icon folder under the temp folder by <see cref="MenuThoughtImageRenderer"/>.
 /// </summary>
 public static class MenuIconCatalog
 {
@@ -42,20 +42,12 @@ public static class MenuIconCatalog
         var path = Path.Combine(IconDirectory, "symbol-" + name + ".png");
         lock (Gate)
         {
+            // The symbol in black on a transparent box, drawn the way the menu's thought initials are.
             if (!File.Exists(path))
-            {
-                using var surface = SKSurface.Create(new SKImageInfo(IconSize, IconSize, SKColorType.Rgba8888, SKAlphaType.Premul));
-                surface.Canvas.Clear(SKColors.Transparent);
-                using var font = new SKFont(SKTypeface.Default, IconSize * 0.8f);
-                using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-                surface.Canvas.DrawText(symbol, IconSize / 2f, IconSize * 0.8f, SKTextAlign.Center, font, paint);
-                using var image = surface.Snapshot();
-                using var png = image.Encode(SKEncodedImageFormat.Png, 100);
-                Directory.CreateDirectory(IconDirectory);
-                File.WriteAllBytes(path, png.ToArray());
-            }
+                MenuThoughtImageRenderer.Render(path, symbol, (0, 0, 0, 0), (0, 0, 0, 255), dragState: 0, active: false,
+                    sourceBytes: null, indentLevel: 0, IconSize);
+            return File.Exists(path) ? path : null;
         }
-        return path;
     }
 
     /// <summary>The icon file for a command id, or null when the command has none.</summary>
