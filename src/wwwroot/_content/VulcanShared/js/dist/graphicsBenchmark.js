@@ -59,11 +59,10 @@ export const graphicsBenchmark = {
         const renderer = renderers[rendererName];
         const context = canvas && renderer ? canvas.getContext(renderer.contextType) : null;
         if (!context || !fps || !info) return false;
-        state = { canvas, context, fps, info, renderer, curves: [], running: false, frame: 0, frames: 0, since: 0 };
-        canvas.width = Math.max(1, canvas.clientWidth);
-        canvas.height = Math.max(1, canvas.clientHeight);
-        for (let i = 0; i < curveCount; i++) state.curves.push(makeCurve(canvas.width, canvas.height));
+        const curves = new Array(curveCount);
+        state = { canvas, context, fps, info, renderer, curves, running: false, frame: 0, frames: 0, since: 0 };
         resize();
+        for (let i = 0; i < curveCount; i++) curves[i] = makeCurve(canvas.width, canvas.height);
         window.addEventListener('resize', resize);
         return true;
     },
