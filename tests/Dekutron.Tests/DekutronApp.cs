@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
@@ -10,6 +12,16 @@ namespace Dekutron.Tests;
 /// </summary>
 public class DekutronApp : WebApplicationFactory<Program>
 {
+    /// <summary>
+    /// The kill-switch rules and update service stand-ins of this test run listen on free ports, not on the fixed
+    /// ones of appsettings.json that a program started by hand holds.
+    /// </summary>
+    static DekutronApp()
+    {
+        Environment.SetEnvironmentVariable("CoreConfiguration__KillSwitchRulesUrl", $"http://localhost:{FreePort()}/killswitch/rules.json");
+        Environment.SetEnvironmentVariable("CoreConfiguration__UpdateServiceUrl", $"http://localhost:{FreePort()}/updates/latest");
+    }
+
     public DekutronApp(string? home, Action<string>? prepareAppData = null)
     {
         Home = home ?? Directory.CreateTempSubdirectory("dekutron-home-").FullName;
@@ -24,6 +36,15 @@ public class DekutronApp : WebApplicationFactory<Program>
     public string AppData => Path.Combine(Home, ".local", "share", "TheBrain");
 
     public string Brains => Path.Combine(Home, "Brains");
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Production");
 
