@@ -127,6 +127,9 @@ namespace Dekutron.Services
                 var startedSearch = await _dekuStartup.InitializeSearchAsync();
                 AnotherInstanceIsRunning = !startedSearch;
 
+                // A version blocked by the cached rules asks the rules server again, so a lifted block lets it start.
+                if (IsVersionBlocked) await RecheckVersionBlockAsync();
+
                 // When blocked, full initialization is skipped and only localization is prepared,
                 // so a blocking page can be shown.
                 if (NeedsHelpToStart)

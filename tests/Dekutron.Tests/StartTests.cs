@@ -64,6 +64,24 @@ public class StartTests(SharedDekutronApp app)
     }
 
     [Fact]
+    public async Task AVersionBlockedByCachedRulesAsksTheRulesServerAgainAndStartsOnceTheBlockIsLifted()
+    {
+        using var lifted = new DekutronApp(null, appData =>
+        {
+            var cache = Path.Combine(Directory.CreateDirectory(Path.Combine(appData, "KillSwitch")).FullName, "rules.json");
+            File.WriteAllText(cache, """[{ "minVersion": "1.0", "message": "Version withdrawn" }]""");
+            // Fetched more than an hour ago; the rules server blocks nothing now.
+            File.SetLastWriteTimeUtc(cache, DateTime.UtcNow.AddHours(-2));
+            File.WriteAllText(Path.Combine(appData, "KillSwitchRules.json"), "[]");
+        });
+
+        var html = await GetBrainsWhenStartedAsync(lifted);
+
+        Assert.DoesNotContain("Version withdrawn", html);
+        Assert.True(lifted.Services.GetRequiredService<ElectronStartup>().IsStartedSuccessfully);
+    }
+
+    [Fact]
     public async Task ExitFlushesAChangedSettingThatTheNextStartReads()
     {
         string home;

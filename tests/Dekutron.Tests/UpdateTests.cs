@@ -1,16 +1,22 @@
 using Deku.Services;
+using Dekutron.Pages;
 using ElectronNET.API;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Model;
 
 namespace Dekutron.Tests;
 
-[Collection(nameof(DekutronApp))]
+/// <summary>
+/// An update that is applied quits the host stand-in, which every app of the test run shares (its windows close),
+/// so these tests run after all the others.
+/// </summary>
+[CollectionDefinition(nameof(UpdateTests), DisableParallelization = true)]
+public sealed class UpdateTestsCollection;
+
+[Collection(nameof(UpdateTests))]
 public class UpdateTests
 {
-    /// <summary>The shared program starts (in its own home) before these start theirs.</summary>
-    public UpdateTests(SharedDekutronApp shared) => _ = shared.Services;
-
     [Fact]
     public async Task CheckingForUpdatesSaysUpToDateWithoutAReleaseAndDownloadsANewerOneToApplyOnRequest()
     {
@@ -23,30 +29,95 @@ public class UpdateTests
             var updates = app.Services.GetRequiredService<IUpdateHelper>();
             var clientInfo = app.Services.GetRequiredService<VulcanClientInfo>();
             bool Shown(string text) => clientInfo.Notifications.Any(n => n.Description == text);
-            var rejected = 0;
+            var (rejected, failed) = (0, 0);
             updates.OnApplyUpdateRejected += (_, _) => rejected++;
+            updates.OnUpdateFailed += (_, _) => failed++;
+            var installRequest = ElectronStandIn.InstallRequest;
 
             // The feed has no release yet.
             updates.BeginInteractiveUpdate();
             await StartTests.WaitUntil(() => rejected == 1);
             Assert.True(Shown("You have the latest version."));
 
-            var feed = Directory.CreateDirectory(Path.Combine(app.AppData, "UpdateFeed")).FullName;
+            // A release whose installer is not in the feed: the download's notification says that it failed.
+            var feed = WriteFeed(app.AppData, "99.0.0", installer: false);
+            updates.HandleAutomaticUpdateCheck();
+            await StartTests.WaitUntil(() => failed == 1);
+            Assert.Contains(clientInfo.Notifications, n => n.Title == "Update Failed" && n.Description!.Contains("Dekutron-99.0.0.AppImage"));
+            Assert.DoesNotContain(clientInfo.Notifications, n => n.Title == "Downloading Update");
+
             File.WriteAllBytes(Path.Combine(feed, "Dekutron-99.0.0.AppImage"), new byte[200_000]);
-            File.WriteAllText(Path.Combine(feed, "latest.json"), """{ "version": "99.0.0", "path": "Dekutron-99.0.0.AppImage" }""");
-            // The check at start only downloads; the update waits to be applied when the user asks (which quits
-            // the host, so it is not run here).
+            // The check at start only downloads; the update waits to be applied when the user asks.
             updates.HandleAutomaticUpdateCheck();
 
             var settings = app.Services.GetRequiredService<DekuStateManager>().AppStateSettings;
             await StartTests.WaitUntil(() => settings.PendingUpdateVersion == "99.0.0");
             Assert.True(Shown("100% downloaded"));
-            Assert.Null(ElectronStandIn.InstallRequest);
+            Assert.Same(installRequest, ElectronStandIn.InstallRequest);
             Assert.Equal(1, rejected);
         }
         finally
         {
             Environment.SetEnvironmentVariable("APPIMAGE", null);
         }
+    }
+
+    [Fact]
+    public async Task APendingUpdateThatTheFeedDoesNotOfferIsDroppedAndTheStartGoesOn()
+    {
+        var (app, _) = await AppCircuit.StartAppAsync();
+        using var started = app;
+        // Downloaded by an earlier run; the feed has no release (the same path as a version already installed).
+        var settings = PendingUpdate(app, "99.0.0");
+
+        await using var view = new AppCircuit(app, "/loading?poolView=true");
+        var page = view.Render<LoadingPage>();
+
+        var state = app.Services.GetRequiredService<DekuStateManager>();
+        await StartTests.WaitUntil(() => state.IsAppFullyInitializedAndReady);
+        Assert.Null(settings.PendingUpdateVersion);
+        await StartTests.WaitUntil(() => !page.Services.GetRequiredService<NavigationManager>().Uri.Contains("/loading"));
+    }
+
+    [Fact]
+    public async Task AStartWithAPendingUpdateThatTheFeedHoldsDownloadsItAgainInstallsItAndQuits()
+    {
+        Environment.SetEnvironmentVariable("APPIMAGE", "/opt/Dekutron.AppImage");
+        try
+        {
+            var (app, _) = await AppCircuit.StartAppAsync(() => new DekutronApp(null, appData => WriteFeed(appData, "99.1.0", installer: true)));
+            using var started = app;
+            PendingUpdate(app, "99.1.0");
+
+            await using var view = new AppCircuit(app, "/loading?poolView=true");
+            view.Render<LoadingPage>();
+
+            // Installed, and the app quits: every window closes.
+            await StartTests.WaitUntil(() => ElectronStandIn.InstallRequest?.InstallerPath.EndsWith("Dekutron-99.1.0.AppImage") == true
+                && ElectronStandIn.Windows.Count == 0);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("APPIMAGE", null);
+        }
+    }
+
+    /// <summary>The user accepted the licence agreement before, and an earlier run left this version pending.</summary>
+    private static DesktopSettings PendingUpdate(DekutronApp app, string version)
+    {
+        var settings = app.Services.GetRequiredService<DekuStateManager>().AppStateSettings;
+        settings.AcceptedEulaVersion = "1";
+        settings.PendingUpdateVersion = version;
+        return settings;
+    }
+
+    /// <summary>The update feed of the app data folder, naming this version and its installer; returns the folder.</summary>
+    private static string WriteFeed(string appData, string version, bool installer)
+    {
+        var feed = Directory.CreateDirectory(Path.Combine(appData, "UpdateFeed")).FullName;
+        if (installer)
+            File.WriteAllBytes(Path.Combine(feed, $"Dekutron-{version}.AppImage"), new byte[200_000]);
+        File.WriteAllText(Path.Combine(feed, "latest.json"), $$"""{ "version": "{{version}}", "path": "Dekutron-{{version}}.AppImage" }""");
+        return feed;
     }
 }

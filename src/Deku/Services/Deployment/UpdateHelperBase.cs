@@ -33,6 +33,8 @@ public abstract class UpdateHelperBase : IUpdateHelper
     protected readonly ILocalizer _localizer;
     protected readonly BackendPlatformInfo _backendPlatformInfo;
     private int _running;
+    /// <summary>The version this run downloaded: the updater installs only that one.</summary>
+    private Version? _downloadedVersion;
 
     protected UpdateHelperBase(
         DekuStateManager dekuStateManager,
@@ -88,14 +90,18 @@ public abstract class UpdateHelperBase : IUpdateHelper
     private async Task RunAsync(bool interactive)
     {
         if (Interlocked.Exchange(ref _running, 1) == 1) return;
+        Guid? notificationId = null;
         try
         {
             var settings = _dekuStateManager.AppStateSettings;
             var isExeInstall = _backendPlatformInfo.InstallerType == InstallerType.NSIS;
-            Version.TryParse(settings.PendingUpdateVersion, out var version);
+            var version = _downloadedVersion;
 
-            if (version == null || version <= _backendPlatformInfo.ApplicationVersion)
+            if (version == null)
             {
+                // A version left pending by an earlier run (installed since, or downloaded by that run only) is
+                // looked for again; it is pending once more when this run has downloaded it.
+                settings.PendingUpdateVersion = null;
                 const DistributionChannel channel = DistributionChannel.PROD;
                 var found = await CheckForUpdateAsync(channel);
                 if (found == null)
@@ -117,11 +123,11 @@ public abstract class UpdateHelperBase : IUpdateHelper
                     if (interactive) OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty);
                     return;
                 }
-                var notificationId = Guid.NewGuid();
-                UpdateNotificationProgress(notificationId, _localizer["UpdateDialog.Downloading"], "");
-                if (!await DownloadUpdateAsync(found.Value.Info, found.Value.Version, isExeInstall, notificationId, channel))
+                notificationId = Guid.NewGuid();
+                UpdateNotificationProgress(notificationId.Value, _localizer["UpdateDialog.Downloading"], "");
+                if (!await DownloadUpdateAsync(found.Value.Info, found.Value.Version, isExeInstall, notificationId.Value, channel))
                     throw new InvalidOperationException($"Download of version {found.Value.Version} failed");
-                version = found.Value.Version;
+                version = _downloadedVersion = found.Value.Version;
                 settings.PendingUpdateVersion = version.ToString();
                 await settings.FlushAsync();
             }
@@ -135,6 +141,8 @@ public abstract class UpdateHelperBase : IUpdateHelper
         catch (Exception ex)
         {
             logger.Error(LogMessage.Create($"Update failed: {ex.Message}"));
+            // The download's notification says that it failed.
+            if (notificationId != null) UpdateNotificationProgress(notificationId.Value, _localizer["UpdateDialog.Failed"], ex.Message);
             OnUpdateFailed?.Invoke(this, EventArgs.Empty);
         }
         finally
