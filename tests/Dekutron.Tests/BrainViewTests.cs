@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Bunit;
+using Dekutron.Components;
 using Dekutron.Pages;
 using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
@@ -43,6 +44,15 @@ public class BrainViewTests(SharedDekutronApp app)
             Events = [new CalendarEvent { Id = Guid.Parse("cccccccc-0000-0000-0000-000000000001"), SourceId = Guid.Parse(Tomatoes), Summary = "Plant tomatoes" }]
         };
         brain.Save(Path.Combine(app.Brains, Guid.Empty.ToString(), Garden.ToString()));
+    }
+
+    /// <summary>A new brain of the signed-out user with one thought, Soup.</summary>
+    private (Guid Kitchen, Guid Soup, string Folder) SaveKitchen()
+    {
+        var kitchen = new BrainFile { Id = Guid.NewGuid(), Name = "Kitchen", Thoughts = [new Thought { Id = Guid.NewGuid(), Name = "Soup", Notes = "Salt." }] };
+        var folder = Path.Combine(app.Brains, Guid.Empty.ToString(), kitchen.Id.ToString());
+        kitchen.Save(folder);
+        return (kitchen.Id, kitchen.Thoughts[0].Id, folder);
     }
 
     private Task<string> GetAsync(string route) => app.CreateElectronClient().GetStringAsync(route);
@@ -97,6 +107,22 @@ public class BrainViewTests(SharedDekutronApp app)
         SaveGarden();
 
         Assert.Contains(expected, await GetAsync($"/brain/{Garden}{rest}"));
+    }
+
+    [Fact]
+    public async Task ARouteToAnotherBrainInAPageThatShowsABrainOpensThatBrain()
+    {
+        SaveGarden();
+        var (kitchen, soup, _) = SaveKitchen();
+        await using var content = new AppCircuit(app, $"/brain/{Garden}/{Home}?poolView=true&windowId=1");
+        var page = content.Render<App>();
+        page.WaitForAssertion(() => Assert.Equal("Garden", page.Find("h1.thought-name").TextContent));
+
+        // As the container's thought activation routes the view.
+        await page.InvokeAsync(() => page.Services.GetRequiredService<NavigationManager>().NavigateTo($"/brain/{kitchen}/{soup}"));
+
+        page.WaitForAssertion(() => Assert.Equal("Soup", page.Find("h1.thought-name").TextContent));
+        Assert.Equal("Kitchen", page.Find("p.brain-name").TextContent);
     }
 
     [Theory]

@@ -83,7 +83,7 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
     private async Task LoadBrainAsync()
     {
         var userId = GetUserId();
-        var brainId = BrainIdString == null ? UserMetaBrainHelper.GetBrainId(userId) : BrainId;
+        var brainId = BrainIdString == null ? UserMetaBrainHelper.GetBrainId(userId) : Guid.TryParse(BrainIdString, out var routeId) ? routeId : Guid.Empty;
         _error = null;
 
         if (Brain?.Id != brainId)
