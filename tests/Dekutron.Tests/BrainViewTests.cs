@@ -125,6 +125,22 @@ public class BrainViewTests(SharedDekutronApp app)
         Assert.Equal("Kitchen", page.Find("p.brain-name").TextContent);
     }
 
+    [Fact]
+    public async Task ANotesDraftOutlivesARenderOfThePageAndIsSaved()
+    {
+        var (kitchen, soup, folder) = SaveKitchen();
+        await using var content = new AppCircuit(app, $"/brain/{kitchen}/{soup}/edit/true?poolView=true&windowId=1");
+        var page = content.Render<Dekutron.Pages.BrainView.BrainPage>(p => p
+            .Add(x => x.BrainIdString, kitchen.ToString()).Add(x => x.ThoughtIdString, soup.ToString()).Add(x => x.EnterEditMode, true));
+        page.WaitForElement("textarea.thought-notes").Input("Salt. Serve hot.");
+
+        // The page renders again, as it does when the window's menu opens.
+        page.Render();
+        await page.Find("textarea.thought-notes").ChangeAsync(new ChangeEventArgs { Value = "Salt. Serve hot." });
+
+        Assert.Equal("Salt. Serve hot.", BrainFile.Load(folder)!.Thoughts.Single().Notes);
+    }
+
     [Theory]
     [InlineData("/brainbox")]
     [InlineData("/new-note")]

@@ -60,6 +60,7 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
     private Link? _selectedLink;
     private CalendarEvent? _event;
     private string? _notesDraft;
+    private (Guid ThoughtId, bool EditMode) _draftOf;
     private string? _error;
     private bool _renderPending;
 
@@ -138,7 +139,9 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
         var focused = Guid.TryParse(FocusedIdString, out var focusedId) ? brainContext.BrainGraph.GetThoughts([focusedId], true).FirstOrDefault() : null;
         _selectedLink = Guid.TryParse(LinkIdString, out var linkId) ? brainContext.FindLink(linkId) : null;
         SelectedThoughts = [focused ?? active];
-        _notesDraft = EnterEditMode ? active.Notes : null;
+        // Every render of the parent sets the parameters again: the draft is kept until the thought or the edit mode changes.
+        if (_draftOf != (active.Id, EnterEditMode))
+            (_draftOf, _notesDraft) = ((active.Id, EnterEditMode), EnterEditMode ? active.Notes : null);
 
         TabState.ActiveThoughtId = active.Id;
         TabState.FocusedId = focused?.Id;
