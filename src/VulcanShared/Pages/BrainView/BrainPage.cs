@@ -243,6 +243,9 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
             builder.AddAttribute(17, "class", "thought-notes");
             builder.AddAttribute(18, "value", _notesDraft);
             builder.AddAttribute(19, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => _notesDraft = e.Value as string ?? ""));
+            // As Blazor's own binding does: the value is taken as the browser has it, so a render does not write an
+            // older one back into the textarea while keys still arrive.
+            builder.SetUpdatesAttributeName("value");
             builder.AddAttribute(20, "onchange", EventCallback.Factory.Create(this, SaveNotesAsync));
             builder.CloseElement();
         }
