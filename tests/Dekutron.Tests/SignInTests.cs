@@ -13,7 +13,7 @@ using VulcanShared.Services;
 namespace Dekutron.Tests;
 
 [Collection(nameof(DekutronApp))]
-public class SignInTests
+public class SignInTests(SharedDekutronApp shared)
 {
     [Fact]
     public async Task SigningInMakesTheAccountTheCurrentUserAndOpensTheBrainsList()
@@ -74,6 +74,20 @@ public class SignInTests
         Assert.Contains("Your password has been changed", page.Find("p.info").TextContent);
         Assert.Equal(userId, accounts.SignIn("ada@example.com", "remembered"));
         Assert.Null(accounts.SignIn("ada@example.com", "forgotten"));
+    }
+
+    [Fact]
+    public async Task TheFormFollowsTheLocationBetweenSignInAndForgotPassword()
+    {
+        await using var content = new SignInCircuit(shared, "/login?poolView=true&windowId=1");
+        var page = content.Render<LoginPage>();
+        var navigation = page.Services.GetRequiredService<NavigationManager>();
+
+        // As the links "Forgot your password?" and "Back to sign in" move the view.
+        navigation.NavigateTo("/forgot-password");
+        page.WaitForAssertion(() => Assert.Equal("Reset your password", page.Find("form h1").TextContent));
+        navigation.NavigateTo("/login");
+        page.WaitForAssertion(() => Assert.Equal("Sign in", page.Find("form h1").TextContent));
     }
 
     private static AccountStore Accounts(DekutronApp app) =>

@@ -1,6 +1,7 @@
 using Deku.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 
 namespace VulcanShared.Pages;
@@ -9,7 +10,7 @@ namespace VulcanShared.Pages;
 /// The sign-in form. After a successful sign-in it reports the user id and opens the brains list. At
 /// /forgot-password it asks for the address to send a reset code to, then for that code and a new password.
 /// </summary>
-public class LoginPage : ComponentBase
+public class LoginPage : ComponentBase, IDisposable
 {
     [Inject] private IUserManager UserManager { get; set; } = null!;
     [Inject] private NavigationManager NavigationManager { get; set; } = null!;
@@ -27,9 +28,16 @@ public class LoginPage : ComponentBase
     private string? _error;
     private string? _info;
 
+    // Both routes show this one page, which stays while the location moves between them: the form follows the location.
+    protected override void OnInitialized() => NavigationManager.LocationChanged += OnLocationChanged;
+
+    private void OnLocationChanged(object? sender, LocationChangedEventArgs e) => InvokeAsync(() => { OnParametersSet(); StateHasChanged(); });
+
+    public void Dispose() => NavigationManager.LocationChanged -= OnLocationChanged;
+
     protected override void OnParametersSet()
     {
-        // Both routes show this page; the path tells which form, and only a change of path resets it.
+        // The path tells which form, and only a change of path resets it.
         var path = NavigationManager.ToBaseRelativePath(NavigationManager.Uri).Split('?')[0].TrimEnd('/');
         if (path == _modePath)
             return;
