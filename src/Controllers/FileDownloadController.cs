@@ -404,7 +404,7 @@ namespace Dekutron.Controllers
                 }
             }
 
-            return NotFound();
+            return System.IO.File.Exists(path) ? PhysicalFile(path, contentType) : NotFound();
         }
 
         /// <summary>

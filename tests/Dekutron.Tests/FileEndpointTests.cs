@@ -149,6 +149,18 @@ public class FileEndpointTests(SharedDekutronApp app)
     }
 
     [Fact]
+    public async Task PastedNoteImageOnDiskIsServedWithoutARecentDownload()
+    {
+        var brain = CreateBrain();
+        var pasted = $"{Guid.NewGuid()}.png";
+        await File.WriteAllBytesAsync(Path.Combine(PastedImagesFolder(), pasted), Png(4, 4));
+
+        var response = await _client.GetAsync($"/notes-image-request/{brain.Id}/{pasted}");
+
+        Assert.Equal(Png(4, 4), await response.Content.ReadAsByteArrayAsync());
+    }
+
+    [Fact]
     public async Task ImageRequestServesTheAttachmentResizedOnRequestAndRedirectsNodeIcons()
     {
         var brain = CreateBrain(("photo.png", Png(200, 100)));
