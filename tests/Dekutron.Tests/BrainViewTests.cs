@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Bunit;
+using Dekutron.Components;
 using Dekutron.Pages;
 using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
@@ -43,6 +44,15 @@ public class BrainViewTests(SharedDekutronApp app)
             Events = [new CalendarEvent { Id = Guid.Parse("cccccccc-0000-0000-0000-000000000001"), SourceId = Guid.Parse(Tomatoes), Summary = "Plant tomatoes" }]
         };
         brain.Save(Path.Combine(app.Brains, Guid.Empty.ToString(), Garden.ToString()));
+    }
+
+    /// <summary>A new brain of the signed-out user with one thought, Soup.</summary>
+    private (Guid Kitchen, Guid Soup, string Folder) SaveKitchen()
+    {
+        var kitchen = new BrainFile { Id = Guid.NewGuid(), Name = "Kitchen", Thoughts = [new Thought { Id = Guid.NewGuid(), Name = "Soup", Notes = "Salt." }] };
+        var folder = Path.Combine(app.Brains, Guid.Empty.ToString(), kitchen.Id.ToString());
+        kitchen.Save(folder);
+        return (kitchen.Id, kitchen.Thoughts[0].Id, folder);
     }
 
     private Task<string> GetAsync(string route) => app.CreateElectronClient().GetStringAsync(route);
@@ -97,6 +107,38 @@ public class BrainViewTests(SharedDekutronApp app)
         SaveGarden();
 
         Assert.Contains(expected, await GetAsync($"/brain/{Garden}{rest}"));
+    }
+
+    [Fact]
+    public async Task ARouteToAnotherBrainInAPageThatShowsABrainOpensThatBrain()
+    {
+        SaveGarden();
+        var (kitchen, soup, _) = SaveKitchen();
+        await using var content = new AppCircuit(app, $"/brain/{Garden}/{Home}?poolView=true&windowId=1");
+        var page = content.Render<App>();
+        page.WaitForAssertion(() => Assert.Equal("Garden", page.Find("h1.thought-name").TextContent));
+
+        // As the container's thought activation routes the view.
+        await page.InvokeAsync(() => page.Services.GetRequiredService<NavigationManager>().NavigateTo($"/brain/{kitchen}/{soup}"));
+
+        page.WaitForAssertion(() => Assert.Equal("Soup", page.Find("h1.thought-name").TextContent));
+        Assert.Equal("Kitchen", page.Find("p.brain-name").TextContent);
+    }
+
+    [Fact]
+    public async Task ANotesDraftOutlivesARenderOfThePageAndIsSaved()
+    {
+        var (kitchen, soup, folder) = SaveKitchen();
+        await using var content = new AppCircuit(app, $"/brain/{kitchen}/{soup}/edit/true?poolView=true&windowId=1");
+        var page = content.Render<Dekutron.Pages.BrainView.BrainPage>(p => p
+            .Add(x => x.BrainIdString, kitchen.ToString()).Add(x => x.ThoughtIdString, soup.ToString()).Add(x => x.EnterEditMode, true));
+        page.WaitForElement("textarea.thought-notes").Input("Salt. Serve hot.");
+
+        // The page renders again, as it does when the window's menu opens.
+        page.Render();
+        await page.Find("textarea.thought-notes").ChangeAsync(new ChangeEventArgs { Value = "Salt. Serve hot." });
+
+        Assert.Equal("Salt. Serve hot.", BrainFile.Load(folder)!.Thoughts.Single().Notes);
     }
 
     [Theory]

@@ -60,6 +60,7 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
     private Link? _selectedLink;
     private CalendarEvent? _event;
     private string? _notesDraft;
+    private (Guid ThoughtId, bool EditMode) _draftOf;
     private string? _error;
     private bool _renderPending;
 
@@ -83,7 +84,7 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
     private async Task LoadBrainAsync()
     {
         var userId = GetUserId();
-        var brainId = BrainIdString == null ? UserMetaBrainHelper.GetBrainId(userId) : BrainId;
+        var brainId = BrainIdString == null ? UserMetaBrainHelper.GetBrainId(userId) : Guid.TryParse(BrainIdString, out var routeId) ? routeId : Guid.Empty;
         _error = null;
 
         if (Brain?.Id != brainId)
@@ -138,7 +139,9 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
         var focused = Guid.TryParse(FocusedIdString, out var focusedId) ? brainContext.BrainGraph.GetThoughts([focusedId], true).FirstOrDefault() : null;
         _selectedLink = Guid.TryParse(LinkIdString, out var linkId) ? brainContext.FindLink(linkId) : null;
         SelectedThoughts = [focused ?? active];
-        _notesDraft = EnterEditMode ? active.Notes : null;
+        // Every render of the parent sets the parameters again: the draft is kept until the thought or the edit mode changes.
+        if (_draftOf != (active.Id, EnterEditMode))
+            (_draftOf, _notesDraft) = ((active.Id, EnterEditMode), EnterEditMode ? active.Notes : null);
 
         TabState.ActiveThoughtId = active.Id;
         TabState.FocusedId = focused?.Id;
@@ -240,6 +243,9 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
             builder.AddAttribute(17, "class", "thought-notes");
             builder.AddAttribute(18, "value", _notesDraft);
             builder.AddAttribute(19, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => _notesDraft = e.Value as string ?? ""));
+            // As Blazor's own binding does: the value is taken as the browser has it, so a render does not write an
+            // older one back into the textarea while keys still arrive.
+            builder.SetUpdatesAttributeName("value");
             builder.AddAttribute(20, "onchange", EventCallback.Factory.Create(this, SaveNotesAsync));
             builder.CloseElement();
         }
