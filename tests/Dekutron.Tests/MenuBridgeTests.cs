@@ -1,14 +1,18 @@
 using System.Reflection;
 using System.Text.Json;
 using Bunit;
+using Deku.Services.Platform;
 using ElectronNET.API;
 using Dekutron.Pages;
 using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using TheBrain.Client;
 using TheBrain.Core.Model;
+using VulcanShared;
 using VulcanShared.Model;
 using VulcanShared.Services;
 
@@ -110,6 +114,29 @@ public class MenuBridgeTests
         Assert.False(string.IsNullOrEmpty(labels.GetProperty("redoLabel").GetString()));
     }
 
+    [Fact]
+    public async Task TheWindowCommandsOpenANewWindowQuitAndCloseTheWindow()
+    {
+        var (app, windowId) = await AppCircuit.StartAppAsync(() => new QuitRecordingApp());
+        using var started = app;
+        await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
+        window.Render<WindowPage>();
+        await using var content = AppCircuit.BrainsView(app, windowId, out _);
+        var menu = app.Services.GetRequiredService<ElectronMenuService>();
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == windowId);
+
+        Click(menu, "ExecuteCommand", "MainMenu.File.NewWindow");
+        await StartTests.WaitUntil(() => ElectronStandIn.Windows.Any(w => w.Id > windowId && w.Url.EndsWith($"?startRoute=%2F&windowId={w.Id}")));
+
+        ElectronStandIn.FocusWindow(windowId);
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == windowId);
+        Click(menu, "ExecuteCommand", "MainMenu.File.Exit");
+        await StartTests.WaitUntil(() => ((QuitRecordingWindowManager)app.Services.GetRequiredService<IWindowManager>()).Quits == 1);
+
+        Click(menu, "ExecuteCommand", "MainMenu.File.CloseWindow");
+        await StartTests.WaitUntil(() => ElectronStandIn.Windows.All(w => w.Id != windowId));
+    }
+
     /// <summary>The menu shows a command's first bound key combination in the native menu's accelerator form.</summary>
     [Theory]
     [InlineData("z", false, true, true, false, "Control+Shift+Z")]
@@ -130,6 +157,31 @@ public class MenuBridgeTests
     /// <summary>A native menu item's click, as the macOS menu runs it.</summary>
     private static void Click(ElectronMenuService menu, string handler, params object[] args) =>
         typeof(ElectronMenuService).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(menu, args);
+
+    /// <summary>
+    /// The program with its window manager's quit (CloseAllWindowsAndExitAsync) counted instead of run: the real one
+    /// closes the windows of every program started in this test process, quits the host they share and ends the
+    /// process five seconds later.
+    /// </summary>
+    private sealed class QuitRecordingApp() : DekutronApp(null)
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            builder.ConfigureTestServices(services => services.AddSingleton<IWindowManager, QuitRecordingWindowManager>());
+        }
+    }
+
+    private sealed class QuitRecordingWindowManager(IPersistentApplicationState state) : ElectronWindowManager(state), IWindowManager
+    {
+        public int Quits { get; private set; }
+
+        Task IWindowManager.CloseAllWindowsAndExitAsync()
+        {
+            Quits++;
+            return Task.CompletedTask;
+        }
+    }
 
     private static async Task<Kitchen> KitchenAsync()
     {

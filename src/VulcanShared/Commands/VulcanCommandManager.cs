@@ -29,6 +29,9 @@ public class VulcanCommandManager
         ["View.ShowBrainBox"] = im => new BrainBoxCommand(im),
         [CloseTabsCommand.CloseTabId] = im => new CloseTabsCommand(im, others: false),
         [CloseTabsCommand.CloseOtherTabsId] = im => new CloseTabsCommand(im, others: true),
+        [WindowCommand.NewWindowId] = im => new WindowCommand(im, WindowCommand.NewWindowId),
+        [WindowCommand.CloseWindowId] = im => new WindowCommand(im, WindowCommand.CloseWindowId),
+        [WindowCommand.ExitId] = im => new WindowCommand(im, WindowCommand.ExitId),
     };
 
     // The in-page menus: (label, command id) per item; an empty id makes the label a custom fragment the container renders.
