@@ -137,6 +137,50 @@ public class MenuBridgeTests
         await StartTests.WaitUntil(() => ElectronStandIn.Windows.All(w => w.Id != windowId));
     }
 
+    [Fact]
+    public async Task TheTabCommandsOpenSwitchDuplicateAndMoveOutTheWindowsTabs()
+    {
+        using var app = await TabTests.StartAsync();
+        await using var window = await TabWindow.OpenAsync(app);
+        var garden = TabTests.AddBrain(app, "Garden plans");
+        await window.Tabs.NavigateAndUpdateTabsAsync($"/brain/{garden}", forceUseCurrentTab: false, activateTab: true);
+        var gardenTab = window.Tabs.GetActiveTab()!;
+        await using var content = AppCircuit.BrainsView(app, window.Id, out _, gardenTab);
+        var menu = app.Services.GetRequiredService<ElectronMenuService>();
+        ElectronStandIn.FocusWindow(window.Id);
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == window.Id);
+        var tabs = window.Tabs.Tabs;
+
+        // A command runs on the focused window's active tab: the garden tab is made active before each.
+        await RunOnGardenTabAsync("MainMenu.File.NewTab", () => tabs.Count == 2 && window.Tabs.GetActiveTab() == tabs[1] && tabs[1].IsBrainsListPageTab);
+        await RunOnGardenTabAsync("MainMenu.File.OpenBrainsTab", () => tabs.Count == 3 && window.Tabs.GetActiveTab() == tabs[2] && tabs[2].IsBrainsListPageTab);
+        await RunOnGardenTabAsync("MainMenu.File.NextTab", () => window.Tabs.GetActiveTab() == tabs[1]);
+        await RunOnGardenTabAsync("MainMenu.File.PreviousTab", () => window.Tabs.GetActiveTab() == tabs[2]);
+        await RunOnGardenTabAsync("MainMenu.File.DuplicateTab", () => tabs.Count == 4 && window.Tabs.GetActiveTab() is { } copy
+            && copy != gardenTab && copy.BrainId == garden);
+        // The brains list is copied too, not replaced.
+        var brainsTab = tabs[1];
+        await using (AppCircuit.BrainsView(app, window.Id, out _, brainsTab))
+        {
+            await window.Tabs.ActivateTabAsync(brainsTab);
+            Click(menu, "ExecuteCommand", "MainMenu.File.DuplicateTab");
+            await StartTests.WaitUntil(() => tabs.Count == 5 && window.Tabs.GetActiveTab() is { IsBrainsListPageTab: true } copy && copy != brainsTab);
+        }
+        var before = ElectronStandIn.Windows.Select(w => w.Id).ToList();
+        await RunOnGardenTabAsync("MainMenu.File.MoveTabToNewWindow", () => !tabs.Contains(gardenTab));
+
+        var popped = Assert.Single(ElectronStandIn.Windows, w => !before.Contains(w.Id));
+        Assert.Equal((130, 130, 1000, 700), (popped.X, popped.Y, popped.Width, popped.Height));
+        Assert.Contains(Uri.EscapeDataString($"/brain/{garden}"), popped.Url);
+
+        async Task RunOnGardenTabAsync(string command, Func<bool> done)
+        {
+            await window.Tabs.ActivateTabAsync(gardenTab);
+            Click(menu, "ExecuteCommand", command);
+            await StartTests.WaitUntil(done);
+        }
+    }
+
     /// <summary>The menu shows a command's first bound key combination in the native menu's accelerator form.</summary>
     [Theory]
     [InlineData("z", false, true, true, false, "Control+Shift+Z")]

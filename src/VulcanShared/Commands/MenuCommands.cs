@@ -1,3 +1,5 @@
+using Deku.Services;
+using Dekutron.Services;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Services;
 
@@ -31,5 +33,62 @@ public class WindowCommand : VulcanCommandBaseFullyAsync
             CloseWindowId => services.GetRequiredService<IWindowControlActionService>().CloseAsync(services.GetRequiredService<ICircuitContext>().WindowId),
             _ => windows.CloseAllWindowsAndExitAsync()
         };
+    }
+}
+
+/// <summary>
+/// The native menu's tab commands on this window's tabs: "MainMenu.File.NewTab" and "MainMenu.File.OpenBrainsTab" open
+/// a brains tab (as the toolbar's + does), "MainMenu.File.PreviousTab" and "MainMenu.File.NextTab" activate the
+/// neighbour of the active tab (the last and the first tab are neighbours), "MainMenu.File.DuplicateTab" opens a new
+/// tab on the active tab's route and "MainMenu.File.MoveTabToNewWindow" pops the active tab out into a new window.
+/// </summary>
+public class TabCommand : VulcanCommandBaseFullyAsync
+{
+    public const string NewTabId = "MainMenu.File.NewTab";
+    public const string OpenBrainsTabId = "MainMenu.File.OpenBrainsTab";
+    public const string PreviousTabId = "MainMenu.File.PreviousTab";
+    public const string NextTabId = "MainMenu.File.NextTab";
+    public const string DuplicateTabId = "MainMenu.File.DuplicateTab";
+    public const string MoveTabToNewWindowId = "MainMenu.File.MoveTabToNewWindow";
+
+    private readonly string _id;
+
+    public TabCommand(VulcanInteractionManager interactionManager, string id) : base(interactionManager)
+    {
+        _id = id;
+    }
+
+    private ElectronWindowTabManager? Tabs =>
+        InteractionManager.ServiceProvider.GetService<IWindowTabManagerAccessor>()?.WindowTabManager as ElectronWindowTabManager;
+
+    public override Task<bool> CanExecuteAsync() =>
+        Task.FromResult(Tabs is { } tabs && (_id is NewTabId or OpenBrainsTabId || tabs.GetActiveTab() != null));
+
+    protected override async Task ExecuteAsync()
+    {
+        var tabs = Tabs!;
+        var tab = tabs.GetActiveTab()!;
+        switch (_id)
+        {
+            case PreviousTabId or NextTabId:
+                var index = tabs.Tabs.ToList().IndexOf(tab) + (_id == NextTabId ? 1 : tabs.Tabs.Count - 1);
+                await tabs.ActivateTabAsync(tabs.Tabs[index % tabs.Tabs.Count]);
+                break;
+            // The brains list would replace itself rather than open beside itself.
+            case DuplicateTabId when tab.IsBrainsListPageTab:
+                await tabs.CreateBrainsTabAsync(activateTab: true);
+                break;
+            case DuplicateTabId:
+                await tabs.NavigateAndUpdateTabsAsync(BrainTabHelper.GetRouteForTab(tab), forceUseCurrentTab: false, activateTab: true);
+                break;
+            case MoveTabToNewWindowId:
+                // The new window opens a little below and right of this one, at this one's size.
+                var (x, y, _, _) = await tabs.GetCurrentWindowFullBoundsAsync();
+                await InteractionManager.ServiceProvider.GetRequiredService<ICrossWindowTabService>().PopOutTabAsync(tab.Id, tabs.WindowId, x + 30, y + 30);
+                break;
+            default:
+                await tabs.CreateBrainsTabAsync(activateTab: true);
+                break;
+        }
     }
 }

@@ -32,6 +32,12 @@ public class VulcanCommandManager
         [WindowCommand.NewWindowId] = im => new WindowCommand(im, WindowCommand.NewWindowId),
         [WindowCommand.CloseWindowId] = im => new WindowCommand(im, WindowCommand.CloseWindowId),
         [WindowCommand.ExitId] = im => new WindowCommand(im, WindowCommand.ExitId),
+        [TabCommand.NewTabId] = im => new TabCommand(im, TabCommand.NewTabId),
+        [TabCommand.OpenBrainsTabId] = im => new TabCommand(im, TabCommand.OpenBrainsTabId),
+        [TabCommand.PreviousTabId] = im => new TabCommand(im, TabCommand.PreviousTabId),
+        [TabCommand.NextTabId] = im => new TabCommand(im, TabCommand.NextTabId),
+        [TabCommand.DuplicateTabId] = im => new TabCommand(im, TabCommand.DuplicateTabId),
+        [TabCommand.MoveTabToNewWindowId] = im => new TabCommand(im, TabCommand.MoveTabToNewWindowId),
     };
 
     // The in-page menus: (label, command id) per item; an empty id makes the label a custom fragment the container renders.
