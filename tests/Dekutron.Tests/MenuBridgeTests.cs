@@ -181,6 +181,45 @@ public class MenuBridgeTests
         }
     }
 
+    [Fact]
+    public async Task TheHelpAndViewCommandsCheckForUpdatesOpenTheLogsKeepTheWindowOnTopOpenUnlockedDevToolsAndShowTheDemo()
+    {
+        using var app = await TabTests.StartAsync();
+        await using var window = await TabWindow.OpenAsync(app);
+        await using var content = AppCircuit.BrainsView(app, window.Id, out _, window.Tabs.GetActiveTab());
+        var menu = app.Services.GetRequiredService<ElectronMenuService>();
+        var bridge = app.Services.GetRequiredService<IDekuBridge>();
+        ElectronStandIn.FocusWindow(window.Id);
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == window.Id);
+        // The menu announces Always on Top as a checkbox; the tab answers with its state after each command.
+        var onTop = false;
+        var bus = app.Services.GetRequiredService<CircuitMessageBus>();
+        bus.OnMessage += (_, m) =>
+        {
+            if (m.MessageType == "menu-state-update")
+                onTop = JsonSerializer.Deserialize<MenuStateSnapshot>(m.Payload!)!.Items.Single().Checked;
+        };
+        bus.Publish(new CircuitMessage("menu-command-ids", JsonSerializer.Serialize(new MenuRegistration
+        {
+            CommandIds = ["View.AlwaysOnTop"], CheckableCommandIds = ["View.AlwaysOnTop"]
+        }), 0, CircuitMessageSource.ClientHost));
+
+        Click(menu, "ExecuteCommand", "MainMenu.Help.CheckForUpdate");
+        await StartTests.WaitUntil(() => app.Services.GetRequiredService<VulcanClientInfo>().Notifications.Any(n => n.Description == "You have the latest version."));
+        Click(menu, "ExecuteCommand", "MainMenu.Help.OpenLogDirectory");
+        await StartTests.WaitUntil(() => ElectronStandIn.Opened.LastOrDefault() == Path.Combine(app.AppData, "Logs"));
+        // The dev tools stay shut while they are locked (the commands run in order).
+        Click(menu, "ExecuteCommand", "MainMenu.Debug.OpenMainWindowDevTools");
+        Click(menu, "ExecuteCommand", "View.AlwaysOnTop");
+        await StartTests.WaitUntil(() => window.Snapshot()!.AlwaysOnTop && onTop);
+        Assert.False(window.Snapshot()!.DevToolsOpen);
+        Assert.True(bridge.TryEnableDevToolsAccess("ada@example.org", bridge.GenerateDevToolsPassword("ada@example.org")));
+        Click(menu, "ExecuteCommand", "MainMenu.Debug.OpenMainWindowDevTools");
+        await StartTests.WaitUntil(() => window.Snapshot()!.DevToolsOpen);
+        Click(menu, "ExecuteCommand", "MainMenu.Help.ShowVenusDemoPage");
+        await StartTests.WaitUntil(() => window.Tabs.Tabs is [{ CustomRoute: "/venus" }] && window.Tabs.GetActiveTab() == window.Tabs.Tabs[0]);
+    }
+
     /// <summary>The menu shows a command's first bound key combination in the native menu's accelerator form.</summary>
     [Theory]
     [InlineData("z", false, true, true, false, "Control+Shift+Z")]

@@ -1,6 +1,8 @@
 using Deku.Services;
+using Deku.Services.Platform;
 using Dekutron.Services;
 using Microsoft.Extensions.DependencyInjection;
+using TheBrain.Core;
 using VulcanShared.Services;
 
 namespace VulcanShared.Commands;
@@ -88,6 +90,61 @@ public class TabCommand : VulcanCommandBaseFullyAsync
                 break;
             default:
                 await tabs.CreateBrainsTabAsync(activateTab: true);
+                break;
+        }
+    }
+}
+
+/// <summary>
+/// The native menu's help, view and debug commands on the desktop app: "MainMenu.Help.CheckForUpdate" checks for an
+/// update as the user asked for it, "MainMenu.Help.ShowVenusDemoPage" turns this tab to the controls demo,
+/// "MainMenu.Help.OpenLogDirectory" opens the log folder with the desktop's file opener, "View.AlwaysOnTop" toggles
+/// the focused window's always-on-top (checked while it is on) and "MainMenu.Debug.OpenMainWindowDevTools" opens the
+/// focused window's dev tools while they are unlocked.
+/// </summary>
+public class DesktopCommand : VulcanCommandBaseFullyAsync
+{
+    public const string CheckForUpdateId = "MainMenu.Help.CheckForUpdate";
+    public const string ShowVenusDemoPageId = "MainMenu.Help.ShowVenusDemoPage";
+    public const string OpenLogDirectoryId = "MainMenu.Help.OpenLogDirectory";
+    public const string AlwaysOnTopId = "View.AlwaysOnTop";
+    public const string OpenMainWindowDevToolsId = "MainMenu.Debug.OpenMainWindowDevTools";
+
+    private readonly string _id;
+
+    public DesktopCommand(VulcanInteractionManager interactionManager, string id) : base(interactionManager)
+    {
+        _id = id;
+    }
+
+    private IDekuBridge Bridge => InteractionManager.ServiceProvider.GetRequiredService<IDekuBridge>();
+
+    public override Task<bool> CanExecuteAsync() => Task.FromResult(_id != OpenMainWindowDevToolsId || Bridge.IsDevToolsAccessEnabled);
+
+    public override async Task<bool> IsCheckedAsync() =>
+        _id == AlwaysOnTopId && await ElectronWindowManager.GetFocusedWindowAsync() is { } window && await window.IsAlwaysOnTopAsync();
+
+    protected override async Task ExecuteAsync()
+    {
+        var services = InteractionManager.ServiceProvider;
+        switch (_id)
+        {
+            case CheckForUpdateId:
+                services.GetRequiredService<IUpdateHelper>().BeginInteractiveUpdate();
+                break;
+            case ShowVenusDemoPageId:
+                var navigate = services.GetRequiredService<ICoreAppActions>().OnNavigateToBrain
+                    ?? throw new InvalidOperationException("No container handles navigation in this circuit.");
+                await navigate(new NavigateToBrainEventArgs { Route = "/venus", ForceUseCurrentTab = true });
+                break;
+            case OpenLogDirectoryId:
+                await services.GetRequiredService<IFileOpener>().OpenFileAsync(Path.GetDirectoryName(services.GetRequiredService<CoreConfiguration>().LogFilePath)!);
+                break;
+            case AlwaysOnTopId:
+                await Bridge.ToggleAlwaysOnTopAsync();
+                break;
+            default:
+                await Bridge.OpenMainWindowDevToolsAsync();
                 break;
         }
     }

@@ -38,6 +38,11 @@ public class VulcanCommandManager
         [TabCommand.NextTabId] = im => new TabCommand(im, TabCommand.NextTabId),
         [TabCommand.DuplicateTabId] = im => new TabCommand(im, TabCommand.DuplicateTabId),
         [TabCommand.MoveTabToNewWindowId] = im => new TabCommand(im, TabCommand.MoveTabToNewWindowId),
+        [DesktopCommand.CheckForUpdateId] = im => new DesktopCommand(im, DesktopCommand.CheckForUpdateId),
+        [DesktopCommand.ShowVenusDemoPageId] = im => new DesktopCommand(im, DesktopCommand.ShowVenusDemoPageId),
+        [DesktopCommand.OpenLogDirectoryId] = im => new DesktopCommand(im, DesktopCommand.OpenLogDirectoryId),
+        [DesktopCommand.AlwaysOnTopId] = im => new DesktopCommand(im, DesktopCommand.AlwaysOnTopId),
+        [DesktopCommand.OpenMainWindowDevToolsId] = im => new DesktopCommand(im, DesktopCommand.OpenMainWindowDevToolsId),
     };
 
     // The in-page menus: (label, command id) per item; an empty id makes the label a custom fragment the container renders.
