@@ -21,6 +21,7 @@ public class ElectronMenuService
 
     private readonly VulcanClientInfo _clientInfo;
     private readonly CircuitMessageBus _messageBus;
+    private readonly ElectronWindowManager _windowManager;
 
     // Tracked undo/redo labels + enabled-state, broadcast via
     // `undo-redo-labels-update`.
@@ -74,10 +75,11 @@ public class ElectronMenuService
 
     public ElectronMenuService(VulcanClientInfo clientInfo, CircuitMessageBus messageBus,
         BackendPlatformInfo backendPlatformInfo, CoreConfiguration coreConfiguration,
-        ILocalizerHelper localizerHelper)
+        ILocalizerHelper localizerHelper, ElectronWindowManager windowManager)
     {
         _clientInfo = clientInfo;
         _messageBus = messageBus;
+        _windowManager = windowManager;
         _menuLocalizer = new VulcanShared.ClientInfoLocalizer(clientInfo, null, localizerHelper,
             backendPlatformInfo, coreConfiguration);
 
@@ -1421,8 +1423,10 @@ public class ElectronMenuService
         try
         {
             logger.Info(LogMessage.Create($"Menu command executed: {commandId}"));
+            // Aimed at the focused window's tab that is active at the click: a command that activates another tab
+            // (Next Tab, Move Tab to New Window) must not reach that tab's view as well.
             _messageBus.Publish(new CircuitMessage("native-menu-command", commandId, 0,
-                CircuitMessageSource.ClientHost));
+                CircuitMessageSource.ClientHost) { TargetTabId = _windowManager.GetWindowTabManager(ElectronWindowManager.LastFocusedWindowId)?.GetActiveTab()?.Id });
         }
         catch (Exception ex)
         {

@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Text.Json;
 using Bunit;
+using Deku.Services;
 using Deku.Services.Platform;
 using ElectronNET.API;
 using Dekutron.Pages;
@@ -121,7 +122,7 @@ public class MenuBridgeTests
         using var started = app;
         await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
         window.Render<WindowPage>();
-        await using var content = AppCircuit.BrainsView(app, windowId, out _);
+        await using var content = AppCircuit.BrainsView(app, windowId, out _, await ActiveTabAsync(app, windowId));
         var menu = app.Services.GetRequiredService<ElectronMenuService>();
         await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == windowId);
 
@@ -154,18 +155,18 @@ public class MenuBridgeTests
         // A command runs on the focused window's active tab: the garden tab is made active before each.
         await RunOnGardenTabAsync("MainMenu.File.NewTab", () => tabs.Count == 2 && window.Tabs.GetActiveTab() == tabs[1] && tabs[1].IsBrainsListPageTab);
         await RunOnGardenTabAsync("MainMenu.File.OpenBrainsTab", () => tabs.Count == 3 && window.Tabs.GetActiveTab() == tabs[2] && tabs[2].IsBrainsListPageTab);
+        // The new tabs' views are there too; only the tab active when the item is clicked runs it.
+        var brainsTab = tabs[1];
+        await using var brainsContent = AppCircuit.BrainsView(app, window.Id, out _, brainsTab);
+        await using var otherBrainsContent = AppCircuit.BrainsView(app, window.Id, out _, tabs[2]);
         await RunOnGardenTabAsync("MainMenu.File.NextTab", () => window.Tabs.GetActiveTab() == tabs[1]);
         await RunOnGardenTabAsync("MainMenu.File.PreviousTab", () => window.Tabs.GetActiveTab() == tabs[2]);
         await RunOnGardenTabAsync("MainMenu.File.DuplicateTab", () => tabs.Count == 4 && window.Tabs.GetActiveTab() is { } copy
             && copy != gardenTab && copy.BrainId == garden);
         // The brains list is copied too, not replaced.
-        var brainsTab = tabs[1];
-        await using (AppCircuit.BrainsView(app, window.Id, out _, brainsTab))
-        {
-            await window.Tabs.ActivateTabAsync(brainsTab);
-            Click(menu, "ExecuteCommand", "MainMenu.File.DuplicateTab");
-            await StartTests.WaitUntil(() => tabs.Count == 5 && window.Tabs.GetActiveTab() is { IsBrainsListPageTab: true } copy && copy != brainsTab);
-        }
+        await window.Tabs.ActivateTabAsync(brainsTab);
+        Click(menu, "ExecuteCommand", "MainMenu.File.DuplicateTab");
+        await StartTests.WaitUntil(() => tabs.Count == 5 && window.Tabs.GetActiveTab() is { IsBrainsListPageTab: true } copy && copy != brainsTab);
         var before = ElectronStandIn.Windows.Select(w => w.Id).ToList();
         await RunOnGardenTabAsync("MainMenu.File.MoveTabToNewWindow", () => !tabs.Contains(gardenTab));
 
@@ -266,6 +267,14 @@ public class MenuBridgeTests
         }
     }
 
+    /// <summary>The window's active tab, whose view gets the menu's clicks, once the window's page has opened it.</summary>
+    private static async Task<IBrainTab> ActiveTabAsync(DekutronApp app, int windowId)
+    {
+        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!;
+        await StartTests.WaitUntil(() => tabs.GetActiveTab() != null);
+        return tabs.GetActiveTab()!;
+    }
+
     private static async Task<Kitchen> KitchenAsync()
     {
         var (app, windowId) = await AppCircuit.StartAppAsync();
@@ -296,6 +305,7 @@ public class MenuBridgeTests
         window.Render<WindowPage>();
         var content = new AppCircuit(app, $"/brain/{brainId}/{basil.Id}?poolView=true&windowId={windowId}");
         content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+        content.Service<TabState>().SetProxyTabState((await ActiveTabAsync(app, windowId)).TabState);
         var page = content.Render<Dekutron.Pages.BrainView.BrainPage>(p => p
             .Add(x => x.BrainIdString, brainId.ToString()).Add(x => x.ThoughtIdString, basil.Id.ToString()));
         var brainPage = page.FindComponent<VulcanShared.Pages.BrainView.BrainPage>();
