@@ -127,7 +127,7 @@ public class MenuBridgeTests
         await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == windowId);
 
         Click(menu, "ExecuteCommand", "MainMenu.File.NewWindow");
-        await StartTests.WaitUntil(() => ElectronStandIn.Windows.Any(w => w.Id > windowId && w.Url.EndsWith($"?startRoute=%2F&windowId={w.Id}")));
+        await StartTests.WaitUntil(() => ElectronStandIn.Windows.Any(w => w.Id > windowId && w.Url.EndsWith($"?startRoute=%2Fbrains&windowId={w.Id}")));
 
         ElectronStandIn.FocusWindow(windowId);
         await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == windowId);

@@ -31,7 +31,8 @@ public class WindowCommand : VulcanCommandBaseFullyAsync
         var windows = services.GetRequiredService<IWindowManager>();
         return _id switch
         {
-            NewWindowId => windows.CreateNewWindowAsync(null, null, null, null, null),
+            // The window manager's default start route "/" is the loading page itself: the view would never leave it.
+            NewWindowId => windows.CreateNewWindowAsync(null, null, null, null, "/brains"),
             CloseWindowId => services.GetRequiredService<IWindowControlActionService>().CloseAsync(services.GetRequiredService<ICircuitContext>().WindowId),
             _ => windows.CloseAllWindowsAndExitAsync()
         };
