@@ -1,14 +1,19 @@
 using System.Reflection;
 using System.Text.Json;
 using Bunit;
+using Deku.Services;
+using Deku.Services.Platform;
 using ElectronNET.API;
 using Dekutron.Pages;
 using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using TheBrain.Client;
 using TheBrain.Core.Model;
+using VulcanShared;
 using VulcanShared.Model;
 using VulcanShared.Services;
 
@@ -110,6 +115,112 @@ public class MenuBridgeTests
         Assert.False(string.IsNullOrEmpty(labels.GetProperty("redoLabel").GetString()));
     }
 
+    [Fact]
+    public async Task TheWindowCommandsOpenANewWindowQuitAndCloseTheWindow()
+    {
+        var (app, windowId) = await AppCircuit.StartAppAsync(() => new QuitRecordingApp());
+        using var started = app;
+        await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
+        window.Render<WindowPage>();
+        await using var content = AppCircuit.BrainsView(app, windowId, out _, await ActiveTabAsync(app, windowId));
+        var menu = app.Services.GetRequiredService<ElectronMenuService>();
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == windowId);
+
+        Click(menu, "ExecuteCommand", "MainMenu.File.NewWindow");
+        await StartTests.WaitUntil(() => ElectronStandIn.Windows.Any(w => w.Id > windowId && w.Url.EndsWith($"?startRoute=%2Fbrains&windowId={w.Id}")));
+
+        ElectronStandIn.FocusWindow(windowId);
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == windowId);
+        Click(menu, "ExecuteCommand", "MainMenu.File.Exit");
+        await StartTests.WaitUntil(() => ((QuitRecordingWindowManager)app.Services.GetRequiredService<IWindowManager>()).Quits == 1);
+
+        Click(menu, "ExecuteCommand", "MainMenu.File.CloseWindow");
+        await StartTests.WaitUntil(() => ElectronStandIn.Windows.All(w => w.Id != windowId));
+    }
+
+    [Fact]
+    public async Task TheTabCommandsOpenSwitchDuplicateAndMoveOutTheWindowsTabs()
+    {
+        using var app = await TabTests.StartAsync();
+        await using var window = await TabWindow.OpenAsync(app);
+        var garden = TabTests.AddBrain(app, "Garden plans");
+        await window.Tabs.NavigateAndUpdateTabsAsync($"/brain/{garden}", forceUseCurrentTab: false, activateTab: true);
+        var gardenTab = window.Tabs.GetActiveTab()!;
+        await using var content = AppCircuit.BrainsView(app, window.Id, out _, gardenTab);
+        var menu = app.Services.GetRequiredService<ElectronMenuService>();
+        ElectronStandIn.FocusWindow(window.Id);
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == window.Id);
+        var tabs = window.Tabs.Tabs;
+
+        // A command runs on the focused window's active tab: the garden tab is made active before each.
+        await RunOnGardenTabAsync("MainMenu.File.NewTab", () => tabs.Count == 2 && window.Tabs.GetActiveTab() == tabs[1] && tabs[1].IsBrainsListPageTab);
+        await RunOnGardenTabAsync("MainMenu.File.OpenBrainsTab", () => tabs.Count == 3 && window.Tabs.GetActiveTab() == tabs[2] && tabs[2].IsBrainsListPageTab);
+        // The new tabs' views are there too; only the tab active when the item is clicked runs it.
+        var brainsTab = tabs[1];
+        await using var brainsContent = AppCircuit.BrainsView(app, window.Id, out _, brainsTab);
+        await using var otherBrainsContent = AppCircuit.BrainsView(app, window.Id, out _, tabs[2]);
+        await RunOnGardenTabAsync("MainMenu.File.NextTab", () => window.Tabs.GetActiveTab() == tabs[1]);
+        await RunOnGardenTabAsync("MainMenu.File.PreviousTab", () => window.Tabs.GetActiveTab() == tabs[2]);
+        await RunOnGardenTabAsync("MainMenu.File.DuplicateTab", () => tabs.Count == 4 && window.Tabs.GetActiveTab() is { } copy
+            && copy != gardenTab && copy.BrainId == garden);
+        // The brains list is copied too, not replaced.
+        await window.Tabs.ActivateTabAsync(brainsTab);
+        Click(menu, "ExecuteCommand", "MainMenu.File.DuplicateTab");
+        await StartTests.WaitUntil(() => tabs.Count == 5 && window.Tabs.GetActiveTab() is { IsBrainsListPageTab: true } copy && copy != brainsTab);
+        var before = ElectronStandIn.Windows.Select(w => w.Id).ToList();
+        await RunOnGardenTabAsync("MainMenu.File.MoveTabToNewWindow", () => !tabs.Contains(gardenTab));
+
+        var popped = Assert.Single(ElectronStandIn.Windows, w => !before.Contains(w.Id));
+        Assert.Equal((130, 130, 1000, 700), (popped.X, popped.Y, popped.Width, popped.Height));
+        Assert.Contains(Uri.EscapeDataString($"/brain/{garden}"), popped.Url);
+
+        async Task RunOnGardenTabAsync(string command, Func<bool> done)
+        {
+            await window.Tabs.ActivateTabAsync(gardenTab);
+            Click(menu, "ExecuteCommand", command);
+            await StartTests.WaitUntil(done);
+        }
+    }
+
+    [Fact]
+    public async Task TheHelpAndViewCommandsCheckForUpdatesOpenTheLogsKeepTheWindowOnTopOpenUnlockedDevToolsAndShowTheDemo()
+    {
+        using var app = await TabTests.StartAsync();
+        await using var window = await TabWindow.OpenAsync(app);
+        await using var content = AppCircuit.BrainsView(app, window.Id, out _, window.Tabs.GetActiveTab());
+        var menu = app.Services.GetRequiredService<ElectronMenuService>();
+        var bridge = app.Services.GetRequiredService<IDekuBridge>();
+        ElectronStandIn.FocusWindow(window.Id);
+        await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == window.Id);
+        // The menu announces Always on Top as a checkbox; the tab answers with its state after each command.
+        var onTop = false;
+        var bus = app.Services.GetRequiredService<CircuitMessageBus>();
+        bus.OnMessage += (_, m) =>
+        {
+            if (m.MessageType == "menu-state-update")
+                onTop = JsonSerializer.Deserialize<MenuStateSnapshot>(m.Payload!)!.Items.Single().Checked;
+        };
+        bus.Publish(new CircuitMessage("menu-command-ids", JsonSerializer.Serialize(new MenuRegistration
+        {
+            CommandIds = ["View.AlwaysOnTop"], CheckableCommandIds = ["View.AlwaysOnTop"]
+        }), 0, CircuitMessageSource.ClientHost));
+
+        Click(menu, "ExecuteCommand", "MainMenu.Help.CheckForUpdate");
+        await StartTests.WaitUntil(() => app.Services.GetRequiredService<VulcanClientInfo>().Notifications.Any(n => n.Description == "You have the latest version."));
+        Click(menu, "ExecuteCommand", "MainMenu.Help.OpenLogDirectory");
+        await StartTests.WaitUntil(() => ElectronStandIn.Opened.LastOrDefault() == Path.Combine(app.AppData, "Logs"));
+        // The dev tools stay shut while they are locked (the commands run in order).
+        Click(menu, "ExecuteCommand", "MainMenu.Debug.OpenMainWindowDevTools");
+        Click(menu, "ExecuteCommand", "View.AlwaysOnTop");
+        await StartTests.WaitUntil(() => window.Snapshot()!.AlwaysOnTop && onTop);
+        Assert.False(window.Snapshot()!.DevToolsOpen);
+        Assert.True(bridge.TryEnableDevToolsAccess("ada@example.org", bridge.GenerateDevToolsPassword("ada@example.org")));
+        Click(menu, "ExecuteCommand", "MainMenu.Debug.OpenMainWindowDevTools");
+        await StartTests.WaitUntil(() => window.Snapshot()!.DevToolsOpen);
+        Click(menu, "ExecuteCommand", "MainMenu.Help.ShowVenusDemoPage");
+        await StartTests.WaitUntil(() => window.Tabs.Tabs is [{ CustomRoute: "/venus" }] && window.Tabs.GetActiveTab() == window.Tabs.Tabs[0]);
+    }
+
     /// <summary>The menu shows a command's first bound key combination in the native menu's accelerator form.</summary>
     [Theory]
     [InlineData("z", false, true, true, false, "Control+Shift+Z")]
@@ -130,6 +241,39 @@ public class MenuBridgeTests
     /// <summary>A native menu item's click, as the macOS menu runs it.</summary>
     private static void Click(ElectronMenuService menu, string handler, params object[] args) =>
         typeof(ElectronMenuService).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(menu, args);
+
+    /// <summary>
+    /// The program with its window manager's quit (CloseAllWindowsAndExitAsync) counted instead of run: the real one
+    /// closes the windows of every program started in this test process, quits the host they share and ends the
+    /// process five seconds later.
+    /// </summary>
+    private sealed class QuitRecordingApp() : DekutronApp(null)
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            builder.ConfigureTestServices(services => services.AddSingleton<IWindowManager, QuitRecordingWindowManager>());
+        }
+    }
+
+    private sealed class QuitRecordingWindowManager(IPersistentApplicationState state) : ElectronWindowManager(state), IWindowManager
+    {
+        public int Quits { get; private set; }
+
+        Task IWindowManager.CloseAllWindowsAndExitAsync()
+        {
+            Quits++;
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>The window's active tab, whose view gets the menu's clicks, once the window's page has opened it.</summary>
+    private static async Task<IBrainTab> ActiveTabAsync(DekutronApp app, int windowId)
+    {
+        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!;
+        await StartTests.WaitUntil(() => tabs.GetActiveTab() != null);
+        return tabs.GetActiveTab()!;
+    }
 
     private static async Task<Kitchen> KitchenAsync()
     {
@@ -161,6 +305,7 @@ public class MenuBridgeTests
         window.Render<WindowPage>();
         var content = new AppCircuit(app, $"/brain/{brainId}/{basil.Id}?poolView=true&windowId={windowId}");
         content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
+        content.Service<TabState>().SetProxyTabState((await ActiveTabAsync(app, windowId)).TabState);
         var page = content.Render<Dekutron.Pages.BrainView.BrainPage>(p => p
             .Add(x => x.BrainIdString, brainId.ToString()).Add(x => x.ThoughtIdString, basil.Id.ToString()));
         var brainPage = page.FindComponent<VulcanShared.Pages.BrainView.BrainPage>();

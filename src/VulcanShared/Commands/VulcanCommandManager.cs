@@ -29,6 +29,20 @@ public class VulcanCommandManager
         ["View.ShowBrainBox"] = im => new BrainBoxCommand(im),
         [CloseTabsCommand.CloseTabId] = im => new CloseTabsCommand(im, others: false),
         [CloseTabsCommand.CloseOtherTabsId] = im => new CloseTabsCommand(im, others: true),
+        [WindowCommand.NewWindowId] = im => new WindowCommand(im, WindowCommand.NewWindowId),
+        [WindowCommand.CloseWindowId] = im => new WindowCommand(im, WindowCommand.CloseWindowId),
+        [WindowCommand.ExitId] = im => new WindowCommand(im, WindowCommand.ExitId),
+        [TabCommand.NewTabId] = im => new TabCommand(im, TabCommand.NewTabId),
+        [TabCommand.OpenBrainsTabId] = im => new TabCommand(im, TabCommand.OpenBrainsTabId),
+        [TabCommand.PreviousTabId] = im => new TabCommand(im, TabCommand.PreviousTabId),
+        [TabCommand.NextTabId] = im => new TabCommand(im, TabCommand.NextTabId),
+        [TabCommand.DuplicateTabId] = im => new TabCommand(im, TabCommand.DuplicateTabId),
+        [TabCommand.MoveTabToNewWindowId] = im => new TabCommand(im, TabCommand.MoveTabToNewWindowId),
+        [DesktopCommand.CheckForUpdateId] = im => new DesktopCommand(im, DesktopCommand.CheckForUpdateId),
+        [DesktopCommand.ShowVenusDemoPageId] = im => new DesktopCommand(im, DesktopCommand.ShowVenusDemoPageId),
+        [DesktopCommand.OpenLogDirectoryId] = im => new DesktopCommand(im, DesktopCommand.OpenLogDirectoryId),
+        [DesktopCommand.AlwaysOnTopId] = im => new DesktopCommand(im, DesktopCommand.AlwaysOnTopId),
+        [DesktopCommand.OpenMainWindowDevToolsId] = im => new DesktopCommand(im, DesktopCommand.OpenMainWindowDevToolsId),
     };
 
     // The in-page menus: (label, command id) per item; an empty id makes the label a custom fragment the container renders.
