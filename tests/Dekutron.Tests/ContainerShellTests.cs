@@ -39,20 +39,13 @@ public class ContainerShellTests(SharedDekutronApp app)
     }
 
     [Fact]
-    public async Task APendingUpdateShowsTheUpdatePageAfterStartUpAndTheContainerShowsTheDialogsItIsAskedFor()
+    public async Task TheContainerShowsTheDialogsItIsAskedFor()
     {
         var (started, windowId) = await AppCircuit.StartAppAsync();
         using var ownApp = started;
-        // Pending from before and not newer than this version: the check that follows finds nothing to apply, so
-        // this app does not quit to install (the host stand-in is shared by the apps of the test run).
-        ownApp.Services.GetRequiredService<DekuStateManager>().AppStateSettings.PendingUpdateVersion = "1.0";
         await using var content = new AppCircuit(ownApp, $"/venus?poolView=true&windowId={windowId}");
         var page = content.Render<App>();
         var container = page.FindComponent<DekutronContainer>();
-
-        // After start-up the pending update begins: the update page replaces the content.
-        container.WaitForAssertion(() => Assert.Contains("Proceeding with the update", container.Markup), TimeSpan.FromSeconds(10));
-        Assert.Empty(container.FindAll(".venus-demo"));
 
         // The licence agreement, for reading only.
         ownApp.Services.GetRequiredService<IDekuBridge>().ShowLicenseAgreement();

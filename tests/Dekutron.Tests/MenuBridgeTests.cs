@@ -187,7 +187,7 @@ public class MenuBridgeTests
     {
         using var app = await TabTests.StartAsync();
         await using var window = await TabWindow.OpenAsync(app);
-        await using var content = AppCircuit.BrainsView(app, window.Id, out _, window.Tabs.GetActiveTab());
+        await using var content = AppCircuit.BrainsView(app, window.Id, out var container, window.Tabs.GetActiveTab());
         var menu = app.Services.GetRequiredService<ElectronMenuService>();
         var bridge = app.Services.GetRequiredService<IDekuBridge>();
         ElectronStandIn.FocusWindow(window.Id);
@@ -207,6 +207,8 @@ public class MenuBridgeTests
 
         Click(menu, "ExecuteCommand", "MainMenu.Help.CheckForUpdate");
         await StartTests.WaitUntil(() => app.Services.GetRequiredService<VulcanClientInfo>().Notifications.Any(n => n.Description == "You have the latest version."));
+        // Nothing to apply: the view keeps its page.
+        Assert.DoesNotContain("Proceeding with the update", container.Markup);
         Click(menu, "ExecuteCommand", "MainMenu.Help.OpenLogDirectory");
         await StartTests.WaitUntil(() => ElectronStandIn.Opened.LastOrDefault() == Path.Combine(app.AppData, "Logs"));
         // The dev tools stay shut while they are locked (the commands run in order).

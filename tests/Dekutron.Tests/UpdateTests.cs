@@ -85,16 +85,18 @@ public class UpdateTests
         Environment.SetEnvironmentVariable("APPIMAGE", "/opt/Dekutron.AppImage");
         try
         {
-            var (app, _) = await AppCircuit.StartAppAsync(() => new DekutronApp(null, appData => WriteFeed(appData, "99.1.0", installer: true)));
+            var (app, windowId) = await AppCircuit.StartAppAsync(() => new DekutronApp(null, appData => WriteFeed(appData, "99.1.0", installer: true)));
             using var started = app;
             PendingUpdate(app, "99.1.0");
+            await using var content = AppCircuit.BrainsView(app, windowId, out var container);
 
             await using var view = new AppCircuit(app, "/loading?poolView=true");
             view.Render<LoadingPage>();
 
-            // Installed, and the app quits: every window closes.
+            // Installed, and the app quits: every window closes; the update page replaced the content meanwhile.
             await StartTests.WaitUntil(() => ElectronStandIn.InstallRequest?.InstallerPath.EndsWith("Dekutron-99.1.0.AppImage") == true
                 && ElectronStandIn.Windows.Count == 0);
+            Assert.Contains("Proceeding with the update", container.Markup);
         }
         finally
         {

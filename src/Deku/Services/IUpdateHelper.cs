@@ -5,7 +5,7 @@ public interface IUpdateHelper
 {
     event EventHandler? OnUpdateFailed;
     event EventHandler? OnApplyUpdateRejected;
-    /// <summary>Raised when the user chose to update, so the container shows the pending-update page.</summary>
+    /// <summary>Raised as the update the user asked for is applied, so the container shows the pending-update page.</summary>
     event Action? OnUpdateTriggered;
     void BeginInteractiveUpdate();
     void HandleAutomaticUpdateCheck();

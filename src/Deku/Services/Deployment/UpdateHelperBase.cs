@@ -68,7 +68,6 @@ public abstract class UpdateHelperBase : IUpdateHelper
 
     public void BeginInteractiveUpdate()
     {
-        OnUpdateTriggered?.Invoke();
         RunAsync(interactive: true).EnableExceptionLogging("UpdateHelperBase.BeginInteractiveUpdate");
     }
 
@@ -133,6 +132,7 @@ public abstract class UpdateHelperBase : IUpdateHelper
             }
 
             if (!interactive) return;
+            OnUpdateTriggered?.Invoke();
             settings.PendingUpdateVersion = null;
             await settings.FlushAsync();
             if (!await ApplyUpdateAsync(version, isExeInstall))
