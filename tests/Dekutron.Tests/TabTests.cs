@@ -43,7 +43,8 @@ public class TabTests
         await WaitUntil(() => window.TabTitles() == "*Brains" && window.ShownViewOf(window.Tabs.Tabs[0]));
 
         await window.Page.InvokeAsync(() => window.Page.Find("button[title=Maximize]").Click());
-        await WaitUntil(() => window.Snapshot()?.Maximized == true);
+        // The button's icon follows the window once the host reports it maximized.
+        await WaitUntil(() => window.Snapshot()?.Maximized == true && window.Page.FindAll("button[title=Maximize] .fa-window-restore").Count == 1);
         await window.Page.InvokeAsync(() => window.Page.Find("button[title=Minimize]").Click());
         await WaitUntil(() => window.Snapshot()?.Minimized == true);
         await window.Page.InvokeAsync(() => window.Page.Find("button[title=Close]").Click());

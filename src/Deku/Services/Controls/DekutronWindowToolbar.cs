@@ -32,6 +32,8 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     {
         // The active content view answers with navigation-state-update, and sends it again whenever its history moves.
         CircuitMessageBus.OnMessage += OnCircuitMessage;
+        // The host reports a maximize or restore after the button's click has rendered.
+        WindowControlActionService.MaximizeChanged += OnMaximizeChanged;
         CircuitMessageBus.Publish("request-navigation-state", null, CircuitContext.WindowId, CircuitMessageSource.MainWindow);
     }
 
@@ -57,6 +59,12 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     }
 
     private void OnTabsChanged(object? sender, EventArgs e) => _ = InvokeAsync(StateHasChanged);
+
+    private void OnMaximizeChanged(object? sender, int windowId)
+    {
+        if (windowId == CircuitContext.WindowId)
+            _ = InvokeAsync(StateHasChanged);
+    }
 
     private void Publish(string click, string? payload) =>
         CircuitMessageBus.Publish("toolbar-click:" + click, payload, CircuitContext.WindowId, CircuitMessageSource.MainWindow);
@@ -146,11 +154,7 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
         builder.AddContent(33, Button("fa-window-minimize", "Minimize", EventCallback.Factory.Create<MouseEventArgs>(this,
             _ => WindowControlActionService.MinimizeAsync(windowId))));
         builder.AddContent(34, Button(WindowControlActionService.IsMaximized(windowId) ? "fa-window-restore" : "fa-window-maximize", "Maximize",
-            EventCallback.Factory.Create<MouseEventArgs>(this, async _ =>
-            {
-                await WindowControlActionService.ToggleMaximizeAsync(windowId);
-                StateHasChanged();
-            })));
+            EventCallback.Factory.Create<MouseEventArgs>(this, _ => WindowControlActionService.ToggleMaximizeAsync(windowId))));
         builder.AddContent(35, Button("fa-xmark", "Close", EventCallback.Factory.Create<MouseEventArgs>(this,
             _ => WindowControlActionService.CloseAsync(windowId))));
         builder.CloseElement();
@@ -173,6 +177,7 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     public void Dispose()
     {
         CircuitMessageBus.OnMessage -= OnCircuitMessage;
+        WindowControlActionService.MaximizeChanged -= OnMaximizeChanged;
         if (_subscribedTabManager != null)
             _subscribedTabManager.OnTabsChanged -= OnTabsChanged;
     }
