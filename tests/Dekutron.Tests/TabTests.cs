@@ -34,6 +34,9 @@ public class TabTests
         await window.Tabs.CreateBrainsTabAsync(activateTab: true);
 
         await WaitUntil(() => window.TabTitles() == "Garden plans|*Brains");
+        // The brain has no thumbnail: its icon's 404 turns it into the logo the Brains tab shows.
+        await window.Page.InvokeAsync(() => window.Page.FindAll(".tab img")[0].TriggerEventAsync("onerror", new Microsoft.AspNetCore.Components.Web.ErrorEventArgs()));
+        Assert.Equal(["/images/logo-icon.png", "/images/logo-icon.png"], window.Page.FindAll(".tab img").Select(i => i.GetAttribute("src")));
         // Found and clicked in one go on the renderer, so a re-render in between cannot drop the handler.
         await window.Page.InvokeAsync(() => window.Page.FindAll(".tab")[0].Click());
         await WaitUntil(() => window.TabTitles() == "*Garden plans|Brains"

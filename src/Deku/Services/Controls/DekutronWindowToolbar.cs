@@ -3,6 +3,7 @@ using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using VulcanShared.Controls;
 using VulcanShared.Model;
 using VulcanShared.Services;
 
@@ -125,37 +126,39 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
                     builder.AddAttribute(16, "src", tab.BrainIconSrc);
                     builder.AddAttribute(17, "alt", "");
                     builder.AddAttribute(18, "style", "height:16px");
+                    // A brain without a thumbnail (404) shows the logo, as a Brains tab does.
+                    builder.AddAttribute(19, "onerror", EventCallback.Factory.Create(this, () => tab.BrainIconSrc = TheBrainLogoIcon.GetAddress(false, true)));
                     builder.CloseElement();
                 }
-                builder.OpenElement(19, "span");
-                builder.AddContent(20, tab.IsBrainsListPageTab ? "Brains" : tab.BrainName);
+                builder.OpenElement(20, "span");
+                builder.AddContent(21, tab.IsBrainsListPageTab ? "Brains" : tab.BrainName);
                 builder.CloseElement();
-                builder.OpenElement(21, "button");
-                builder.AddAttribute(22, "class", "tab-close");
-                builder.AddAttribute(23, "title", "Close tab");
-                builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => CloseTabAsync(tab)));
-                builder.AddEventStopPropagationAttribute(25, "onclick", true);
-                builder.AddContent(26, "×");
+                builder.OpenElement(22, "button");
+                builder.AddAttribute(23, "class", "tab-close");
+                builder.AddAttribute(24, "title", "Close tab");
+                builder.AddAttribute(25, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => CloseTabAsync(tab)));
+                builder.AddEventStopPropagationAttribute(26, "onclick", true);
+                builder.AddContent(27, "×");
                 builder.CloseElement();
                 builder.CloseElement();
             }
             builder.CloseElement();
-            builder.AddContent(27, Button("fa-plus", "New tab", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("open-brains-tab", null))));
+            builder.AddContent(28, Button("fa-plus", "New tab", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("open-brains-tab", null))));
         }
 
-        builder.OpenElement(28, "div");
-        builder.AddAttribute(29, "class", "flex-1");
+        builder.OpenElement(29, "div");
+        builder.AddAttribute(30, "class", "flex-1");
         builder.CloseElement();
-        builder.AddContent(30, Button("fa-inbox", "BrainBox", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("brainbox", null))));
-        builder.AddContent(31, Button("fa-gear", "Settings", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("settings", null))));
-        builder.AddContent(32, Button("fa-circle-user", "Account", EventCallback.Factory.Create<MouseEventArgs>(this, OnAccountClicked)));
+        builder.AddContent(31, Button("fa-inbox", "BrainBox", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("brainbox", null))));
+        builder.AddContent(32, Button("fa-gear", "Settings", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("settings", null))));
+        builder.AddContent(33, Button("fa-circle-user", "Account", EventCallback.Factory.Create<MouseEventArgs>(this, OnAccountClicked)));
 
         int windowId = CircuitContext.WindowId;
-        builder.AddContent(33, Button("fa-window-minimize", "Minimize", EventCallback.Factory.Create<MouseEventArgs>(this,
+        builder.AddContent(34, Button("fa-window-minimize", "Minimize", EventCallback.Factory.Create<MouseEventArgs>(this,
             _ => WindowControlActionService.MinimizeAsync(windowId))));
-        builder.AddContent(34, Button(WindowControlActionService.IsMaximized(windowId) ? "fa-window-restore" : "fa-window-maximize", "Maximize",
+        builder.AddContent(35, Button(WindowControlActionService.IsMaximized(windowId) ? "fa-window-restore" : "fa-window-maximize", "Maximize",
             EventCallback.Factory.Create<MouseEventArgs>(this, _ => WindowControlActionService.ToggleMaximizeAsync(windowId))));
-        builder.AddContent(35, Button("fa-xmark", "Close", EventCallback.Factory.Create<MouseEventArgs>(this,
+        builder.AddContent(36, Button("fa-xmark", "Close", EventCallback.Factory.Create<MouseEventArgs>(this,
             _ => WindowControlActionService.CloseAsync(windowId))));
         builder.CloseElement();
     }
