@@ -48,7 +48,7 @@ public class ElectronCrossWindowTabService : ICrossWindowTabService
         }
         if (hit.WindowId is int targetWindowId)
         {
-            // Dropped back on its own window: the tab strip reorders it, nothing moves.
+            // Dropped back on its own window: nothing moves.
             if (targetWindowId != sourceWindowId)
             {
                 await MoveTabToWindowAsync(tabId, sourceWindowId, targetWindowId);

@@ -6,6 +6,7 @@ using Dekutron.Services;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using TheBrain.Client;
@@ -40,14 +41,13 @@ public class WindowLayoutTests
         var focused = Guid.NewGuid();
         tab.TabState.FocusedId = focused;
         var view = first.ViewOf(tab)!.Id;
-        using var scope = app.Services.CreateScope();
-        var mover = scope.ServiceProvider.GetRequiredService<ICrossWindowTabService>();
 
-        Assert.Equal(second.Id, await mover.DragTabOverAsync(first.Id, 1500, 400));
+        // The tab is dragged out of the first window's tab strip, over the second window and back, and dropped on the second.
+        await first.DragTabAsync("Garden plans", "ondrag", 1500, 400);
         Assert.True(second.Snapshot()!.TabBarHighlighted);
-        Assert.Null(await mover.DragTabOverAsync(first.Id, 500, 400));
+        await first.DragTabAsync("Garden plans", "ondrag", 500, 400);
         Assert.False(second.Snapshot()!.TabBarHighlighted);
-        await mover.DropTabAsync(tab.Id, first.Id, 1500, 400);
+        await first.DragTabAsync("Garden plans", "ondragend", 1500, 400);
 
         Assert.Equal([false, true], second.Tabs.Tabs.Select(t => t == tab));
         Assert.Same(tab, second.Tabs.GetActiveTab());
@@ -57,8 +57,9 @@ public class WindowLayoutTests
         Assert.True(Assert.Single(first.Tabs.Tabs).IsBrainsListPageTab);
         Assert.True(first.ShownViewOf(first.Tabs.Tabs[0]));
 
+        // Dropped off every window, it opens in a new one there.
         var before = app.WindowIds();
-        await mover.DropTabAsync(tab.Id, second.Id, 1850, 1000);
+        await second.DragTabAsync("Garden plans", "ondragend", 1850, 1000);
 
         var poppedId = Assert.Single(app.WindowIds().Except(before));
         await using var popped = await app.OpenWindowPageAsync(poppedId);
@@ -213,8 +214,7 @@ public class WindowLayoutTests
             var query = new Uri(Snapshot(windowId)!.Url).Query;
             context.Services.GetRequiredService<NavigationManager>().NavigateTo(
                 "/window" + (query.Contains("windowId=") ? query : $"?windowId={windowId}"));
-            context.Render<WindowPage>();
-            var window = new LayoutWindow(this, windowId, context);
+            var window = new LayoutWindow(this, windowId, context, context.Render<WindowPage>());
             if (waitForTab)
             {
                 await WaitUntil(() => window.Tabs.Tabs.Count > 0 && window.ShownViewOf(window.Tabs.GetActiveTab())
@@ -277,9 +277,14 @@ public class WindowLayoutTests
         }
     }
 
-    internal sealed class LayoutWindow(LayoutApp app, int id, BunitContext context) : IAsyncDisposable
+    internal sealed class LayoutWindow(LayoutApp app, int id, BunitContext context, IRenderedComponent<WindowPage> page) : IAsyncDisposable
     {
         public int Id { get; } = id;
+
+        /// <summary>A drag event of the named tab of the window's tab strip, at a screen position.</summary>
+        public Task DragTabAsync(string name, string eventName, double screenX, double screenY) => page.InvokeAsync(() =>
+            page.FindAll(".tab").Single(t => t.QuerySelector("span")!.TextContent == name)
+                .TriggerEventAsync(eventName, new DragEventArgs { ScreenX = screenX, ScreenY = screenY }));
 
         public ElectronWindowTabManager Tabs => app.WindowManager.GetWindowTabManager(Id)!;
 

@@ -21,6 +21,7 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     [Inject] private ICircuitContext CircuitContext { get; set; } = null!;
     [Inject] private IWindowControlActionService WindowControlActionService { get; set; } = null!;
     [Inject] private VulcanClientInfo ClientInfo { get; set; } = null!;
+    [Inject] private ICrossWindowTabService CrossWindowTabService { get; set; } = null!;
 
     [Parameter] public bool ShowTabs { get; set; }
     [CascadingParameter(Name = "WindowTabManager")] public IWindowTabManager? WindowTabManager { get; set; }
@@ -120,45 +121,51 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
                 builder.AddAttribute(13, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this,
                     e => Publish("tab-context-menu", Position(e, tab.Id))));
                 builder.AddEventPreventDefaultAttribute(14, "oncontextmenu", true);
+                // Dragged out of the strip: the window under the pointer (screen position) takes the tab, or a new one.
+                builder.AddAttribute(15, "draggable", "true");
+                builder.AddAttribute(16, "ondrag", EventCallback.Factory.Create<DragEventArgs>(this,
+                    e => CrossWindowTabService.DragTabOverAsync(CircuitContext.WindowId, e.ScreenX, e.ScreenY)));
+                builder.AddAttribute(17, "ondragend", EventCallback.Factory.Create<DragEventArgs>(this,
+                    e => CrossWindowTabService.DropTabAsync(tab.Id, CircuitContext.WindowId, e.ScreenX, e.ScreenY)));
                 if (!string.IsNullOrEmpty(tab.BrainIconSrc))
                 {
-                    builder.OpenElement(15, "img");
-                    builder.AddAttribute(16, "src", tab.BrainIconSrc);
-                    builder.AddAttribute(17, "alt", "");
-                    builder.AddAttribute(18, "style", "height:16px");
+                    builder.OpenElement(18, "img");
+                    builder.AddAttribute(19, "src", tab.BrainIconSrc);
+                    builder.AddAttribute(20, "alt", "");
+                    builder.AddAttribute(21, "style", "height:16px");
                     // A brain without a thumbnail (404) shows the logo, as a Brains tab does.
-                    builder.AddAttribute(19, "onerror", EventCallback.Factory.Create(this, () => tab.BrainIconSrc = TheBrainLogoIcon.GetAddress(false, true)));
+                    builder.AddAttribute(22, "onerror", EventCallback.Factory.Create(this, () => tab.BrainIconSrc = TheBrainLogoIcon.GetAddress(false, true)));
                     builder.CloseElement();
                 }
-                builder.OpenElement(20, "span");
-                builder.AddContent(21, tab.IsBrainsListPageTab ? "Brains" : tab.BrainName);
+                builder.OpenElement(23, "span");
+                builder.AddContent(24, tab.IsBrainsListPageTab ? "Brains" : tab.BrainName);
                 builder.CloseElement();
-                builder.OpenElement(22, "button");
-                builder.AddAttribute(23, "class", "tab-close");
-                builder.AddAttribute(24, "title", "Close tab");
-                builder.AddAttribute(25, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => CloseTabAsync(tab)));
-                builder.AddEventStopPropagationAttribute(26, "onclick", true);
-                builder.AddContent(27, "×");
+                builder.OpenElement(25, "button");
+                builder.AddAttribute(26, "class", "tab-close");
+                builder.AddAttribute(27, "title", "Close tab");
+                builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => CloseTabAsync(tab)));
+                builder.AddEventStopPropagationAttribute(29, "onclick", true);
+                builder.AddContent(30, "×");
                 builder.CloseElement();
                 builder.CloseElement();
             }
             builder.CloseElement();
-            builder.AddContent(28, Button("fa-plus", "New tab", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("open-brains-tab", null))));
+            builder.AddContent(31, Button("fa-plus", "New tab", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("open-brains-tab", null))));
         }
 
-        builder.OpenElement(29, "div");
-        builder.AddAttribute(30, "class", "flex-1");
+        builder.OpenElement(32, "div");
+        builder.AddAttribute(33, "class", "flex-1");
         builder.CloseElement();
-        builder.AddContent(31, Button("fa-inbox", "BrainBox", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("brainbox", null))));
-        builder.AddContent(32, Button("fa-gear", "Settings", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("settings", null))));
-        builder.AddContent(33, Button("fa-circle-user", "Account", EventCallback.Factory.Create<MouseEventArgs>(this, OnAccountClicked)));
+        builder.AddContent(34, Button("fa-inbox", "BrainBox", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("brainbox", null))));
+        builder.AddContent(35, Button("fa-gear", "Settings", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("settings", null))));
+        builder.AddContent(36, Button("fa-circle-user", "Account", EventCallback.Factory.Create<MouseEventArgs>(this, OnAccountClicked)));
 
         int windowId = CircuitContext.WindowId;
-        builder.AddContent(34, Button("fa-window-minimize", "Minimize", EventCallback.Factory.Create<MouseEventArgs>(this,
+        builder.AddContent(37, Button("fa-window-minimize", "Minimize", EventCallback.Factory.Create<MouseEventArgs>(this,
             _ => WindowControlActionService.MinimizeAsync(windowId))));
-        builder.AddContent(35, Button(WindowControlActionService.IsMaximized(windowId) ? "fa-window-restore" : "fa-window-maximize", "Maximize",
+        builder.AddContent(38, Button(WindowControlActionService.IsMaximized(windowId) ? "fa-window-restore" : "fa-window-maximize", "Maximize",
             EventCallback.Factory.Create<MouseEventArgs>(this, _ => WindowControlActionService.ToggleMaximizeAsync(windowId))));
-        builder.AddContent(36, Button("fa-xmark", "Close", EventCallback.Factory.Create<MouseEventArgs>(this,
+        builder.AddContent(39, Button("fa-xmark", "Close", EventCallback.Factory.Create<MouseEventArgs>(this,
             _ => WindowControlActionService.CloseAsync(windowId))));
         builder.CloseElement();
     }
