@@ -14,10 +14,11 @@ namespace Dekutron.Tests;
 public class ContainerCommandTests(SharedDekutronApp shared)
 {
     [Fact]
-    public async Task AToolbarClickReachesTheContainerOfTheWindowsContentView()
+    public async Task AToolbarClickReachesTheContainerOfTheWindowsContentViewWhoseBrainsPopoverOpensAListedBrain()
     {
         var (app, windowId) = await AppCircuit.StartAppAsync();
         using var started = app;
+        var kitchen = DeepLinkTests.NewBrain(app, "Kitchen");
         await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
         var toolbar = window.Render<WindowPage>();
         await using var content = AppCircuit.BrainsView(app, windowId, out var container);
@@ -25,6 +26,10 @@ public class ContainerCommandTests(SharedDekutronApp shared)
         await toolbar.InvokeAsync(() => toolbar.Find("button[title=Brains]").Click(new MouseEventArgs { ClientX = 40, ClientY = 30 }));
 
         container.WaitForAssertion(() => Assert.Contains("left:40px;top:30px", container.Find(".popup-window").GetAttribute("style")));
+        var items = container.WaitForElements(".popup-window .menu-item", 2);
+        Assert.Equal(["All brains", "Kitchen"], items.Select(i => i.TextContent));
+        await items[1].ClickAsync(new MouseEventArgs());
+        Assert.Equal(kitchen, app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!.GetActiveTab()?.BrainId);
     }
 
     [Fact]
