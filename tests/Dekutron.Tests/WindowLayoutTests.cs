@@ -42,12 +42,14 @@ public class WindowLayoutTests
         tab.TabState.FocusedId = focused;
         var view = first.ViewOf(tab)!.Id;
 
-        // The tab is dragged out of the first window's tab strip, over the second window and back, and dropped on the second.
-        await first.DragTabAsync("Garden plans", "ondrag", 1500, 400);
+        // The tab is dragged out of the first window's tab strip, over the second window and back, and dropped on the
+        // second, its last drag event and the drop sent at once as the browser sends them.
+        await first.DragTabAsync("Garden plans", 1500, 400, "ondrag");
         Assert.True(second.Snapshot()!.TabBarHighlighted);
-        await first.DragTabAsync("Garden plans", "ondrag", 500, 400);
+        await first.DragTabAsync("Garden plans", 500, 400, "ondrag");
         Assert.False(second.Snapshot()!.TabBarHighlighted);
-        await first.DragTabAsync("Garden plans", "ondragend", 1500, 400);
+        await first.DragTabAsync("Garden plans", 1500, 400, "ondrag", "ondragend");
+        Assert.False(second.Snapshot()!.TabBarHighlighted);
 
         Assert.Equal([false, true], second.Tabs.Tabs.Select(t => t == tab));
         Assert.Same(tab, second.Tabs.GetActiveTab());
@@ -59,7 +61,7 @@ public class WindowLayoutTests
 
         // Dropped off every window, it opens in a new one there.
         var before = app.WindowIds();
-        await second.DragTabAsync("Garden plans", "ondragend", 1850, 1000);
+        await second.DragTabAsync("Garden plans", 1850, 1000, "ondragend");
 
         var poppedId = Assert.Single(app.WindowIds().Except(before));
         await using var popped = await app.OpenWindowPageAsync(poppedId);
@@ -281,10 +283,10 @@ public class WindowLayoutTests
     {
         public int Id { get; } = id;
 
-        /// <summary>A drag event of the named tab of the window's tab strip, at a screen position.</summary>
-        public Task DragTabAsync(string name, string eventName, double screenX, double screenY) => page.InvokeAsync(() =>
-            page.FindAll(".tab").Single(t => t.QuerySelector("span")!.TextContent == name)
-                .TriggerEventAsync(eventName, new DragEventArgs { ScreenX = screenX, ScreenY = screenY }));
+        /// <summary>Drag events of the named tab of the window's tab strip at a screen position, each sent without waiting for the last.</summary>
+        public Task DragTabAsync(string name, double screenX, double screenY, params string[] eventNames) => page.InvokeAsync(() =>
+            Task.WhenAll(eventNames.Select(e => page.FindAll(".tab").Single(t => t.QuerySelector("span")!.TextContent == name)
+                .TriggerEventAsync(e, new DragEventArgs { ScreenX = screenX, ScreenY = screenY })).ToList()));
 
         public ElectronWindowTabManager Tabs => app.WindowManager.GetWindowTabManager(Id)!;
 

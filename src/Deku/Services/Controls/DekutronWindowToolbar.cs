@@ -29,6 +29,7 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     private IWindowTabManager? _subscribedTabManager;
     private bool _canGoBack;
     private bool _canGoForward;
+    private Task _dragOver = Task.CompletedTask;
 
     protected override void OnInitialized()
     {
@@ -87,6 +88,16 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
             await WindowTabManager.RemoveTabAsync(tab.Id);
     }
 
+    /// <summary>
+    /// A drag position is handled after the one before it, and the drop after the last one, so the highlight a late
+    /// position sets does not outlast the drop.
+    /// </summary>
+    private async Task DragOverAsync(Task previous, DragEventArgs e)
+    {
+        await previous;
+        await CrossWindowTabService.DragTabOverAsync(CircuitContext.WindowId, e.ScreenX, e.ScreenY);
+    }
+
     private void OnAccountClicked(MouseEventArgs e)
     {
         if (ClientInfo.Account is { IsAuthenticated: true })
@@ -123,10 +134,12 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
                 builder.AddEventPreventDefaultAttribute(14, "oncontextmenu", true);
                 // Dragged out of the strip: the window under the pointer (screen position) takes the tab, or a new one.
                 builder.AddAttribute(15, "draggable", "true");
-                builder.AddAttribute(16, "ondrag", EventCallback.Factory.Create<DragEventArgs>(this,
-                    e => CrossWindowTabService.DragTabOverAsync(CircuitContext.WindowId, e.ScreenX, e.ScreenY)));
-                builder.AddAttribute(17, "ondragend", EventCallback.Factory.Create<DragEventArgs>(this,
-                    e => CrossWindowTabService.DropTabAsync(tab.Id, CircuitContext.WindowId, e.ScreenX, e.ScreenY)));
+                builder.AddAttribute(16, "ondrag", EventCallback.Factory.Create<DragEventArgs>(this, e => _dragOver = DragOverAsync(_dragOver, e)));
+                builder.AddAttribute(17, "ondragend", EventCallback.Factory.Create<DragEventArgs>(this, async e =>
+                {
+                    await _dragOver;
+                    await CrossWindowTabService.DropTabAsync(tab.Id, CircuitContext.WindowId, e.ScreenX, e.ScreenY);
+                }));
                 if (!string.IsNullOrEmpty(tab.BrainIconSrc))
                 {
                     builder.OpenElement(18, "img");
