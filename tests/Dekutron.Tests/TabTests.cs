@@ -34,6 +34,9 @@ public class TabTests
         await window.Tabs.CreateBrainsTabAsync(activateTab: true);
 
         await WaitUntil(() => window.TabTitles() == "Garden plans|*Brains");
+        // The brain has no thumbnail: its icon's 404 turns it into the logo the Brains tab shows.
+        await window.Page.InvokeAsync(() => window.Page.FindAll(".tab img")[0].TriggerEventAsync("onerror", new Microsoft.AspNetCore.Components.Web.ErrorEventArgs()));
+        Assert.Equal(["/images/logo-icon.png", "/images/logo-icon.png"], window.Page.FindAll(".tab img").Select(i => i.GetAttribute("src")));
         // Found and clicked in one go on the renderer, so a re-render in between cannot drop the handler.
         await window.Page.InvokeAsync(() => window.Page.FindAll(".tab")[0].Click());
         await WaitUntil(() => window.TabTitles() == "*Garden plans|Brains"
@@ -43,7 +46,8 @@ public class TabTests
         await WaitUntil(() => window.TabTitles() == "*Brains" && window.ShownViewOf(window.Tabs.Tabs[0]));
 
         await window.Page.InvokeAsync(() => window.Page.Find("button[title=Maximize]").Click());
-        await WaitUntil(() => window.Snapshot()?.Maximized == true);
+        // The button's icon follows the window once the host reports it maximized.
+        await WaitUntil(() => window.Snapshot()?.Maximized == true && window.Page.FindAll("button[title=Maximize] .fa-window-restore").Count == 1);
         await window.Page.InvokeAsync(() => window.Page.Find("button[title=Minimize]").Click());
         await WaitUntil(() => window.Snapshot()?.Minimized == true);
         await window.Page.InvokeAsync(() => window.Page.Find("button[title=Close]").Click());

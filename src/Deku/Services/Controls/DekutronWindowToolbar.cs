@@ -3,6 +3,7 @@ using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using VulcanShared.Controls;
 using VulcanShared.Model;
 using VulcanShared.Services;
 
@@ -20,6 +21,7 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     [Inject] private ICircuitContext CircuitContext { get; set; } = null!;
     [Inject] private IWindowControlActionService WindowControlActionService { get; set; } = null!;
     [Inject] private VulcanClientInfo ClientInfo { get; set; } = null!;
+    [Inject] private ICrossWindowTabService CrossWindowTabService { get; set; } = null!;
 
     [Parameter] public bool ShowTabs { get; set; }
     [CascadingParameter(Name = "WindowTabManager")] public IWindowTabManager? WindowTabManager { get; set; }
@@ -27,11 +29,14 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     private IWindowTabManager? _subscribedTabManager;
     private bool _canGoBack;
     private bool _canGoForward;
+    private Task _dragOver = Task.CompletedTask;
 
     protected override void OnInitialized()
     {
         // The active content view answers with navigation-state-update, and sends it again whenever its history moves.
         CircuitMessageBus.OnMessage += OnCircuitMessage;
+        // The host reports a maximize or restore after the button's click has rendered.
+        WindowControlActionService.MaximizeChanged += OnMaximizeChanged;
         CircuitMessageBus.Publish("request-navigation-state", null, CircuitContext.WindowId, CircuitMessageSource.MainWindow);
     }
 
@@ -58,6 +63,12 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
 
     private void OnTabsChanged(object? sender, EventArgs e) => _ = InvokeAsync(StateHasChanged);
 
+    private void OnMaximizeChanged(object? sender, int windowId)
+    {
+        if (windowId == CircuitContext.WindowId)
+            _ = InvokeAsync(StateHasChanged);
+    }
+
     private void Publish(string click, string? payload) =>
         CircuitMessageBus.Publish("toolbar-click:" + click, payload, CircuitContext.WindowId, CircuitMessageSource.MainWindow);
 
@@ -75,6 +86,16 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     {
         if (WindowTabManager != null)
             await WindowTabManager.RemoveTabAsync(tab.Id);
+    }
+
+    /// <summary>
+    /// A drag position is handled after the one before it, and the drop after the last one, so the highlight a late
+    /// position sets does not outlast the drop.
+    /// </summary>
+    private async Task DragOverAsync(Task previous, DragEventArgs e)
+    {
+        await previous;
+        await CrossWindowTabService.DragTabOverAsync(CircuitContext.WindowId, e.ScreenX, e.ScreenY);
     }
 
     private void OnAccountClicked(MouseEventArgs e)
@@ -111,47 +132,53 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
                 builder.AddAttribute(13, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this,
                     e => Publish("tab-context-menu", Position(e, tab.Id))));
                 builder.AddEventPreventDefaultAttribute(14, "oncontextmenu", true);
+                // Dragged out of the strip: the window under the pointer (screen position) takes the tab, or a new one.
+                builder.AddAttribute(15, "draggable", "true");
+                builder.AddAttribute(16, "ondrag", EventCallback.Factory.Create<DragEventArgs>(this, e => _dragOver = DragOverAsync(_dragOver, e)));
+                builder.AddAttribute(17, "ondragend", EventCallback.Factory.Create<DragEventArgs>(this, async e =>
+                {
+                    await _dragOver;
+                    await CrossWindowTabService.DropTabAsync(tab.Id, CircuitContext.WindowId, e.ScreenX, e.ScreenY);
+                }));
                 if (!string.IsNullOrEmpty(tab.BrainIconSrc))
                 {
-                    builder.OpenElement(15, "img");
-                    builder.AddAttribute(16, "src", tab.BrainIconSrc);
-                    builder.AddAttribute(17, "alt", "");
-                    builder.AddAttribute(18, "style", "height:16px");
+                    builder.OpenElement(18, "img");
+                    builder.AddAttribute(19, "src", tab.BrainIconSrc);
+                    builder.AddAttribute(20, "alt", "");
+                    builder.AddAttribute(21, "style", "height:16px");
+                    // A brain without a thumbnail (404) shows the logo, as a Brains tab does.
+                    builder.AddAttribute(22, "onerror", EventCallback.Factory.Create(this, () => tab.BrainIconSrc = TheBrainLogoIcon.GetAddress(false, true)));
                     builder.CloseElement();
                 }
-                builder.OpenElement(19, "span");
-                builder.AddContent(20, tab.IsBrainsListPageTab ? "Brains" : tab.BrainName);
+                builder.OpenElement(23, "span");
+                builder.AddContent(24, tab.IsBrainsListPageTab ? "Brains" : tab.BrainName);
                 builder.CloseElement();
-                builder.OpenElement(21, "button");
-                builder.AddAttribute(22, "class", "tab-close");
-                builder.AddAttribute(23, "title", "Close tab");
-                builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => CloseTabAsync(tab)));
-                builder.AddEventStopPropagationAttribute(25, "onclick", true);
-                builder.AddContent(26, "×");
+                builder.OpenElement(25, "button");
+                builder.AddAttribute(26, "class", "tab-close");
+                builder.AddAttribute(27, "title", "Close tab");
+                builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => CloseTabAsync(tab)));
+                builder.AddEventStopPropagationAttribute(29, "onclick", true);
+                builder.AddContent(30, "×");
                 builder.CloseElement();
                 builder.CloseElement();
             }
             builder.CloseElement();
-            builder.AddContent(27, Button("fa-plus", "New tab", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("open-brains-tab", null))));
+            builder.AddContent(31, Button("fa-plus", "New tab", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("open-brains-tab", null))));
         }
 
-        builder.OpenElement(28, "div");
-        builder.AddAttribute(29, "class", "flex-1");
+        builder.OpenElement(32, "div");
+        builder.AddAttribute(33, "class", "flex-1");
         builder.CloseElement();
-        builder.AddContent(30, Button("fa-inbox", "BrainBox", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("brainbox", null))));
-        builder.AddContent(31, Button("fa-gear", "Settings", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("settings", null))));
-        builder.AddContent(32, Button("fa-circle-user", "Account", EventCallback.Factory.Create<MouseEventArgs>(this, OnAccountClicked)));
+        builder.AddContent(34, Button("fa-inbox", "BrainBox", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("brainbox", null))));
+        builder.AddContent(35, Button("fa-gear", "Settings", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Publish("settings", null))));
+        builder.AddContent(36, Button("fa-circle-user", "Account", EventCallback.Factory.Create<MouseEventArgs>(this, OnAccountClicked)));
 
         int windowId = CircuitContext.WindowId;
-        builder.AddContent(33, Button("fa-window-minimize", "Minimize", EventCallback.Factory.Create<MouseEventArgs>(this,
+        builder.AddContent(37, Button("fa-window-minimize", "Minimize", EventCallback.Factory.Create<MouseEventArgs>(this,
             _ => WindowControlActionService.MinimizeAsync(windowId))));
-        builder.AddContent(34, Button(WindowControlActionService.IsMaximized(windowId) ? "fa-window-restore" : "fa-window-maximize", "Maximize",
-            EventCallback.Factory.Create<MouseEventArgs>(this, async _ =>
-            {
-                await WindowControlActionService.ToggleMaximizeAsync(windowId);
-                StateHasChanged();
-            })));
-        builder.AddContent(35, Button("fa-xmark", "Close", EventCallback.Factory.Create<MouseEventArgs>(this,
+        builder.AddContent(38, Button(WindowControlActionService.IsMaximized(windowId) ? "fa-window-restore" : "fa-window-maximize", "Maximize",
+            EventCallback.Factory.Create<MouseEventArgs>(this, _ => WindowControlActionService.ToggleMaximizeAsync(windowId))));
+        builder.AddContent(39, Button("fa-xmark", "Close", EventCallback.Factory.Create<MouseEventArgs>(this,
             _ => WindowControlActionService.CloseAsync(windowId))));
         builder.CloseElement();
     }
@@ -173,6 +200,7 @@ public class DekutronWindowToolbar : ComponentBase, IDisposable
     public void Dispose()
     {
         CircuitMessageBus.OnMessage -= OnCircuitMessage;
+        WindowControlActionService.MaximizeChanged -= OnMaximizeChanged;
         if (_subscribedTabManager != null)
             _subscribedTabManager.OnTabsChanged -= OnTabsChanged;
     }
