@@ -280,6 +280,15 @@ public class MenuBridgeTests
     private static async Task<Kitchen> KitchenAsync()
     {
         var (app, windowId) = await AppCircuit.StartAppAsync();
+        // The window's focus and its first tab's activation each force a fresh push from the active tab's container:
+        // both are in before the content view opens. The focus is the host's event, polled by whichever program of
+        // the test run asks first (at most 1.25 s after the window opened), and may have come in before this watch.
+        var (focused, activated) = (false, false);
+        app.Services.GetRequiredService<CircuitMessageBus>().OnMessage += (_, m) =>
+        {
+            focused |= m.MessageType == "window-focused" && m.WindowId == windowId;
+            activated |= m.MessageType == "tab-activated" && m.WindowId == windowId;
+        };
         var brainId = DeepLinkTests.NewBrain(app, "Kitchen");
         var folder = Path.Combine(app.Brains, Guid.Empty.ToString(), brainId.ToString());
         // Herb has an icon: a picture attached to it.
@@ -305,6 +314,9 @@ public class MenuBridgeTests
         brainFile.Save(folder);
         var window = new AppCircuit(app, $"/window?windowId={windowId}");
         window.Render<WindowPage>();
+        await StartTests.WaitUntil(() => activated);
+        for (var i = 0; i < 15 && !focused; i++)
+            await Task.Delay(100);
         var content = new AppCircuit(app, $"/brain/{brainId}/{basil.Id}?poolView=true&windowId={windowId}");
         content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
         content.Service<TabState>().SetProxyTabState((await ActiveTabAsync(app, windowId)).TabState);
