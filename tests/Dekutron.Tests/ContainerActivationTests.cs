@@ -63,9 +63,7 @@ public class ContainerActivationTests
         using var started = app;
         await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
         window.Render<WindowPage>();
-        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!;
-        await StartTests.WaitUntil(() => tabs.GetActiveTab() != null);
-        await using var content = AppCircuit.BrainsView(app, windowId, out var container, tabs.GetActiveTab());
+        await using var content = AppCircuit.BrainsView(app, windowId, out var container, await AppCircuit.ActiveTabAsync(app, windowId));
         // A view of no tab of this window initializes last and so is current until the window takes focus.
         await using var other = AppCircuit.BrainsView(app, windowId, out var otherContainer);
         var locator = app.Services.GetRequiredService<ElectronDekuContainerLocator>();
@@ -95,9 +93,7 @@ public class ContainerActivationTests
         app.Services.GetRequiredService<DekuStateManager>().SetAppFullyInitialized();
         await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
         window.Render<WindowPage>();
-        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!;
-        await StartTests.WaitUntil(() => tabs.GetActiveTab() != null);
-        await using var content = AppCircuit.BrainsView(app, windowId, out _, tabs.GetActiveTab());
+        await using var content = AppCircuit.BrainsView(app, windowId, out _, await AppCircuit.ActiveTabAsync(app, windowId));
         var messages = Listen(app);
         var before = ElectronStandIn.Windows.Select(w => w.Id).Max();
         await app.Services.GetRequiredService<ElectronWindowManager>().CreateNewWindowAsync(null, null, null, null, "/brains");

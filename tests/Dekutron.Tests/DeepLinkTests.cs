@@ -96,6 +96,14 @@ internal sealed class AppCircuit : IAsyncDisposable
         return content;
     }
 
+    /// <summary>The window's active tab, whose view gets the window's clicks, once the window's page has opened it.</summary>
+    public static async Task<IBrainTab> ActiveTabAsync(DekutronApp app, int windowId)
+    {
+        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!;
+        await StartTests.WaitUntil(() => tabs.GetActiveTab() != null);
+        return tabs.GetActiveTab()!;
+    }
+
     public T Service<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
 
     /// <summary>The page's JS as bunit plays it (loose: unplanned calls answer default).</summary>

@@ -122,7 +122,7 @@ public class MenuBridgeTests
         using var started = app;
         await using var window = new AppCircuit(app, $"/window?windowId={windowId}");
         window.Render<WindowPage>();
-        await using var content = AppCircuit.BrainsView(app, windowId, out _, await ActiveTabAsync(app, windowId));
+        await using var content = AppCircuit.BrainsView(app, windowId, out _, await AppCircuit.ActiveTabAsync(app, windowId));
         var menu = app.Services.GetRequiredService<ElectronMenuService>();
         await StartTests.WaitUntil(() => ElectronWindowManager.LastFocusedWindowId == windowId);
 
@@ -269,14 +269,6 @@ public class MenuBridgeTests
         }
     }
 
-    /// <summary>The window's active tab, whose view gets the menu's clicks, once the window's page has opened it.</summary>
-    private static async Task<IBrainTab> ActiveTabAsync(DekutronApp app, int windowId)
-    {
-        var tabs = app.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(windowId)!;
-        await StartTests.WaitUntil(() => tabs.GetActiveTab() != null);
-        return tabs.GetActiveTab()!;
-    }
-
     private static async Task<Kitchen> KitchenAsync()
     {
         var (app, windowId) = await AppCircuit.StartAppAsync();
@@ -319,7 +311,7 @@ public class MenuBridgeTests
             await Task.Delay(100);
         var content = new AppCircuit(app, $"/brain/{brainId}/{basil.Id}?poolView=true&windowId={windowId}");
         content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
-        content.Service<TabState>().SetProxyTabState((await ActiveTabAsync(app, windowId)).TabState);
+        content.Service<TabState>().SetProxyTabState((await AppCircuit.ActiveTabAsync(app, windowId)).TabState);
         var page = content.Render<Dekutron.Pages.BrainView.BrainPage>(p => p
             .Add(x => x.BrainIdString, brainId.ToString()).Add(x => x.ThoughtIdString, basil.Id.ToString()));
         var brainPage = page.FindComponent<VulcanShared.Pages.BrainView.BrainPage>();
