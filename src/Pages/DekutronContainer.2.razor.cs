@@ -537,11 +537,11 @@ namespace Dekutron.Pages
         }
 
         public void ShowUpdateDialog(Version latestVersion, string title, string updateMessage, string updateButtonLabel, bool isUserInitiated, bool isPaidUpdate, 
-            Func<Task> onUpdateButtonClickedAsync)
+            Func<Task> onUpdateButtonClickedAsync, Func<Task>? onLaterButtonClickedAsync = null)
         {
             InvokeAsync(() =>
             {
-                _updateDialog?.Setup(latestVersion, title, updateMessage, updateButtonLabel, isUserInitiated, isPaidUpdate, onUpdateButtonClickedAsync);
+                _updateDialog?.Setup(latestVersion, title, updateMessage, updateButtonLabel, isUserInitiated, isPaidUpdate, onUpdateButtonClickedAsync, onLaterButtonClickedAsync);
                 _updateDialog?.Show();
             }).EnableExceptionLogging("DekutronContainer.ShowUpdateDialog");
         }

@@ -1,7 +1,9 @@
+using Bunit;
 using Deku.Services;
 using Dekutron.Pages;
 using ElectronNET.API;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Model;
 
@@ -18,13 +20,13 @@ public sealed class UpdateTestsCollection;
 public class UpdateTests
 {
     [Fact]
-    public async Task CheckingForUpdatesSaysUpToDateWithoutAReleaseAndDownloadsANewerOneToApplyOnRequest()
+    public async Task CheckingForUpdatesSaysUpToDateWithoutAReleaseAndDownloadsANewerOneThatAContainerOffers()
     {
         // An AppImage updates itself from its feed.
         Environment.SetEnvironmentVariable("APPIMAGE", "/opt/Dekutron.AppImage");
         try
         {
-            var (app, _) = await AppCircuit.StartAppAsync();
+            var (app, windowId) = await AppCircuit.StartAppAsync();
             using var started = app;
             var updates = app.Services.GetRequiredService<IUpdateHelper>();
             var clientInfo = app.Services.GetRequiredService<VulcanClientInfo>();
@@ -35,7 +37,7 @@ public class UpdateTests
             var installRequest = ElectronStandIn.InstallRequest;
 
             // The feed has no release yet.
-            updates.BeginInteractiveUpdate();
+            updates.BeginInteractiveUpdate(isUserInitiated: true);
             await StartTests.WaitUntil(() => rejected == 1);
             Assert.True(Shown("You have the latest version."));
 
@@ -47,14 +49,19 @@ public class UpdateTests
             Assert.DoesNotContain(clientInfo.Notifications, n => n.Title == "Downloading Update");
 
             File.WriteAllBytes(Path.Combine(feed, "Dekutron-99.0.0.AppImage"), new byte[200_000]);
-            // The check at start only downloads; the update waits to be applied when the user asks.
+            // The check at start only downloads.
             updates.HandleAutomaticUpdateCheck();
 
             var settings = app.Services.GetRequiredService<DekuStateManager>().AppStateSettings;
             await StartTests.WaitUntil(() => settings.PendingUpdateVersion == "99.0.0");
             Assert.True(Shown("100% downloaded"));
+
+            // The next container offers it; Later leaves it pending (installed as the app quits).
+            await using var content = AppCircuit.BrainsView(app, windowId, out var container);
+            await LaterAsync(container);
+            Assert.Equal(2, rejected);
+            Assert.Equal("99.0.0", settings.PendingUpdateVersion);
             Assert.Same(installRequest, ElectronStandIn.InstallRequest);
-            Assert.Equal(1, rejected);
         }
         finally
         {
@@ -77,21 +84,33 @@ public class UpdateTests
         await StartTests.WaitUntil(() => state.IsAppFullyInitializedAndReady);
         Assert.Null(settings.PendingUpdateVersion);
         await StartTests.WaitUntil(() => !page.Services.GetRequiredService<NavigationManager>().Uri.Contains("/loading"));
+        // The user asked nothing.
+        Assert.DoesNotContain(app.Services.GetRequiredService<VulcanClientInfo>().Notifications, n => n.Description == "You have the latest version.");
     }
 
     [Fact]
-    public async Task AStartWithAPendingUpdateThatTheFeedHoldsDownloadsItAgainInstallsItAndQuits()
+    public async Task APendingUpdateThatTheFeedHoldsIsDownloadedAgainAtTheStartAndInstalledWhenTheUserChoosesUpdate()
     {
         Environment.SetEnvironmentVariable("APPIMAGE", "/opt/Dekutron.AppImage");
         try
         {
             var (app, windowId) = await AppCircuit.StartAppAsync(() => new DekutronApp(null, appData => WriteFeed(appData, "99.1.0", installer: true)));
             using var started = app;
-            PendingUpdate(app, "99.1.0");
-            await using var content = AppCircuit.BrainsView(app, windowId, out var container);
+            var settings = PendingUpdate(app, "99.1.0");
 
+            // The loading page holds no container to offer it in: downloaded again, it stays pending and the start goes on.
             await using var view = new AppCircuit(app, "/loading?poolView=true");
-            view.Render<LoadingPage>();
+            var page = view.Render<LoadingPage>();
+            await StartTests.WaitUntil(() => !page.Services.GetRequiredService<NavigationManager>().Uri.Contains("/loading"));
+            Assert.Equal("99.1.0", settings.PendingUpdateVersion);
+
+            // Each container offers it until the user chooses Update.
+            await using var first = AppCircuit.BrainsView(app, windowId, out var container);
+            await LaterAsync(container);
+            await using var content = AppCircuit.BrainsView(app, windowId, out container);
+            var update = container.WaitForElement(".update-dialog button:contains('Update')", TimeSpan.FromSeconds(20));
+            Assert.Null(ElectronStandIn.InstallRequest);
+            await update.ClickAsync(new MouseEventArgs());
 
             // Installed, and the app quits: every window closes; the update page replaced the content meanwhile.
             await StartTests.WaitUntil(() => ElectronStandIn.InstallRequest?.InstallerPath.EndsWith("Dekutron-99.1.0.AppImage") == true
@@ -102,6 +121,14 @@ public class UpdateTests
         {
             Environment.SetEnvironmentVariable("APPIMAGE", null);
         }
+    }
+
+    /// <summary>Waits for the container's update dialog (after its first render's wait) and clicks Later.</summary>
+    private static async Task LaterAsync(IRenderedComponent<DekutronContainer> container)
+    {
+        var later = container.WaitForElement(".update-dialog button:contains('Later')", TimeSpan.FromSeconds(20));
+        await later.ClickAsync(new MouseEventArgs());
+        container.WaitForAssertion(() => Assert.Empty(container.FindAll(".update-dialog")));
     }
 
     /// <summary>The user accepted the licence agreement before, and an earlier run left this version pending.</summary>

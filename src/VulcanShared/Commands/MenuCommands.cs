@@ -131,7 +131,7 @@ public class DesktopCommand : VulcanCommandBaseFullyAsync
         switch (_id)
         {
             case CheckForUpdateId:
-                services.GetRequiredService<IUpdateHelper>().BeginInteractiveUpdate();
+                services.GetRequiredService<IUpdateHelper>().BeginInteractiveUpdate(isUserInitiated: true);
                 break;
             case ShowVenusDemoPageId:
                 var navigate = services.GetRequiredService<ICoreAppActions>().OnNavigateToBrain

@@ -21,7 +21,8 @@ public enum DistributionChannel
 
 /// <summary>
 /// Update workflow: look for a newer version on the channel, download it (platform part), keep it as pending and
-/// apply it. An automatic check only downloads; the user starts the apply (interactive update).
+/// apply it. An automatic check only downloads; an interactive update offers the downloaded version in the current
+/// container's update dialog, and applies it when the user chooses Update.
 /// </summary>
 public abstract class UpdateHelperBase : IUpdateHelper
 {
@@ -32,6 +33,7 @@ public abstract class UpdateHelperBase : IUpdateHelper
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
     protected readonly ILocalizer _localizer;
     protected readonly BackendPlatformInfo _backendPlatformInfo;
+    private readonly IDekuContainerLocator _dekuContainerLocator;
     private int _running;
     /// <summary>The version this run downloaded: the updater installs only that one.</summary>
     private Version? _downloadedVersion;
@@ -54,6 +56,7 @@ public abstract class UpdateHelperBase : IUpdateHelper
         _clientInfo = clientInfo;
         _backendPlatformInfo = backendPlatformInfo;
         _coreConfiguration = coreConfiguration;
+        _dekuContainerLocator = dekuContainerLocator;
     }
 
     public event EventHandler? OnUpdateFailed;
@@ -66,14 +69,14 @@ public abstract class UpdateHelperBase : IUpdateHelper
     protected abstract Task<bool> DownloadUpdateAsync(UpdateInfo updateInfo, Version latestVersion, bool isExeInstall, Guid notificationId, DistributionChannel channel);
     protected abstract Task<bool> ApplyUpdateAsync(Version version, bool isExeInstall);
 
-    public void BeginInteractiveUpdate()
+    public void BeginInteractiveUpdate(bool isUserInitiated = false)
     {
-        RunAsync(interactive: true).EnableExceptionLogging("UpdateHelperBase.BeginInteractiveUpdate");
+        RunAsync(interactive: true, isUserInitiated).EnableExceptionLogging("UpdateHelperBase.BeginInteractiveUpdate");
     }
 
     public void HandleAutomaticUpdateCheck()
     {
-        RunAsync(interactive: false).EnableExceptionLogging("UpdateHelperBase.HandleAutomaticUpdateCheck");
+        RunAsync(interactive: false, isUserInitiated: false).EnableExceptionLogging("UpdateHelperBase.HandleAutomaticUpdateCheck");
     }
 
     /// <summary>Shows or updates the notification that reports the download.</summary>
@@ -86,7 +89,7 @@ public abstract class UpdateHelperBase : IUpdateHelper
         });
     }
 
-    private async Task RunAsync(bool interactive)
+    private async Task RunAsync(bool interactive, bool isUserInitiated)
     {
         if (Interlocked.Exchange(ref _running, 1) == 1) return;
         Guid? notificationId = null;
@@ -105,15 +108,15 @@ public abstract class UpdateHelperBase : IUpdateHelper
                 var found = await CheckForUpdateAsync(channel);
                 if (found == null)
                 {
-                    if (interactive)
+                    if (isUserInitiated)
                     {
                         _clientInfo.AddNotification(new VenusNotification(NotificationType.Information, Guid.NewGuid())
                         {
                             Title = _localizer["UpdateDialog.UpToDateTitle"],
                             Description = _localizer["UpdateDialog.UpToDate"]
                         });
-                        OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty);
                     }
+                    if (interactive) OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty);
                     return;
                 }
                 if (!SupportsFeedUrl)
@@ -132,11 +135,17 @@ public abstract class UpdateHelperBase : IUpdateHelper
             }
 
             if (!interactive) return;
-            OnUpdateTriggered?.Invoke();
-            settings.PendingUpdateVersion = null;
-            await settings.FlushAsync();
-            if (!await ApplyUpdateAsync(version, isExeInstall))
-                throw new InvalidOperationException($"Applying version {version} failed");
+            var container = _dekuContainerLocator.Current;
+            if (container == null)
+            {
+                // No container to offer it in (the loading page at the start): the next container's render offers it.
+                OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty);
+                return;
+            }
+            // Later (or Cancel) leaves it pending: the updater installs it when the app quits.
+            container.ShowUpdateDialog(version, _localizer["UpdateDialog.Title"], _localizer["UpdateDialog.Message"], _localizer["UpdateDialog.Update"],
+                isUserInitiated, isPaidUpdate: false, () => ApplyAsync(version, isExeInstall),
+                () => { OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty); return Task.CompletedTask; });
         }
         catch (Exception ex)
         {
@@ -148,6 +157,25 @@ public abstract class UpdateHelperBase : IUpdateHelper
         finally
         {
             Interlocked.Exchange(ref _running, 0);
+        }
+    }
+
+    /// <summary>The user chose Update: the container shows the pending-update page and the version is installed.</summary>
+    private async Task ApplyAsync(Version version, bool isExeInstall)
+    {
+        try
+        {
+            OnUpdateTriggered?.Invoke();
+            var settings = _dekuStateManager.AppStateSettings;
+            settings.PendingUpdateVersion = null;
+            await settings.FlushAsync();
+            if (!await ApplyUpdateAsync(version, isExeInstall))
+                throw new InvalidOperationException($"Applying version {version} failed");
+        }
+        catch (Exception ex)
+        {
+            logger.Error(LogMessage.Create($"Update failed: {ex.Message}"));
+            OnUpdateFailed?.Invoke(this, EventArgs.Empty);
         }
     }
 

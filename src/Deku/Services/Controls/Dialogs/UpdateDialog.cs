@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 
 namespace Deku.Services.Controls.Dialogs;
 
-/// <summary>Offers an update: its version, title and message, an update button running the given action, and Later.</summary>
+/// <summary>Offers an update: its version, title and message, an update button running the given action, and Later (Cancel when the user asked) running the other.</summary>
 public class UpdateDialog : ComponentBase
 {
     private bool _isVisible;
@@ -14,9 +14,10 @@ public class UpdateDialog : ComponentBase
     private bool _isUserInitiated;
     private bool _isPaidUpdate;
     private Func<Task>? _onUpdateButtonClickedAsync;
+    private Func<Task>? _onLaterButtonClickedAsync;
 
     public void Setup(Version latestVersion, string title, string msg, string buttonLabel, bool isUserInitiated, bool isPaidUpdate,
-        Func<Task> onUpdateButtonClickedAsync)
+        Func<Task> onUpdateButtonClickedAsync, Func<Task>? onLaterButtonClickedAsync = null)
     {
         _version = latestVersion;
         _title = title;
@@ -25,6 +26,7 @@ public class UpdateDialog : ComponentBase
         _isUserInitiated = isUserInitiated;
         _isPaidUpdate = isPaidUpdate;
         _onUpdateButtonClickedAsync = onUpdateButtonClickedAsync;
+        _onLaterButtonClickedAsync = onLaterButtonClickedAsync;
     }
 
     public void Show()
@@ -33,11 +35,11 @@ public class UpdateDialog : ComponentBase
         _ = InvokeAsync(StateHasChanged);
     }
 
-    private async Task UpdateAsync()
+    private async Task CloseAsync(Func<Task>? action)
     {
         _isVisible = false;
-        if (_onUpdateButtonClickedAsync != null)
-            await _onUpdateButtonClickedAsync();
+        if (action != null)
+            await action();
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -60,11 +62,11 @@ public class UpdateDialog : ComponentBase
         builder.OpenElement(10, "div");
         builder.AddAttribute(11, "class", "modal-buttons");
         builder.OpenElement(12, "button");
-        builder.AddAttribute(13, "onclick", EventCallback.Factory.Create(this, () => _isVisible = false));
+        builder.AddAttribute(13, "onclick", EventCallback.Factory.Create(this, () => CloseAsync(_onLaterButtonClickedAsync)));
         builder.AddContent(14, _isUserInitiated ? "Cancel" : "Later");
         builder.CloseElement();
         builder.OpenElement(15, "button");
-        builder.AddAttribute(16, "onclick", EventCallback.Factory.Create(this, UpdateAsync));
+        builder.AddAttribute(16, "onclick", EventCallback.Factory.Create(this, () => CloseAsync(_onUpdateButtonClickedAsync)));
         builder.AddContent(17, _buttonLabel);
         builder.CloseElement();
         builder.CloseElement();
