@@ -126,7 +126,7 @@ public class BrainViewTests(SharedDekutronApp app)
     }
 
     [Fact]
-    public async Task ANotesDraftOutlivesARenderOfThePageAndIsSaved()
+    public async Task ANotesDraftOutlivesARenderOfThePageIsSavedAndFollowsAnUndo()
     {
         var (kitchen, soup, folder) = SaveKitchen();
         await using var content = new AppCircuit(app, $"/brain/{kitchen}/{soup}/edit/true?poolView=true&windowId=1");
@@ -137,8 +137,14 @@ public class BrainViewTests(SharedDekutronApp app)
         // The page renders again, as it does when the window's menu opens.
         page.Render();
         await page.Find("textarea.thought-notes").ChangeAsync(new ChangeEventArgs { Value = "Salt. Serve hot." });
-
         Assert.Equal("Salt. Serve hot.", BrainFile.Load(folder)!.Thoughts.Single().Notes);
+
+        // Undo "Edit Notes": the editor shows the restored notes, and leaving it again keeps them.
+        await page.InvokeAsync(() => page.FindComponent<VulcanShared.Pages.BrainView.BrainPage>().Instance.BrainContext!.UndoAsync());
+        page.Render();
+        Assert.Equal("Salt.", page.Find("textarea.thought-notes").GetAttribute("value"));
+        await page.Find("textarea.thought-notes").ChangeAsync(new ChangeEventArgs { Value = "Salt." });
+        Assert.Equal("Salt.", BrainFile.Load(folder)!.Thoughts.Single().Notes);
     }
 
     [Theory]

@@ -60,7 +60,7 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
     private Link? _selectedLink;
     private CalendarEvent? _event;
     private string? _notesDraft;
-    private (Guid ThoughtId, bool EditMode) _draftOf;
+    private (Guid ThoughtId, bool EditMode, string Notes) _draftOf;
     private string? _error;
     private bool _renderPending;
 
@@ -139,9 +139,10 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
         var focused = Guid.TryParse(FocusedIdString, out var focusedId) ? brainContext.BrainGraph.GetThoughts([focusedId], true).FirstOrDefault() : null;
         _selectedLink = Guid.TryParse(LinkIdString, out var linkId) ? brainContext.FindLink(linkId) : null;
         SelectedThoughts = [focused ?? active];
-        // Every render of the parent sets the parameters again: the draft is kept until the thought or the edit mode changes.
-        if (_draftOf != (active.Id, EnterEditMode))
-            (_draftOf, _notesDraft) = ((active.Id, EnterEditMode), EnterEditMode ? active.Notes : null);
+        // Every render of the parent sets the parameters again: the draft is kept until the thought, the edit mode or the
+        // thought's notes (Undo, Redo) change.
+        if (_draftOf != (active.Id, EnterEditMode, active.Notes))
+            (_draftOf, _notesDraft) = ((active.Id, EnterEditMode, active.Notes), EnterEditMode ? active.Notes : null);
 
         TabState.ActiveThoughtId = active.Id;
         TabState.FocusedId = focused?.Id;
@@ -168,7 +169,11 @@ public class BrainPage : ComponentBase, IPageContext, IInteractionContext, IAsyn
     public async Task SaveNotesAsync()
     {
         if (_notesDraft != null && BrainContext != null && ActionThought is { } thought && _notesDraft != thought.Notes)
+        {
+            // The saved notes are the draft's own: they do not reset it.
+            _draftOf.Notes = _notesDraft;
             await BrainContext.SetNotesAsync(thought.Id, _notesDraft);
+        }
     }
 
     private void GoToThought(Guid thoughtId) => NavigationManager.NavigateTo(Utils.GetBrainRoute(Brain!.Id, thoughtId));
