@@ -152,6 +152,8 @@ public class LoginPage : ComponentBase, IDisposable
         builder.AddAttribute(sequence + 3, "placeholder", placeholder);
         builder.AddAttribute(sequence + 4, "value", value);
         builder.AddAttribute(sequence + 5, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => set(e.Value?.ToString() ?? "")));
+        // As Blazor's own binding does: the browser's value is taken, so a render does not write an older one back.
+        builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
     }
 }
