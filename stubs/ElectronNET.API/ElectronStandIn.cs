@@ -9,7 +9,7 @@ public record WindowSnapshot(int Id, string Url, string Title, int X, int Y, int
     bool Visible, bool Focused, bool Minimized, bool Maximized, bool FullScreen, bool AlwaysOnTop, bool TabBarHighlighted, bool DevToolsOpen = false);
 
 /// <summary>A BrowserView; its bounds fill its window's width below the toolbar height.</summary>
-public record ViewSnapshot(int Id, int WindowId, string Url, bool Shown, int X, int Y, int Width, int Height);
+public record ViewSnapshot(int Id, int WindowId, string Url, bool Shown, int X, int Y, int Width, int Height, bool DevToolsOpen = false);
 
 public record PrintJob(string Printer, string Text, string PageSize, bool Landscape, int Copies);
 
@@ -76,7 +76,7 @@ public static class ElectronStandIn
                 {
                     var bounds = Host.FindWindow(v.WindowId)?.Bounds ?? new Rectangle();
                     var height = Math.Max(0, bounds.Height - Host.ToolbarHeight);
-                    return new ViewSnapshot(v.Id, v.WindowId, v.Url, v.Shown, 0, Host.ToolbarHeight, bounds.Width, height);
+                    return new ViewSnapshot(v.Id, v.WindowId, v.Url, v.Shown, 0, Host.ToolbarHeight, bounds.Width, height, v.DevToolsOpen);
                 }).ToList();
             }
         }

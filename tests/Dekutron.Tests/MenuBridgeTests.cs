@@ -205,6 +205,7 @@ public class MenuBridgeTests
             CommandIds = ["View.AlwaysOnTop"], CheckableCommandIds = ["View.AlwaysOnTop"]
         }), 0, CircuitMessageSource.ClientHost));
 
+        Click(menu, "ExecuteCommand", "MainMenu.Debug.OpenActiveTabDevTools");
         Click(menu, "ExecuteCommand", "MainMenu.Help.CheckForUpdate");
         await StartTests.WaitUntil(() => app.Services.GetRequiredService<VulcanClientInfo>().Notifications.Any(n => n.Description == "You have the latest version."));
         // Nothing to apply: the view keeps its page.
@@ -215,10 +216,12 @@ public class MenuBridgeTests
         Click(menu, "ExecuteCommand", "MainMenu.Debug.OpenMainWindowDevTools");
         Click(menu, "ExecuteCommand", "View.AlwaysOnTop");
         await StartTests.WaitUntil(() => window.Snapshot()!.AlwaysOnTop && onTop);
-        Assert.False(window.Snapshot()!.DevToolsOpen);
+        Assert.False(window.Snapshot()!.DevToolsOpen || window.ViewOf(window.Tabs.GetActiveTab()!)!.DevToolsOpen);
         Assert.True(bridge.TryEnableDevToolsAccess("ada@example.org", bridge.GenerateDevToolsPassword("ada@example.org")));
         Click(menu, "ExecuteCommand", "MainMenu.Debug.OpenMainWindowDevTools");
         await StartTests.WaitUntil(() => window.Snapshot()!.DevToolsOpen);
+        Click(menu, "ExecuteCommand", "MainMenu.Debug.OpenActiveTabDevTools");
+        await StartTests.WaitUntil(() => window.ViewOf(window.Tabs.GetActiveTab()!)!.DevToolsOpen);
         Click(menu, "ExecuteCommand", "MainMenu.Help.ShowVenusDemoPage");
         await StartTests.WaitUntil(() => window.Tabs.Tabs is [{ CustomRoute: "/venus" }] && window.Tabs.GetActiveTab() == window.Tabs.Tabs[0]);
     }

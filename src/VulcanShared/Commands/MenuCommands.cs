@@ -100,8 +100,8 @@ public class TabCommand : VulcanCommandBaseFullyAsync
 /// The native menu's help, view and debug commands on the desktop app: "MainMenu.Help.CheckForUpdate" checks for an
 /// update as the user asked for it, "MainMenu.Help.ShowVenusDemoPage" turns this tab to the controls demo,
 /// "MainMenu.Help.OpenLogDirectory" opens the log folder with the desktop's file opener, "View.AlwaysOnTop" toggles
-/// the focused window's always-on-top (checked while it is on) and "MainMenu.Debug.OpenMainWindowDevTools" opens the
-/// focused window's dev tools while they are unlocked.
+/// the focused window's always-on-top (checked while it is on), "MainMenu.Debug.OpenMainWindowDevTools" opens the
+/// focused window's dev tools and "MainMenu.Debug.OpenActiveTabDevTools" its active tab's, while they are unlocked.
 /// </summary>
 public class DesktopCommand : VulcanCommandBaseFullyAsync
 {
@@ -110,6 +110,7 @@ public class DesktopCommand : VulcanCommandBaseFullyAsync
     public const string OpenLogDirectoryId = "MainMenu.Help.OpenLogDirectory";
     public const string AlwaysOnTopId = "View.AlwaysOnTop";
     public const string OpenMainWindowDevToolsId = "MainMenu.Debug.OpenMainWindowDevTools";
+    public const string OpenActiveTabDevToolsId = "MainMenu.Debug.OpenActiveTabDevTools";
 
     private readonly string _id;
 
@@ -120,7 +121,7 @@ public class DesktopCommand : VulcanCommandBaseFullyAsync
 
     private IDekuBridge Bridge => InteractionManager.ServiceProvider.GetRequiredService<IDekuBridge>();
 
-    public override Task<bool> CanExecuteAsync() => Task.FromResult(_id != OpenMainWindowDevToolsId || Bridge.IsDevToolsAccessEnabled);
+    public override Task<bool> CanExecuteAsync() => Task.FromResult(_id is not (OpenMainWindowDevToolsId or OpenActiveTabDevToolsId) || Bridge.IsDevToolsAccessEnabled);
 
     public override async Task<bool> IsCheckedAsync() =>
         _id == AlwaysOnTopId && await ElectronWindowManager.GetFocusedWindowAsync() is { } window && await window.IsAlwaysOnTopAsync();
@@ -143,6 +144,9 @@ public class DesktopCommand : VulcanCommandBaseFullyAsync
                 break;
             case AlwaysOnTopId:
                 await Bridge.ToggleAlwaysOnTopAsync();
+                break;
+            case OpenActiveTabDevToolsId:
+                await Bridge.OpenActiveTabDevToolsAsync();
                 break;
             default:
                 await Bridge.OpenMainWindowDevToolsAsync();

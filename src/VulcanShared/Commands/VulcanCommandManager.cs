@@ -43,6 +43,7 @@ public class VulcanCommandManager
         [DesktopCommand.OpenLogDirectoryId] = im => new DesktopCommand(im, DesktopCommand.OpenLogDirectoryId),
         [DesktopCommand.AlwaysOnTopId] = im => new DesktopCommand(im, DesktopCommand.AlwaysOnTopId),
         [DesktopCommand.OpenMainWindowDevToolsId] = im => new DesktopCommand(im, DesktopCommand.OpenMainWindowDevToolsId),
+        [DesktopCommand.OpenActiveTabDevToolsId] = im => new DesktopCommand(im, DesktopCommand.OpenActiveTabDevToolsId),
     };
 
     // The in-page menus: (label, command id) per item; an empty id makes the label a custom fragment the container renders.
