@@ -83,7 +83,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
     private readonly ConcurrentDictionary<int, TaskCompletionSource<string?>> _windowRestorationCompletionSources = new();
 
     // Cached window bounds, used as fallback when window queries are not possible
-    private readonly ConcurrentDictionary<int, (int X, int Y, int Width, int Height, bool IsMaximized)>
+    private readonly ConcurrentDictionary<int, (int X, int Y, int Width, int Height, bool IsMaximized, bool IsAlwaysOnTop)>
         _cachedWindowBounds = new();
 
     /// <summary>
@@ -115,7 +115,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
             {
                 var stored = storedStates[sIdx];
                 _cachedWindowBounds[windowId] =
-                    (stored.X, stored.Y, stored.Width, stored.Height, stored.IsMaximized);
+                    (stored.X, stored.Y, stored.Width, stored.Height, stored.IsMaximized, stored.IsAlwaysOnTop);
             }
         }
     }
@@ -385,6 +385,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                     Width = hasCachedBounds ? cachedBounds.Width : 1200,
                     Height = hasCachedBounds ? cachedBounds.Height : 800,
                     IsMaximized = hasCachedBounds && cachedBounds.IsMaximized,
+                    IsAlwaysOnTop = hasCachedBounds && cachedBounds.IsAlwaysOnTop,
                     IsActive = false,
                     TabStates = tabData.Tabs,
                     SelectedTabIndex = tabData.ActiveIndex
@@ -407,6 +408,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                             Width = cachedBounds.Width,
                             Height = cachedBounds.Height,
                             IsMaximized = cachedBounds.IsMaximized,
+                            IsAlwaysOnTop = cachedBounds.IsAlwaysOnTop,
                             IsActive = false,
                             TabStates = tabData.Tabs,
                             SelectedTabIndex = tabData.ActiveIndex
@@ -443,7 +445,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                 var isAlwaysOnTop = await window.IsAlwaysOnTopAsync();
 
                 // Update bounds cache with valid values from this window
-                _cachedWindowBounds[windowId] = (bounds.X, bounds.Y, bounds.Width, bounds.Height, isMaximized);
+                _cachedWindowBounds[windowId] = (bounds.X, bounds.Y, bounds.Width, bounds.Height, isMaximized, isAlwaysOnTop);
 
                 windowStatesWithBounds.Add(new PersistentWindowState
                 {
@@ -473,6 +475,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                         Width = cachedBounds.Width,
                         Height = cachedBounds.Height,
                         IsMaximized = cachedBounds.IsMaximized,
+                        IsAlwaysOnTop = cachedBounds.IsAlwaysOnTop,
                         IsActive = false,
                         TabStates = tabData.Tabs,
                         SelectedTabIndex = tabData.ActiveIndex
@@ -576,7 +579,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
             var bounds = await window.GetBoundsAsync();
             // Skip off-screen windows (offscreen parking)
             if (bounds.X < -20000 || bounds.Y < -20000) return;
-            _cachedWindowBounds[windowId] = (bounds.X, bounds.Y, bounds.Width, bounds.Height, isMaximized);
+            _cachedWindowBounds[windowId] = (bounds.X, bounds.Y, bounds.Width, bounds.Height, isMaximized, await window.IsAlwaysOnTopAsync());
         }
         catch
         {

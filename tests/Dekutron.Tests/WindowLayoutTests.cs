@@ -108,6 +108,29 @@ public class WindowLayoutTests
     }
 
     [Fact]
+    public async Task AWindowOnTopWhenItsLastWindowClosesOpensOnTopAtTheNextStart()
+    {
+        string home;
+        using (var app = await LayoutApp.StartAsync())
+        {
+            home = app.Home;
+            await using var window = await app.OpenFirstWindowAsync();
+            ElectronStandIn.FocusWindow(window.Id);
+            await app.Services.GetRequiredService<IDekuBridge>().ToggleAlwaysOnTopAsync();
+            await WaitUntil(() => app.SavedWindows() is [{ IsAlwaysOnTop: true }]);
+            var writes = app.CountStateWrites();
+
+            // Closing the last window ends with the forced save that Quit makes too.
+            ElectronStandIn.CloseWindow(window.Id);
+            await WaitUntil(() => app.CountStateWrites() > writes);
+            Assert.True(await app.Services.GetRequiredService<ElectronStartup>().ExitApplicationAsync(true, false));
+        }
+
+        using var next = await LayoutApp.StartAsync(home);
+        Assert.True(next.Snapshot(next.FirstWindowId)!.AlwaysOnTop);
+    }
+
+    [Fact]
     public async Task SavedBoundsOutsideEveryDisplayAreMovedOntoThePrimaryOneAndCascaded()
     {
         using var app = await LayoutApp.StartAsync(saved:
