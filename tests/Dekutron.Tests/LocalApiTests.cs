@@ -2,12 +2,15 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Bunit;
+using Deku.Services.Platform;
 using Dekutron.Components;
 using Dekutron.Pages;
 using Dekutron.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using TheBrain.Client;
+using TheBrain.Core;
+using TheBrain.Core.Model;
 using VulcanShared.Model;
 
 namespace Dekutron.Tests;
@@ -51,7 +54,7 @@ public class LocalApiTests(SharedDekutronApp shared)
     }
 
     [Fact]
-    public async Task TheSettingsViewShowsTheKeyThatOpensABrainInTheWindowAndNavigatesToAThought()
+    public async Task TheSettingsViewShowsTheKeyThatOpensABrainInTheWindowAndNavigatesToAThoughtOfItOrOfAnotherBrain()
     {
         var (app, windowId) = await AppCircuit.StartAppAsync();
         using var started = app;
@@ -73,11 +76,24 @@ public class LocalApiTests(SharedDekutronApp shared)
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", key);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"/api/app/brains/{brainId}/open", null)).StatusCode);
         Assert.Equal(brainId, tabs.GetActiveTab()?.BrainId);
+        // The view now stands for the brain's tab, as the loading page hands a view its tab.
+        content.Service<TabState>().SetProxyTabState(tabs.GetActiveTab()!.TabState);
         using (var active = JsonDocument.Parse(await client.GetStringAsync("/api/app/activeBrain")))
             Assert.Equal(brainId, active.RootElement.GetProperty("brainId").GetGuid());
 
         var thoughtId = Guid.NewGuid();
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"/api/app/brains/{brainId}/thoughts/{thoughtId}/navigate", null)).StatusCode);
         Assert.EndsWith($"/brain/{brainId}/{thoughtId}", container.Services.GetRequiredService<NavigationManager>().Uri);
+
+        // Moved in place to a thought of another brain, the tab takes that brain, and the layout saved at Quit keeps it.
+        var other = new BrainFile { Id = Guid.NewGuid(), Name = "Other api brain", Thoughts = [new Thought { Id = thoughtId, Name = "Plans" }] };
+        other.Save(Path.Combine(app.Brains, Guid.Empty.ToString(), other.Id.ToString()));
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"/api/app/brains/{other.Id}/thoughts/{thoughtId}/navigate", null)).StatusCode);
+        await StartTests.WaitUntil(() => tabs.GetActiveTab()?.BrainName == "Other api brain");
+        using (var active = JsonDocument.Parse(await client.GetStringAsync("/api/app/activeBrain")))
+            Assert.Equal(other.Id, active.RootElement.GetProperty("brainId").GetGuid());
+        await ((ElectronPersistentApplicationState)app.Services.GetRequiredService<IPersistentApplicationState>()).PersistAsync(force: true);
+        await StartTests.WaitUntil(() => ElectronPersistentApplicationState.LoadStoredWindowStates(
+            app.Services.GetRequiredService<CoreConfiguration>()) is [{ TabStates: [var saved] }] && saved.BrainId == other.Id);
     }
 }

@@ -128,7 +128,7 @@ namespace Dekutron.Pages.BrainView
         }
 
         /// <summary>
-        /// Updates the tab's brain name and icon from the BrainPage's brain context.
+        /// Updates the tab's brain id, name and icon from the BrainPage's brain context.
         /// </summary>
         private void UpdateTabFromBrainContext(IInteractionContext brainPage)
         {
@@ -164,8 +164,9 @@ namespace Dekutron.Pages.BrainView
             // calls with the same brain redraw nothing.
             bool changed = false;
 
-            if (tab.BrainName != brain.Name)
+            if (tab.BrainId != brain.Id || tab.BrainName != brain.Name)
             {
+                tab.BrainId = brain.Id;
                 tab.BrainName = brain.Name;
                 changed = true;
             }
