@@ -108,7 +108,7 @@ public class WindowLayoutTests
     }
 
     [Fact]
-    public async Task AWindowOnTopWhenItsLastWindowClosesOpensOnTopAtTheNextStart()
+    public async Task AWindowOnTopAtQuitOpensOnTopAtTheNextStart()
     {
         string home;
         using (var app = await LayoutApp.StartAsync())
@@ -120,8 +120,9 @@ public class WindowLayoutTests
             await WaitUntil(() => app.SavedWindows() is [{ IsAlwaysOnTop: true }]);
             var writes = app.CountStateWrites();
 
-            // Closing the last window ends with the forced save that Quit makes too.
-            ElectronStandIn.CloseWindow(window.Id);
+            // Quit and the last window's close end with this forced save, which asks no window (closing the host's
+            // last window here would quit the host stand-in that every app of the test run shares).
+            await app.State.PersistAsync(force: true);
             await WaitUntil(() => app.CountStateWrites() > writes);
             Assert.True(await app.Services.GetRequiredService<ElectronStartup>().ExitApplicationAsync(true, false));
         }
