@@ -277,6 +277,8 @@ namespace Dekutron.Pages
 
         private async Task OnBrainGraphDataEvicted(object sender, DataChangedEventArgs e)
         {
+            // The page is drawn again, so the view and an open notes editor show the brain as it now is (Undo, Redo).
+            await InvokeAsync(StateHasChanged);
             await SendUndoRedoStackLabelsAsync();
             await SendMenuStateSnapshotAsync();
         }

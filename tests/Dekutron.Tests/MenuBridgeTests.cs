@@ -98,21 +98,27 @@ public class MenuBridgeTests
     }
 
     [Fact]
-    public async Task AMenuCommandRunsOnTheFocusedTabAndIsFollowedByTheUndoRedoLabels()
+    public async Task AMenuCommandRunsOnTheFocusedTabIsFollowedByTheUndoRedoLabelsAndTheNotesEditorShowsItsUndo()
     {
-        await using var kitchen = await KitchenAsync();
+        await using var kitchen = await KitchenAsync(editNotes: true);
         var menu = kitchen.App.Services.GetRequiredService<ElectronMenuService>();
-        await kitchen.Brain.SetTypeAsync(kitchen.Basil.Id, kitchen.Herb.Id);
+        await kitchen.Container.Find("textarea.thought-notes").InputAsync(new ChangeEventArgs { Value = "Serve fresh." });
+        await kitchen.Container.Find("textarea.thought-notes").ChangeAsync(new ChangeEventArgs { Value = "Serve fresh." });
+        Assert.Equal("Serve fresh.", kitchen.Saved().Notes);
         // The page reports that the notes have the keyboard focus: their undo stack is the one the menu names.
         await kitchen.Container.InvokeAsync(() => kitchen.Container.Instance.UndoContextChangedAsync("notes"));
 
         Click(menu, "ExecuteCommand", "MainMenu.Edit.Undo");
 
-        await StartTests.WaitUntil(() => kitchen.Saved().TypeId == null);
+        await StartTests.WaitUntil(() => kitchen.Saved().Notes == "");
         await StartTests.WaitUntil(() => kitchen.Labels.Any(l => l.Contains("\"redoEnabled\":true")));
         var labels = JsonDocument.Parse(kitchen.Labels.Last()).RootElement;
         Assert.False(labels.GetProperty("undoEnabled").GetBoolean());
         Assert.False(string.IsNullOrEmpty(labels.GetProperty("redoLabel").GetString()));
+        // The open editor shows the restored notes, and the shell's save of every tab's notes (tab close, quit) keeps them.
+        kitchen.Container.WaitForAssertion(() => Assert.Equal("", kitchen.Container.Find("textarea.thought-notes").GetAttribute("value")));
+        await kitchen.Container.InvokeAsync(() => kitchen.App.Services.GetRequiredService<VulcanShared.Control.BrainPageLocator>().SaveAllNotesAsync());
+        Assert.Equal("", kitchen.Saved().Notes);
     }
 
     [Fact]
@@ -272,7 +278,7 @@ public class MenuBridgeTests
         }
     }
 
-    private static async Task<Kitchen> KitchenAsync()
+    private static async Task<Kitchen> KitchenAsync(bool editNotes = false)
     {
         var (app, windowId) = await AppCircuit.StartAppAsync();
         // The window's focus and its first tab's activation each force a fresh push from the active tab's container:
@@ -312,11 +318,11 @@ public class MenuBridgeTests
         await StartTests.WaitUntil(() => activated);
         for (var i = 0; i < 15 && !focused; i++)
             await Task.Delay(100);
-        var content = new AppCircuit(app, $"/brain/{brainId}/{basil.Id}?poolView=true&windowId={windowId}");
+        var content = new AppCircuit(app, $"/brain/{brainId}/{basil.Id}{(editNotes ? "/edit/true" : "")}?poolView=true&windowId={windowId}");
         content.Service<ElectronCircuitContext>().Initialize(isPoolView: true, windowId: windowId);
         content.Service<TabState>().SetProxyTabState((await AppCircuit.ActiveTabAsync(app, windowId)).TabState);
         var page = content.Render<Dekutron.Pages.BrainView.BrainPage>(p => p
-            .Add(x => x.BrainIdString, brainId.ToString()).Add(x => x.ThoughtIdString, basil.Id.ToString()));
+            .Add(x => x.BrainIdString, brainId.ToString()).Add(x => x.ThoughtIdString, basil.Id.ToString()).Add(x => x.EnterEditMode, editNotes));
         var brainPage = page.FindComponent<VulcanShared.Pages.BrainView.BrainPage>();
         await StartTests.WaitUntil(() => brainPage.Instance.ActionThought != null);
         return new Kitchen(app, windowId, window, content, page.FindComponent<DekutronContainer>(), brainPage.Instance.BrainContext!,

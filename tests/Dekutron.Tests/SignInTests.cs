@@ -72,6 +72,11 @@ public class SignInTests(SharedDekutronApp shared)
         await page.Find("form").SubmitAsync();
 
         Assert.Contains("Your password has been changed", page.Find("p.info").TextContent);
+        // The form is at /login now, so its "Forgot your password?" link shows the reset form again.
+        var navigation = page.Services.GetRequiredService<NavigationManager>();
+        Assert.EndsWith("/login", navigation.Uri);
+        navigation.NavigateTo(page.Find("form a").GetAttribute("href")!);
+        page.WaitForAssertion(() => Assert.Equal("Reset your password", page.Find("form h1").TextContent));
         Assert.Equal(userId, accounts.SignIn("ada@example.com", "remembered"));
         Assert.Null(accounts.SignIn("ada@example.com", "forgotten"));
     }

@@ -82,6 +82,10 @@ public class LoginPage : ComponentBase, IDisposable
                 _password = "";
                 _code = "";
                 _info = "Your password has been changed. Sign in with the new one.";
+                // The location follows the form to /login (keeping this message), so its "Forgot your password?" link
+                // leads to the reset form again.
+                _modePath = "login";
+                NavigationManager.NavigateTo("/login");
                 break;
         }
     }
