@@ -30,9 +30,12 @@ public class ElectronOnlyMiddleware
             return;
         }
 
-        // WebSocket upgrade requests (Blazor SignalR / Server-Side Rendering)
-        if (context.WebSockets.IsWebSocketRequest
+        // WebSocket upgrade requests (Blazor SignalR / Server-Side Rendering) from this server's own pages:
+        // the browser names the page's origin, which is this host for the app's windows.
+        if ((context.WebSockets.IsWebSocketRequest
             || string.Equals(context.Request.Headers.Upgrade, "websocket", StringComparison.OrdinalIgnoreCase))
+            && Uri.TryCreate(context.Request.Headers.Origin, UriKind.Absolute, out var origin)
+            && string.Equals(origin.Authority, context.Request.Host.Value, StringComparison.OrdinalIgnoreCase))
         {
             await _next(context);
             return;
