@@ -464,10 +464,9 @@ namespace Dekutron.Services
                 string markerSpan = $"<span class=\"pdf-bkmk\" data-bkmk-id=\"{WebUtility.HtmlEncode(heading.Id)}\">{WebUtility.HtmlEncode(marker)}</span>";
 
                 // The pattern matches the first h1–h6 opening tag whose id attribute holds the
-                // escaped id, with or without quotes. The quotes are optional and no boundary
-                // follows the id, so an id that is a prefix of another id can match the longer
-                // id's tag.
-                string pattern = "(<h[1-6][^>]*\\bid\\s*=\\s*(?:\\\"|')?" + Regex.Escape(heading.Id) + "(?:\\\"|')?[^>]*>)";
+                // escaped id, with or without quotes. A quote, a space or the tag's end must follow
+                // the id, so an id that is a prefix of another id does not match the longer id's tag.
+                string pattern = "(<h[1-6][^>]*\\bid\\s*=\\s*(?:\\\"|')?" + Regex.Escape(heading.Id) + "(?:\\\"|'|(?=[\\s>]))[^>]*>)";
                 var regex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
                 // The flag is only for the warning. One regex test decides both the replacement
@@ -922,10 +921,10 @@ namespace Dekutron.Services
                         var letter = analysis.Letters[startLetterIndex];
                         double top = letter.GlyphRectangle.Top;
 
-                        // Later matches replace earlier ones: a higher page, or the same page with
-                        // a higher letter index, wins. The result is the last occurrence in the
-                        // range, not the first.
-                        if (!foundMatch || pageNumber > bestPage || (pageNumber == bestPage && startLetterIndex > bestLetter))
+                        // Earlier matches win: a lower page, or the same page with a lower letter
+                        // index. The result is the first occurrence in the range, the heading
+                        // itself and not a later repeat of its text.
+                        if (!foundMatch || pageNumber < bestPage || (pageNumber == bestPage && startLetterIndex < bestLetter))
                         {
                             bestLocation = new BookmarkLocation(pageNumber, top, startLetterIndex, endLetterIndex);
                             bestPage = pageNumber;

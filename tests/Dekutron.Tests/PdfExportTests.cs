@@ -18,7 +18,8 @@ public class PdfExportTests(SharedDekutronApp app)
         public void Report(NoteExportProgress value) => Reports.Add(value);
     }
 
-    /// <summary>Three pages of notes: a level 1 heading on the first, a level 2 one on the second, a level 1 one on the third.</summary>
+    /// <summary>Three pages of notes: a level 1 heading on the first, a level 2 one on the second, a level 1 one on the third,
+    /// whose text the body repeats after it.</summary>
     private static string Notes()
     {
         var body = string.Concat(Enumerable.Range(1, 150).Select(i => i switch
@@ -26,6 +27,7 @@ public class PdfExportTests(SharedDekutronApp app)
             1 => "<h1 id=\"overview\">Overview</h1>",
             70 => "<h2 id=\"details\">Details</h2>",
             130 => "<h1 id=\"closing\">Closing words</h1>",
+            140 => "<p>Closing words are kept short.</p>",
             _ => $"<p>Line {i} of the notes.</p>"
         }));
         return $"<!DOCTYPE html><html><head><title>Notes</title></head><body>{body}</body></html>";
@@ -86,6 +88,10 @@ public class PdfExportTests(SharedDekutronApp app)
         var second = pdf.GetPage(2);
         var headingLetter = second.Letters[string.Concat(second.Letters.Select(l => l.Value)).IndexOf("Details")];
         Assert.Equal(headingLetter.GlyphRectangle.Top, details.Destination.Coordinates.Top!.Value, 1);
+        // The heading, not the later line that repeats its text.
+        var third = pdf.GetPage(3);
+        var closingLetter = third.Letters[string.Concat(third.Letters.Select(l => l.Value)).IndexOf("Closing")];
+        Assert.Equal(closingLetter.GlyphRectangle.Top, roots[1].Destination.Coordinates.Top!.Value, 1);
 
         foreach (var page in pdf.GetPages())
         {
