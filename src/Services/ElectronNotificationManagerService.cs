@@ -20,7 +20,7 @@ public class ElectronNotificationManagerService : INotificationManagerService, I
     private readonly object futureEventsLock = new();
     private readonly System.Collections.Generic.HashSet<Guid> displayedNotificationIds = new();
     private readonly object displayedLock = new();
-    private readonly System.Collections.Generic.Dictionary<Guid, string> brainNames = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, string> brainNames = new();
 
     public ElectronNotificationManagerService(BrainPageLocator brainPageLocator, ElectronDekuContainerLocator dekuContainerLocator)
     {
@@ -98,6 +98,11 @@ public class ElectronNotificationManagerService : INotificationManagerService, I
         {
             futureEvents.RemoveAll(e => e.Id == calendarEvent.Id); // Remove any old version
             futureEvents.Add(calendarEvent);
+        }
+        // A reminder shown for an earlier time is shown again at this one.
+        lock (displayedLock)
+        {
+            displayedNotificationIds.Remove(calendarEvent.Id);
         }
 
         return true;

@@ -27,7 +27,8 @@ public class ReminderTests
         var reminders = app.Services.GetRequiredService<INotificationManagerService>();
         CalendarEvent Event(string summary, DateTime start, int? minutes = 5) =>
             new() { Id = Guid.NewGuid(), BrainId = brainId, SourceId = Guid.NewGuid(), Summary = summary, StartDateTime = start, ReminderMinutes = minutes };
-        bool Shown(string title) => ElectronStandIn.Notifications.Any(n => n.Title == title);
+        int Count(string title) => ElectronStandIn.Notifications.Count(n => n.Title == title);
+        bool Shown(string title) => Count(title) > 0;
 
         // An event without a reminder is not scheduled.
         Assert.False(await reminders.ScheduleReminderAsync(Event("No reminder", DateTime.UtcNow, minutes: null), "Diary"));
@@ -44,10 +45,14 @@ public class ReminderTests
         moved.StartDateTime = DateTime.UtcNow;
         await reminders.UpdateReminderAsync(moved, "Diary");
         Assert.True(Shown("Call Ada"));
+        // Moved on after its reminder was shown: shown again when due.
+        moved.StartDateTime = DateTime.UtcNow.AddMinutes(5).AddSeconds(1);
+        await reminders.UpdateReminderAsync(moved, "Diary");
 
         // The reminders' clock looks every ten seconds.
-        for (var i = 0; i < 150 && !Shown("Dentist"); i++) await Task.Delay(100);
+        for (var i = 0; i < 150 && !(Shown("Dentist") && Count("Call Ada") == 2); i++) await Task.Delay(100);
         Assert.True(Shown("Dentist"));
+        Assert.Equal(2, Count("Call Ada"));
         Assert.False(Shown("Cancelled meeting"));
 
         Assert.True(ElectronStandIn.ClickNotification("Call Ada"));
