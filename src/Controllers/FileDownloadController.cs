@@ -163,9 +163,13 @@ namespace Dekutron.Controllers
             string downloadName = null)
         {
             if (response.FilePath != null)
+            {
+                // Served by its path, so a stream the read opened as well is closed here.
+                response.Stream?.Dispose();
                 return downloadName != null
                     ? PhysicalFile(response.FilePath, contentType, downloadName)
                     : PhysicalFile(response.FilePath, contentType);
+            }
             return downloadName != null
                 ? File(response.Stream, contentType, downloadName)
                 : File(response.Stream, contentType);
@@ -395,6 +399,9 @@ namespace Dekutron.Controllers
                 {
                     try
                     {
+                        // PhysicalFile opens the file only when the response is written, so it is
+                        // opened here once to see whether the writer still holds it.
+                        using (System.IO.File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read)) { }
                         return PhysicalFile(path, contentType);
                     }
                     catch (IOException)

@@ -180,16 +180,21 @@ public class ElectronMenuService
     // the Blazor host knows which state to push.
     private void BroadcastMenuCommandIds()
     {
-        if (_liveCommandIds.Count == 0 && _dynamicListIds.Count == 0) return;
-
-        var registration = new MenuRegistration
+        // The sets are read under the gate that a rebuild clears and refills them under.
+        MenuRegistration registration;
+        lock (_menuStateGate)
         {
-            CommandIds = _liveCommandIds.ToList(),
-            DynamicListIds = _dynamicListIds.ToList(),
-            VisibilityGatedCommandIds = _visibilityGatedIds.ToList(),
-            CheckableCommandIds = _checkableIds.ToList(),
-            EditorFocusGatedCommandIds = _editorFocusGatedIds.ToList()
-        };
+            if (_liveCommandIds.Count == 0 && _dynamicListIds.Count == 0) return;
+
+            registration = new MenuRegistration
+            {
+                CommandIds = _liveCommandIds.ToList(),
+                DynamicListIds = _dynamicListIds.ToList(),
+                VisibilityGatedCommandIds = _visibilityGatedIds.ToList(),
+                CheckableCommandIds = _checkableIds.ToList(),
+                EditorFocusGatedCommandIds = _editorFocusGatedIds.ToList()
+            };
+        }
         var payload = JsonSerializer.Serialize(registration);
         _messageBus.Publish(new CircuitMessage("menu-command-ids", payload,
             0, CircuitMessageSource.ClientHost));

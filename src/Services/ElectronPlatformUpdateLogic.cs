@@ -50,7 +50,7 @@ namespace Dekutron.Services
                 };
                 // Success only means the open command was launched; the result of mounting or
                 // installing the image is not awaited or checked.
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
                 logger.Info(LogMessage.Create("Opened update DMG at {0}", dmgPath));
 
                 return true;

@@ -198,7 +198,8 @@ public class ElectronUpdateHelper : UpdateHelperBase
                     if (string.IsNullOrEmpty(displayVersion))
                         continue;
 
-                    if (currentVersion.StartsWith(displayVersion) || displayVersion.StartsWith(currentVersion))
+                    // Whole version parts only: "15.1" matches 15.1.0.0, not 15.10.0.0.
+                    if ((currentVersion + ".").StartsWith(displayVersion + ".") || (displayVersion + ".").StartsWith(currentVersion + "."))
                     {
                         logger.Info(LogMessage.Create("MSI installation detected: {0} v{1}", displayName, displayVersion));
                         return true;

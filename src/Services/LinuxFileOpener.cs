@@ -39,8 +39,12 @@ public class LinuxFileOpener : IFileOpener
         try
         {
             await Task.Delay(50);
-            await Electron.Shell.OpenPathAsync(path);
-            return FileOpenResult.Success;
+            // The host answers an error text when nothing opened the path, an empty one otherwise.
+            var error = await Electron.Shell.OpenPathAsync(path);
+            if (string.IsNullOrEmpty(error))
+                return FileOpenResult.Success;
+            Logger.Error( LogMessage.Create( $"Failed to open {path}: {error}" ) );
+            return FileOpenResult.Error;
         }
         catch (Exception ex)
         {
@@ -69,7 +73,7 @@ public class LinuxFileOpener : IFileOpener
             psi.ArgumentList.Add(folderPath);
             // The process is not awaited, so Success only means xdg-open was started, not that a
             // window appeared.
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
             return FileOpenResult.Success;
         }
         catch (Exception ex)

@@ -30,8 +30,12 @@ public class MacFileOpener : IFileOpener
         }
         try
         {
-            await Electron.Shell.OpenPathAsync(path);
-            return FileOpenResult.Success;
+            // The host answers an error text when nothing opened the path, an empty one otherwise.
+            var error = await Electron.Shell.OpenPathAsync(path);
+            if (string.IsNullOrEmpty(error))
+                return FileOpenResult.Success;
+            Logger.Error(LogMessage.Create($"Failed to open {path}: {error}"));
+            return FileOpenResult.Error;
         }
         catch (Exception ex)
         {
@@ -94,7 +98,7 @@ public class MacFileOpener : IFileOpener
             var psi = new ProcessStartInfo { FileName = "open", UseShellExecute = false };
             psi.ArgumentList.Add(option);
             psi.ArgumentList.Add(path);
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
             return FileOpenResult.Success;
         }
         catch (Exception ex)

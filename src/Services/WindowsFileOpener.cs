@@ -29,9 +29,12 @@ namespace Dekutron.Services
 
             try
             {
-                // Exceptions thrown here are the only way a failure becomes Failed.
-                await Electron.Shell.OpenPathAsync(path);
-                return FileOpenResult.Success;
+                // The host answers an error text when nothing opened the path, an empty one otherwise.
+                var error = await Electron.Shell.OpenPathAsync(path);
+                if (string.IsNullOrEmpty(error))
+                    return FileOpenResult.Success;
+                Logger.Error( LogMessage.Create($"Failed to open {path}: {error}") );
+                return FileOpenResult.Failed;
             }
             catch (Exception ex)
             {
@@ -57,7 +60,7 @@ namespace Dekutron.Services
                     UseShellExecute = true
                 };
                 // The full path is quoted so spaces do not split the /select argument.
-                System.Diagnostics.Process.Start(startInfo);
+                System.Diagnostics.Process.Start(startInfo)?.Dispose();
                 return Task.FromResult(FileOpenResult.Success);
             }
             catch (Exception ex)
