@@ -351,8 +351,12 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
 
                     _startupChecksServiceRef.ChecksCompleted += OnChecksCompleted;
 
-                    // If ChecksCompleted fired before this subscription, the event is missed and
-                    // the restore waits the full 60 seconds.
+                    // Checks that finished before this subscription raised their event unseen.
+                    if (_startupChecksServiceRef.IsCompleted)
+                    {
+                        OnChecksCompleted(null, EventArgs.Empty);
+                    }
+
                     var timeout = Task.Delay(TimeSpan.FromSeconds(60));
 
                     var completed = await Task.WhenAny(tcs.Task, timeout);

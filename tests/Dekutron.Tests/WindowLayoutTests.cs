@@ -7,8 +7,10 @@ using ElectronNET.API;
 using ElectronNET.API.Entities;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using TheBrain.Client;
 using TheBrain.Core;
 using VulcanShared;
@@ -150,6 +152,15 @@ public class WindowLayoutTests
     }
 
     [Fact]
+    public async Task SavedWindowsOpenAtOnceWhenTheStartUpChecksFinishedBeforeThePostStartupStep()
+    {
+        using var app = await LayoutApp.StartAsync(saved: [new() { X = 100, Y = 100, Width = 800, Height = 600 },
+            new() { X = 900, Y = 100, Width = 800, Height = 600 }], checksFirst: true);
+
+        await WaitUntil(() => app.WindowIds().Count == 2);
+    }
+
+    [Fact]
     public async Task MovesOfOneDragAreSavedOnceAfterTheWindowStopsWithTheLastBounds()
     {
         using var app = await LayoutApp.StartAsync();
@@ -182,8 +193,26 @@ public class WindowLayoutTests
     /// </summary>
     internal sealed class LayoutApp : DekutronApp
     {
-        private LayoutApp(string? home, List<PersistentWindowState>? saved) : base(home, appData => Prepare(appData, saved))
+        private readonly bool _checksFirst;
+
+        private LayoutApp(string? home, List<PersistentWindowState>? saved, bool checksFirst) : base(home, appData => Prepare(appData, saved))
         {
+            _checksFirst = checksFirst;
+        }
+
+        /// <summary>With checksFirst the start-up checks run as the host starts, before its first window is there.</summary>
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            if (_checksFirst)
+                builder.ConfigureServices(services => services.AddHostedService<ChecksFirst>());
+        }
+
+        private sealed class ChecksFirst(StartupChecksService checks) : IHostedService
+        {
+            public Task StartAsync(CancellationToken cancellationToken) => checks.PerformStartupChecksAsync();
+
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         }
 
         public ElectronWindowManager WindowManager => (ElectronWindowManager)Services.GetRequiredService<IWindowManager>();
@@ -195,10 +224,10 @@ public class WindowLayoutTests
 
         public int FirstWindowId { get; private set; }
 
-        public static async Task<LayoutApp> StartAsync(string? home = null, List<PersistentWindowState>? saved = null)
+        public static async Task<LayoutApp> StartAsync(string? home = null, List<PersistentWindowState>? saved = null, bool checksFirst = false)
         {
             var before = ElectronStandIn.Windows.Select(w => w.Id).DefaultIfEmpty(0).Max();
-            var app = new LayoutApp(home, saved);
+            var app = new LayoutApp(home, saved, checksFirst);
             var startup = app.Services.GetRequiredService<ElectronStartup>();
             await WaitUntil(() => startup.IsStartupFinished && ElectronStandIn.Windows.Any(w => w.Id > before));
             app.FirstWindowId = ElectronStandIn.Windows.Where(w => w.Id > before).Min(w => w.Id);

@@ -25,6 +25,9 @@ public class StartupChecksService
 
     public event EventHandler? ChecksCompleted;
 
+    /// <summary>True once the checks have finished, so ChecksCompleted has been raised.</summary>
+    public bool IsCompleted => _stateManager.IsAppFullyInitializedAndReady;
+
     /// <summary>Shows the EULA; true when accepted.</summary>
     public Func<Task<bool>>? ShowEulaDialogAsync { get; set; }
     public Action? ShowEulaUpdatedNotification { get; set; }
