@@ -547,8 +547,8 @@ namespace Dekutron.Pages
                 int recoveredId = await JSRuntime.InvokeAsync<int>("eval",
                     "parseInt(sessionStorage.getItem('dekutronWindowId')) || 0");
                 // When the stored id differs, the circuit context, tab manager and persisted-state
-                // registration are all redone for that id. Event handlers attached in Initialize
-                // stay on the earlier tab manager.
+                // registration are all redone for that id, and the tab handlers attached in
+                // Initialize move to the new tab manager.
                 if (recoveredId > 0 && recoveredId != _windowId)
                 {
                     logger.Info(LogMessage.Create($"WindowPage: recovered windowId={recoveredId} from sessionStorage (was {_windowId})"));
@@ -557,7 +557,17 @@ namespace Dekutron.Pages
 
                     if (WindowManager is ElectronWindowManager etm)
                     {
+                        if (_windowTabManager is ElectronWindowTabManager oldEtm)
+                        {
+                            oldEtm.OnTabsChanged -= OnTabsChanged;
+                            oldEtm.OnTabActivated -= OnTabActivated;
+                        }
                         _windowTabManager = etm.GetOrCreateWindowTabManager(_windowId, ServiceProvider);
+                        if (_windowTabManager is ElectronWindowTabManager newEtm)
+                        {
+                            newEtm.OnTabsChanged += OnTabsChanged;
+                            newEtm.OnTabActivated += OnTabActivated;
+                        }
                     }
 
                     if (_windowId > 0 && PersistentApplicationState is ElectronPersistentApplicationState eps)

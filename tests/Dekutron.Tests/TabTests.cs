@@ -143,6 +143,23 @@ public class TabTests
     }
 
     [Fact]
+    public async Task AWindowPageThatTakesItsWindowIdFromTheSessionShowsThatWindowsTabChanges()
+    {
+        using var app = await StartAsync();
+        var queried = await app.WindowManager.CreateNewWindowInternalAsync(100, 100, 1000, 700, "/brains");
+        var stored = await app.WindowManager.CreateNewWindowInternalAsync(200, 100, 1000, 700, "/brains");
+        await using var circuit = new AppCircuit(app, $"/window?windowId={queried}");
+        circuit.JSInterop.Setup<int>("eval", "parseInt(sessionStorage.getItem('dekutronWindowId')) || 0").SetResult(stored);
+        var page = circuit.Render<WindowPage>();
+        var tabs = app.WindowManager.GetWindowTabManager(stored)!;
+        await WaitUntil(() => page.FindAll(".tab").Count == 1);
+
+        await tabs.CreateBrainsTabAsync(activateTab: true);
+
+        await WaitUntil(() => page.FindAll(".tab").Count == 2);
+    }
+
+    [Fact]
     public async Task CloseOtherWindowsAndTabsKeepsOneTabOfTheCurrentWindowAndCloseWindowForBrainTabClosesItsWindow()
     {
         using var app = await StartAsync();
