@@ -406,8 +406,9 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
         _windowId = newWindowId;
 
         DeepLinkCoordinator.UnregisterContainer(oldWindowId);
-        // Unlike Initialize, any pending deep link returned for the new id is discarded here.
-        DeepLinkCoordinator.RegisterContainerAndGetPendingDeepLink(newWindowId);
+        // As in Initialize, a deep link that waited for the new id is replayed, here once the tab
+        // manager below follows the new window.
+        var pendingDeepLink = DeepLinkCoordinator.RegisterContainerAndGetPendingDeepLink(newWindowId);
 
         if (WindowManager is ElectronWindowManager electronWindowManager)
         {
@@ -415,6 +416,12 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
         }
         // Re-run after the tab manager is swapped so menu updates follow the new window's tabs.
         SubscribeToWindowTabManagerForMenu();
+
+        if (!string.IsNullOrEmpty(pendingDeepLink))
+        {
+            InvokeAsync(() => HandleDeepLinkViaMessageBus(pendingDeepLink))
+                .EnableExceptionLogging("DekutronContainer.PendingDeepLink");
+        }
     }
 
     /// <summary>

@@ -99,8 +99,13 @@ public class ContainerShellTests(SharedDekutronApp app)
         lock (messages)
             Assert.Contains(messages, m => m.MessageType == "navigation-state-update" && m.WindowId == firstWindow);
 
-        // Its slot moves to the second window: tabs open there and the window's deep links reach it.
+        // Its slot moves to the second window: a link that waited there opens, tabs open there and the window's deep
+        // links reach it.
+        var waiting = DeepLinkTests.NewBrain(ownApp, "Waiting brain");
+        await secondTabs.CreateTabFromRouteAsync($"/brain/{waiting}", activateTab: true);
+        await ownApp.Services.GetRequiredService<IDeepLinkCoordinator>().HandleDeepLinkAsync($"brain://brain/{waiting}");
         context.UpdateWindowId(secondWindow);
+        await StartTests.WaitUntil(() => secondTabs.Tabs.Count(t => t.BrainId == waiting) == 2);
         await content.Service<ICoreAppActions>().OnNavigateToBrain!(new NavigateToBrainEventArgs { Route = $"/brain/{brain}" });
         Assert.Equal(brain, secondTabs.GetActiveTab()?.BrainId);
         var coordinator = ownApp.Services.GetRequiredService<IDeepLinkCoordinator>();
