@@ -296,21 +296,28 @@ public class ElectronWindowTabManager : IWindowTabManager, IDisposable
         }
 
         var brain = await _brainProvider.TryGetBrainAsync(_clientInfo.UserId, brainId);
+        // With a pending window transfer the tab is activated only after its state is copied, so
+        // its slot opens at the transferred thought.
+        var activateOnCreation = activateTab && pendingTabState == null;
         IBrainTab? tab;
         if (brain != null)
         {
-            tab = await CreateTabAsync(brain, brainId, thoughtId, activateTab, skipAutoIndexOnLoad: false, customRoute);
+            tab = await CreateTabAsync(brain, brainId, thoughtId, activateOnCreation, skipAutoIndexOnLoad: false, customRoute);
         }
         else
         {
             var info = BrainTabHelper.CreateBrainTabInfoWithBrainIdOnly(brainId, thoughtId, _clientInfo.UserId, _localizer, customRoute: customRoute);
-            tab = await CreateTabFromInfoAsync(info, activateTab);
+            tab = await CreateTabFromInfoAsync(info, activateOnCreation);
         }
 
         // Transferable state from the pending window transfer is applied after creation, so it
         // overrides the defaults set from the route.
         if (pendingTabState != null)
+        {
             tab.TabState.CopyTransferableStateFrom(pendingTabState);
+            if (activateTab)
+                await ActivateTabAsync(tab);
+        }
 
         return tab;
     }

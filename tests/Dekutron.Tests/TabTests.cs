@@ -160,6 +160,21 @@ public class TabTests
     }
 
     [Fact]
+    public async Task ATabOpenedFromARouteInAWindowWithATransferPendingOpensAtTheTransferredThought()
+    {
+        using var app = await StartAsync();
+        await using var window = await TabWindow.OpenAsync(app);
+        var brainId = AddBrain(app, "Garden plans");
+        var thought = Guid.NewGuid();
+        window.Pool.GlobalPoolManager.SetPendingTabStateForWindow(window.Id, new TabState(Guid.NewGuid(), thought, null));
+
+        var tab = await window.Tabs.CreateTabFromRouteAsync($"/brain/{brainId}", activateTab: true);
+
+        Assert.Same(tab, window.Tabs.GetActiveTab());
+        Assert.Equal($"/brain/{brainId}/{thought}", window.Pool.GetSlotForTab(tab!.Id)!.PendingRoute);
+    }
+
+    [Fact]
     public async Task CloseOtherWindowsAndTabsKeepsOneTabOfTheCurrentWindowAndCloseWindowForBrainTabClosesItsWindow()
     {
         using var app = await StartAsync();
