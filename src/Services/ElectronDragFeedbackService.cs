@@ -13,6 +13,7 @@ public class ElectronDragFeedbackService : IDragFeedbackWrapper, IDisposable
     private static readonly ILogger logger = LogManager.GetLogger(typeof(ElectronDragFeedbackService).FullName!);
     private readonly ElectronDekuBridge _dekuBridge;
     private bool _isActive = false;
+    private bool _isStarting = false;
     private bool _isDisposed = false;
 
     public ElectronDragFeedbackService(ElectronDekuBridge dekuBridge)
@@ -92,6 +93,9 @@ public class ElectronDragFeedbackService : IDragFeedbackWrapper, IDisposable
             return;
         }
 
+        // Cleared by a stop that comes while the host is still starting the overlay.
+        _isStarting = true;
+
         // Get current title bar color for cursor glow
         var titleBarColor = await _dekuBridge.GetCurrentTitleBarColorAsync();
 
@@ -102,11 +106,18 @@ public class ElectronDragFeedbackService : IDragFeedbackWrapper, IDisposable
         {
             // Only set on confirmed success, so a failed start allows a retry.
             _isActive = true;
+
+            // The drag ended while the host was starting the overlay: it is closed now.
+            if (!_isStarting)
+            {
+                await StopDragFeedbackAsync();
+            }
         }
         else
         {
             logger.Warn(LogMessage.Create($"Failed to start drag feedback: {response?.Error ?? "Unknown error"}"));
         }
+        _isStarting = false;
     }
 
     /// <summary>
@@ -123,9 +134,11 @@ public class ElectronDragFeedbackService : IDragFeedbackWrapper, IDisposable
     /// </summary>
     public async Task StopDragFeedbackAsync()
     {
-        // Nothing is sent to the host unless a start has succeeded.
+        // Nothing is sent to the host unless a start has succeeded; a start still in progress
+        // closes the overlay itself once the host has shown it.
         if (!_isActive)
         {
+            _isStarting = false;
             return;
         }
 

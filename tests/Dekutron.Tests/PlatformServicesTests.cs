@@ -75,6 +75,13 @@ public class PlatformServicesTests(SharedDekutronApp app)
         await feedback.StopDragFeedbackAsync();
         Assert.False(feedback.IsActive);
         Assert.Null(ElectronStandIn.DragFeedback);
+
+        // A drag that stops while the host is still starting the overlay leaves none behind.
+        var starting = feedback.StartDragFeedbackAsync(icon);
+        await feedback.StopDragFeedbackAsync();
+        await starting;
+        Assert.False(feedback.IsActive);
+        Assert.Null(ElectronStandIn.DragFeedback);
     }
 
     [Fact]
