@@ -141,8 +141,8 @@ public class LightweightPage : ComponentBase
 		return element.ValueKind switch
 		{
 			JsonValueKind.String => element.GetString() ?? string.Empty,
-			JsonValueKind.Number => element.TryGetInt32(out var i) ? i
-				: element.TryGetInt64(out var l) ? l
+			JsonValueKind.Number => element.TryGetInt32(out var i) ? (object)i
+				: element.TryGetInt64(out var l) ? (object)l
 				: element.GetDouble(),
 			JsonValueKind.True => true,
 			JsonValueKind.False => false,

@@ -1,6 +1,8 @@
 using Deku.Services.Platform;
 using Dekutron.Services;
 using ElectronNET.API;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dekutron.Tests;
@@ -31,5 +33,25 @@ public class LightweightWindowTests
 
         Assert.DoesNotContain(ElectronStandIn.Windows, w => w.Id == window.Id);
         Assert.Null(windowManager.GetLightweightWindow(window.Id));
+    }
+
+    [Fact]
+    public async Task AWholeNumberInTheParamsReachesAnIntParameter()
+    {
+        var (app, _) = await AppCircuit.StartAppAsync();
+        using var started = app;
+        LightweightComponentRegistry.Register<CountProbe>();
+
+        var html = await app.CreateElectronClient().GetStringAsync(
+            $"/lightweight?component=CountProbe&windowId=1&params={Uri.EscapeDataString("{\"Count\":3}")}");
+
+        Assert.Contains("Count: 3", html);
+    }
+
+    private sealed class CountProbe : ComponentBase
+    {
+        [Parameter] public int Count { get; set; }
+
+        protected override void BuildRenderTree(RenderTreeBuilder builder) => builder.AddContent(0, $"Count: {Count}");
     }
 }
