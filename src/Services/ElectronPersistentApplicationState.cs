@@ -577,6 +577,15 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
             // The bounds cache is used as fallback when window queries fail
             // Actual persistent state capture happens in PersistCoreAsync
             var bounds = await window.GetBoundsAsync();
+            if (isMaximized)
+            {
+                // A maximized window reports the screen-filling bounds, so its normal bounds are
+                // cached instead; without them the cache is left as it is.
+                var normalBounds = await HostHookHelper.CallAsync<NormalBoundsResult>(
+                    "window-getNormalBounds", Logger, new { windowId });
+                if (normalBounds?.Success != true) return;
+                (bounds.X, bounds.Y, bounds.Width, bounds.Height) = (normalBounds.X, normalBounds.Y, normalBounds.Width, normalBounds.Height);
+            }
             // Skip off-screen windows (offscreen parking)
             if (bounds.X < -20000 || bounds.Y < -20000) return;
             _cachedWindowBounds[windowId] = (bounds.X, bounds.Y, bounds.Width, bounds.Height, isMaximized, await window.IsAlwaysOnTopAsync());

@@ -414,11 +414,17 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
             // remaining windows from being restored.
             if (windowId > 0)
             {
+                // The new window is not among ValidBrowserWindows until its page registers it.
                 if (state.IsAlwaysOnTop)
                 {
-                    var window = ValidBrowserWindows.FirstOrDefault(w => w.Id == windowId);
+                    var window = Electron.WindowManager.BrowserWindows.FirstOrDefault(w => w.Id == windowId);
                     window?.SetAlwaysOnTop(true);
                     _windowStateServiceRef?.SetAlwaysOnTop(windowId, true);
+                }
+
+                if (state.IsMaximized)
+                {
+                    Electron.WindowManager.BrowserWindows.FirstOrDefault(w => w.Id == windowId)?.Maximize();
                 }
 
                 logger.Info(LogMessage.Create($"Created secondary window {windowId} with state index {i}"));
@@ -834,15 +840,12 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
                     {
                         await Task.Delay(MOVE_DEBOUNCE_MS);
 
-                        // If the timestamp is missing, the loop keeps waiting rather than
-                        // persisting. The entry is only removed in the finally block below, so
-                        // while the loop runs it is normally present.
-                        if (_lastMoveTime.TryGetValue(windowId, out var lastMove))
+                        // A missing timestamp was taken by the cleanup of the loop before this
+                        // one, after this loop's move; the move is then persisted at once.
+                        if (!_lastMoveTime.TryGetValue(windowId, out var lastMove)
+                            || (DateTime.UtcNow - lastMove).TotalMilliseconds >= MOVE_DEBOUNCE_MS)
                         {
-                            if ((DateTime.UtcNow - lastMove).TotalMilliseconds >= MOVE_DEBOUNCE_MS)
-                            {
-                                break;
-                            }
+                            break;
                         }
                     }
 
@@ -852,8 +855,7 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
                 {
                     // Both entries are cleared together, so the next move after a persist starts a
                     // new loop. If a move event lands between the Persist call and this cleanup,
-                    // its timestamp is removed here, and that final position is saved only by a
-                    // later persist.
+                    // its timestamp may be removed here; the loop it started then persists at once.
                     _moveTaskRunning.TryRemove(windowId, out _);
                     _lastMoveTime.TryRemove(windowId, out _);
                 }
@@ -885,12 +887,10 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
                     {
                         await Task.Delay(RESIZE_DEBOUNCE_MS);
 
-                        if (_lastResizeTime.TryGetValue(windowId, out var lastResize))
+                        if (!_lastResizeTime.TryGetValue(windowId, out var lastResize)
+                            || (DateTime.UtcNow - lastResize).TotalMilliseconds >= RESIZE_DEBOUNCE_MS)
                         {
-                            if ((DateTime.UtcNow - lastResize).TotalMilliseconds >= RESIZE_DEBOUNCE_MS)
-                            {
-                                break;
-                            }
+                            break;
                         }
                     }
 
@@ -1548,7 +1548,16 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
                 url += $"&params={Uri.EscapeDataString(paramsJson)}";
             }
 
-            await window.WebContents.LoadURLAsync(url);
+            try
+            {
+                await window.WebContents.LoadURLAsync(url);
+            }
+            catch
+            {
+                // The hidden window would otherwise stay open, untracked, for the rest of the session.
+                window.Destroy();
+                throw;
+            }
 
             // The window is tracked only after its URL has loaded. A failure earlier returns -1
             // and leaves nothing in _lightweightWindows.
