@@ -260,7 +260,14 @@ namespace Dekutron.Pages
             DekuContainerLocator.Remove(this);
             PersistentApplicationState.WindowTabsRestored -= WindowTabsRestoredHandler;
 
-            await VulcanJS.GestureRecognizerJSInvokeVoidAsync("cleanup");
+            try
+            {
+                await VulcanJS.GestureRecognizerJSInvokeVoidAsync("cleanup");
+            }
+            catch (Exception ex)
+            {
+                logger.Debug(LogMessage.Create("Gesture recognizer cleanup failed during dispose: " + ex.Message));
+            }
             // Undo-context tracking is disposed only on macOS. A failure there is logged at debug
             // level and swallowed, so the disposals below still run.
             if (OperatingSystem.IsMacOS())

@@ -171,7 +171,7 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
                         // Parsing errors here, including a missing property or an id that is not a
                         // GUID, fall to the catch below and are reported as an error for the
                         // correlationId.
-                        var payload = JsonDocument.Parse(message.Payload!);
+                        using var payload = JsonDocument.Parse(message.Payload!);
                         var brainId = payload.RootElement.GetProperty("brainId").GetGuid();
                         await CoreAppActions.OpenBrainAsync(brainId);
                         break;
@@ -179,7 +179,7 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
 
                     case "e2e:close-tab":
                     {
-                        var payload = JsonDocument.Parse(message.Payload!);
+                        using var payload = JsonDocument.Parse(message.Payload!);
                         var tabId = payload.RootElement.GetProperty("tabId").GetGuid();
                         await CoreAppActions.CloseTabAsync(tabId);
                         break;
@@ -187,7 +187,7 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
 
                     case "e2e:activate-thought":
                     {
-                        var payload = JsonDocument.Parse(message.Payload!);
+                        using var payload = JsonDocument.Parse(message.Payload!);
                         var brainId = payload.RootElement.GetProperty("brainId").GetGuid();
                         var thoughtId = payload.RootElement.GetProperty("thoughtId").GetGuid();
                         await CoreAppActions.ActivateThoughtAsync(brainId, thoughtId);

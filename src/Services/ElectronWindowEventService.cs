@@ -130,7 +130,15 @@ public class ElectronWindowEventService : IDisposable
                 {
                     foreach (var evt in response.Events)
                     {
-                        ProcessEvent(evt);
+                        // A handler that throws is logged and the rest of the batch is still raised.
+                        try
+                        {
+                            ProcessEvent(evt);
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.Error(LogMessage.Create($"Window event '{evt?.Event}' handler failed: {ex.Message}"));
+                        }
                     }
                 }
             }

@@ -85,11 +85,11 @@ namespace Dekutron.Pages.BrainView
                 pageBuilder.AddComponentParameter(11, "OnBrainPageSetupComplete",
                     (Action<IInteractionContext>)HandleBrainPageSetupComplete);
                 pageBuilder.AddComponentParameter(12, "BeginMonitoringBrainDirectory",
-                    (Action<IInteractionContext>)(brainPage => { AsdvHelper.BeginMonitoringBrainPageAsync(brainPage); }));
+                    (Action<IInteractionContext>)(brainPage => { AsdvHelper.BeginMonitoringBrainPageAsync(brainPage).EnableExceptionLogging("BrainPage.BeginMonitoringBrainDirectory"); }));
                 pageBuilder.AddComponentParameter(13, "StopMonitoringBrainDirectory",
                     (Action<IInteractionContext>)(brainPage => { AsdvHelper.StopMonitoringBrainPage(brainPage); }));
                 pageBuilder.AddComponentParameter(14, "OnPlexRenderComplete",
-                    (Action<IInteractionContext>)(brainPage => { AsdvHelper.HandlePlexRenderCompleteAsync(brainPage, true); }));
+                    (Action<IInteractionContext>)(brainPage => { AsdvHelper.HandlePlexRenderCompleteAsync(brainPage, true).EnableExceptionLogging("BrainPage.OnPlexRenderComplete"); }));
                 // Both references are captured after render, so they stay null during the first
                 // BuildRenderTree pass and are read only in OnAfterRender or later.
                 pageBuilder.AddComponentReferenceCapture(15, value => _brainPage = (VulcanShared.Pages.BrainView.BrainPage)value);
