@@ -415,16 +415,16 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
             if (windowId > 0)
             {
                 // The new window is not among ValidBrowserWindows until its page registers it.
+                var window = Electron.WindowManager.BrowserWindows.FirstOrDefault(w => w.Id == windowId);
                 if (state.IsAlwaysOnTop)
                 {
-                    var window = Electron.WindowManager.BrowserWindows.FirstOrDefault(w => w.Id == windowId);
                     window?.SetAlwaysOnTop(true);
                     _windowStateServiceRef?.SetAlwaysOnTop(windowId, true);
                 }
 
                 if (state.IsMaximized)
                 {
-                    Electron.WindowManager.BrowserWindows.FirstOrDefault(w => w.Id == windowId)?.Maximize();
+                    window?.Maximize();
                 }
 
                 logger.Info(LogMessage.Create($"Created secondary window {windowId} with state index {i}"));
