@@ -701,8 +701,8 @@ public class LoadingPage : Venus.VenusComponentBase, IDisposable
         // Unsubscribe from EULA dialog events (safety in case component is destroyed mid-dialog)
         if (_eulaDialog != null)
         {
-            // Only OnAccepted is removed here.
             _eulaDialog.OnAccepted -= OnEulaAccepted;
+            _eulaDialog.OnRejected -= OnEulaRejected;
         }
 
         // Unsubscribe from background init completion (safety in case component is destroyed while waiting)

@@ -569,6 +569,7 @@ public class ElectronGlobalWebViewPoolManager : IGlobalWebViewPoolManager
         }
 
         var windowId = slot.OwningPoolManager.Id;
+        var (previousRoute, previousPendingRoute, previousPendingTabState) = (slot.CurrentRoute, slot.PendingRoute, slot.PendingTabState);
 
         // Set pending route and TabState. The C# host will store these and clear them
         // when the slot signals IsInitialized (after JS deactivation completes).
@@ -589,11 +590,13 @@ public class ElectronGlobalWebViewPoolManager : IGlobalWebViewPoolManager
             logger,
             JsonSerializer.Serialize(new { viewId = slot.BrowserViewId, url = loadingUrl }));
 
-        // A failed navigation is only logged. The pending state and the "/loading" route stay on
-        // the slot, and the success message below is still written.
+        // On failure the view never left its page, so the slot gets back its route and pending state,
+        // and the caller gets an exception instead of a rebuilt circuit.
         if (result == null || !result.Success)
         {
             logger.Error(LogMessage.Create($"Failed to navigate BrowserView: {result?.Error ?? "Unknown error"}"));
+            (slot.CurrentRoute, slot.PendingRoute, slot.PendingTabState) = (previousRoute, previousPendingRoute, previousPendingTabState);
+            throw new Exception($"Failed to navigate BrowserView: {result?.Error ?? "Unknown error"}");
         }
 
         logger.Info(LogMessage.Create($"Recreated circuit for slot {slot.GlobalSlotId}"));

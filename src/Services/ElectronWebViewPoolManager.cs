@@ -57,8 +57,8 @@ public class ElectronWebViewPoolManager : IWebViewPoolManager
     /// </summary>
     public void WarmUpNextSlotIfNeeded()
     {
-        // A snapshot list; the background task below can add a slot after this check, so two quick
-        // calls may both pass and warm up more than one slot.
+        // A snapshot list; the creation below registers its slot before it first waits, so a later
+        // call or slot assignment sees the warm slot and does not pass the checks for another one.
         var slots = GetSlotsForWindow();
 
         // At or above max capacity — no point creating yet another BrowserView.
@@ -71,7 +71,7 @@ public class ElectronWebViewPoolManager : IWebViewPoolManager
 
         // Fire-and-forget: the caller never waits for creation, and failures are only logged. The
         // warm slot is created on /loading and hidden so it is not shown over the active tab.
-        _ = Task.Run(async () =>
+        _ = ((Func<Task>)(async () =>
         {
             try
             {
@@ -83,7 +83,7 @@ public class ElectronWebViewPoolManager : IWebViewPoolManager
             {
                 logger.Error(LogMessage.Create($"Failed to warm up BrowserView slot: {ex.Message}"));
             }
-        });
+        }))();
     }
     /// <summary>
     /// Gets or assigns a BrowserView slot for the given brain tab.
