@@ -107,13 +107,13 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
 
         // Pre-populate cache from stored PersistentWindowState so crash recovery
         // has valid bounds even though windows are recreated with new IDs
-        if (_windowStateIndexMap.TryGetValue(windowId, out var sIdx))
+        if (_windowStateIndexMap.TryGetValue(windowId, out var stateIndex))
         {
             var storedStates = AppStateSettings.PersistentApplicationState;
             // Guards against a stale index when the stored list is shorter than expected.
-            if (storedStates != null && sIdx < storedStates.Count)
+            if (storedStates != null && stateIndex < storedStates.Count)
             {
-                var stored = storedStates[sIdx];
+                var stored = storedStates[stateIndex];
                 _cachedWindowBounds[windowId] =
                     (stored.X, stored.Y, stored.Width, stored.Height, stored.IsMaximized, stored.IsAlwaysOnTop);
             }
@@ -329,15 +329,14 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
 
                 var persistentTabStates = new List<PersistentTabState>();
                 // Stays 0 when there is no active tab or the active tab is not in the list.
-                int selectedIntIndex = 0;
+                int selectedTabIndex = 0;
                 var activeTab = windowTabManager.GetActiveTab();
 
                 for (int i = 0; i < windowTabManager.Tabs.Count; i++)
                 {
                     var tab = windowTabManager.Tabs[i];
-                    var id = tab.Id;
-                    if (activeTab?.Id is { } activeTabId && id == activeTabId)
-                        selectedIntIndex = i;
+                    if (activeTab?.Id is { } activeTabId && tab.Id == activeTabId)
+                        selectedTabIndex = i;
 
                     persistentTabStates.Add(GetPersistentTabState(tab));
                 }
@@ -345,7 +344,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                 // Store tab states keyed by windowId for later matching with window state
                 if (persistentTabStates.Count > 0)
                 {
-                    tabStatesPerWindow[windowId] = (persistentTabStates, selectedIntIndex);
+                    tabStatesPerWindow[windowId] = (persistentTabStates, selectedTabIndex);
                 }
             }
             catch (ObjectDisposedException)
@@ -434,7 +433,7 @@ public class ElectronPersistentApplicationState : IPersistentApplicationState
                 }
                 else
                 {
-                    var eb = await window.GetBoundsAsync(); bounds = new Rectangle(eb.X, eb.Y, eb.Width, eb.Height);
+                    var electronBounds = await window.GetBoundsAsync(); bounds = new Rectangle(electronBounds.X, electronBounds.Y, electronBounds.Width, electronBounds.Height);
                 }
 
                 // Skip off-screen windows (offscreen parking) — don't update cache
