@@ -1738,13 +1738,11 @@ public class ElectronWindowManager : VulcanShared.IWindowManager
     /// </summary>
     public static async Task<WindowAtPointResult> GetWindowAtCoordinatesAsync(double x, double y)
     {
-        var result = await HostHookHelper.CallAsync<WindowAtPointResult>(
+        return await HostHookHelper.CallAsync<WindowAtPointResult>(
             "window-getWindowAtPoint",
             TimeSpan.FromMilliseconds(500),
             logger,
             x, y);
-
-        return result;
     }
 
     /// <summary>
