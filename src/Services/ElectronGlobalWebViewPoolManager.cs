@@ -406,8 +406,7 @@ public class ElectronGlobalWebViewPoolManager : IGlobalWebViewPoolManager
         var activeWindowCount = Math.Max(1, ElectronWindowManager.ValidBrowserWindows.Count());
         // At least 2 per window. Example: TabPoolSize 10 across 3 windows gives 10/3 = 3; pool
         // size 3 across 4 windows gives 0, which is raised to 2.
-        var calculated = Math.Max(2, poolSize / activeWindowCount);
-        return calculated;
+        return Math.Max(2, poolSize / activeWindowCount);
     }
 
     /// <inheritdoc />
