@@ -345,8 +345,7 @@ public class ElectronWebViewPoolManager : IWebViewPoolManager
 
     private async Task<ElectronGlobalWebViewSlot> CreateSlotAsync(string startPath, TabState? tabState = null, string? pendingRoute = null)
     {
-        var slot = await _globalPoolManager.CreateSlotAsync(this, startPath, tabState, pendingRoute);
-        return slot;
+        return await _globalPoolManager.CreateSlotAsync(this, startPath, tabState, pendingRoute);
     }
 
     /// <summary>
