@@ -43,12 +43,12 @@ namespace Dekutron.Services
             var sw = Stopwatch.StartNew();
             try
             {
-                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: starting, fileName='{fileName}', htmlLength={htmlContent?.Length ?? 0}"));
+                Logger.Info(LogMessage.Create($"PDF export: starting, fileName='{fileName}', htmlLength={htmlContent?.Length ?? 0}"));
 
                 var window = await ElectronWindowManager.GetFocusedWindowAsync(true);
                 if (window == null)
                 {
-                    Logger.Error(TheBrain.Sys.Logging.LogMessage.Create("No window available for save dialog"));
+                    Logger.Error(LogMessage.Create("No window available for save dialog"));
                     return null;
                 }
 
@@ -62,9 +62,9 @@ namespace Dekutron.Services
                     }
                 };
 
-                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: showing save dialog ({sw.ElapsedMilliseconds}ms)"));
+                Logger.Info(LogMessage.Create($"PDF export: showing save dialog ({sw.ElapsedMilliseconds}ms)"));
                 string? savePath = await Electron.Dialog.ShowSaveDialogAsync(window, saveDialogOptions);
-                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: save dialog returned '{savePath}' ({sw.ElapsedMilliseconds}ms)"));
+                Logger.Info(LogMessage.Create($"PDF export: save dialog returned '{savePath}' ({sw.ElapsedMilliseconds}ms)"));
                 // An empty or null path means the dialog was cancelled, and null is returned with
                 // nothing logged as an error.
                 if (string.IsNullOrEmpty(savePath))
@@ -90,17 +90,17 @@ namespace Dekutron.Services
 
                 string wrappedHtmlForPdf = WrapHtmlForPrint(contentForPdf);
 
-                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: calling Electron pdf-export ({sw.ElapsedMilliseconds}ms)"));
+                Logger.Info(LogMessage.Create($"PDF export: calling Electron pdf-export ({sw.ElapsedMilliseconds}ms)"));
                 progress?.Report(new NoteExportProgress(NoteExportStage.Rendering, 5));
                 byte[]? pdfBytes = await GeneratePdfViaElectron(wrappedHtmlForPdf, options, progress);
 
                 if (pdfBytes == null || pdfBytes.Length == 0)
                 {
-                    Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation failed - no data returned ({sw.ElapsedMilliseconds}ms)"));
+                    Logger.Error(LogMessage.Create($"PDF generation failed - no data returned ({sw.ElapsedMilliseconds}ms)"));
                     return null;
                 }
 
-                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: received {pdfBytes.Length} bytes from Electron ({sw.ElapsedMilliseconds}ms)"));
+                Logger.Info(LogMessage.Create($"PDF export: received {pdfBytes.Length} bytes from Electron ({sw.ElapsedMilliseconds}ms)"));
                 progress?.Report(new NoteExportProgress(NoteExportStage.Writing, 96));
 
                 // The post-processing steps run in this order: background, then bookmarks, then
@@ -114,7 +114,7 @@ namespace Dekutron.Services
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to apply background color to PDF: {ex.Message}"));
+                        Logger.Error(LogMessage.Create($"Failed to apply background color to PDF: {ex.Message}"));
                     }
                 }
 
@@ -126,7 +126,7 @@ namespace Dekutron.Services
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to add bookmarks to PDF: {ex.Message}"));
+                        Logger.Error(LogMessage.Create($"Failed to add bookmarks to PDF: {ex.Message}"));
                     }
                 }
 
@@ -138,7 +138,7 @@ namespace Dekutron.Services
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to add page numbers: {ex.Message}"));
+                        Logger.Error(LogMessage.Create($"Failed to add page numbers: {ex.Message}"));
                     }
                 }
 
@@ -149,13 +149,13 @@ namespace Dekutron.Services
 
                 await File.WriteAllBytesAsync(savePath, pdfBytes);
 
-                Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF export: wrote {pdfBytes.Length} bytes to '{savePath}' ({sw.ElapsedMilliseconds}ms total)"));
+                Logger.Info(LogMessage.Create($"PDF export: wrote {pdfBytes.Length} bytes to '{savePath}' ({sw.ElapsedMilliseconds}ms total)"));
                 progress?.Report(new NoteExportProgress(NoteExportStage.Writing, 100));
                 return savePath;
             }
             catch (Exception ex)
             {
-                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF export failed after {sw.ElapsedMilliseconds}ms: {ex}"));
+                Logger.Error(LogMessage.Create($"PDF export failed after {sw.ElapsedMilliseconds}ms: {ex}"));
                 return null;
             }
         }
@@ -189,11 +189,11 @@ namespace Dekutron.Services
 
             if (result == null)
             {
-                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation: no response from Electron pdf-export within {timeout.TotalSeconds}s (hook hung or bridge failure)"));
+                Logger.Error(LogMessage.Create($"PDF generation: no response from Electron pdf-export within {timeout.TotalSeconds}s (hook hung or bridge failure)"));
                 return null;
             }
 
-            Logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation: Electron responded success={result.Success}, filePath={result.PdfFilePath ?? "none"}, images={result.ImagesTotal} ({result.ImagesFailed} failed to load), imageWaitMs={result.ImageWaitMs}"));
+            Logger.Info(LogMessage.Create($"PDF generation: Electron responded success={result.Success}, filePath={result.PdfFilePath ?? "none"}, images={result.ImagesTotal} ({result.ImagesFailed} failed to load), imageWaitMs={result.ImageWaitMs}"));
 
             // The temp file is always deleted, whether or not it could be read. If the hook
             // reports success without a path, nothing is read and null is returned.
@@ -207,7 +207,7 @@ namespace Dekutron.Services
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation: failed to read temp file '{result.PdfFilePath}': {ex.Message}"));
+                    Logger.Error(LogMessage.Create($"PDF generation: failed to read temp file '{result.PdfFilePath}': {ex.Message}"));
                     return null;
                 }
                 finally
@@ -218,7 +218,7 @@ namespace Dekutron.Services
 
             if (!string.IsNullOrEmpty(result.Error))
             {
-                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"PDF generation error: {result.Error}"));
+                Logger.Error(LogMessage.Create($"PDF generation error: {result.Error}"));
             }
 
             return null;
@@ -232,7 +232,7 @@ namespace Dekutron.Services
             var xColor = ParseHexColor(backgroundColor);
             if (xColor == null)
             {
-                Logger.Warn(TheBrain.Sys.Logging.LogMessage.Create($"Could not parse background color: {backgroundColor}"));
+                Logger.Warn(LogMessage.Create($"Could not parse background color: {backgroundColor}"));
                 return pdfBytes;
             }
 
@@ -256,7 +256,7 @@ namespace Dekutron.Services
             }
             catch (Exception ex)
             {
-                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to apply background color: {ex.Message}"));
+                Logger.Error(LogMessage.Create($"Failed to apply background color: {ex.Message}"));
                 return pdfBytes;
             }
         }
@@ -422,7 +422,7 @@ namespace Dekutron.Services
             }
             catch (Exception ex)
             {
-                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to add page numbers: {ex.Message}"));
+                Logger.Error(LogMessage.Create($"Failed to add page numbers: {ex.Message}"));
                 return pdfBytes;
             }
         }
@@ -485,7 +485,7 @@ namespace Dekutron.Services
 
                 if (!replaced)
                 {
-                    Logger.Warn(TheBrain.Sys.Logging.LogMessage.Create($"Unable to inject bookmark marker for heading id '{heading.Id}'."));
+                    Logger.Warn(LogMessage.Create($"Unable to inject bookmark marker for heading id '{heading.Id}'."));
                 }
             }
 
@@ -507,7 +507,7 @@ namespace Dekutron.Services
 
             if (markers.Count == 0 && headings.Count > 0)
             {
-                Logger.Warn(TheBrain.Sys.Logging.LogMessage.Create("No heading IDs available for bookmark markers; falling back to text search."));
+                Logger.Warn(LogMessage.Create("No heading IDs available for bookmark markers; falling back to text search."));
             }
 
             var bookmarkLocations = new Dictionary<HeadingInfo, BookmarkLocation>();
@@ -605,7 +605,7 @@ namespace Dekutron.Services
             }
             catch (Exception ex)
             {
-                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to analyze PDF for bookmark positions: {ex.Message}"));
+                Logger.Error(LogMessage.Create($"Failed to analyze PDF for bookmark positions: {ex.Message}"));
                 return pdfBytes;
             }
 
@@ -648,7 +648,7 @@ namespace Dekutron.Services
 
                         if (!string.IsNullOrWhiteSpace(heading.Id))
                         {
-                            Logger.Warn(TheBrain.Sys.Logging.LogMessage.Create($"Unable to locate heading '{heading.Id}' in PDF; using fallback destination."));
+                            Logger.Warn(LogMessage.Create($"Unable to locate heading '{heading.Id}' in PDF; using fallback destination."));
                         }
                     }
 
@@ -720,12 +720,12 @@ namespace Dekutron.Services
             }
             catch (Exception ex)
             {
-                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to write PDF bookmarks: {ex.Message}"));
+                Logger.Error(LogMessage.Create($"Failed to write PDF bookmarks: {ex.Message}"));
                 return pdfBytes;
             }
         }
 
-        private static bool MatchesMarker(IReadOnlyList<UglyToad.PdfPig.Content.Letter> letters, int startIndex, string marker)
+        private static bool MatchesMarker(IReadOnlyList<Letter> letters, int startIndex, string marker)
         {
             if (letters == null || string.IsNullOrEmpty(marker))
                 return false;
@@ -747,7 +747,7 @@ namespace Dekutron.Services
             return true;
         }
 
-        private static int FindNextContentLetterIndex(IReadOnlyList<UglyToad.PdfPig.Content.Letter> letters, int startIndex)
+        private static int FindNextContentLetterIndex(IReadOnlyList<Letter> letters, int startIndex)
         {
             if (letters == null)
                 return -1;
@@ -827,7 +827,7 @@ namespace Dekutron.Services
                 CharToLetterIndex = charToLetterIndex;
             }
 
-            public IReadOnlyList<UglyToad.PdfPig.Content.Letter> Letters { get; }
+            public IReadOnlyList<Letter> Letters { get; }
             public string NormalizedText { get; }
             public List<int> CharToLetterIndex { get; }
         }
