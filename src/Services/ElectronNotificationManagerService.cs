@@ -16,9 +16,9 @@ public class ElectronNotificationManagerService : INotificationManagerService, I
     private readonly ElectronDekuContainerLocator dekuContainerLocator;
     private bool isInitialized = false;
     private Timer? futureEventsTimer;
-    private readonly System.Collections.Generic.List<CalendarEvent> futureEvents = new();
+    private readonly List<CalendarEvent> futureEvents = new();
     private readonly object futureEventsLock = new();
-    private readonly System.Collections.Generic.HashSet<Guid> displayedNotificationIds = new();
+    private readonly HashSet<Guid> displayedNotificationIds = new();
     private readonly object displayedLock = new();
     private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, string> brainNames = new();
 
@@ -67,14 +67,12 @@ public class ElectronNotificationManagerService : INotificationManagerService, I
 
     public async Task<bool> RequestNotificationPermissionAsync()
     {
-        var supported = await Electron.Notification.IsSupportedAsync();
-        return supported;
+        return await Electron.Notification.IsSupportedAsync();
     }
 
     public async Task<bool> AreNotificationsEnabledAsync()
     {
-        var supported = await Electron.Notification.IsSupportedAsync();
-        return supported;
+        return await Electron.Notification.IsSupportedAsync();
     }
 
     public async Task<bool> ScheduleReminderAsync(CalendarEvent calendarEvent, string brainName)
@@ -234,12 +232,12 @@ public class ElectronNotificationManagerService : INotificationManagerService, I
 
     private string GetReminderBody(CalendarEvent calendarEvent, string brainName)
     {
-        var start = $"{brainName} • {calendarEvent.LocalStartDateTime:g}";
+        var body = $"{brainName} • {calendarEvent.LocalStartDateTime:g}";
         if (!string.IsNullOrWhiteSpace(calendarEvent.Location))
         {
-            start += $"\nLocation: {calendarEvent.Location}";
+            body += $"\nLocation: {calendarEvent.Location}";
         }
-        return start;
+        return body;
     }
 
     private bool IsWindowFocused()
