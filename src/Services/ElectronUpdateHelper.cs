@@ -104,7 +104,7 @@ public class ElectronUpdateHelper : UpdateHelperBase
             // A missing directory or an unreadable one (caught below) just moves on to the rpm
             // probe.
             if (Directory.Exists(dpkgInfoDir) &&
-                Enumerable.Any(Directory.EnumerateFiles(dpkgInfoDir, "thebrain*.list")))
+                Directory.EnumerateFiles(dpkgInfoDir, "thebrain*.list").Any())
             {
                 return InstallerType.Deb;
             }
@@ -129,15 +129,15 @@ public class ElectronUpdateHelper : UpdateHelperBase
                     RedirectStandardError = true,
                     UseShellExecute = false
                 };
-                using var p = System.Diagnostics.Process.Start(psi);
+                using var rpmProcess = System.Diagnostics.Process.Start(psi);
                 // The probe gets at most two seconds; if rpm hangs or is not installed, detection
                 // falls through to Unknown instead of blocking construction.
-                if (p != null && p.WaitForExit(2000) && p.ExitCode == 0)
+                if (rpmProcess != null && rpmProcess.WaitForExit(2000) && rpmProcess.ExitCode == 0)
                 {
                     // Output is read only after exit, which is enough for the single short line
                     // that rpm -qf prints.
-                    var owner = p.StandardOutput.ReadToEnd().Trim();
-                    if (owner.StartsWith("TheBrain", System.StringComparison.OrdinalIgnoreCase))
+                    var owner = rpmProcess.StandardOutput.ReadToEnd().Trim();
+                    if (owner.StartsWith("TheBrain", StringComparison.OrdinalIgnoreCase))
                         return InstallerType.Rpm;
                 }
             }
