@@ -9,8 +9,7 @@ public static class HostHookHelper
 
     public static async Task<T?> CallAsync<T>( string hookName, ILogger? logger, params object[] args ) where T:class
     {
-        var result = await CallAsync<T>( hookName, DefaultTimeout, logger, args );
-        return result;
+        return await CallAsync<T>( hookName, DefaultTimeout, logger, args );
     }
 
 
