@@ -190,7 +190,6 @@ namespace Dekutron
             builder.Services.AddSingleton(vulcanConfiguration);
 
             // Create platform services configuration with concrete implementations
-            Type notificationManagerType = typeof(ElectronNotificationManagerService);
             var platformServices = new PlatformServices
             {
                 HttpClientFactoryType = typeof(ElectronHttpClientFactory),
@@ -209,7 +208,7 @@ namespace Dekutron
                 BackgroundSyncExecutorType = typeof(BackgroundSyncExecutor),
                 PlatformAppType = typeof(ElectronPlatformApp),
                 BundledResourceProviderType = typeof(ElectronBundledResourceProvider),
-                NotificationManagerServiceType = notificationManagerType,
+                NotificationManagerServiceType = typeof(ElectronNotificationManagerService),
                 NativeHandlersBaseType = null,
                 AttachmentSourceDirectoryVerifierHelperType = typeof(DekuAttachmentSourceDirectoryVerifierHelper),
                 ClientSyncOrchestratorType = typeof(ClientSyncOrchestrator),
@@ -589,8 +588,7 @@ namespace Dekutron
         {
             var appDataDirectory = GetAppDataDirectory();
 
-            var keys = configuration.AsEnumerable();
-            foreach (var pair in keys)
+            foreach (var pair in configuration.AsEnumerable())
             {
                 if (pair.Value != null)
                 {
