@@ -322,8 +322,7 @@ namespace Dekutron.Controllers
             if (accessContext.AccessType == AccessType.None)
                 return NotFound();
 
-            Attachment attachment;
-            attachment = await _brainProvider.GetAttachmentForImageRequestAsync(userId, brainId, attachmentId);
+            Attachment attachment = await _brainProvider.GetAttachmentForImageRequestAsync(userId, brainId, attachmentId);
             string contentType = MimeTypeMap.GetMimeType(Path.GetExtension(filename));
             if (attachment != null)
             {
