@@ -778,9 +778,9 @@ namespace Dekutron.Services
                 return string.Empty;
 
             // The token depends only on the heading id. Two ids with equal hashes give the same
-            // token, and line 429 then skips injecting the second one. The string hash is
-            // randomized for each process on .NET, which is fine here only because injection and
-            // search run in the same process.
+            // token, and InjectPdfBookmarkMarkers then skips injecting the second one. The string
+            // hash is randomized for each process on .NET, which is fine here only because
+            // injection and search run in the same process.
             uint hash = (uint)StringComparer.Ordinal.GetHashCode(headingId);
             return $"__BKMK__{hash:X8}__";
         }
