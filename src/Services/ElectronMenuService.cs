@@ -66,7 +66,7 @@ public class ElectronMenuService
                 }
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             logger.Error(LogMessage.Create($"Menu label localization failed for '{key}': {ex.Message}"));
         }
@@ -240,7 +240,7 @@ public class ElectronMenuService
     // dynamic submenu is clicked.
     public const string CREATE_NEW_DYNAMIC_ITEM_ID = "create-new";
 
-    private ElectronNET.API.Entities.MenuItem CreateDynamicSubmenu(string label, string listId, string? iconName = null,
+    private MenuItem CreateDynamicSubmenu(string label, string listId, string? iconName = null,
         string? createItemLabel = null)
     {
         // Optional leading "Create new..." entry; without it an empty list
@@ -272,7 +272,7 @@ public class ElectronMenuService
                 Enabled = false
             });
         }
-        var item = new ElectronNET.API.Entities.MenuItem
+        var item = new MenuItem
         {
             Label = label,
             Type = MenuType.submenu,
@@ -852,7 +852,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildViewMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildViewMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var navigationModeSubmenu = new MenuItem
         {
@@ -997,7 +997,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildGoMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildGoMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var pinnedThoughtsSubmenu = CreateDynamicSubmenu(L("Submenu.PinnedThoughts", "Pinned Thoughts"), "PinnedThoughts", iconName: "thumbtack");
 
@@ -1025,7 +1025,7 @@ public class ElectronMenuService
     }
 
     // Link menu, shown in place of the Thought menu while a link has focus.
-    private ElectronNET.API.Entities.MenuItem BuildLinkMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildLinkMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var setTypeSubmenu = CreateDynamicSubmenu(L("Submenu.SetType", "Set Type"), "LinkTypes", iconName: "shapes");
 
@@ -1053,7 +1053,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildBrainMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildBrainMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var brainIconSubmenu = new MenuItem
         {
@@ -1102,7 +1102,7 @@ public class ElectronMenuService
     }
 
     // Thought menu, shown while no link has focus.
-    private ElectronNET.API.Entities.MenuItem BuildThoughtMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildThoughtMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var iconSubmenu = new MenuItem
         {
@@ -1186,7 +1186,7 @@ public class ElectronMenuService
     }
 
     // Selection menu, shown only while there is a selection.
-    private ElectronNET.API.Entities.MenuItem BuildSelectionMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildSelectionMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var items = new List<MenuItem>
         {
@@ -1226,7 +1226,7 @@ public class ElectronMenuService
     }
 
     // Add Attachment submenu, shared by the Thought and Link menus.
-    private ElectronNET.API.Entities.MenuItem BuildAddAttachmentSubmenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildAddAttachmentSubmenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         return new MenuItem
         {
@@ -1253,7 +1253,7 @@ public class ElectronMenuService
 
     // Window menu: window-management role items, tab commands, the tab
     // label choice, and the dynamic list of open windows.
-    private ElectronNET.API.Entities.MenuItem BuildWindowMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildWindowMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var items = new List<MenuItem>
         {
@@ -1311,7 +1311,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildHelpMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildHelpMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var items = new List<MenuItem>
         {
@@ -1338,7 +1338,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildDebugMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildDebugMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var items = new List<MenuItem>
         {
@@ -1354,10 +1354,10 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem CreateMenuItem(string label, string commandId,
+    private MenuItem CreateMenuItem(string label, string commandId,
         Dictionary<string, List<KeyboardInputBinding>> shortcuts,
         string? defaultAccelerator = null, bool registerAccelerator = true,
-        ElectronNET.API.Entities.MenuType type = MenuType.normal, bool live = false,
+        MenuType type = MenuType.normal, bool live = false,
         bool dynamicTitle = false, bool visibilityGated = false,
         bool editorFocusGated = false, string? iconName = null)
     {
@@ -1379,7 +1379,7 @@ public class ElectronMenuService
             accel = ElectronAcceleratorConverter.GetFirstAccelerator(bindings);
         accel ??= defaultAccelerator;
 
-        var item = new ElectronNET.API.Entities.MenuItem
+        var item = new MenuItem
         {
             Label = label,
             Type = type,
@@ -1412,9 +1412,9 @@ public class ElectronMenuService
         return item;
     }
 
-    private static ElectronNET.API.Entities.MenuItem CreateSeparator()
+    private static MenuItem CreateSeparator()
     {
-        return new ElectronNET.API.Entities.MenuItem
+        return new MenuItem
         {
             Type = MenuType.separator
         };
