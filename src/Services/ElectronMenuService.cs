@@ -210,11 +210,10 @@ public class ElectronMenuService
         {
             foreach (var it in dynamicItems)
             {
-                var capturedListId = listId;
                 var capturedItemId = it.Id;
                 var child = new MenuItem
                 {
-                    Click = () => ExecuteDynamicCommand(capturedListId, capturedItemId)
+                    Click = () => ExecuteDynamicCommand(listId, capturedItemId)
                 };
                 if (!string.IsNullOrEmpty(it.IconPath))
                 {
@@ -352,7 +351,7 @@ public class ElectronMenuService
             _currentShortcuts = _clientInfo.GetLoadedInputBindings();
             try
             {
-                var menu = BuildApplicationMenu(_currentShortcuts!);
+                var menu = BuildApplicationMenu(_currentShortcuts);
                 Electron.Menu.SetApplicationMenu(menu);
             }
             catch (Exception ex)
@@ -372,7 +371,7 @@ public class ElectronMenuService
             logger.Info(LogMessage.Create($"Setting up native macOS menu bar"));
 
             _currentShortcuts = _clientInfo.GetLoadedInputBindings();
-            var menu = BuildApplicationMenu(_currentShortcuts!);
+            var menu = BuildApplicationMenu(_currentShortcuts);
             Electron.Menu.SetApplicationMenu(menu);
 
             _clientInfo.NativeMenuOwnsSystemUndoRedo = true;
@@ -1047,7 +1046,7 @@ public class ElectronMenuService
 
         return new MenuItem
         {
-            Label = L("Menu.Link", FocusKindLink),
+            Label = L("Menu.Link", "Link"),
             Type = MenuType.submenu,
             Submenu = [.. items]
         };
@@ -1179,7 +1178,7 @@ public class ElectronMenuService
 
         return new MenuItem
         {
-            Label = L("Menu.Thought", FocusKindThought),
+            Label = L("Menu.Thought", "Thought"),
             Type = MenuType.submenu,
             Submenu = [.. items]
         };
@@ -1364,8 +1363,8 @@ public class ElectronMenuService
         label = L(commandId, label);
         // Checkbox and radio items always track their state.
         bool showCheck = type == MenuType.checkbox || type == MenuType.radio;
-        bool catalog = live || dynamicTitle || visibilityGated || editorFocusGated || showCheck;
-        if (catalog)
+        bool tracked = live || dynamicTitle || visibilityGated || editorFocusGated || showCheck;
+        if (tracked)
             _liveCommandIds.Add(commandId);
         if (visibilityGated)
             _visibilityGatedIds.Add(commandId);
@@ -1387,7 +1386,7 @@ public class ElectronMenuService
             Enabled = !editorFocusGated
         };
 
-        if (catalog && _currentMenuState.TryGetValue(commandId, out var state))
+        if (tracked && _currentMenuState.TryGetValue(commandId, out var state))
         {
             item.Enabled = state.Enabled;
             if (visibilityGated)
