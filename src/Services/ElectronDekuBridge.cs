@@ -349,8 +349,7 @@ public class ElectronDekuBridge : IDekuBridge
         {
             // The service takes text and html first, in a different order from this method's
             // parameters.
-            var success = await _clipboardService.SetAllFormatsAsync(text, html, formatId, data);
-            return success;
+            return await _clipboardService.SetAllFormatsAsync(text, html, formatId, data);
         }
         catch (Exception ex)
         {
@@ -379,8 +378,7 @@ public class ElectronDekuBridge : IDekuBridge
 
     public async Task<bool> HasFilesInClipboardAsync()
     {
-        var hasFiles = await _clipboardService.HasFilesAsync();
-        return hasFiles;
+        return await _clipboardService.HasFilesAsync();
     }
 
     public async Task<ClipboardFileInfo[]?> GetClipboardFilesAsync()
@@ -633,7 +631,7 @@ public class ElectronDekuBridge : IDekuBridge
     /// Errors and a false or null result from the host all come back as false; only the error text
     /// is logged.
     /// </summary>
-    public async Task<Boolean> PrintNotesAsync(string htmlContent, NotePrintOptions options)
+    public async Task<bool> PrintNotesAsync(string htmlContent, NotePrintOptions options)
     {
         try
         {
