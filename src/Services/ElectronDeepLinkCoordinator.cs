@@ -157,14 +157,14 @@ public class ElectronDeepLinkCoordinator : DeepLinkCoordinatorBase
     }
     
     /// <summary>
-    /// Gets all window tab managers from ElectronWindowManager (cast to IWindowTabManager).
+    /// Gets all window tab managers from ElectronWindowManager (as IWindowTabManager).
     /// </summary>
     protected override IEnumerable<(object WindowIdentifier, IWindowTabManager Manager)> GetAllWindowTabManagers()
     {
         var managers = _windowManager.GetAllWindowTabManagers();
         foreach (var (windowId, manager) in managers)
         {
-            yield return (windowId, (IWindowTabManager)manager);
+            yield return (windowId, manager);
         }
     }
     
