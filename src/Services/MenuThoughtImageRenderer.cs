@@ -36,16 +36,16 @@ public static class MenuThoughtImageRenderer
 
     /// <summary>
     /// A thought icon: its image when it has one, else its initial on its colours; types
-    /// (dragState 1) get a square box, tags (2) a pill, other thoughts a rounded box.
+    /// (kindCode 1) get a square box, tags (2) a pill, other thoughts a rounded box.
     /// </summary>
     public static (string Path, string Signature)? Render(string path, string name,
         (byte R, byte G, byte B, byte A) background, (byte R, byte G, byte B, byte A) foreground,
-        int dragState, bool active, byte[]? sourceBytes, int indentLevel, int size)
+        int kindCode, bool active, byte[]? sourceBytes, int indentLevel, int size)
     {
         using var source = sourceBytes is { Length: > 0 } ? SKBitmap.Decode(sourceBytes) : null;
         return Draw(path, size, indentLevel, (canvas, box) =>
         {
-            var radius = dragState switch { 1 => 0f, 2 => box.Height / 2, _ => 4f };
+            var radius = kindCode switch { 1 => 0f, 2 => box.Height / 2, _ => 4f };
             Fill(canvas, box, background, radius);
             if (source != null)
             {

@@ -44,7 +44,7 @@ public static class MenuIconCatalog
         {
             // The symbol in black on a transparent box, drawn the way the menu's thought initials are.
             if (!File.Exists(path))
-                MenuThoughtImageRenderer.Render(path, symbol, (0, 0, 0, 0), (0, 0, 0, 255), dragState: 0, active: false,
+                MenuThoughtImageRenderer.Render(path, symbol, (0, 0, 0, 0), (0, 0, 0, 255), kindCode: 0, active: false,
                     sourceBytes: null, indentLevel: 0, IconSize);
             return File.Exists(path) ? path : null;
         }
