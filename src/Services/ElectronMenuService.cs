@@ -66,7 +66,7 @@ public class ElectronMenuService
                 }
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             logger.Error(LogMessage.Create($"Menu label localization failed for '{key}': {ex.Message}"));
         }
@@ -210,11 +210,10 @@ public class ElectronMenuService
         {
             foreach (var it in dynamicItems)
             {
-                var capturedListId = listId;
                 var capturedItemId = it.Id;
                 var child = new MenuItem
                 {
-                    Click = () => ExecuteDynamicCommand(capturedListId, capturedItemId)
+                    Click = () => ExecuteDynamicCommand(listId, capturedItemId)
                 };
                 if (!string.IsNullOrEmpty(it.IconPath))
                 {
@@ -240,7 +239,7 @@ public class ElectronMenuService
     // dynamic submenu is clicked.
     public const string CREATE_NEW_DYNAMIC_ITEM_ID = "create-new";
 
-    private ElectronNET.API.Entities.MenuItem CreateDynamicSubmenu(string label, string listId, string? iconName = null,
+    private MenuItem CreateDynamicSubmenu(string label, string listId, string? iconName = null,
         string? createItemLabel = null)
     {
         // Optional leading "Create new..." entry; without it an empty list
@@ -272,7 +271,7 @@ public class ElectronMenuService
                 Enabled = false
             });
         }
-        var item = new ElectronNET.API.Entities.MenuItem
+        var item = new MenuItem
         {
             Label = label,
             Type = MenuType.submenu,
@@ -352,7 +351,7 @@ public class ElectronMenuService
             _currentShortcuts = _clientInfo.GetLoadedInputBindings();
             try
             {
-                var menu = BuildApplicationMenu(_currentShortcuts!);
+                var menu = BuildApplicationMenu(_currentShortcuts);
                 Electron.Menu.SetApplicationMenu(menu);
             }
             catch (Exception ex)
@@ -372,7 +371,7 @@ public class ElectronMenuService
             logger.Info(LogMessage.Create($"Setting up native macOS menu bar"));
 
             _currentShortcuts = _clientInfo.GetLoadedInputBindings();
-            var menu = BuildApplicationMenu(_currentShortcuts!);
+            var menu = BuildApplicationMenu(_currentShortcuts);
             Electron.Menu.SetApplicationMenu(menu);
 
             _clientInfo.NativeMenuOwnsSystemUndoRedo = true;
@@ -852,7 +851,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildViewMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildViewMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var navigationModeSubmenu = new MenuItem
         {
@@ -997,7 +996,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildGoMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildGoMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var pinnedThoughtsSubmenu = CreateDynamicSubmenu(L("Submenu.PinnedThoughts", "Pinned Thoughts"), "PinnedThoughts", iconName: "thumbtack");
 
@@ -1025,7 +1024,7 @@ public class ElectronMenuService
     }
 
     // Link menu, shown in place of the Thought menu while a link has focus.
-    private ElectronNET.API.Entities.MenuItem BuildLinkMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildLinkMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var setTypeSubmenu = CreateDynamicSubmenu(L("Submenu.SetType", "Set Type"), "LinkTypes", iconName: "shapes");
 
@@ -1047,13 +1046,13 @@ public class ElectronMenuService
 
         return new MenuItem
         {
-            Label = L("Menu.Link", FocusKindLink),
+            Label = L("Menu.Link", "Link"),
             Type = MenuType.submenu,
             Submenu = [.. items]
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildBrainMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildBrainMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var brainIconSubmenu = new MenuItem
         {
@@ -1102,7 +1101,7 @@ public class ElectronMenuService
     }
 
     // Thought menu, shown while no link has focus.
-    private ElectronNET.API.Entities.MenuItem BuildThoughtMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildThoughtMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var iconSubmenu = new MenuItem
         {
@@ -1179,14 +1178,14 @@ public class ElectronMenuService
 
         return new MenuItem
         {
-            Label = L("Menu.Thought", FocusKindThought),
+            Label = L("Menu.Thought", "Thought"),
             Type = MenuType.submenu,
             Submenu = [.. items]
         };
     }
 
     // Selection menu, shown only while there is a selection.
-    private ElectronNET.API.Entities.MenuItem BuildSelectionMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildSelectionMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var items = new List<MenuItem>
         {
@@ -1226,7 +1225,7 @@ public class ElectronMenuService
     }
 
     // Add Attachment submenu, shared by the Thought and Link menus.
-    private ElectronNET.API.Entities.MenuItem BuildAddAttachmentSubmenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildAddAttachmentSubmenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         return new MenuItem
         {
@@ -1253,7 +1252,7 @@ public class ElectronMenuService
 
     // Window menu: window-management role items, tab commands, the tab
     // label choice, and the dynamic list of open windows.
-    private ElectronNET.API.Entities.MenuItem BuildWindowMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildWindowMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var items = new List<MenuItem>
         {
@@ -1311,7 +1310,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildHelpMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildHelpMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var items = new List<MenuItem>
         {
@@ -1338,7 +1337,7 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem BuildDebugMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
+    private MenuItem BuildDebugMenu(Dictionary<string, List<KeyboardInputBinding>> shortcuts)
     {
         var items = new List<MenuItem>
         {
@@ -1354,18 +1353,18 @@ public class ElectronMenuService
         };
     }
 
-    private ElectronNET.API.Entities.MenuItem CreateMenuItem(string label, string commandId,
+    private MenuItem CreateMenuItem(string label, string commandId,
         Dictionary<string, List<KeyboardInputBinding>> shortcuts,
         string? defaultAccelerator = null, bool registerAccelerator = true,
-        ElectronNET.API.Entities.MenuType type = MenuType.normal, bool live = false,
+        MenuType type = MenuType.normal, bool live = false,
         bool dynamicTitle = false, bool visibilityGated = false,
         bool editorFocusGated = false, string? iconName = null)
     {
         label = L(commandId, label);
         // Checkbox and radio items always track their state.
         bool showCheck = type == MenuType.checkbox || type == MenuType.radio;
-        bool catalog = live || dynamicTitle || visibilityGated || editorFocusGated || showCheck;
-        if (catalog)
+        bool tracked = live || dynamicTitle || visibilityGated || editorFocusGated || showCheck;
+        if (tracked)
             _liveCommandIds.Add(commandId);
         if (visibilityGated)
             _visibilityGatedIds.Add(commandId);
@@ -1379,7 +1378,7 @@ public class ElectronMenuService
             accel = ElectronAcceleratorConverter.GetFirstAccelerator(bindings);
         accel ??= defaultAccelerator;
 
-        var item = new ElectronNET.API.Entities.MenuItem
+        var item = new MenuItem
         {
             Label = label,
             Type = type,
@@ -1387,7 +1386,7 @@ public class ElectronMenuService
             Enabled = !editorFocusGated
         };
 
-        if (catalog && _currentMenuState.TryGetValue(commandId, out var state))
+        if (tracked && _currentMenuState.TryGetValue(commandId, out var state))
         {
             item.Enabled = state.Enabled;
             if (visibilityGated)
@@ -1412,9 +1411,9 @@ public class ElectronMenuService
         return item;
     }
 
-    private static ElectronNET.API.Entities.MenuItem CreateSeparator()
+    private static MenuItem CreateSeparator()
     {
-        return new ElectronNET.API.Entities.MenuItem
+        return new MenuItem
         {
             Type = MenuType.separator
         };
