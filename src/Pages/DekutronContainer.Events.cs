@@ -594,10 +594,10 @@ namespace Dekutron.Pages
         // Background sync
         private async Task PerformSyncInBackgroundAsync()
         {
-            var deku = UserManager as DekuUserManager;
+            var dekuUserManager = UserManager as DekuUserManager;
             // Nothing syncs unless the user manager is a DekuUserManager with AllowSync set. A
             // null or different manager fails this pattern.
-            if (deku is not { AllowSync: true }) return;
+            if (dekuUserManager is not { AllowSync: true }) return;
 
             if (_isWorkingOnSync)
             {

@@ -33,8 +33,8 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
         // In browser/Blazor-Server mode, PersistentApplicationState isn't
         // ElectronPersistentApplicationState — there's no per-window tab restore and
         // nothing to defer, so fall through and subscribe.
-        if (PersistentApplicationState is ElectronPersistentApplicationState eps
-            && eps.IsWindowPendingTabRestore(_windowId)) {
+        if (PersistentApplicationState is ElectronPersistentApplicationState electronState
+            && electronState.IsWindowPendingTabRestore(_windowId)) {
 
             return;
         }
@@ -107,8 +107,8 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
 
         try {
             
-            var title = VulcanCommandManager.GetCommandById(InteractionManager, "cmd-undo") as UndoCommand;
-            var renew = VulcanCommandManager.GetCommandById(InteractionManager, "cmd-redo") as RedoCommand;
+            var undoCommand = VulcanCommandManager.GetCommandById(InteractionManager, "cmd-undo") as UndoCommand;
+            var redoCommand = VulcanCommandManager.GetCommandById(InteractionManager, "cmd-redo") as RedoCommand;
             
             // Resolve 'search' to 'editable'/'none' at push time: RequestFocus is async
             // (double-dispatched) so FocusManager.FocusContext can still hold a stale 'search'
@@ -117,18 +117,18 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
 
             var copyContext = ResolveSelectionContext(_clipboardContext);
             var selectionContext = ResolveSelectionContext(_selectionContext);
-            var undoTitle = undoContext == "notes" ? title?.StackName : null;
-            var redoTitle = undoContext == "notes" ? renew?.StackName : null;
+            var undoTitle = undoContext == "notes" ? undoCommand?.StackName : null;
+            var redoTitle = undoContext == "notes" ? redoCommand?.StackName : null;
             var hasEditableNoteFocus = copyContext == "editor" && IsLatestUserFocusArea("editor");
 
             // "notes" reads the container's own undo stack. "editable" with editor focus asks the
             // browser for its live context. Otherwise undo is on for "browser" and "macro" only.
-            var undoEnabled = undoContext == "notes" ? title?.CanExecute() ?? false
+            var undoEnabled = undoContext == "notes" ? undoCommand?.CanExecute() ?? false
                 : undoContext == "editable" && hasEditableNoteFocus ? await GetLiveUndoContextAsync() == "editable"
                 : undoContext is "browser" or "macro";
             // Redo follows the undo rule, except that the plain "browser" context leaves redo off
             // and only "macro" enables it.
-            var redoEnabled = undoContext == "notes" ? renew?.CanExecute() ?? false
+            var redoEnabled = undoContext == "notes" ? redoCommand?.CanExecute() ?? false
                 : undoContext == "editable" && hasEditableNoteFocus ? await GetLiveUndoContextAsync() == "editable"
                 : undoContext == "macro";
 
@@ -151,9 +151,9 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
             // and editable contexts, the rich-text editor's own undo/redo state is taken from this
             // window's note editor first, then from the latest integration.
             if(undoContext != "browser" && undoContext != "macro" && undoContext != "editable") {
-                var editable = (eventBus ?? RichTextEditorVulcanIntegration.GetLatest()?.EventBus)?.CommandStates;
-                undoEnabled = undoEnabled || editable?.GetValueOrDefault("undo") == true;
-                redoEnabled = redoEnabled || editable?.GetValueOrDefault("redo") == true;
+                var commandStates = (eventBus ?? RichTextEditorVulcanIntegration.GetLatest()?.EventBus)?.CommandStates;
+                undoEnabled = undoEnabled || commandStates?.GetValueOrDefault("undo") == true;
+                redoEnabled = redoEnabled || commandStates?.GetValueOrDefault("redo") == true;
             } else {
                 // In browser, macro and editable contexts, the backdrop editor's last reported
                 // state can also turn undo/redo on.
@@ -283,11 +283,11 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
 
             // Empty/absent lists gate / check nothing. Non-empty = only gate / check those ids;
             // the rest ship visible and unchecked.
-            _menuVisibilityGatedIds = registration.VisibilityGatedCommandIds is { Count: > 0 } gated
+            _menuVisibilityGatedIds = registration.VisibilityGatedCommandIds is { Count: > 0 }
                 ? [.. registration.VisibilityGatedCommandIds] : null;
-            _menuCheckableIds = registration.CheckableCommandIds is { Count: > 0 } checkable
+            _menuCheckableIds = registration.CheckableCommandIds is { Count: > 0 }
                 ? [.. registration.CheckableCommandIds] : null;
-            _menuEditorFocusGatedIds = registration.EditorFocusGatedCommandIds is { Count: > 0 } focusGated
+            _menuEditorFocusGatedIds = registration.EditorFocusGatedCommandIds is { Count: > 0 }
                 ? [.. registration.EditorFocusGatedCommandIds] : null;
             
             // Each registered id leads back to CommandStatusChanged, which schedules a coalesced
@@ -403,15 +403,15 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
                 try {
                     command = VulcanCommandManager.GetCommandById(InteractionManager, id);
 
-                    if(command is VulcanCommandBaseFullyAsync ca) {
+                    if(command is VulcanCommandBaseFullyAsync asyncCommand) {
                         if(evaluate) {
-                            visible = await ca.IsVisibleAsync();
+                            visible = await asyncCommand.IsVisibleAsync();
                         }
-                        enabled = await ca.CanExecuteAsync();
+                        enabled = await asyncCommand.CanExecuteAsync();
                         if(checkState) {
-                            isChecked = await ca.IsCheckedAsync();
+                            isChecked = await asyncCommand.IsCheckedAsync();
                         }
-                        title = await ca.TitleAsync();
+                        title = await asyncCommand.TitleAsync();
                     } else if(command != null) {
                         if(evaluate) {
                             visible = command.IsVisible();
@@ -974,8 +974,8 @@ public partial class DekutronContainer : IDekuContainer, IAsyncDisposable, IComm
             var listId = root.GetProperty("listId") .GetString()!;
             var itemId = root.GetProperty("itemId").GetString()!;
 
-            // The submenu's leading "New Type..."/"New Tag..." entry (ElectronMenuService.CREATE_NEW_DYNAMIC_ITEM_ID).
-            if(itemId == "create-new") {
+            // The submenu's leading "New Type..."/"New Tag..." entry.
+            if(itemId == ElectronMenuService.CREATE_NEW_DYNAMIC_ITEM_ID) {
                 ShowCreateTypeTagDialog(listId);
                 return;
             }

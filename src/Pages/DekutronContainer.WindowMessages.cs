@@ -10,7 +10,6 @@ using TheBrain.Sys.Logging;
 using VulcanShared.Commands;
 using VulcanShared.Controls;
 using VulcanShared.Services;
-using FrMenuItem = Venus.Controls.Menu.MenuItem;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
@@ -408,8 +407,8 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
             targetTab = _windowTabManager.Tabs.FirstOrDefault(t => t.Id == tabGuid);
 
         // Set TargetTab on the interaction manager so commands see the right tab.
-        if (InteractionManager is DekuInteractionManager vim)
-            vim.TargetTab = targetTab;
+        if (InteractionManager is DekuInteractionManager dekuInteractionManager)
+            dekuInteractionManager.TargetTab = targetTab;
 
         _toolbarMenuData?.Dispose();
         _toolbarMenuData = VulcanCommandManager.GetMenuData("TabContextMenu", InteractionManager);
@@ -481,7 +480,7 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
             // once and reused on later renders.
             if (items is null or { Count: 0 })
             {
-                _undoPlaceholderMenuItem ??= new FrMenuItem(Localizer["UndoRedo.NothingToUndo"], "") { IsEnabled = false };
+                _undoPlaceholderMenuItem ??= new MenuItem(Localizer["UndoRedo.NothingToUndo"], "") { IsEnabled = false };
                 items = [_undoPlaceholderMenuItem];
             }
             builder.OpenComponent<MenuListControl>(0);
@@ -498,7 +497,7 @@ public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAs
             // empty list.
             if (items is null or { Count: 0 })
             {
-                _redoPlaceholderMenuItem ??= new FrMenuItem(Localizer["UndoRedo.NothingToRedo"], "") { IsEnabled = false };
+                _redoPlaceholderMenuItem ??= new MenuItem(Localizer["UndoRedo.NothingToRedo"], "") { IsEnabled = false };
                 items = [_redoPlaceholderMenuItem];
             }
             builder.OpenComponent<MenuListControl>(0);

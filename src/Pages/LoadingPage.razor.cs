@@ -140,8 +140,8 @@ public class LoadingPage : Venus.VenusComponentBase, IDisposable
             // Check if this is a PoolView request (worker hosting slots in global pool)
             else if (ElectronGlobalWebViewPoolManager.IsPoolViewUrl(url))
             {
-                int url_windowId = ElectronGlobalWebViewPoolManager.GetWindowIdFromUrl(url);
-                CircuitContext.Initialize(isPoolView: true, windowId: url_windowId);
+                int poolViewWindowId = ElectronGlobalWebViewPoolManager.GetWindowIdFromUrl(url);
+                CircuitContext.Initialize(isPoolView: true, windowId: poolViewWindowId);
                 // Register callback so this PoolView circuit follows the host window
                 // when the slot is transferred to another window
                 if (SlotId >= 0)
@@ -163,9 +163,9 @@ public class LoadingPage : Venus.VenusComponentBase, IDisposable
         }
 
         // Get per-window tab manager - circuit context already initialized above
-        if (CircuitContext.IsInitialized && WindowManager is ElectronWindowManager electronWindowManager1)
+        if (CircuitContext.IsInitialized && WindowManager is ElectronWindowManager electronWindowManager)
         {
-            _electronTabManager = electronWindowManager1.GetWindowTabManager(CircuitContext.WindowId);
+            _electronTabManager = electronWindowManager.GetWindowTabManager(CircuitContext.WindowId);
         }
 
         // Subscribe to tab activation events
@@ -428,7 +428,7 @@ public class LoadingPage : Venus.VenusComponentBase, IDisposable
         logger.Info(LogMessage.Create($"Reload button: replacing crashed tab {oldTabId} with new tab, route={targetRoute}"));
 
         // Create a new tab for the reload, especially if the old tab crashed and won't respond.
-        var newTab = await _electronTabManager!.CreateTabFromRouteAsync(targetRoute, activateTab: true);
+        await _electronTabManager!.CreateTabFromRouteAsync(targetRoute, activateTab: true);
 
         // Remove the old crashed tab if it exists
         if (oldTabId.HasValue)

@@ -159,9 +159,9 @@ namespace Dekutron.Pages
 
             CircuitContext.Initialize(false, _windowId);
 
-            if (WindowManager is ElectronWindowManager etm)
+            if (WindowManager is ElectronWindowManager electronWindowManager)
             {
-                _windowTabManager = etm.GetOrCreateWindowTabManager(_windowId, ServiceProvider);
+                _windowTabManager = electronWindowManager.GetOrCreateWindowTabManager(_windowId, ServiceProvider);
             }
 
             // Tab-manager registration with the persisted state needs a positive window id; with
@@ -170,9 +170,9 @@ namespace Dekutron.Pages
             {
                 eps.RegisterWindowTabManager(_windowId, _windowTabManager);
 
-                if (_windowTabManager is ElectronWindowTabManager etm2)
+                if (_windowTabManager is ElectronWindowTabManager registeredTabManager)
                 {
-                    etm2.WindowId = _windowId;
+                    registeredTabManager.WindowId = _windowId;
                 }
             }
 
@@ -181,9 +181,9 @@ namespace Dekutron.Pages
                 _windowTabManager.OnTabsChanged += OnTabsChanged;
             }
 
-            if (_windowTabManager is ElectronWindowTabManager etm3)
+            if (_windowTabManager is ElectronWindowTabManager electronTabManager)
             {
-                etm3.OnTabActivated += OnTabActivated;
+                electronTabManager.OnTabActivated += OnTabActivated;
             }
             CircuitMessageBus.OnMessage += HandleCircuitMessage;
 
@@ -323,9 +323,9 @@ namespace Dekutron.Pages
 
             _webViewPoolManager = GlobalWebViewPoolManager.GetOrCreateWindowPoolManager(_windowId);
 
-            if (_windowTabManager is ElectronWindowTabManager epm)
+            if (_windowTabManager is ElectronWindowTabManager electronTabManager)
             {
-                epm.WebViewPoolManager = _webViewPoolManager;
+                electronTabManager.WebViewPoolManager = _webViewPoolManager;
             }
         }
 
@@ -555,14 +555,14 @@ namespace Dekutron.Pages
                     _windowId = recoveredId;
                     CircuitContext.Reinitialize(ElectronCircuitType.MainWindow, recoveredId);
 
-                    if (WindowManager is ElectronWindowManager etm)
+                    if (WindowManager is ElectronWindowManager electronWindowManager)
                     {
                         if (_windowTabManager is ElectronWindowTabManager oldEtm)
                         {
                             oldEtm.OnTabsChanged -= OnTabsChanged;
                             oldEtm.OnTabActivated -= OnTabActivated;
                         }
-                        _windowTabManager = etm.GetOrCreateWindowTabManager(_windowId, ServiceProvider);
+                        _windowTabManager = electronWindowManager.GetOrCreateWindowTabManager(_windowId, ServiceProvider);
                         if (_windowTabManager is ElectronWindowTabManager newEtm)
                         {
                             newEtm.OnTabsChanged += OnTabsChanged;
@@ -573,9 +573,9 @@ namespace Dekutron.Pages
                     if (_windowId > 0 && PersistentApplicationState is ElectronPersistentApplicationState eps)
                     {
                         eps.RegisterWindowTabManager(_windowId, _windowTabManager);
-                        if (_windowTabManager is ElectronWindowTabManager etm2)
+                        if (_windowTabManager is ElectronWindowTabManager registeredTabManager)
                         {
-                            etm2.WindowId = _windowId;
+                            registeredTabManager.WindowId = _windowId;
                         }
                     }
                 }
@@ -616,19 +616,19 @@ namespace Dekutron.Pages
                         break;
 
                     case "overlay-showing":
-                        ParseOverlayPayload(message.Payload, out var appHideId, out var appHideDismissible);
-                        _overlayId = appHideId;
-                        _isOverlayDismissible = appHideDismissible;
+                        ParseOverlayPayload(message.Payload, out var shownOverlayId, out var isDismissible);
+                        _overlayId = shownOverlayId;
+                        _isOverlayDismissible = isDismissible;
                         _showToolbarOverlay = true;
                         _ = InvokeAsync(StateHasChanged);
                         break;
 
                     case "overlay-hiding":
-                        ParseOverlayPayload(message.Payload, out var appOverlayId, out _);
+                        ParseOverlayPayload(message.Payload, out var hiddenOverlayId, out _);
                         // A hide only clears the overlay if its id matches the one shown, so a
                         // late hide from an older overlay cannot remove a newer one. Null ids on
                         // both sides also match.
-                        if (_overlayId == appOverlayId)
+                        if (_overlayId == hiddenOverlayId)
                         {
                             _showToolbarOverlay = false;
                             _overlayId = null;
