@@ -287,10 +287,10 @@ namespace Dekutron.Pages
             _toolbarMenuData?.Dispose();
         }
 
-        #region [[ handle element activated events ]]
+        #region [[ hint payload ]]
 
         private record HintPayload(string Text, double X, double Y);
 
-        #endregion [[ handle element activated events ]]
+        #endregion [[ hint payload ]]
     }
 }

@@ -24,7 +24,7 @@ namespace Dekutron.Pages
 {
     public partial class DekutronContainer : VenusComponentBase, IDekuContainer, IAsyncDisposable, ICommandStatusComponent
     {
-        private new async Task HandleMenuCommand(string commandId)
+        private async Task HandleMenuCommand(string commandId)
         {
             // Maintenance mode lockdown: Block almost all menu commands during maintenance
             // Only allow File.Exit for emergency exit
