@@ -106,15 +106,15 @@ namespace Dekutron.Pages
 
                 // 1 for type thoughts, 2 for tags, 0 for everything else; the same code feeds both
                 // the memo key and the renderer.
-                int dragStateCode = thought.Kind == ThoughtKind.Type ? 1 : thought.Kind == ThoughtKind.Tag ? 2 : 0;
+                int kindCode = thought.Kind == ThoughtKind.Type ? 1 : thought.Kind == ThoughtKind.Tag ? 2 : 0;
 
                 byte[] srcBytes = await GetThoughtIconBytesAsync(brainContext, thought.IconImageRequest);
                 string sourcePath = Path.Combine(iconDir, $"thought-{thought.Id}-d{indentLevel}.png");
                 // Every input that changes the rendered pixels is part of the key (indent, both
-                // colours with alpha, drag state, active flag and a hash of the icon bytes), so a
+                // colours with alpha, kind code, active flag and a hash of the icon bytes), so a
                 // changed icon or colour misses the memo and is re-rendered instead of reusing a
                 // stale file.
-                string memoKey = $"t|{thought.Id}|{indentLevel}|{bg.R},{bg.G},{bg.B},{bg.A}|{fg.R},{fg.G},{fg.B},{fg.A}|{dragStateCode}|{active}|{MenuRenderInputHash(srcBytes)}";
+                string memoKey = $"t|{thought.Id}|{indentLevel}|{bg.R},{bg.G},{bg.B},{bg.A}|{fg.R},{fg.G},{fg.B},{fg.A}|{kindCode}|{active}|{MenuRenderInputHash(srcBytes)}";
                 if (_menuRenderMemo.TryGetValue(memoKey, out (string Path, string Signature) memo))
                 {
                     compositePath = memo.Path;
@@ -122,7 +122,7 @@ namespace Dekutron.Pages
                 }
                 else
                 {
-                    (string Path, string Signature)? rendered = MenuThoughtImageRenderer.Render(sourcePath, thought.CleanedUpName, (bg.R, bg.G, bg.B, bg.A), (fg.R, fg.G, fg.B, fg.A), dragStateCode, active, srcBytes, indentLevel, 22);
+                    (string Path, string Signature)? rendered = MenuThoughtImageRenderer.Render(sourcePath, thought.CleanedUpName, (bg.R, bg.G, bg.B, bg.A), (fg.R, fg.G, fg.B, fg.A), kindCode, active, srcBytes, indentLevel, 22);
                     // A null render result is not memoised, so the next menu build tries again;
                     // the item is still returned without an icon.
                     if (rendered.HasValue)
